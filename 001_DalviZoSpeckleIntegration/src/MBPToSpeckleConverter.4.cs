@@ -1,0 +1,522 @@
+#if SPECKLE || GRASSHOPPER
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DalviZo.Core;
+using DalviZo.Data;
+using Speckle.Connectors.GrasshopperShared.Parameters;
+using Speckle.Objects.Data;
+using Speckle.Sdk.Models;
+
+#nullable disable
+namespace DalviZo.SpeckleIntegration;
+
+public partial class MBPToSpeckleConverter
+{
+  private List<SpeckleDataObjectWrapper> BuildWallOpeningWrappers(
+    BuildingData data,
+    List<string> rootPath)
+  {
+    List<SpeckleDataObjectWrapper> speckleDataObjectWrapperList = new List<SpeckleDataObjectWrapper>();
+    if (data.Layout_WallOpening == null)
+      return speckleDataObjectWrapperList;
+    if (this._mode == SpeckleExportMode.Analytical)
+      return speckleDataObjectWrapperList;
+    List<string> rootPath1 = new List<string>((IEnumerable<string>) rootPath)
+    {
+      "WallOpenings"
+    };
+    Dictionary<string, LayoutWall> dictionary1 = ((IEnumerable<LayoutWall>) (data.Layout_Wall ?? new List<LayoutWall>())).Where<LayoutWall>((Func<LayoutWall, bool>) (w =>
+    {
+      if (w != null)
+        return !string.IsNullOrWhiteSpace(w.Instance_ID);
+      return false;
+    })).GroupBy<LayoutWall, string>((Func<LayoutWall, string>) (w => w.Instance_ID)).ToDictionary<IGrouping<string, LayoutWall>, string, LayoutWall>((Func<IGrouping<string, LayoutWall>, string>) (g => g.Key), (Func<IGrouping<string, LayoutWall>, LayoutWall>) (g => g.First<LayoutWall>()), (IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+    foreach (LayoutWallOpening layoutWallOpening in data.Layout_WallOpening)
+    {
+      LayoutWallOpening wo = layoutWallOpening;
+      if (wo != null && !wo.Is_Void)
+      {
+                LayoutWall layoutWall1 = (LayoutWall) null;
+                LayoutWall layoutWall2;
+                if (!string.IsNullOrWhiteSpace(wo.Parent_Instance_ID) && dictionary1.TryGetValue(wo.Parent_Instance_ID, out layoutWall2))
+        {
+          layoutWall1 = layoutWall2;
+        }
+        else
+        {
+          string floor = wo.Floor;
+          string start_Grid = wo.Start_Grid;
+          string end_Grid = wo.End_Grid;
+          layoutWall1 = ((IEnumerable<LayoutWall>) (data.Layout_Wall ?? new List<LayoutWall>())).FirstOrDefault<LayoutWall>((Func<LayoutWall, bool>) (w =>
+          {
+            if (w != null && string.Equals(w.Floor, floor, StringComparison.OrdinalIgnoreCase) && string.Equals(w.Start_Grid, start_Grid, StringComparison.OrdinalIgnoreCase))
+              return string.Equals(w.End_Grid, end_Grid, StringComparison.OrdinalIgnoreCase);
+            return false;
+          }));
+        }
+        if (layoutWall1 == null)
+        {
+          this._reporter.RecordSkip("WallOpenings", string.Format("parent Wall not found: {0} {1}→{2}", (object) wo.Floor, (object) wo.Start_Grid, (object) wo.End_Grid));
+        }
+        else
+        {
+                    (double, double)? nullable1 = this._grid.ResolveGridIntersection(layoutWall1.Start_Grid);
+          (double, double)? nullable2 = this._grid.ResolveGridIntersection(layoutWall1.End_Grid);
+          (double, double)? nullable3 = this._grid.ResolveWallZ(layoutWall1.Floor);
+          if (!nullable1.HasValue || !nullable2.HasValue || !nullable3.HasValue)
+          {
+            this._reporter.RecordSkip("WallOpenings", "parent wall resolve failed: " + wo.Floor);
+          }
+          else
+          {
+            double num1 = nullable1.Value.Item1 + layoutWall1.Offset_Start_X;
+            double num2 = nullable1.Value.Item2 + layoutWall1.Offset_Start_Y;
+            double x = nullable2.Value.Item1 + layoutWall1.Offset_End_X;
+            double y = nullable2.Value.Item2 + layoutWall1.Offset_End_Y;
+            double num3 = nullable3.Value.Item1;
+            double num4 = x - num1;
+            double num5 = y - num2;
+            double num6 = Math.Sqrt(num4 * num4 + num5 * num5);
+            if (num6 < 1E-09)
+            {
+              this._reporter.RecordSkip("WallOpenings", "parent wall length=0: " + wo.Floor);
+            }
+            else
+            {
+              double num7 = num4 / num6;
+              double num8 = num5 / num6;
+              double x1 = num1 + num7 * wo.Offset_From_Start;
+              double y1 = num2 + num8 * wo.Offset_From_Start;
+              double x2 = num1 + num7 * (wo.Offset_From_Start + wo.Width);
+              double y2 = num2 + num8 * (wo.Offset_From_Start + wo.Width);
+              double num9 = num3 + wo.Sill_Height_From_FL;
+              double z = num9 + wo.Height;
+              SpeckleGeometryWrapper geometryWrapper = this.CreatePolygonMeshGeometryWrapper(new List<(double, double, double)>()
+              {
+                (x1, y1, num9),
+                (x2, y2, num9),
+                (x2, y2, z),
+                (x1, y1, z)
+              }, rootPath1);
+              if (geometryWrapper != null)
+              {
+                DataObject dataObject = new DataObject()
+                {
+                  name = wo.Instance_ID ?? "WallOpening",
+                  displayValue = new List<Base>()
+                  {
+                    ((SpeckleWrapper) geometryWrapper).Base
+                  },
+                  properties = new Dictionary<string, object>()
+                  {
+                    ["mbp_member_type"] = (object) "WallOpening",
+                    ["mbp_floor"] = (object) (wo.Floor ?? ""),
+                    ["mbp_parent_instance_id"] = (object) (layoutWall1.Instance_ID ?? ""),
+                    ["mbp_parent_start_grid"] = (object) (layoutWall1.Start_Grid ?? ""),
+                    ["mbp_parent_end_grid"] = (object) (layoutWall1.End_Grid ?? ""),
+                    ["mbp_start_grid"] = (object) (wo.Start_Grid ?? ""),
+                    ["mbp_end_grid"] = (object) (wo.End_Grid ?? ""),
+                    ["mbp_offset_from_start"] = (object) wo.Offset_From_Start,
+                    ["mbp_width"] = (object) wo.Width,
+                    ["mbp_height"] = (object) wo.Height,
+                    ["mbp_sill_height"] = (object) wo.Sill_Height_From_FL,
+                    ["mbp_opening_type"] = (object) (wo.Opening_Type ?? ""),
+                    ["mbp_notes"] = (object) (wo.Notes ?? ""),
+                    ["mbp_custom_properties_json"] = (object) MBPToSpeckleConverter.SerializeCustomProperties(wo.CustomProperties)
+                  },
+                  applicationId = !string.IsNullOrEmpty(wo.Instance_ID) ? wo.Instance_ID : Guid.NewGuid().ToString()
+                };
+                SpeckleDataObjectWrapper speckleDataObjectWrapper = new SpeckleDataObjectWrapper();
+                ((SpeckleWrapper) speckleDataObjectWrapper).Base = (Base) dataObject;
+                speckleDataObjectWrapper.DataObject = dataObject;
+                                speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geometryWrapper };
+                speckleDataObjectWrapper.Path = rootPath1;
+                SpeckleDataObjectWrapper dataObjectWrapper = speckleDataObjectWrapper;
+                speckleDataObjectWrapperList.Add(dataObjectWrapper);
+                this._reporter.RecordSuccess("WallOpenings");
+              }
+            }
+          }
+        }
+      }
+    }
+    return speckleDataObjectWrapperList;
+  }
+
+  private static List<(double minX, double maxX, double minY, double maxY)> SubtractOpeningsFromSlab(
+    double xMin,
+    double xMax,
+    double yMin,
+    double yMax,
+    double areaMinX,
+    double areaMinY,
+    List<LayoutSlabOpening> openings)
+  {
+        List<(double minX, double maxX, double minY, double maxY)> valueTupleList1 = new List<(double, double, double, double)>() { (xMin, xMax, yMin, yMax) };
+    if (openings == null)
+      return valueTupleList1;
+    foreach (LayoutSlabOpening opening in openings)
+    {
+      LayoutSlabOpening op = opening;
+      if (op != null && !op.Is_Void && !(op.Width <= 0.0))
+      {
+        double x = op.Width;
+        double num = op.Depth > 0.0 ? op.Depth : op.Width;
+        double num1 = areaMinX + op.Center_X;
+        double num2 = areaMinY + op.Center_Y;
+        double num3 = num1 - x / 2.0;
+        double x1 = num1 + x / 2.0;
+        double y = num2 - num / 2.0;
+        double y1 = num2 + num / 2.0;
+        double num4 = Math.Max(xMin, num3);
+        double num5 = Math.Min(xMax, x1);
+        double num6 = Math.Max(yMin, y);
+        double num7 = Math.Min(yMax, y1);
+        if (!(num5 <= num4 + 1E-06) && !(num7 <= num6 + 1E-06))
+        {
+          List<(double minX, double maxX, double minY, double maxY)> valueTupleList2 = new List<(double, double, double, double)>();
+          foreach (var valueTuple1 in valueTupleList1)
+          {
+                        double x2 = Math.Max(valueTuple1.minX, num4);
+                        double x3 = Math.Min(valueTuple1.maxX, num5);
+            double valueY1 = Math.Max(valueTuple1.minY, num6);
+                        double y2 = Math.Min(valueTuple1.maxY, num7);
+                        if (x3 <= x2 + 1E-06 || y2 <= valueY1 + 1E-06)
+            {
+              valueTupleList2.Add(valueTuple1);
+            }
+            else
+            {
+                            if (valueTuple1.maxY > y2 + 1E-06)
+                valueTupleList2.Add((valueTuple1.minX, valueTuple1.maxX, y2, valueTuple1.maxY));
+                            if (valueY1 > valueTuple1.minY + 1E-06)
+                valueTupleList2.Add((valueTuple1.minX, valueTuple1.maxX, valueTuple1.minY, valueY1));
+                            if (x2 > valueTuple1.minX + 1E-06)
+                valueTupleList2.Add((valueTuple1.minX, x2, valueY1, y2));
+                            if (valueTuple1.maxX > x3 + 1E-06)
+                valueTupleList2.Add((x3, valueTuple1.maxX, valueY1, y2));
+            }
+          }
+          valueTupleList1 = valueTupleList2;
+        }
+      }
+    }
+    return valueTupleList1;
+  }
+
+  private List<SpeckleDataObjectWrapper> BuildSlabOpeningWrappers(
+    BuildingData data,
+    List<string> rootPath)
+  {
+        List<SpeckleDataObjectWrapper> dataObjectWrapperList = new List<SpeckleDataObjectWrapper>();
+    if (data.Layout_SlabOpening == null)
+      return dataObjectWrapperList;
+
+    List<string> rootPath1 = new List<string>((IEnumerable<string>) rootPath)
+    {
+      "SlabOpenings"
+    };
+    foreach (LayoutSlabOpening op in data.Layout_SlabOpening)
+    {
+            (double, double, double, double)? nullable1;
+      if (op != null && !op.Is_Void)
+      {
+        nullable1 = this._grid.ParseAreaCode(op.Area_Code);
+        double? num1 = this._grid.ResolveBeamTopZ(op.Floor);
+        if (!nullable1.HasValue || !num1.HasValue)
+        {
+          this._reporter.RecordSkip("SlabOpenings", "resolve failed: " + op.Floor + " " + op.Area_Code);
+        }
+        else if (op.Width <= 0.0)
+        {
+          this._reporter.RecordSkip("SlabOpenings", string.Format("invalid Width: {0}", (object) op.Width));
+        }
+        else
+        {
+          string str1 = "";
+          double num2 = 0.0;
+          string str2 = "";
+          string floor = op.Floor;
+          string area_Code = op.Area_Code;
+          if (data.Layout_Slab != null)
+          {
+            LayoutSlab layoutSlab = ((IEnumerable<LayoutSlab>) data.Layout_Slab).FirstOrDefault<LayoutSlab>((Func<LayoutSlab, bool>) (s =>
+            {
+              if (s != null && !s.Is_Void && string.Equals(s.Floor, floor, StringComparison.OrdinalIgnoreCase))
+                return string.Equals(s.Area_Code, area_Code, StringComparison.OrdinalIgnoreCase);
+              return false;
+            }));
+            if (layoutSlab != null)
+            {
+              str1 = layoutSlab.Instance_ID ?? "";
+              num2 = layoutSlab.Offset_Z;
+              str2 = layoutSlab.Type_ID ?? "";
+            }
+          }
+          ValueTuple<double, double, double, double> valueTuple1 = nullable1.Value;
+          double num3 = valueTuple1.Item1 + op.Center_X;
+          valueTuple1 = nullable1.Value;
+          double num4 = valueTuple1.Item3 + op.Center_Y;
+                    double num5 = MBPToSpeckleConverter.ResolveSlabCatalogThickness(data, str2);
+                    double num6;
+          if (this._mode != SpeckleExportMode.Analytical)
+          {
+            double? nullable2 = this._grid.ResolveSlabTopZ(op.Floor, num5);
+            num6 = (nullable2.HasValue ? nullable2.GetValueOrDefault() : num1.Value) + num2;
+          }
+          else
+            num6 = num1.Value;
+          double z = num6;
+          MB_GridGeometry.GridQuad quad;
+          bool flag = this._grid.TryGetMovedAreaQuad(op.Area_Code, out quad);
+          double num7 = nullable1.Value.Item2 - nullable1.Value.Item1;
+          valueTuple1 = nullable1.Value;
+          double num8 = valueTuple1.Item4 - nullable1.Value.Item3;
+          SpeckleGeometryWrapper geometryWrapper1;
+          if (string.Equals(op.Shape, "Circle", StringComparison.OrdinalIgnoreCase))
+          {
+            double x1 = op.Width / 2.0;
+            double x2 = num3;
+            double num9 = num4;
+            if (flag)
+            {
+                            (double, double) valueTuple2 = hx(num3, num4);
+              x2 = valueTuple2.Item1;
+              num9 = valueTuple2.Item2;
+            }
+            List<(double x, double y, double z)> valueTupleList = new List<(double, double, double)>();
+            for (int index = 0; index < 24; ++index)
+            {
+              double num10 = 2.0 * Math.PI * (double) index / 24.0;
+              valueTupleList.Add((x2 + x1 * Math.Cos(num10), num9 + x1 * Math.Sin(num10), z));
+            }
+            geometryWrapper1 = this.CreatePolygonMeshGeometryWrapper(valueTupleList, rootPath1);
+          }
+          else
+          {
+            if (op.Depth <= 0.0)
+            {
+              this._reporter.RecordSkip("SlabOpenings", string.Format("invalid Depth: {0}", (object) op.Depth));
+              continue;
+            }
+            double num11 = op.Width / 2.0;
+            double num12 = op.Depth / 2.0;
+            List<(double x, double y, double z)> pts = new List<(double, double, double)>()
+            {
+              (num3 - num11, num4 - num12, z),
+              (num3 + num11, num4 - num12, z),
+              (num3 + num11, num4 + num12, z),
+              (num3 - num11, num4 + num12, z)
+            };
+            if (flag)
+              pts = pts.Select<(double, double, double), (double, double, double)>(new Func<(double, double, double), (double, double, double)>(hy)).ToList<(double, double, double)>();
+            geometryWrapper1 = this.CreatePolygonMeshGeometryWrapper(pts, rootPath1);
+          }
+          if (geometryWrapper1 != null)
+          {
+            DataObject dataObject = new DataObject()
+            {
+              name = op.Instance_ID ?? "SlabOpening",
+              displayValue = new List<Base>()
+              {
+                ((SpeckleWrapper) geometryWrapper1).Base
+              },
+              properties = new Dictionary<string, object>()
+              {
+                ["mbp_member_type"] = (object) "SlabOpening",
+                ["mbp_floor"] = (object) (op.Floor ?? ""),
+                ["mbp_area_code"] = (object) (op.Area_Code ?? ""),
+                ["mbp_parent_instance_id"] = (object) str1,
+                ["mbp_center_x"] = (object) op.Center_X,
+                ["mbp_center_y"] = (object) op.Center_Y,
+                ["mbp_width"] = (object) op.Width,
+                ["mbp_depth"] = (object) op.Depth,
+                ["mbp_shape"] = (object) (op.Shape ?? "Rect"),
+                ["mbp_notes"] = (object) (op.Notes ?? ""),
+                ["mbp_custom_properties_json"] = (object) MBPToSpeckleConverter.SerializeCustomProperties(op.CustomProperties)
+              },
+              applicationId = !string.IsNullOrEmpty(op.Instance_ID) ? op.Instance_ID : Guid.NewGuid().ToString()
+            };
+            SpeckleDataObjectWrapper speckleDataObjectWrapper = new SpeckleDataObjectWrapper();
+            ((SpeckleWrapper) speckleDataObjectWrapper).Base = (Base) dataObject;
+            speckleDataObjectWrapper.DataObject = dataObject;
+            speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geometryWrapper1 };
+            speckleDataObjectWrapper.Path = rootPath1;
+            SpeckleDataObjectWrapper dataObjectWrapper = speckleDataObjectWrapper;
+            dataObjectWrapperList.Add(dataObjectWrapper);
+            this._reporter.RecordSuccess("SlabOpenings");
+          }
+        }
+      }
+    }
+    return dataObjectWrapperList;
+  }
+
+  private List<SpeckleDataObjectWrapper> BuildSecondaryBeamWrappers(
+    BuildingData data,
+    List<string> rootPath)
+  {
+        List<SpeckleDataObjectWrapper> speckleDataObjectWrapperList = new List<SpeckleDataObjectWrapper>();
+    if (data.Layout_SecondaryBeam == null)
+      return speckleDataObjectWrapperList;
+    List<string> rootPath1 = new List<string>((IEnumerable<string>) rootPath)
+    {
+      "SecondaryBeams"
+    };
+    foreach (LayoutSecondaryBeam layoutSecondaryBeam in data.Layout_SecondaryBeam)
+    {
+      LayoutSecondaryBeam i = layoutSecondaryBeam;
+      if (i != null && !i.Is_Void && i.Division > 0)
+      {
+                (double, double, double, double)? nullable1 = this._grid.ParseAreaCode(i.Area_Code);
+        double? num1 = this._grid.ResolveBeamTopZ(i.Floor);
+        if (!nullable1.HasValue || !num1.HasValue)
+        {
+          this._reporter.RecordSkip("SecondaryBeams", "resolve failed: " + i.Floor + " " + i.Area_Code);
+        }
+        else
+        {
+          List<SpanEntry> list = i.Spans != null ? i.Spans.OrderBy<SpanEntry, int>((Func<SpanEntry, int>) (s => s.Index)).ToList<SpanEntry>() : (List<SpanEntry>) null;
+          if (list == null)
+            list = new List<SpanEntry>();
+          List<SpanEntry> spans = list;
+          bool isXDir = string.Equals(i.Direction, "X", StringComparison.OrdinalIgnoreCase);
+          MB_GridGeometry.GridQuad quad;
+          bool quadAreacode = this._grid.TryGetMovedAreaQuad(i.Area_Code, out quad);
+          for (int index = 1; index <= i.Division; ++index)
+          {
+            int splitIndex = index;
+            double x1;
+            double num2;
+            double x2;
+            double z;
+            if (isXDir)
+            {
+              double num3 = nullable1.Value.Item3 + (nullable1.Value.Item4 - nullable1.Value.Item3) * (double) splitIndex / (double) (i.Division + 1);
+              x1 = nullable1.Value.Item1;
+              num2 = num3;
+              x2 = nullable1.Value.Item2;
+              z = num3;
+              if (quadAreacode)
+              {
+                                double num4 = nullable1.Value.Item4 > nullable1.Value.Item3 ? (num3 - nullable1.Value.Item3) / (nullable1.Value.Item4 - nullable1.Value.Item3) : 0.0;
+                ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>> valueTuple = quad.SpanLineAtV(num4);
+                (double x, double y) tuple1 = valueTuple.Item1;
+                (double x, double y) tuple2 = valueTuple.Item2;
+                x1 = tuple1.x;
+                num2 = tuple1.y;
+                x2 = tuple2.x;
+                z = tuple2.y;
+              }
+            }
+            else
+            {
+              double num5 = nullable1.Value.Item1 + (nullable1.Value.Item2 - nullable1.Value.Item1) * (double) splitIndex / (double) (i.Division + 1);
+              x1 = num5;
+              num2 = nullable1.Value.Item3;
+              x2 = num5;
+              z = nullable1.Value.Item4;
+              if (quadAreacode)
+              {
+                                double num4 = nullable1.Value.Item2 > nullable1.Value.Item1 ? (num5 - nullable1.Value.Item1) / (nullable1.Value.Item2 - nullable1.Value.Item1) : 0.0;
+                ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>> valueTuple = quad.SpanLineAtU(num4);
+                (double x, double y) tuple3 = valueTuple.Item1;
+                (double x, double y) tuple4 = valueTuple.Item2;
+                x1 = tuple3.x;
+                num2 = tuple3.y;
+                x2 = tuple4.x;
+                z = tuple4.y;
+              }
+            }
+            SpanEntry span = spans.FirstOrDefault<SpanEntry>((Func<SpanEntry, bool>) (s => s.Index == splitIndex)) ?? (splitIndex - 1 < spans.Count ? spans[splitIndex - 1] : (SpanEntry) null);
+            double offsetStartZ = span != null ? span.Offset_Start_Z : 0.0;
+            double offsetEndZ = span != null ? span.Offset_End_Z : 0.0;
+            double rotation = span != null ? span.Rotation : 0.0;
+            string typeId = span != null ? span.Type_ID ?? "" : "";
+            string slabTypeId = span != null ? span.Slab_Type_ID ?? "" : "";
+            double offsetSlabZ = span != null ? span.Offset_Slab_Z : 0.0;
+            string str1 = span == null || string.IsNullOrWhiteSpace(span.Justification) ? "Top" : span.Justification;
+            double num6 = this._mode == SpeckleExportMode.Analytical ? 0.0 : offsetStartZ;
+            double num7 = this._mode == SpeckleExportMode.Analytical ? 0.0 : offsetEndZ;
+            double num8 = num1.Value + num6;
+            double num9 = num1.Value + num7;
+            SpeckleGeometryWrapper geometryWrapper = (SpeckleGeometryWrapper) null;
+            if (this._mode == SpeckleExportMode.Physical && data.Catalog_SecondaryBeam != null && !string.IsNullOrEmpty(typeId))
+            {
+              SecondaryBeamCatalog secondaryBeamCatalog = data.Catalog_SecondaryBeam.FirstOrDefault<SecondaryBeamCatalog>((Func<SecondaryBeamCatalog, bool>) (c => string.Equals(c.Section_ID, typeId, StringComparison.OrdinalIgnoreCase)));
+              if (secondaryBeamCatalog != null)
+              {
+                ValueTuple<double, double> sectionDims1 = JustificationHelper.GetSectionDims(secondaryBeamCatalog);
+                double itemX = sectionDims1.Item1;
+                double itemY = sectionDims1.Item2;
+                if (itemX > 0.0 && itemY > 0.0)
+                {
+                  double levelOffset = JustificationHelper.GetFloorLevelOffset(str1, itemY, 1.0) - itemY / 2.0;
+                  if (secondaryBeamCatalog.Number_Of_Sections == "2" || secondaryBeamCatalog.Number_Of_Sections == "3")
+                  {
+                    ValueTuple<double, double> sectionDimsEnd = JustificationHelper.GetSectionDimsEnd(secondaryBeamCatalog);
+                    double itemX1 = sectionDimsEnd.Item1;
+                    double itemY1 = sectionDimsEnd.Item2;
+                    if (itemX1 > 0.0 && itemY1 > 0.0)
+                    {
+                      double jzEnd = JustificationHelper.GetFloorLevelOffset(str1, itemY1, 1.0) - itemY1 / 2.0;
+                      geometryWrapper = this.CreateTaperedBeamBoxMeshGeometryWrapper(x1, num2, num8 + levelOffset, x2, z, num9 + jzEnd, itemX, itemY, itemX1, itemY1, rotation, rootPath1);
+                    }
+                  }
+                  if (geometryWrapper == null)
+                    geometryWrapper = this.CreateBeamBoxMeshGeometryWrapper(x1, num2, num8 + levelOffset, x2, z, num9 + levelOffset, itemX, itemY, rotation, rootPath1);
+                }
+              }
+            }
+            if (geometryWrapper == null)
+              geometryWrapper = this.CreateLineGeometryWrapper(x1, num2, num8, x2, z, num9, rootPath1);
+            string objectName = string.IsNullOrEmpty(i.Instance_ID) ? Guid.NewGuid().ToString() : string.Format("{0}#span{1}", (object) i.Instance_ID, (object) splitIndex);
+            DataObject dataObject = new DataObject()
+            {
+              name = objectName,
+              displayValue = new List<Base>()
+              {
+                ((SpeckleWrapper) geometryWrapper).Base
+              },
+              properties = new Dictionary<string, object>()
+              {
+                ["mbp_member_type"] = (object) "SecondaryBeam",
+                ["mbp_floor"] = (object) (i.Floor ?? ""),
+                ["mbp_parent_instance_id"] = (object) (i.Instance_ID ?? ""),
+                ["mbp_parent_area_code"] = (object) (i.Area_Code ?? ""),
+                ["mbp_parent_direction"] = (object) (i.Direction ?? "X"),
+                ["mbp_parent_division"] = (object) i.Division,
+                ["mbp_span_index"] = (object) splitIndex,
+                ["mbp_type_id"] = (object) typeId,
+                ["mbp_slab_type_id"] = (object) slabTypeId,
+                ["mbp_offset_start_z"] = (object) offsetStartZ,
+                ["mbp_offset_end_z"] = (object) offsetEndZ,
+                ["mbp_offset_slab_z"] = (object) offsetSlabZ,
+                ["mbp_rotation"] = (object) rotation,
+                ["mbp_justification"] = (object) str1,
+                ["mbp_joint_start"] = (object) (i.Joint_Start ?? "Pin"),
+                ["mbp_joint_end"] = (object) (i.Joint_End ?? "Pin"),
+                ["mbp_trailing_slab_type_id"] = (object) (splitIndex == i.Division ? i.Trailing_Slab_Type_ID ?? "" : ""),
+                ["mbp_trailing_offset_slab_z"] = (object) (splitIndex == i.Division ? i.Trailing_Offset_Slab_Z : 0.0),
+                ["mbp_notes"] = (object) (splitIndex == 1 ? i.Notes ?? "" : ""),
+                ["mbp_custom_properties_json"] = (object) (splitIndex == 1 ? MBPToSpeckleConverter.SerializeCustomProperties(i.CustomProperties) : "")
+              },
+              applicationId = objectName
+            };
+            SpeckleDataObjectWrapper speckleDataObjectWrapper = new SpeckleDataObjectWrapper();
+            ((SpeckleWrapper) speckleDataObjectWrapper).Base = (Base) dataObject;
+            speckleDataObjectWrapper.DataObject = dataObject;
+            speckleDataObjectWrapper.Geometries = new List<Speckle.Connectors.GrasshopperShared.Parameters.SpeckleGeometryWrapper>() { geometryWrapper };
+            speckleDataObjectWrapper.Path = rootPath1;
+            SpeckleDataObjectWrapper dataObjectWrapper = speckleDataObjectWrapper;
+            speckleDataObjectWrapperList.Add(dataObjectWrapper);
+            this._reporter.RecordSuccess("SecondaryBeams");
+          }
+        }
+      }
+    }
+    return speckleDataObjectWrapperList;
+  }
+}
+#endif

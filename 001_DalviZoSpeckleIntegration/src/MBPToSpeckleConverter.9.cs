@@ -1,0 +1,6 @@
+namespace DalviZo.SpeckleIntegration
+{
+    public partial class MBPToSpeckleConverter
+    {
+    }
+}

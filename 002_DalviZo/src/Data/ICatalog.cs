@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using CsvHelper.Configuration.Attributes;
+
+namespace DalviZo.Data
+{
+    /// <summary>
+    /// Common interface for Catalog classes
+    /// </summary>
+    public interface ICatalog
+    {
+        /// <summary>
+        /// Each catalog must also put [Ignore] on its own property; CsvHelper reads the attribute
+        /// on the class member, not on this interface.
+        /// </summary>
+        [CsvHelper.Configuration.Attributes.Ignore]
+        Dictionary<string, object> CustomProperties { get; set; }
+    }
+}
