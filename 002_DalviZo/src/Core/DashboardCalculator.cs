@@ -900,7 +900,7 @@ namespace DalviZo.Core
                 return null;
             try
             {
-                var mitered = MB_CantileverMiter.BuildQuadCorners(_data, gs);
+                var mitered = MB_CantileverMiter.BuildQuadCorners(_data, gs, null);
                 // An empty result is stored as null, so callers test only for null.
                 _cantQuadCorners = mitered != null && mitered.Count > 0 ? mitered : null;
             }

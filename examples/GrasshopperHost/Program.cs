@@ -1,0 +1,223 @@
+// The start: does Grasshopper's part and no more. Loads the plug-ins from this folder, creates their GH_AssemblyInfo,
+// runs their GH_AssemblyPriority loads, creates the editor and canvas, then solves the JSON definition in args[0]
+// through the Grasshopper stand-in and prints outputs, runtime messages and the Rhino document's objects.
+//   xvfb-run -a mono examples/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe definition.json
+// Definition: {"components":[{"id":"gen","component":"GenBuilding","inputs":{"BuildingDefinition":"Office, 5F, 4x3"}},
+//              {"id":"v","component":"Validate","inputs":{"Data":"@gen.BuildingData","Open":true}}]}
+// Components are found by Name or NickName, inputs by Name or NickName; "@id.Output" wires an output in; arrays give lists.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Grasshopper;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
+using Newtonsoft.Json.Linq;
+using Rhino;
+
+namespace GrasshopperHost
+{
+    public static class Program
+    {
+        private static readonly string[] PluginFiles = { "DalviZo.dll", "DalviZoSpeckleIntegration.dll" };
+        private const int ListItemsShown = 3;
+
+        public static int Main(string[] args)
+        {
+            SetUpEtoPlatform();
+
+            var types = LoadPlugins();
+            foreach (var t in types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(t)))
+            {
+                var info = (GH_AssemblyInfo)Activator.CreateInstance(t);
+                Console.WriteLine($"Plug-in: {info.Name} {info.AssemblyVersion}");
+            }
+            foreach (var t in types.Where(t => typeof(GH_AssemblyPriority).IsAssignableFrom(t)))
+            {
+                var result = ((GH_AssemblyPriority)Activator.CreateInstance(t)).PriorityLoad();
+                Console.WriteLine($"PriorityLoad {t.FullName}: {result}");
+            }
+
+            Instances.CreateDocumentEditor();
+            Instances.CreateCanvas();
+
+            if (args.Length == 0)
+            {
+                Console.WriteLine("usage: GrasshopperHost.exe definition.json");
+                PrintOpenWindows();
+                return 2;
+            }
+
+            var doc = new GH_Document();
+            var components = Build(doc, JObject.Parse(File.ReadAllText(args[0])), types);
+            doc.NewSolution(false);
+            Report(components);
+
+            // Idle handlers may expire components (re-solved here) or re-solve them at once; either way the
+            // outputs are new structures, so a changed one means the report is printed again.
+            var before = components.Values.SelectMany(c => c.Params.Output.Select(p => p.VolatileData)).ToList();
+            RhinoApp.RaiseIdle();
+            doc.NewSolution(false);
+            if (!before.SequenceEqual(components.Values.SelectMany(c => c.Params.Output.Select(p => p.VolatileData))))
+            {
+                Console.WriteLine("== After Idle: solved again");
+                Report(components);
+            }
+            PrintRhinoObjects();
+            PrintOpenWindows();
+            return 0;
+        }
+
+        private static void SetUpEtoPlatform()
+        {
+            Eto.Headless.HeadlessPlatform.Setup();
+        }
+
+        private static void PrintOpenWindows()
+        {
+            foreach (var w in Eto.Headless.HeadlessPlatform.OpenWindows)
+                Console.WriteLine($"window open: {w.Title}");
+            foreach (var m in Eto.Headless.HeadlessPlatform.Messages)
+                Console.WriteLine($"message box: {m}");
+        }
+
+        private static List<Type> LoadPlugins()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var types = new List<Type>();
+            foreach (var file in PluginFiles)
+            {
+                var path = Path.Combine(dir, file);
+                if (!File.Exists(path)) continue;
+                var assembly = Assembly.LoadFrom(path);
+                try
+                {
+                    types.AddRange(assembly.GetTypes());
+                }
+                catch (ReflectionTypeLoadException ex)
+                {
+                    types.AddRange(ex.Types.Where(t => t != null));
+                }
+            }
+            return types.Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+        }
+
+        private static bool Named(string wanted, string name, string nickName) =>
+            string.Equals(wanted, name, StringComparison.OrdinalIgnoreCase) || string.Equals(wanted, nickName, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Creates the definition's components (by id, in file order) and sets their inputs and wires.</summary>
+        private static Dictionary<string, GH_Component> Build(GH_Document doc, JObject definition, List<Type> types)
+        {
+            var catalog = types.Where(t => typeof(GH_Component).IsAssignableFrom(t))
+                .Select(t => (GH_Component)Activator.CreateInstance(t)).ToList();
+            var components = new Dictionary<string, GH_Component>();
+            var entries = (JArray)definition["components"];
+            foreach (JObject entry in entries)
+            {
+                var wanted = (string)entry["component"];
+                var proto = catalog.FirstOrDefault(c => Named(wanted, c.Name, c.NickName))
+                    ?? throw new InvalidOperationException($"No component named {wanted}");
+                var component = (GH_Component)Activator.CreateInstance(proto.GetType());
+                components.Add((string)entry["id"], component);
+                doc.AddObject(component, false);
+            }
+            foreach (JObject entry in entries)
+            {
+                var component = components[(string)entry["id"]];
+                if (!(entry["inputs"] is JObject inputs)) continue;
+                foreach (var input in inputs.Properties())
+                {
+                    var param = component.Params.Input.FirstOrDefault(p => Named(input.Name, p.Name, p.NickName))
+                        ?? throw new InvalidOperationException($"{component.Name} has no input {input.Name}");
+                    var values = input.Value is JArray array ? array.ToList() : new List<JToken> { input.Value };
+                    var wires = values.Where(IsWire).ToList();
+                    foreach (var wire in wires)
+                    {
+                        param.AddSource(FindOutput(components, ((string)wire).Substring(1)));
+                    }
+                    if (wires.Count == 0)
+                    {
+                        param.SetPersistentData(values.Select(ToValue).ToArray());
+                    }
+                }
+            }
+            return components;
+        }
+
+        private static bool IsWire(JToken token) => token.Type == JTokenType.String && ((string)token).StartsWith("@");
+
+        private static IGH_Param FindOutput(Dictionary<string, GH_Component> components, string reference)
+        {
+            int dot = reference.IndexOf('.');
+            if (dot < 0 || !components.TryGetValue(reference.Substring(0, dot), out var source))
+            {
+                throw new InvalidOperationException($"Bad wire @{reference}");
+            }
+            var name = reference.Substring(dot + 1);
+            return source.Params.Output.FirstOrDefault(p => Named(name, p.Name, p.NickName))
+                ?? throw new InvalidOperationException($"{source.Name} has no output {name}");
+        }
+
+        private static object ToValue(JToken token)
+        {
+            switch (token.Type)
+            {
+                case JTokenType.String: return (string)token;
+                case JTokenType.Boolean: return (bool)token;
+                case JTokenType.Integer: return (long)token is long l && l >= int.MinValue && l <= int.MaxValue ? (object)(int)l : (double)l;
+                case JTokenType.Float: return (double)token;
+                case JTokenType.Null: return null;
+                default: return token.ToString();
+            }
+        }
+
+        private static void Report(Dictionary<string, GH_Component> components)
+        {
+            foreach (var entry in components)
+            {
+                var c = entry.Value;
+                Console.WriteLine($"[{entry.Key}] {c.Name} ({c.NickName})");
+                foreach (var output in c.Params.Output)
+                {
+                    var items = output.VolatileData.AllData(false).ToList();
+                    if (items.Count == 1 && output.Access == GH_ParamAccess.item)
+                    {
+                        Console.WriteLine($"  {output.Name}: {Show(items[0])}");
+                        continue;
+                    }
+                    Console.WriteLine($"  {output.Name}: {items.Count} items");
+                    for (int i = 0; i < Math.Min(items.Count, ListItemsShown); i++)
+                    {
+                        Console.WriteLine($"    [{i}] {Show(items[i])}");
+                    }
+                }
+                foreach (GH_RuntimeMessageLevel level in Enum.GetValues(typeof(GH_RuntimeMessageLevel)))
+                {
+                    foreach (var message in c.RuntimeMessages(level))
+                    {
+                        Console.WriteLine($"  message {c.NickName} {level}: {Indent(message)}");
+                    }
+                }
+            }
+        }
+
+        private static string Show(IGH_Goo goo) => goo == null ? "<null>" : Indent(goo.ToString());
+
+        private static string Indent(string text) => text?.Replace("\n", "\n      ");
+
+        private static void PrintRhinoObjects()
+        {
+            var rhinoDoc = RhinoDoc.ActiveDoc;
+            var objects = rhinoDoc.Objects.ToList();
+            if (objects.Count == 0) return;
+            Console.WriteLine("Rhino document objects:");
+            foreach (var layer in objects.GroupBy(o => o.Attributes.LayerIndex).OrderBy(g => g.Key))
+            {
+                var name = layer.Key >= 0 && layer.Key < rhinoDoc.Layers.Count ? rhinoDoc.Layers[layer.Key].FullPath : "(default)";
+                var kinds = layer.GroupBy(o => o.Geometry?.GetType().Name ?? "null").Select(g => $"{g.Count()} {g.Key}");
+                Console.WriteLine($"  {name}: {layer.Count()} ({string.Join(", ", kinds)})");
+            }
+        }
+    }
+}
