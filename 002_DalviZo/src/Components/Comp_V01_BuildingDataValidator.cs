@@ -103,7 +103,7 @@ public class Comp_V01_BuildingDataValidator : GH_Component
         DA.GetData(2, ref throwOnError);
 
         // ---- v5.0.1 検証 ----
-        ValidationResult result;
+        DalviZo.Core.ValidationResult result;
         try
         {
             result = MB_DataValidator.Validate(data);
@@ -135,14 +135,14 @@ public class Comp_V01_BuildingDataValidator : GH_Component
 
                 var msg = new ValidationMessage
                 {
-                    Severity = issue.Severity == LayoutValidationEngine.IssueSeverity.Error
+                    Severity = issue.Severity == LayoutValidationEngine.Severity.Error
                                ? ValidationSeverity.Error
                                : ValidationSeverity.Warning,
                     Location = location,
                     Message  = issue.Message
                 };
 
-                if (issue.Severity == LayoutValidationEngine.IssueSeverity.Error)
+                if (issue.Severity == LayoutValidationEngine.Severity.Error)
                     result.Errors.Add(msg);
                 else
                     result.Warnings.Add(msg);
@@ -222,7 +222,7 @@ public class Comp_V01_BuildingDataValidator : GH_Component
     /// <summary>
     /// The report always starts with the counts; each section appears only when it has entries.
     /// </summary>
-    private static string BuildReport(ValidationResult result)
+    private static string BuildReport(DalviZo.Core.ValidationResult result)
     {
         var sb = new StringBuilder();
         sb.AppendLine("=== Validation Report (v5.0.1) ===");

@@ -486,7 +486,7 @@ namespace DalviZo.UI
             else if (config.PrimaryKeyField == "Load_ID")
             {
                 // Create the matching load catalog subclass.
-                ICatalog newLoad = config.CatalogKey switch
+                object newLoad = config.CatalogKey switch
                 {
                     "WallLoad"  => new WallLoadCatalog  { Load_ID = newId },
                     "PointLoad" => new PointLoadCatalog { Load_ID = newId },

@@ -122,14 +122,14 @@ namespace DalviZo.UI
 
             // Grid extent comes from the first and last entries, so GetElevationGrids must return
             // grids sorted by position. The same holds for _levels by z.
-            double minH = grids.First().pos, maxH = grids.Last().pos;
-            double bottomZ = _levels.First().z, topZ = _levels.Last().z;
+            double minH = grids.First().Pos, maxH = grids.Last().Pos;
+            double bottomZ = _levels.First().Pos, topZ = _levels.Last().Pos;
 
             using (var gridPen = new Pen(new Color(0.7f, 0.7f, 0.7f, 1f), 0.5f))
             {
                 foreach (var gr in grids)
                 {
-                    double h = gr.pos;
+                    double h = gr.Pos;
                     PointF a = ElevationToScreen(h, topZ);
                     PointF b = ElevationToScreen(h, bottomZ);
                     // Grid lines run 60 px past the outermost levels. The balloon and level-label
@@ -138,7 +138,7 @@ namespace DalviZo.UI
                 }
                 foreach (var lv in _levels)
                 {
-                    double z = lv.z;
+                    double z = lv.Pos;
                     PointF a = ElevationToScreen(minH, z);
                     PointF b = ElevationToScreen(maxH, z);
                     g.DrawLine(gridPen, a.X - 60f, a.Y, b.X + 60f, b.Y);
@@ -156,17 +156,17 @@ namespace DalviZo.UI
             // This method treats the first level as top and the last as bottom, while the grid
             // method treats them as bottom and top. Balloon placement depends on that pairing, so
             // change both methods together.
-            double topZ = _levels.First().z;
-            double bottomZ = _levels.Last().z;
-            double minH = grids.First().pos;
+            double topZ = _levels.First().Pos;
+            double bottomZ = _levels.Last().Pos;
+            double minH = grids.First().Pos;
 
             using (var font = new Font(SystemFont.Default, 10))
             using (var ringPen = new Pen(Colors.DarkGray, 1f))
             {
                 foreach (var gr in grids)
                 {
-                    var code = gr.code;
-                    double h = gr.pos;
+                    var code = gr.Label;
+                    double h = gr.Pos;
 
                     // Despite its name, topS is built from bottomZ. The same 60 px overshoot as
                     // the grid lines plus one balloon radius puts the ring centre just beyond the
@@ -182,8 +182,8 @@ namespace DalviZo.UI
 
                 foreach (var lv in _levels)
                 {
-                    var label = lv.label;
-                    double z = lv.z;
+                    var label = lv.Label;
+                    double z = lv.Pos;
                     PointF lp = ElevationToScreen(minH, z);
                     // The label sits 60 px past the left end of the level line, like the line
                     // overshoot, then 40 px further left as room for the text. The 7 px lift

@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
 using DalviZo.Core;
-using DalviZo.Core.Translocators.Layout;
 using DalviZo.Data;
 using System;
 using System.Collections.Generic;

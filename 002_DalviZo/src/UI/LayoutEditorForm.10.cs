@@ -513,7 +513,6 @@ namespace DalviZo.UI
             }
         }
 
-        private enum EditorMode { Create, Edit }
         private enum HintTone { Create, Edit, Info }
     }
 }

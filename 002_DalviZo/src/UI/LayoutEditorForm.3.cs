@@ -2,9 +2,7 @@ using System;
 using Eto.Drawing;
 using Eto.Forms;
 using DalviZo.Core;
-using DalviZo.Core.Licensing;
 using DalviZo.Data;
-using DalviZo.Placement;
 using MbpFont = Eto.Drawing.Font;
 using MbpSystemFont = Eto.Drawing.SystemFont;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Eto.Forms;
 using DalviZo.Core;
 using DalviZo.Data;
-using DalviZo.Utils;
 
 namespace DalviZo.UI
 {
@@ -251,8 +250,8 @@ namespace DalviZo.UI
             var common = _sbModel.GetCommonTypeId();
             // Programmatic reselection of the current value is ignored so no overwrite or status
             // message is produced.
-            if (!common.Mixed && (common.Value ?? "") == picked) return;   // 現在値と同じ：何もしない
-            if (common.Mixed)
+            if (!common.isMixed && (common.value ?? "") == picked) return;   // 現在値と同じ：何もしない
+            if (common.isMixed)
             {
                 string current = _sbModel.DescribeTypeIds();
                 // Topmost is dropped while the message box is open so the box is not hidden behind
@@ -276,11 +275,11 @@ namespace DalviZo.UI
             string picked = _sbCommonSlabDrop.SelectedKey;
             if (picked == null || picked == MixedKey) return;
             var common = _sbModel.GetCommonSlabTypeId();
-            if (!common.Mixed && (common.Value ?? "") == picked) return;
+            if (!common.isMixed && (common.value ?? "") == picked) return;
             // Slabs number Division + 1 because the trailing slab after the last span is included;
             // for 4 spans 5 slabs are overwritten.
             int slabCount = _sbModel.Division + 1;
-            if (common.Mixed)
+            if (common.isMixed)
             {
                 string current = _sbModel.DescribeSlabTypeIds();
                 Topmost = false;

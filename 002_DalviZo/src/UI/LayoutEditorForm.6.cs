@@ -3,8 +3,6 @@ using Eto.Forms;
 using GH_IO.Serialization;
 using DalviZo.Core;
 using DalviZo.Data;
-using DalviZo.Data.ComponentData;
-using DalviZo.Operation;
 using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.Geometry;
@@ -285,7 +283,7 @@ namespace DalviZo.UI
             var common = _tbModel.GetCommonTypeId();
             // Nothing to do when every span already has this ID; a null common ID compares as an
             // empty string.
-            if (!common.mixed && (common.id ?? "") == newId) return;
+            if (!common.mixed && (common.value ?? "") == newId) return;
 
             if (common.mixed)
             {
@@ -321,7 +319,7 @@ namespace DalviZo.UI
             if (newId == null || newId == MixedKey) return;
 
             var common = _tbModel.GetCommonSlabTypeId();
-            if (!common.mixed && (common.id ?? "") == newId) return;
+            if (!common.mixed && (common.value ?? "") == newId) return;
 
             // There is one more slab than spans because the trailing slab counts too; Division 4
             // gives 5 slabs.
@@ -400,7 +398,7 @@ namespace DalviZo.UI
                 if (_segView.SelectedIndex < 0)
                 {
                     _suppressViewEvent = true;
-                    _segView.SelectedIndex = _canvas.CurrentViewMode == EViewMode.Plan ? 0 : 1;
+                    _segView.SelectedIndex = _canvas.CurrentViewMode == LayoutCanvas.ViewMode.Plan ? 0 : 1;
                     _suppressViewEvent = false;
                     return;
                 }

@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Eto.Forms;
-using DalviZo.DataModel;
 
 namespace DalviZo.UI
 {

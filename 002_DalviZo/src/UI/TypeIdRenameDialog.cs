@@ -55,8 +55,8 @@ namespace DalviZo.UI
                     new TableRow {
                         Cells = {
                             new TableCell { ScaleWidth = true },
-                            new TableCell(yesButton, shrink: false),
-                            new TableCell(noButton, shrink: false)
+                            new TableCell(yesButton, scaleWidth: false),
+                            new TableCell(noButton, scaleWidth: false)
                         }
                     }
                 }

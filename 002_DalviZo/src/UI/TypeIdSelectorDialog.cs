@@ -75,8 +75,8 @@ namespace DalviZo.UI
                         Cells =
                         {
                             new TableCell { ScaleWidth = true },
-                            new TableCell(okButton, shrink: false),
-                            new TableCell(cancelButton, shrink: false)
+                            new TableCell(okButton, scaleWidth: false),
+                            new TableCell(cancelButton, scaleWidth: false)
                         }
                     }
                 }
