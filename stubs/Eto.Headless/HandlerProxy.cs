@@ -1,6 +1,7 @@
 // Stand-in for the handlers of an Eto platform (any Eto `IHandler` interface, as Rhino's platform supplies them):
 // one RealProxy answers them all. Properties keep their values, setting a property raises the widget's
 // matching `On<Name>Changed` callback as a platform does, methods return defaults; nothing is drawn.
+using System.Collections.Specialized;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
@@ -112,6 +113,12 @@ namespace Eto.Headless
             var old = values.TryGetValue(name, out var o) ? o
                 : valueType.IsValueType || valueType == typeof(string) ? Default(valueType, name) : null;
             values[name] = value;
+            if (name == "DataStore" && value is INotifyCollectionChanged items)
+                items.CollectionChanged += (s, e) => // a selection past the changed list's end is dropped
+                {
+                    if ((int)Get("SelectedIndex", typeof(int)) >= ((IEnumerable<object>)s).Count())
+                        Set("SelectedIndex", -1, typeof(int), values.TryGetValue("Widget", out var w) ? w as Widget : null);
+                };
             if (widget == null || Equals(old, value))
                 return;
             var callback = ((ICallbackSource)widget).Callback;
@@ -133,6 +140,8 @@ namespace Eto.Headless
                 return null;
             if (valueType == typeof(bool) && trueByDefault.Contains(name))
                 return true;
+            if (name == "SelectedIndex")
+                return -1; // nothing selected
             if (valueType == typeof(Keys))
                 return name == "CommonModifier" ? Keys.Control : name == "AlternateModifier" ? Keys.Alt : Keys.None;
             if (valueType == typeof(string))
