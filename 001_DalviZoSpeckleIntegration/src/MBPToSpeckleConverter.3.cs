@@ -27,7 +27,7 @@ namespace DalviZo.SpeckleIntegration
                 var gridXY = _grid.ResolveGridIntersection(col.Grid_Intersection);
                 if (!gridXY.HasValue) { _reporter.RecordSkip("Columns", $"Cannot resolve grid '{col.Grid_Intersection}'"); continue; }
 
-                var zRange = _grid.ResolveColumnZ(col.Floor);
+                (double baseZ, double topZ)? zRange = _grid.ResolveColumnZ(col.Floor);
                 if (!zRange.HasValue) { _reporter.RecordSkip("Columns", $"Cannot resolve floor '{col.Floor}'"); continue; }
 
                 double px    = gridXY.Value.x + col.Offset_X;
@@ -150,7 +150,7 @@ namespace DalviZo.SpeckleIntegration
                             // The shift moves that centre to where the justification wants the
                             // section, relative to the beam top Z. Example: if GetFloorLevelOffset
                             // gives 0 for h = 600, the axis drops by 300.
-                            double zShift = JustificationHelper.GetFloorLevelOffset(beam.Justification, h) - h / 2.0;
+                            double zShift = JustificationHelper.GetFloorLevelOffset(beam.Justification, h, 1.0) - h / 2.0;
                             double sz2 = sz + zShift; // section-corrected axis-line Z for start
                             double ez2 = ez + zShift; // same for end (XY positions unchanged)
                             // Taper mode: 2-section or 3-section beam with different section at end
@@ -163,7 +163,7 @@ namespace DalviZo.SpeckleIntegration
                                     // The end section has its own depth, so it gets its own Z
                                     // shift. That keeps the justified face consistent when start
                                     // and end depths differ.
-                                    double endZShift = JustificationHelper.GetFloorLevelOffset(beam.Justification, endH) - endH / 2.0;
+                                    double endZShift = JustificationHelper.GetFloorLevelOffset(beam.Justification, endH, 1.0) - endH / 2.0;
                                     geomWrapper = CreateTaperedBeamBoxMeshGeometryWrapper(
                                         sx0, sy0, sz + zShift,
                                         ex0, ey0, ez + endZShift,
@@ -253,7 +253,7 @@ namespace DalviZo.SpeckleIntegration
                 var endXY   = _grid.ResolveGridIntersection(br.End_Grid);
                 // A brace spans the column Z range of its floor, from base to top, so it runs
                 // diagonally in elevation between the two grid points.
-                var zRange  = _grid.ResolveColumnZ(br.Floor);
+                (double baseZ, double topZ)? zRange = _grid.ResolveColumnZ(br.Floor);
 
                 if (!startXY.HasValue || !endXY.HasValue || !zRange.HasValue)
                 { _reporter.RecordSkip("Braces", $"resolve failed: {br.Floor} {br.Start_Grid}→{br.End_Grid}"); continue; }
@@ -295,7 +295,7 @@ namespace DalviZo.SpeckleIntegration
                             // the exported default.
                             var justForZ = string.IsNullOrWhiteSpace(br.Justification) ? "Center" : br.Justification;
                             // Shift the axis line so the section spans the desired top/center/bottom region.
-                            double zShift = JustificationHelper.GetFloorLevelOffset(justForZ, secH) - secH / 2.0;
+                            double zShift = JustificationHelper.GetFloorLevelOffset(justForZ, secH, 1.0) - secH / 2.0;
                             geomWrapper = CreateBeamBoxMeshGeometryWrapper(
                                 sx, sy, sz0 + zShift,
                                 ex, ey, ez0 + zShift,
@@ -362,7 +362,7 @@ namespace DalviZo.SpeckleIntegration
                 var endXY   = _grid.ResolveGridIntersection(w.End_Grid);
                 // Walls use their own Z range from ResolveWallZ, which can differ from the column
                 // range.
-                var zRange  = _grid.ResolveWallZ(w.Floor);
+                (double baseZ, double topZ)? zRange = _grid.ResolveWallZ(w.Floor);
 
                 if (!startXY.HasValue || !endXY.HasValue || !zRange.HasValue)
                 { _reporter.RecordSkip("Walls", $"resolve failed: {w.Floor} {w.Start_Grid}→{w.End_Grid}"); continue; }

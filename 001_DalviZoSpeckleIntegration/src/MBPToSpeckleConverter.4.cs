@@ -92,7 +92,7 @@ public partial class MBPToSpeckleConverter
               double y2 = num2 + num8 * (wo.Offset_From_Start + wo.Width);
               double num9 = num3 + wo.Sill_Height_From_FL;
               double z = num9 + wo.Height;
-              SpeckleGeometryWrapper geometryWrapper = this.CreatePolygonMeshGeometryWrapper(new List<(double, double, double)>()
+              SpeckleGeometryWrapper geometryWrapper = CreatePolygonMeshGeometryWrapper(new List<(double, double, double)>()
               {
                 (x1, y1, num9),
                 (x2, y2, num9),
@@ -273,6 +273,9 @@ public partial class MBPToSpeckleConverter
           double num7 = nullable1.Value.Item2 - nullable1.Value.Item1;
           valueTuple1 = nullable1.Value;
           double num8 = valueTuple1.Item4 - nullable1.Value.Item3;
+          // Maps a point of the area rectangle into the moved quad (bilinear, as in BuildSlabWrappers).
+          (double, double) hx(double px, double py) => quad.PointAt((px - nullable1.Value.Item1) / num7, (py - nullable1.Value.Item3) / num8);
+          (double, double, double) hy((double, double, double) p) { var (qx, qy) = hx(p.Item1, p.Item2); return (qx, qy, p.Item3); }
           SpeckleGeometryWrapper geometryWrapper1;
           if (string.Equals(op.Shape, "Circle", StringComparison.OrdinalIgnoreCase))
           {
@@ -291,7 +294,7 @@ public partial class MBPToSpeckleConverter
               double num10 = 2.0 * Math.PI * (double) index / 24.0;
               valueTupleList.Add((x2 + x1 * Math.Cos(num10), num9 + x1 * Math.Sin(num10), z));
             }
-            geometryWrapper1 = this.CreatePolygonMeshGeometryWrapper(valueTupleList, rootPath1);
+            geometryWrapper1 = CreatePolygonMeshGeometryWrapper(valueTupleList, rootPath1);
           }
           else
           {
@@ -311,7 +314,7 @@ public partial class MBPToSpeckleConverter
             };
             if (flag)
               pts = pts.Select<(double, double, double), (double, double, double)>(new Func<(double, double, double), (double, double, double)>(hy)).ToList<(double, double, double)>();
-            geometryWrapper1 = this.CreatePolygonMeshGeometryWrapper(pts, rootPath1);
+            geometryWrapper1 = CreatePolygonMeshGeometryWrapper(pts, rootPath1);
           }
           if (geometryWrapper1 != null)
           {
@@ -377,7 +380,7 @@ public partial class MBPToSpeckleConverter
         }
         else
         {
-          List<SpanEntry> list = i.Spans != null ? i.Spans.OrderBy<SpanEntry, int>((Func<SpanEntry, int>) (s => s.Index)).ToList<SpanEntry>() : (List<SpanEntry>) null;
+          List<SpanEntry> list = i.Spans != null ? i.Spans.OrderBy<SpanEntry, int>((Func<SpanEntry, int>) (s => s.Span_Index)).ToList<SpanEntry>() : (List<SpanEntry>) null;
           if (list == null)
             list = new List<SpanEntry>();
           List<SpanEntry> spans = list;
@@ -429,7 +432,7 @@ public partial class MBPToSpeckleConverter
                 z = tuple4.y;
               }
             }
-            SpanEntry span = spans.FirstOrDefault<SpanEntry>((Func<SpanEntry, bool>) (s => s.Index == splitIndex)) ?? (splitIndex - 1 < spans.Count ? spans[splitIndex - 1] : (SpanEntry) null);
+            SpanEntry span = spans.FirstOrDefault<SpanEntry>((Func<SpanEntry, bool>) (s => s.Span_Index == splitIndex)) ?? (splitIndex - 1 < spans.Count ? spans[splitIndex - 1] : (SpanEntry) null);
             double offsetStartZ = span != null ? span.Offset_Start_Z : 0.0;
             double offsetEndZ = span != null ? span.Offset_End_Z : 0.0;
             double rotation = span != null ? span.Rotation : 0.0;
@@ -444,7 +447,7 @@ public partial class MBPToSpeckleConverter
             SpeckleGeometryWrapper geometryWrapper = (SpeckleGeometryWrapper) null;
             if (this._mode == SpeckleExportMode.Physical && data.Catalog_SecondaryBeam != null && !string.IsNullOrEmpty(typeId))
             {
-              SecondaryBeamCatalog secondaryBeamCatalog = data.Catalog_SecondaryBeam.FirstOrDefault<SecondaryBeamCatalog>((Func<SecondaryBeamCatalog, bool>) (c => string.Equals(c.Section_ID, typeId, StringComparison.OrdinalIgnoreCase)));
+              SecondaryBeamCatalog secondaryBeamCatalog = data.Catalog_SecondaryBeam.FirstOrDefault<SecondaryBeamCatalog>((Func<SecondaryBeamCatalog, bool>) (c => string.Equals(c.Type_ID, typeId, StringComparison.OrdinalIgnoreCase)));
               if (secondaryBeamCatalog != null)
               {
                 ValueTuple<double, double> sectionDims1 = JustificationHelper.GetSectionDims(secondaryBeamCatalog);
@@ -461,16 +464,16 @@ public partial class MBPToSpeckleConverter
                     if (itemX1 > 0.0 && itemY1 > 0.0)
                     {
                       double jzEnd = JustificationHelper.GetFloorLevelOffset(str1, itemY1, 1.0) - itemY1 / 2.0;
-                      geometryWrapper = this.CreateTaperedBeamBoxMeshGeometryWrapper(x1, num2, num8 + levelOffset, x2, z, num9 + jzEnd, itemX, itemY, itemX1, itemY1, rotation, rootPath1);
+                      geometryWrapper = CreateTaperedBeamBoxMeshGeometryWrapper(x1, num2, num8 + levelOffset, x2, z, num9 + jzEnd, itemX, itemY, itemX1, itemY1, rotation, rootPath1);
                     }
                   }
                   if (geometryWrapper == null)
-                    geometryWrapper = this.CreateBeamBoxMeshGeometryWrapper(x1, num2, num8 + levelOffset, x2, z, num9 + levelOffset, itemX, itemY, rotation, rootPath1);
+                    geometryWrapper = CreateBeamBoxMeshGeometryWrapper(x1, num2, num8 + levelOffset, x2, z, num9 + levelOffset, itemX, itemY, rotation, rootPath1);
                 }
               }
             }
             if (geometryWrapper == null)
-              geometryWrapper = this.CreateLineGeometryWrapper(x1, num2, num8, x2, z, num9, rootPath1);
+              geometryWrapper = CreateLineGeometryWrapper(x1, num2, num8, x2, z, num9, rootPath1);
             string objectName = string.IsNullOrEmpty(i.Instance_ID) ? Guid.NewGuid().ToString() : string.Format("{0}#span{1}", (object) i.Instance_ID, (object) splitIndex);
             DataObject dataObject = new DataObject()
             {

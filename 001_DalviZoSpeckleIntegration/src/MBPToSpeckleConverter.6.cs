@@ -283,6 +283,13 @@ namespace DalviZo.SpeckleIntegration
             var nx = -ly;
             var ny = lx;
 
+            // 基点 (px, py) から法線方向に offset だけずらし、高さ z に置いた点
+            (double x, double y, double z) cu(double px, double py, double offset, double z) => (
+                px + nx * offset,
+                py + ny * offset,
+                z
+            );
+
             // Build an inverted-T extruded profile (16 vertices) from planar quad faces.
             var halfStemW = stemW / 2.0;
             // The footing is normally wider than the stem. The foot-top faces below span the gap

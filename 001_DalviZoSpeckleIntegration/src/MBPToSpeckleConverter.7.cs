@@ -8,11 +8,9 @@ using Rhino.Geometry;
 using Rhino;
 using DocMisc = Rhino.DocObjects;
 using System.Linq;
-using DalviZo.Speckle.Models;
 using System;
 using Rhino.Collections;
 using Grasshopper.Kernel;
-using SpeckleAnalytical;
 using SpeckleMesh = Speckle.Objects.Geometry.Mesh;
 
 namespace DalviZo.SpeckleIntegration
@@ -514,7 +512,7 @@ namespace DalviZo.SpeckleIntegration
         }
 
         /// <summary>始点・終点グリッドから梁両端の XY 座標を解決する。</summary>
-        private (double startX, double startY, double endX, double endY)? ResolveLoadParentBeamXY(string startGrid, string endGrid)
+        private (double X1, double Y1, double X2, double Y2)? ResolveLoadParentBeamXY(string startGrid, string endGrid)
         {
             var s = _grid.ResolveGridIntersection(startGrid);
             var e = _grid.ResolveGridIntersection(endGrid);

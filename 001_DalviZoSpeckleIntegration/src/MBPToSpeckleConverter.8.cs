@@ -366,6 +366,32 @@ namespace DalviZo.SpeckleIntegration
             };
         }
 
+        // ヘルパー: JToken → Speckleで扱える型へざっくり変換
+        private static object? JTokenToSpeckleValue(JToken? token)
+        {
+            if (token == null)
+            {
+                return null;
+            }
+
+            // Integers always become long and floats double, whatever the source width. Objects and
+            // arrays recurse. Any other token type, such as a date or GUID, becomes its string form.
+            return token.Type switch
+            {
+                JTokenType.None  => null,
+                JTokenType.Null  => null,
+                JTokenType.Undefined  => null,
+                JTokenType.String  => token.ToObject<string>(),
+                JTokenType.Integer  => token.ToObject<long>(),
+                JTokenType.Float  => token.ToObject<double>(),
+                JTokenType.Boolean  => token.ToObject<bool>(),
+                JTokenType.Object  => ((JObject)token).Properties()
+                    .ToDictionary(p => p.Name, p => JTokenToSpeckleValue(p.Value)),
+                JTokenType.Array  => ((JArray)token).Select(JTokenToSpeckleValue).ToList(),
+                _                 => token.ToString(),
+            };
+        }
+
         // ========================================
         // v5.11.20: 荷载设置 + Catalog 序列化为 JSON 字符串
         // ========================================

@@ -285,11 +285,11 @@ namespace DalviZo.SpeckleIntegration
         /// </summary>
         private Dictionary<string, object> BuildMbpProperties(BuildingData data)
         {
-            // Sanitize levels are ordered: RedactPersonal blanks the names and codes, while notes
-            // are blanked only from Anonymize upward. Blanked fields are written as "" rather than
-            // removed, so the key set stays the same at every level.
-            bool stripPersonal = _sanitizeLevel >= SanitizeLevel.RedactPersonal;
-            bool stripMetric = _sanitizeLevel >= SanitizeLevel.Anonymize;
+            // Sanitize levels are ordered: Strict blanks the names and codes, while notes are
+            // blanked from Light upward. Blanked fields are written as "" rather than removed, so
+            // the key set stays the same at every level.
+            bool stripPersonal = _sanitizeLevel >= SanitizeLevel.Strict;
+            bool stripMetric = _sanitizeLevel >= SanitizeLevel.Light;
 
             Dictionary<string, object> props = new Dictionary<string, object>
             {
@@ -472,6 +472,14 @@ namespace DalviZo.SpeckleIntegration
             if (string.Compare(a, b, StringComparison.OrdinalIgnoreCase) <= 0)
                 return $"{f}|{a}|{b}";
             return $"{f}|{b}|{a}";
+        }
+
+        // ヘルパー: 階と通り番号からキーを作る
+        private static string MakeNodeKey(string floor, string gi)
+        {
+            // For example, floor "2F" and grid "X1" give "2F|X1". A "|" inside either part can make
+            // two different pairs give the same key.
+            return floor + "|" + gi;
         }
 
         // ============================================================

@@ -20,7 +20,9 @@ namespace GrasshopperHost
 {
     public static class Program
     {
-        private static readonly string[] PluginFiles = { "DalviZo.dll", "DalviZoSpeckleIntegration.dll" };
+        // Speckle's assemblies come before its plug-in: Grasshopper has them loaded when the Speckle connector is installed.
+        private static readonly string[] PluginFiles =
+            { "DalviZo.dll", "Speckle.Sdk.dll", "Speckle.Objects.dll", "Speckle.Connectors.Grasshopper8.dll", "DalviZoSpeckleIntegration.dll" };
         private const int ListItemsShown = 3;
 
         public static int Main(string[] args)
@@ -100,7 +102,21 @@ namespace GrasshopperHost
                     types.AddRange(ex.Types.Where(t => t != null));
                 }
             }
-            return types.Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+            return types.Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null && Loads(t)).ToList();
+        }
+
+        /// <summary>False for a type whose fields need an assembly missing from this folder (Grasshopper skips it).</summary>
+        private static bool Loads(Type t)
+        {
+            try
+            {
+                typeof(GH_Component).IsAssignableFrom(t);
+                return true;
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
         }
 
         private static bool Named(string wanted, string name, string nickName) =>

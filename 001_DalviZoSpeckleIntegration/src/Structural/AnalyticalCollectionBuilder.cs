@@ -270,7 +270,7 @@ namespace DalviZo.SpeckleIntegration.Structural
                 // grid lookup.
                 if (sb == null || sb.Is_Void || sb.Division <= 0) continue;
 
-                var areaBounds = _grid.ParseAreaCode(sb.Area_Code);
+                (double minX, double maxX, double minY, double maxY)? areaBounds = _grid.ParseAreaCode(sb.Area_Code);
                 var zOpt = _grid.ResolveBeamTopZ(sb.Floor);
                 if (!areaBounds.HasValue || !zOpt.HasValue) continue;
 
@@ -385,7 +385,7 @@ namespace DalviZo.SpeckleIntegration.Structural
                     string.Equals(p?.Instance_ID, tb.Parent_Instance_ID, StringComparison.OrdinalIgnoreCase));
                 if (parentSb == null) continue;
 
-                var parentBounds = _grid.ParseAreaCode(parentSb.Area_Code);
+                (double minX, double maxX, double minY, double maxY)? parentBounds = _grid.ParseAreaCode(parentSb.Area_Code);
                 var zOpt = _grid.ResolveBeamTopZ(tb.Floor);
                 if (!parentBounds.HasValue || !zOpt.HasValue) continue;
 
@@ -690,7 +690,7 @@ namespace DalviZo.SpeckleIntegration.Structural
                 foreach (var mf in _data.Layout_MatFoundation)
                 {
                     if (mf == null || mf.Is_Void) continue;
-                    var bounds = _grid.ParseAreaCode(mf.Area_Code);
+                    (double minX, double maxX, double minY, double maxY)? bounds = _grid.ParseAreaCode(mf.Area_Code);
                     if (!bounds.HasValue) continue;
                     var zs = _grid.ResolveColumnZ(mf.Floor);
                     if (!zs.HasValue) continue;
