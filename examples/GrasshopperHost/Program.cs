@@ -5,6 +5,7 @@
 // Definition: {"components":[{"id":"gen","component":"GenBuilding","inputs":{"BuildingDefinition":"Office, 5F, 4x3"}},
 //              {"id":"v","component":"Validate","inputs":{"Data":"@gen.BuildingData","Open":true}}]}
 // Components are found by Name or NickName, inputs by Name or NickName; "@id.Output" wires an output in; arrays give lists.
+// Optional: "dialogs": [paths] answers the file dialogs opened on Idle (DialogAnswers.cs); "wait": seconds keeps it running.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +23,7 @@ namespace GrasshopperHost
     {
         private static readonly string[] PluginFiles = { "DalviZo.dll", "DalviZoSpeckleIntegration.dll" };
         private const int ListItemsShown = 3;
+        private const int MaxIdleRounds = 10;
 
         public static int Main(string[] args)
         {
@@ -50,24 +52,47 @@ namespace GrasshopperHost
             }
 
             var doc = new GH_Document();
-            var components = Build(doc, JObject.Parse(File.ReadAllText(args[0])), types);
+            var definition = JObject.Parse(File.ReadAllText(args[0]));
+            var components = Build(doc, definition, types);
             doc.NewSolution(false);
             Report(components);
 
             // Idle handlers may expire components (re-solved here) or re-solve them at once; either way the
-            // outputs are new structures, so a changed one means the report is printed again.
-            var before = components.Values.SelectMany(c => c.Params.Output.Select(p => p.VolatileData)).ToList();
-            RhinoApp.RaiseIdle();
-            doc.NewSolution(false);
-            if (!before.SequenceEqual(components.Values.SelectMany(c => c.Params.Output.Select(p => p.VolatileData))))
+            // outputs are new structures, so a changed one means the report is printed again. A re-solve can
+            // wait on the next Idle in turn (an export feeding an import), so Idle is raised until nothing changes.
+            DialogAnswers.Install(definition["dialogs"]?.Values<string>() ?? Enumerable.Empty<string>());
+            for (int round = 0; round < MaxIdleRounds; round++)
             {
+                var before = Outputs(components);
+                RhinoApp.RaiseIdle();
+                doc.NewSolution(false);
+                if (before.SequenceEqual(Outputs(components))) break;
                 Console.WriteLine("== After Idle: solved again");
+                Report(components);
+            }
+
+            // "wait": seconds keeps the host running, raising Idle, so that changes from outside (I03's Watch
+            // on a file edited meanwhile) re-solve components; the report is printed again after each.
+            var wait = DateTime.Now.AddSeconds((double?)definition["wait"] ?? 0);
+            var last = Outputs(components);
+            while (DateTime.Now < wait)
+            {
+                System.Threading.Thread.Sleep(100);
+                RhinoApp.RaiseIdle();
+                doc.NewSolution(false);
+                var now = Outputs(components);
+                if (last.SequenceEqual(now)) continue;
+                last = now;
+                Console.WriteLine("== Solved again");
                 Report(components);
             }
             PrintRhinoObjects();
             PrintOpenWindows();
             return 0;
         }
+
+        private static List<object> Outputs(Dictionary<string, GH_Component> components) =>
+            components.Values.SelectMany(c => c.Params.Output.Select(p => (object)p.VolatileData)).ToList();
 
         private static void SetUpEtoPlatform()
         {

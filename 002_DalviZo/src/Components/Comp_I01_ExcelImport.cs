@@ -51,7 +51,7 @@ namespace DalviZo.Components
                     throw new MBDataException(
                         "Excel file path is not specified.\nPlease provide a file path in the Path parameter.",
                         "EmptyPath",
-                        source: this.Name);
+                        componentName: this.Name);
                 }
 
                 if (!File.Exists(path))
@@ -60,7 +60,7 @@ namespace DalviZo.Components
                         $"The specified file was not found.\n\nPath: {path}\n\nPlease verify that the file path is correct.",
                         $"FileNotFound: {path}",
                         filePath: path,
-                        source: this.Name);
+                        componentName: this.Name);
                 }
 
                 // Load data with retry
@@ -73,7 +73,7 @@ namespace DalviZo.Components
                         "Failed to load Excel file.\nPlease check if the file is corrupted.",
                         $"NullData: {path}",
                         filePath: path,
-                        source: this.Name);
+                        componentName: this.Name);
                 }
 
                 // Origin parsing

@@ -135,6 +135,9 @@ namespace DalviZo.Core.IO.STBridge
             if (string.IsNullOrWhiteSpace(filePath)) throw new ArgumentException("File path must be provided.", nameof(filePath));
 
             // 変換器の初期化 (Grid / Level の Z 値の参照を一括保持)
+            // Grid Distance is accumulated from Span first, as the IFC exporter's grid tables do, so
+            // data that has Spans only (as I04 generates it) still places its axes.
+            if (data.Grids != null) MB_GridSystem.AccumulateGridDistances(data.Grids);
             _nodeBuilder = new STBridgeNodeBuilder(data);
             _sectionExporter = new STBridgeSectionExporter(_warnings);
 
