@@ -52,7 +52,7 @@ namespace DalviZo.Components
                 {
                     throw new Exceptions.MBDataException(
                         "Building data is null",
-                        errorCode: "NullData",
+                        technicalDetails: "NullData",
                         componentName: this.Name);
                 }
 
@@ -61,7 +61,7 @@ namespace DalviZo.Components
                 {
                     throw new Exceptions.MBGridException(
                         "Grid data not found.\nPlease check the Grids sheet in the Excel file.",
-                        missingGridNames: "MissingGrids",
+                        technicalDetails: "MissingGrids",
                         componentName: this.Name);
                 }
 
@@ -93,7 +93,7 @@ namespace DalviZo.Components
                             // A bake failure is caught locally and downgraded to a warning, so the
                             // generated lines and points are still sent to the outputs below.
                             MB_ModelManager.SyncGrids(lines.Cast<GeometryBase>().ToList());
-                            AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Baked {lines.Count} grid lines to '{MB_ModelManager.Layers.Grids}' layer.");
+                            AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Baked {lines.Count} grid lines to '{MB_ModelManager.LAYER_GRIDS}' layer.");
                         }
                         catch (Exception ex)
                         {
@@ -115,7 +115,7 @@ namespace DalviZo.Components
                 // skipped for lack of a document or ended in a caught failure.
                 if (bake)
                 {
-                    info += $"\nBaked to Rhino layer: {MB_ModelManager.Layers.Grids}";
+                    info += $"\nBaked to Rhino layer: {MB_ModelManager.LAYER_GRIDS}";
                 }
 
                 // Output

@@ -241,9 +241,9 @@ namespace DalviZo.Components
                             {
                                 var trimResult = Core.MB_GeometryFactory.TrimLineAtColumnsWithOffsets(
                                     startBase, endBase, startProfile, endProfile);
-                                var originalLine = trimResult.Line;
-                                double startOffsetOriginal = trimResult.StartOffset;
-                                double endOffsetOriginal = trimResult.EndOffset;
+                                var originalLine = trimResult.trimmedLine;
+                                double startOffsetOriginal = trimResult.usedLengthStart;
+                                double endOffsetOriginal = trimResult.usedLengthEnd;
                                 startBase = originalLine.From;
                                 endBase = originalLine.To;
                                 startCenterlineOffset = startOffsetOriginal;
@@ -553,8 +553,8 @@ namespace DalviZo.Components
                             double wallThickness = wallTypeCatalog.Thickness * conversionFactor;
                             var wallHeights = heightCalc.CalculateWallHeight(
                                 wallLayout, beamRegistry, wallStartPt, wallEndPt, wallThickness, conversionFactor);
-                            double wallBaseH = wallHeights.BaseHeight;
-                            double wallTopH = wallHeights.TopHeight;
+                            double wallBaseH = wallHeights.bottomHeight;
+                            double wallTopH = wallHeights.topHeight;
                             wallBaseH *= conversionFactor;
                             wallTopH *= conversionFactor;
                             var wallBrep = Core.MB_GeometryFactory.CreateWall(
@@ -773,8 +773,8 @@ namespace DalviZo.Components
                                 {
                                     var trimmedCantLine = Core.MB_GeometryFactory.TrimLineAtColumnsWithOffsets(
                                         cantBaseGridPt, cantTipPt, baseProfile, null);
-                                    var trimmedLineObj = trimmedCantLine.Line;
-                                    startCenterlineOffset = trimmedCantLine.StartOffset;
+                                    var trimmedLineObj = trimmedCantLine.trimmedLine;
+                                    startCenterlineOffset = trimmedCantLine.usedLengthStart;
                                     cantBaseGridPt = trimmedLineObj.From;
                                 }
                                 double verticalOffsetCant = (cantBaseZ + cantTipZ) / 2.0;

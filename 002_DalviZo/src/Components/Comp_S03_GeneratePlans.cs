@@ -77,13 +77,13 @@ namespace DalviZo.Components
             try
             {
                 if (data == null)
-                    throw new Exceptions.MBDataException("Building data is null", "NullData", nodeName: this.Name);
+                    throw new Exceptions.MBDataException("Building data is null", "NullData", componentName: this.Name);
 
                 if (data.Structural_Plan == null)
                     throw new Exceptions.MBDataException(
                         "Structural_Plan settings not found.\nPlease check the Structural_Plan sheet in the Excel file.",
                         "MissingStructuralPlan",
-                        nodeName: this.Name);
+                        componentName: this.Name);
 
                 // Create grid system and plan generator
                 MB_GridSystem gridSystem = new MB_GridSystem(data);
