@@ -1,7 +1,9 @@
 // The start: does Grasshopper's part and no more. Loads the plug-ins from this folder, creates their GH_AssemblyInfo,
 // runs their GH_AssemblyPriority loads, creates the editor and canvas, then solves the JSON definition in args[0]
 // through the Grasshopper stand-in and prints outputs, runtime messages and the Rhino document's objects.
-//   xvfb-run -a mono examples/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe definition.json
+//   xvfb-run -a mono examples/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe definition.json [more.json ...]
+// Several definitions are solved in turn against one Rhino document (as one Rhino session opening one after another);
+// after each, the document's objects per layer are printed with what that solve added (+) and deleted (-).
 // Definition: {"components":[{"id":"gen","component":"GenBuilding","inputs":{"BuildingDefinition":"Office, 5F, 4x3"}},
 //              {"id":"v","component":"Validate","inputs":{"Data":"@gen.BuildingData","Open":true}}]}
 // Components are found by Name or NickName, inputs by Name or NickName; "@id.Output" wires an output in; arrays give lists.
@@ -49,22 +51,27 @@ namespace GrasshopperHost
                 return 2;
             }
 
-            var doc = new GH_Document();
-            var components = Build(doc, JObject.Parse(File.ReadAllText(args[0])), types);
-            doc.NewSolution(false);
-            Report(components);
-
-            // Idle handlers may expire components (re-solved here) or re-solve them at once; either way the
-            // outputs are new structures, so a changed one means the report is printed again.
-            var before = components.Values.SelectMany(c => c.Params.Output.Select(p => p.VolatileData)).ToList();
-            RhinoApp.RaiseIdle();
-            doc.NewSolution(false);
-            if (!before.SequenceEqual(components.Values.SelectMany(c => c.Params.Output.Select(p => p.VolatileData))))
+            var seen = new Dictionary<Guid, string>();
+            foreach (var file in args)
             {
-                Console.WriteLine("== After Idle: solved again");
+                if (args.Length > 1) Console.WriteLine($"== {file}");
+                var doc = new GH_Document();
+                var components = Build(doc, JObject.Parse(File.ReadAllText(file)), types);
+                doc.NewSolution(false);
                 Report(components);
+
+                // Idle handlers may expire components (re-solved here) or re-solve them at once; either way the
+                // outputs are new structures, so a changed one means the report is printed again.
+                var before = components.Values.SelectMany(c => c.Params.Output.Select(p => p.VolatileData)).ToList();
+                RhinoApp.RaiseIdle();
+                doc.NewSolution(false);
+                if (!before.SequenceEqual(components.Values.SelectMany(c => c.Params.Output.Select(p => p.VolatileData))))
+                {
+                    Console.WriteLine("== After Idle: solved again");
+                    Report(components);
+                }
+                seen = PrintRhinoObjects(seen);
             }
-            PrintRhinoObjects();
             PrintOpenWindows();
             return 0;
         }
@@ -206,18 +213,25 @@ namespace GrasshopperHost
 
         private static string Indent(string text) => text?.Replace("\n", "\n      ");
 
-        private static void PrintRhinoObjects()
+        /// <summary>Prints the objects per layer (in layer path order) and, after the first printout, how many of them
+        /// are new (+) and how many of the last printout's are gone (-); returns each object's layer for the next one.</summary>
+        private static Dictionary<Guid, string> PrintRhinoObjects(Dictionary<Guid, string> previous)
         {
             var rhinoDoc = RhinoDoc.ActiveDoc;
-            var objects = rhinoDoc.Objects.ToList();
-            if (objects.Count == 0) return;
+            string LayerName(int i) => i >= 0 && i < rhinoDoc.Layers.Count ? rhinoDoc.Layers[i].FullPath : "(default)";
+            var now = rhinoDoc.Objects.ToDictionary(o => o.Id, o => LayerName(o.Attributes.LayerIndex));
+            if (now.Count == 0 && previous.Count == 0) return now;
             Console.WriteLine("Rhino document objects:");
-            foreach (var layer in objects.GroupBy(o => o.Attributes.LayerIndex).OrderBy(g => g.Key))
+            foreach (var name in now.Values.Concat(previous.Values).Distinct().OrderBy(n => n, StringComparer.Ordinal))
             {
-                var name = layer.Key >= 0 && layer.Key < rhinoDoc.Layers.Count ? rhinoDoc.Layers[layer.Key].FullPath : "(default)";
-                var kinds = layer.GroupBy(o => o.Geometry?.GetType().Name ?? "null").Select(g => $"{g.Count()} {g.Key}");
-                Console.WriteLine($"  {name}: {layer.Count()} ({string.Join(", ", kinds)})");
+                var objects = rhinoDoc.Objects.Where(o => now[o.Id] == name).ToList();
+                var kinds = objects.GroupBy(o => o.Geometry?.GetType().Name ?? "null").Select(g => $"{g.Count()} {g.Key}");
+                var added = previous.Count == 0 ? 0 : objects.Count(o => !previous.ContainsKey(o.Id));
+                var gone = previous.Count(p => p.Value == name && !now.ContainsKey(p.Key));
+                var change = added + gone == 0 ? "" : $"  +{added} -{gone}";
+                Console.WriteLine($"  {name}: {objects.Count} ({string.Join(", ", kinds)}){change}");
             }
+            return now;
         }
     }
 }

@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using DalviZo.Components;
+using DalviZo.Data;
+using GH_IO.Serialization;
+using Grasshopper.Kernel;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace DalviZo.Tests.Model
+{
+    /// <summary>O01, S01, S02, S03 and S05 solved on I04's building, wired as the host wires them. They write to the
+    /// shared Rhino document.</summary>
+    [Collection("Global")]
+    public class ModelJobTests
+    {
+        // 4 X grids (0, 6000, 12000, 18000), 3 Y grids (0, 7000, 14000), levels 1F, 2F, 3F, RF.
+        private const string Src = "SRC, 3F:4000:3500:3500, 3@6000 x 2@7000";
+
+        private static (GH_Component gen, T c) Solve<T>(params (string, object)[] inputs) where T : GH_Component, new()
+        {
+            var doc = new GH_Document();
+            var gen = GhSolve.Add<Comp_I04_GenerateBuildingInformation>(doc, ("BuildingDefinition", Src));
+            var c = GhSolve.Add<T>(doc, inputs);
+            GhSolve.Wire(gen, "BuildingData", c, "Data");
+            doc.NewSolution(false);
+            return (gen, c);
+        }
+
+        private static List<RhinoObject> OnLayer(string path)
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            int index = doc.Layers.FindByFullPath(path, -1);
+            return doc.Objects.Where(o => index >= 0 && o.Attributes.LayerIndex == index).ToList();
+        }
+
+        private static Dictionary<string, System.Guid> Synced() => RhinoDoc.ActiveDoc.Objects
+            .Where(o => o.Attributes.GetUserString("MB_Source") == "MBP_3D")
+            .ToDictionary(o => o.Attributes.GetUserString("MB_UUID"), o => o.Id);
+
+        private static string[] Texts(GH_Component c) => GhSolve.Out(c, "TextContents").Cast<string>().ToArray();
+
+        [Fact]
+        public void Grid3DGivesALinePerGridAndAPointPerCrossingAndBakesThemOnceOnTheGridLayer()
+        {
+            var (_, c) = Solve<Comp_O01_Generate3DGrid>(("Bake", true));
+            Assert.Equal(7, GhSolve.Out(c, "Lines").Length);
+            var points = GhSolve.Out(c, "Points").Cast<Point3d>().ToList();
+            Assert.Equal(12, points.Count);
+            Assert.Contains(new Point3d(18000, 14000, 0), points);
+
+            c.ExpireSolution(true);
+            var baked = OnLayer("MBP_Grids");
+            Assert.Equal(7, baked.Count);
+            Assert.All(baked, o => Assert.IsType<LineCurve>(o.Geometry));
+        }
+
+        [Fact]
+        public void BuildModelSyncsMembersPerFloorAndCategoryAndReplacesOnlyAChangedMember()
+        {
+            var (gen, c) = Solve<Comp_S01_BuildModel>(("Sync", true));
+            var info = (string)GhSolve.Out1(c, "Info");
+            Assert.Contains("Columns: 36\n", info);
+            Assert.Contains("Main Beams: 51\n", info);
+            Assert.Contains("Secondary Beams: 54\n", info);
+            Assert.Contains("Slabs: 72\n", info);
+            Assert.Equal(2 * 36, GhSolve.Out(c, "Columns").Length); // SRC: concrete and steel solid each
+            Assert.True(c.ClippingBox.Max.Z > 10000);               // the preview reaches the roof
+            Assert.Equal(12, OnLayer("MBP_3D::1F::Column").Count);
+            Assert.Equal(17, OnLayer("MBP_3D::RF::MainBeam").Count);
+            Assert.Equal(24, OnLayer("MBP_3D::3F::Slab").Count);
+
+            var before = Synced();
+            var column = ((BuildingData)GhSolve.Out1(gen, "BuildingData")).Layout_Column.First(l => l.Floor == "2F");
+            column.Offset_X = 100;
+            c.ExpireSolution(true);
+            var after = Synced();
+
+            Assert.Equal(before.Keys.OrderBy(k => k), after.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "COL_2F_" + column.Grid_Intersection }, before.Keys.Where(k => before[k] != after[k]));
+        }
+
+        [Fact]
+        public void StructuralModelGivesCentreLinesAndMidSurfacesPerCategoryAndSyncsThemToItsLayers()
+        {
+            var (_, c) = Solve<Comp_S02_StructuralAnalysisModel>(("Sync", true));
+            var columns = GhSolve.Out(c, "ColumnLines").Cast<Line>().ToList();
+            Assert.Equal(36, columns.Count);
+            Assert.All(columns, l => Assert.True(l.Direction.X == 0 && l.Direction.Y == 0 && l.Direction.Z > 0));
+            Assert.Equal(51 + 54, GhSolve.Out(c, "BeamLines").Length);
+            Assert.Equal(72, GhSolve.Out(c, "SlabSurfaces").Length);
+            Assert.Equal(12, OnLayer("MB_Str_AnalysisModel::3F::Column").Count);
+            Assert.Equal(24, OnLayer("MB_Str_AnalysisModel::RF::Slab").Count);
+        }
+
+        [Fact]
+        public void PlansGiveAPlanPerFloorAndTheNodeOffsetTagsFollowTheSavedMenuToggle()
+        {
+            var (gen, c) = Solve<Comp_S03_GeneratePlans>();
+            var plans = GhSolve.Out(c, "PlanLayers").Cast<PlanLayer>().ToList();
+            Assert.Equal(new[] { "Structural_Plan_1F", "Structural_Plan_2F", "Structural_Plan_3F", "Structural_Plan_RF" }, plans.Select(p => p.Name));
+            Assert.All(plans, p => Assert.NotEmpty(p.Children));
+            Assert.Equal(4, Texts(c).Count(t => t == "X4"));
+
+            ((BuildingData)GhSolve.Out1(gen, "BuildingData")).Grid_Nodes.Add(new GridNode { X_Label = "X2", Y_Label = "Y2", Offset_X = 300 });
+            c.ExpireSolution(true);
+            Assert.Equal(4, Texts(c).Count(t => t == "(+300, 0)"));
+
+            var menu = new ContextMenuStrip();
+            c.AppendMenuItems(menu);
+            menu.Items.Cast<ToolStripItem>().Single(i => i.Text.Contains("Node offset tags")).PerformClick();
+            Assert.DoesNotContain("(+300, 0)", Texts(c));
+
+            var saved = new GH_LooseChunk("S03");
+            c.Write(saved);
+            var reopened = new Comp_S03_GeneratePlans();
+            reopened.Read(saved);
+            var resaved = new GH_LooseChunk("S03");
+            reopened.Write(resaved);
+            bool shown = true;
+            Assert.True(resaved.TryGetBoolean("ShowNodeOffsetTags", ref shown));
+            Assert.False(shown);
+        }
+
+        [Fact]
+        public void SectionsGiveASectionPerChosenGridWithTextsAndAskForGridsWhenNoneAreGiven()
+        {
+            var (_, c) = Solve<Comp_S05_GenerateSections>(("SectionGridsX", "X2"));
+            GhSolve.Input(c, "SectionGridsY").SetPersistentData("Y1", "Y3");
+            c.OnPingDocument().NewSolution(false);
+            Assert.Equal(3, GhSolve.Out(c, "SectionLayers").Length);
+            Assert.Contains("RF", Texts(c));
+            Assert.Contains("Total sections: 3", (string)GhSolve.Out1(c, "Info"));
+
+            var (_, none) = Solve<Comp_S05_GenerateSections>();
+            Assert.Contains(none.RuntimeMessages(GH_RuntimeMessageLevel.Error), m => m.StartsWith("No section grids specified."));
+        }
+    }
+}
