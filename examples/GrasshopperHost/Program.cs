@@ -225,11 +225,11 @@ namespace GrasshopperHost
             foreach (var name in now.Values.Concat(previous.Values).Distinct().OrderBy(n => n, StringComparer.Ordinal))
             {
                 var objects = rhinoDoc.Objects.Where(o => now[o.Id] == name).ToList();
-                var kinds = objects.GroupBy(o => o.Geometry?.GetType().Name ?? "null").Select(g => $"{g.Count()} {g.Key}");
+                var kinds = objects.Count == 0 ? "" : $" ({string.Join(", ", objects.GroupBy(o => o.Geometry?.GetType().Name ?? "null").Select(g => $"{g.Count()} {g.Key}"))})";
                 var added = previous.Count == 0 ? 0 : objects.Count(o => !previous.ContainsKey(o.Id));
                 var gone = previous.Count(p => p.Value == name && !now.ContainsKey(p.Key));
                 var change = added + gone == 0 ? "" : $"  +{added} -{gone}";
-                Console.WriteLine($"  {name}: {objects.Count} ({string.Join(", ", kinds)}){change}");
+                Console.WriteLine($"  {name}: {objects.Count}{kinds}{change}");
             }
             return now;
         }
