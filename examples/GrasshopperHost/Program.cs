@@ -1,7 +1,9 @@
 // The start: does Grasshopper's part and no more. Loads the plug-ins from this folder, creates their GH_AssemblyInfo,
 // runs their GH_AssemblyPriority loads, creates the editor and canvas, then solves the JSON definition in args[0]
 // through the Grasshopper stand-in and prints outputs, runtime messages and the Rhino document's objects.
-//   xvfb-run -a mono examples/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe definition.json
+//   xvfb-run -a mono examples/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe definition.json [more.json ...]
+// Several definitions are solved in turn against one Rhino document (as one Rhino session opening one after another);
+// after each, the document's objects per layer are printed with what that solve added (+) and deleted (-).
 // Definition: {"components":[{"id":"gen","component":"GenBuilding","inputs":{"BuildingDefinition":"Office, 5F, 4x3"}},
 //              {"id":"v","component":"Validate","inputs":{"Data":"@gen.BuildingData","Open":true}}]}
 // Components are found by Name or NickName, inputs by Name or NickName; "@id.Output" wires an output in; arrays give lists.
@@ -53,42 +55,47 @@ namespace GrasshopperHost
                 return 2;
             }
 
-            var doc = new GH_Document();
-            var definition = JObject.Parse(File.ReadAllText(args[0]));
-            var components = Build(doc, definition, types);
-            doc.NewSolution(false);
-            Report(components);
-
-            // Idle handlers may expire components (re-solved here) or re-solve them at once; either way the
-            // outputs are new structures, so a changed one means the report is printed again. A re-solve can
-            // wait on the next Idle in turn (an export feeding an import), so Idle is raised until nothing changes.
-            DialogAnswers.Install(definition["dialogs"]?.Values<string>() ?? Enumerable.Empty<string>());
-            for (int round = 0; round < MaxIdleRounds; round++)
+            var seen = new Dictionary<Guid, string>();
+            foreach (var file in args)
             {
-                var before = Outputs(components);
-                RhinoApp.RaiseIdle();
+                if (args.Length > 1) Console.WriteLine($"== {file}");
+                var doc = new GH_Document();
+                var definition = JObject.Parse(File.ReadAllText(file));
+                var components = Build(doc, definition, types);
                 doc.NewSolution(false);
-                if (before.SequenceEqual(Outputs(components))) break;
-                Console.WriteLine("== After Idle: solved again");
                 Report(components);
-            }
 
-            // "wait": seconds keeps the host running, raising Idle, so that changes from outside (I03's Watch
-            // on a file edited meanwhile) re-solve components; the report is printed again after each.
-            var wait = DateTime.Now.AddSeconds((double?)definition["wait"] ?? 0);
-            var last = Outputs(components);
-            while (DateTime.Now < wait)
-            {
-                System.Threading.Thread.Sleep(100);
-                RhinoApp.RaiseIdle();
-                doc.NewSolution(false);
-                var now = Outputs(components);
-                if (last.SequenceEqual(now)) continue;
-                last = now;
-                Console.WriteLine("== Solved again");
-                Report(components);
+                // Idle handlers may expire components (re-solved here) or re-solve them at once; either way the
+                // outputs are new structures, so a changed one means the report is printed again. A re-solve can
+                // wait on the next Idle in turn (an export feeding an import), so Idle is raised until nothing changes.
+                DialogAnswers.Install(definition["dialogs"]?.Values<string>() ?? Enumerable.Empty<string>());
+                for (int round = 0; round < MaxIdleRounds; round++)
+                {
+                    var before = Outputs(components);
+                    RhinoApp.RaiseIdle();
+                    doc.NewSolution(false);
+                    if (before.SequenceEqual(Outputs(components))) break;
+                    Console.WriteLine("== After Idle: solved again");
+                    Report(components);
+                }
+
+                // "wait": seconds keeps the host running, raising Idle, so that changes from outside (I03's Watch
+                // on a file edited meanwhile) re-solve components; the report is printed again after each.
+                var wait = DateTime.Now.AddSeconds((double?)definition["wait"] ?? 0);
+                var last = Outputs(components);
+                while (DateTime.Now < wait)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    RhinoApp.RaiseIdle();
+                    doc.NewSolution(false);
+                    var now = Outputs(components);
+                    if (last.SequenceEqual(now)) continue;
+                    last = now;
+                    Console.WriteLine("== Solved again");
+                    Report(components);
+                }
+                seen = PrintRhinoObjects(seen);
             }
-            PrintRhinoObjects();
             PrintOpenWindows();
             return 0;
         }
@@ -247,18 +254,25 @@ namespace GrasshopperHost
 
         private static string Indent(string text) => text?.Replace("\n", "\n      ");
 
-        private static void PrintRhinoObjects()
+        /// <summary>Prints the objects per layer (in layer path order) and, after the first printout, how many of them
+        /// are new (+) and how many of the last printout's are gone (-); returns each object's layer for the next one.</summary>
+        private static Dictionary<Guid, string> PrintRhinoObjects(Dictionary<Guid, string> previous)
         {
             var rhinoDoc = RhinoDoc.ActiveDoc;
-            var objects = rhinoDoc.Objects.ToList();
-            if (objects.Count == 0) return;
+            string LayerName(int i) => i >= 0 && i < rhinoDoc.Layers.Count ? rhinoDoc.Layers[i].FullPath : "(default)";
+            var now = rhinoDoc.Objects.ToDictionary(o => o.Id, o => LayerName(o.Attributes.LayerIndex));
+            if (now.Count == 0 && previous.Count == 0) return now;
             Console.WriteLine("Rhino document objects:");
-            foreach (var layer in objects.GroupBy(o => o.Attributes.LayerIndex).OrderBy(g => g.Key))
+            foreach (var name in now.Values.Concat(previous.Values).Distinct().OrderBy(n => n, StringComparer.Ordinal))
             {
-                var name = layer.Key >= 0 && layer.Key < rhinoDoc.Layers.Count ? rhinoDoc.Layers[layer.Key].FullPath : "(default)";
-                var kinds = layer.GroupBy(o => o.Geometry?.GetType().Name ?? "null").Select(g => $"{g.Count()} {g.Key}");
-                Console.WriteLine($"  {name}: {layer.Count()} ({string.Join(", ", kinds)})");
+                var objects = rhinoDoc.Objects.Where(o => now[o.Id] == name).ToList();
+                var kinds = objects.Count == 0 ? "" : $" ({string.Join(", ", objects.GroupBy(o => o.Geometry?.GetType().Name ?? "null").Select(g => $"{g.Count()} {g.Key}"))})";
+                var added = previous.Count == 0 ? 0 : objects.Count(o => !previous.ContainsKey(o.Id));
+                var gone = previous.Count(p => p.Value == name && !now.ContainsKey(p.Key));
+                var change = added + gone == 0 ? "" : $"  +{added} -{gone}";
+                Console.WriteLine($"  {name}: {objects.Count}{kinds}{change}");
             }
+            return now;
         }
     }
 }
