@@ -81,6 +81,8 @@ namespace Eto.Headless
                 return HeadlessPlatform.MessageBoxAnswer
                     ?? (buttons == MessageBoxButtons.YesNo || buttons == MessageBoxButtons.YesNoCancel ? DialogResult.Yes : DialogResult.Ok);
             }
+            else if (name == "ShowDialog" && widget is CommonDialog common)
+                return HeadlessPlatform.DialogAnswer?.Invoke(common) ?? DialogResult.Cancel;
             else if (name == "MeasureString" && args[args.Length - 1] is string text)
                 return new SizeF(7f * text.Length, 14f); // a rough size: no font is rendered
             return Default(method.ReturnType, name);

@@ -19,6 +19,9 @@ namespace Eto.Headless
         /// <summary>The answer MessageBox.Show gives; null: the affirmative one (OK, or Yes).</summary>
         public static DialogResult? MessageBoxAnswer;
 
+        /// <summary>Answers a file dialog's ShowDialog, where a test can act as the user (e.g. set FileName); unset: Cancel.</summary>
+        public static Func<CommonDialog, DialogResult> DialogAnswer;
+
         /// <summary>Raised when a window is shown (after its load events), where a test can act as the user.</summary>
         public static event Action<Window> WindowShown;
 
