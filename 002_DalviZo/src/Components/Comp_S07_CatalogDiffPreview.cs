@@ -162,7 +162,7 @@ public class Comp_S07_CatalogDiffPreview : GH_Component
                 {
                     Kind = ch.Kind,
                     Category = a.Category,
-                    InstanceKey = a.DisplayKey,
+                    InstanceKey = a.Instance.GetType().GetProperty("Instance_ID")?.GetValue(a.Instance) as string,
                     DisplayKey = a.DisplayKey,
                     BeforeValue = a.Instance,
                     AfterValue = a.Instance,
