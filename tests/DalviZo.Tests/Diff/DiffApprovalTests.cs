@@ -3,7 +3,6 @@ using System.Linq;
 using DalviZo.Components;
 using DalviZo.Core.Diff;
 using DalviZo.Data;
-using DalviZo.Tests.Diff;
 using DalviZo.UI;
 using Eto.Forms;
 using Eto.Headless;
@@ -17,8 +16,7 @@ namespace DalviZo.Tests.Diff
     {
         static int ChangesBetween(object a, object b) => new BuildingDataDiffEngine().Diff((BuildingData)a, (BuildingData)b).Count;
 
-        static DiffApprovalForm OpenForm(Comp_I09_DiffApproval c) =>
-            HeadlessPlatform.OpenWindows.OfType<DiffApprovalForm>().Last();
+        static DiffApprovalForm OpenForm() => HeadlessPlatform.OpenWindows.OfType<DiffApprovalForm>().Last();
 
         static Button Button(Form form, string text) => form.Children.OfType<Button>().First(b => b.Text.StartsWith(text));
 
@@ -57,7 +55,7 @@ namespace DalviZo.Tests.Diff
             HeadlessPlatform.Setup();
             var (original, modified) = DiffEngineTests.MovedColumnDeletedBeamChangedSection();
             var c = GhSolve.Solve<Comp_I09_DiffApproval>(("Original", original), ("Modified", modified), ("OpenDialog", true));
-            var form = OpenForm(c);
+            var form = OpenForm();
             Assert.True((bool)GhSolve.Out1(c, "Pending"));
 
             // the user ticks the deleted beam's row: the platform writes the cell and raises CellEdited
@@ -87,7 +85,7 @@ namespace DalviZo.Tests.Diff
             var doc = new GH_Document();
             var c = GhSolve.Add<Comp_I09_DiffApproval>(doc, ("Original", original), ("Modified", modified), ("OpenDialog", true));
             doc.NewSolution(false);
-            var form = OpenForm(c);
+            var form = OpenForm();
 
             Button(form, "Approve All").PerformClick();
             Assert.Contains(form.Children.OfType<Label>(), l => l.Text.StartsWith("承認チェック: 0 / 3    |    初期状態"));
@@ -100,7 +98,7 @@ namespace DalviZo.Tests.Diff
             c.ExpireSolution(true);
             GhSolve.Input(c, "OpenDialog").SetPersistentData(true);
             c.ExpireSolution(true);
-            form = OpenForm(c);
+            form = OpenForm();
             Button(form, "Cancel").PerformClick();
             Assert.Equal(0, ChangesBetween(GhSolve.Out1(c, "Approved"), original));
             Assert.Contains("Status: cancelled", (string)GhSolve.Out1(c, "Stats"));
