@@ -31,6 +31,8 @@ namespace GrasshopperHost
 
         public static int Main(string[] args)
         {
+            bool interactive = args.Contains("-i");
+            args = args.Where(a => a != "-i").ToArray();
             SetUpEtoPlatform();
 
             var types = LoadPlugins();
@@ -95,6 +97,29 @@ namespace GrasshopperHost
                     Report(components);
                 }
                 seen = PrintRhinoObjects(seen);
+
+                // A person's clicks and edits: the definition's "commands", then (-i, last file) standard input.
+                var lines = (definition["commands"]?.Values<string>() ?? Enumerable.Empty<string>()).ToList();
+                Action solveAndReport = () =>
+                {
+                    for (int round = 0; round < MaxIdleRounds; round++)
+                    {
+                        var before = Outputs(components);
+                        RhinoApp.RaiseIdle();
+                        doc.NewSolution(false);
+                        if (before.SequenceEqual(Outputs(components))) break;
+                        Console.WriteLine("== Solved again");
+                        Report(components);
+                    }
+                    PrintOpenWindows();
+                };
+                Action rhino = () => seen = PrintRhinoObjects(seen);
+                bool go = lines.All(l => Commands.Run(l, solveAndReport, () => Report(components), rhino));
+                if (interactive && go && file == args.Last())
+                {
+                    string line;
+                    while ((line = Console.ReadLine()) != null && Commands.Run(line, solveAndReport, () => Report(components), rhino)) { }
+                }
             }
             PrintOpenWindows();
             return 0;

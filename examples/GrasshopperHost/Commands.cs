@@ -1,0 +1,149 @@
+// Lets a person drive the plug-in's windows through their own controls, one command a line: from the definition's
+// "commands" list, then from standard input when the host is started with -i. After each command the host raises
+// Idle and solves what expired, as Grasshopper does between a user's clicks, and prints what changed.
+//   windows                       list the open windows
+//   controls <win>                list a window's controls (number, type, text)
+//   click <win> <ctl>             press a button, tick a check box or radio button
+//   set <win> <ctl> <value>       type into a text box, set a number, check state, list/drop-down item, or grid row
+//   cell <win> <grid> <row> <column> <value>   edit a grid cell (column by header text), as the user's edit does
+//   close <win>                   close a window
+//   file <path>                   answer the next file dialog (Eto or WinForms) with this path
+//   answer <yes|no|ok|cancel>     answer the next message boxes
+//   report | rhino | quit
+// <win> is a number from "windows" or part of a title; <ctl> a number from "controls" or a control's text or ID.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Eto.Forms;
+using Eto.Headless;
+
+namespace GrasshopperHost
+{
+    public static class Commands
+    {
+        public static bool Run(string line, Action solveAndReport, Action report, Action rhino)
+        {
+            var args = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
+                .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+            if (args.Count == 0) return true;
+            Console.WriteLine($"> {line}");
+            int messages = HeadlessPlatform.Messages.Count;
+            try
+            {
+                switch (args[0])
+                {
+                    case "quit": return false;
+                    case "report": report(); return true;
+                    case "rhino": rhino(); return true;
+                    case "windows":
+                        for (int i = 0; i < HeadlessPlatform.OpenWindows.Count; i++)
+                            Console.WriteLine($"  {i}: {HeadlessPlatform.OpenWindows[i].Title}");
+                        return true;
+                    case "controls":
+                        var all = Controls(Window(args[1]));
+                        for (int i = 0; i < all.Count; i++)
+                            Console.WriteLine($"  {i}: {all[i].GetType().Name} {Describe(all[i])}");
+                        return true;
+                    case "file":
+                        var path = System.IO.Path.GetFullPath(args[1]);
+                        DialogAnswers.Install(new[] { path });
+                        HeadlessPlatform.DialogAnswer = d =>
+                        {
+                            HeadlessPlatform.DialogAnswer = null;
+                            if (d is FileDialog f) f.FileName = path;
+                            if (d is SelectFolderDialog s) s.Directory = path;
+                            Console.WriteLine($"  file dialog answered: {path}");
+                            return DialogResult.Ok;
+                        };
+                        return true;
+                    case "answer":
+                        HeadlessPlatform.MessageBoxAnswer = (DialogResult)Enum.Parse(typeof(DialogResult), args[1], true);
+                        return true;
+                    case "close": Window(args[1]).Close(); break;
+                    case "click": Click(Control(args[1], args[2])); break;
+                    case "set": Set(Control(args[1], args[2]), string.Join(" ", args.Skip(3))); break;
+                    case "cell": Cell((GridView)Control(args[1], args[2]), int.Parse(args[3]), args[4], string.Join(" ", args.Skip(5))); break;
+                    default: Console.WriteLine("  unknown command"); return true;
+                }
+            }
+            catch (Exception ex) when (!(ex is OutOfMemoryException))
+            {
+                Console.WriteLine($"  failed: {(ex.InnerException ?? ex).Message}");
+                return true;
+            }
+            foreach (var m in HeadlessPlatform.Messages.Skip(messages)) Console.WriteLine($"  message box: {m}");
+            solveAndReport();
+            return true;
+        }
+
+        private static Window Window(string which) =>
+            int.TryParse(which, out int i) ? HeadlessPlatform.OpenWindows[i]
+            : HeadlessPlatform.OpenWindows.Last(w => (w.Title ?? "").IndexOf(which, StringComparison.OrdinalIgnoreCase) >= 0);
+
+        private static List<Control> Controls(Window w) => new[] { (Control)w }.Concat(w.Children).ToList();
+
+        private static Control Control(string window, string which)
+        {
+            var all = Controls(Window(window));
+            return int.TryParse(which, out int i) ? all[i] : all.First(c => c.ID == which || Text(c) == which);
+        }
+
+        private static string Text(Control c) => c is Button b ? b.Text : c is CheckBox k ? k.Text : c is Label l ? l.Text
+            : c is TextControl t ? t.Text : c is RadioButton r ? r.Text : null;
+
+        private static string Describe(Control c)
+        {
+            var text = Text(c);
+            var s = text != null ? $"\"{text}\"" : "";
+            if (c is ListControl list) s += $" [{string.Join(" | ", list.DataStore?.Cast<object>().Select(o => list.ItemTextBinding?.GetValue(o) ?? o?.ToString()) ?? Enumerable.Empty<string>())}] selected {list.SelectedIndex}";
+            if (c is GridView grid) s += $" columns [{string.Join(" | ", grid.Columns.Select(k => k.HeaderText))}] rows {grid.DataStore?.Cast<object>().Count() ?? 0}";
+            if (c is NumericStepper n) s += $" {n.Value}";
+            if (c is CheckBox box) s += $" {box.Checked}";
+            if (!string.IsNullOrEmpty(c.ID)) s += $" id={c.ID}";
+            return s;
+        }
+
+        private static void Click(Control c)
+        {
+            if (c is Button b) b.PerformClick();
+            else if (c is CheckBox k) k.Checked = !(k.Checked ?? false);
+            else if (c is RadioButton r) r.Checked = true;
+            else throw new InvalidOperationException($"{c.GetType().Name} can't be clicked");
+        }
+
+        private static void Set(Control c, string value)
+        {
+            switch (c)
+            {
+                case NumericStepper n: n.Value = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
+                case CheckBox k: k.Checked = bool.Parse(value); break;
+                case GridView g: g.SelectRow(int.Parse(value)); break;
+                case ListControl list:
+                    if (!int.TryParse(value, out int index))
+                        index = list.DataStore.Cast<object>().Select(o => list.ItemTextBinding?.GetValue(o) ?? o?.ToString()).ToList().IndexOf(value);
+                    list.SelectedIndex = index;
+                    break;
+                case TextControl t: t.Text = value; break;
+                default: throw new InvalidOperationException($"{c.GetType().Name} takes no value");
+            }
+        }
+
+        private static void Cell(GridView grid, int row, string header, string value)
+        {
+            int index = grid.Columns.IndexOf(grid.Columns.First(k => k.HeaderText == header));
+            var column = grid.Columns[index];
+            var item = grid.DataStore.Cast<object>().ElementAt(row);
+            var callback = HeadlessPlatform.Callback<Grid.ICallback>(grid);
+            callback.OnCellEditing(grid, new GridViewCellEventArgs(column, row, index, item));
+            switch (column.DataCell)
+            {
+                case TextBoxCell t: t.Binding.SetValue(item, value); break;
+                case CheckBoxCell k: k.Binding.SetValue(item, bool.Parse(value)); break;
+                case ComboBoxCell b: b.Binding.SetValue(item, value); break;
+                default: throw new InvalidOperationException($"column {header} can't be edited");
+            }
+            callback.OnCellEdited(grid, new GridViewCellEventArgs(column, row, index, item));
+        }
+    }
+}
