@@ -169,7 +169,7 @@ namespace DalviZo.AI
                 Emit(req, "Build", "Building LLM prompt...");
                 var missing = extracted.ListMissingFields();
                 var llmReq = PromptBuilder.BuildRequest(
-                    userPrompt: req.UserPrompt,
+                    userPromptRaw: req.UserPrompt,
                     sanitizedContext: sanitized,
                     missingFields: missing,
                     model: req.Model,

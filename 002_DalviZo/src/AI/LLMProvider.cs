@@ -6,16 +6,6 @@ using DalviZo.AI.Providers;
 namespace DalviZo.AI
 {
     /// <summary>
-    /// LLM provider identifier.
-    /// </summary>
-    public enum ProviderId
-    {
-        OpenAI,
-        Anthropic,
-        Gemini,
-    }
-
-    /// <summary>
     /// Request payload sent to an LLM provider, constructed per call.
     /// </summary>
     public class LLMRequest
@@ -54,27 +44,6 @@ namespace DalviZo.AI
         /// The sum can overflow for extreme counts, since it is plain int addition.
         /// </summary>
         public int TotalTokens => InputTokens + OutputTokens;
-    }
-
-    /// <summary>
-    /// Common interface all LLM providers must implement.
-    /// </summary>
-    public interface ILLMProvider
-    {
-        string DisplayName { get; }
-        string DefaultModel { get; }
-
-        /// <summary>
-        /// HybridGenerator passes the same key and cancellation token on every retry, and treats a
-        /// non-success FinishReason as a retryable failure rather than an exception.
-        /// </summary>
-        Task<LLMResponse> GenerateAsync(LLMRequest request, string apiKey, CancellationToken ct);
-
-        /// <summary>
-        /// Used before the call, with character-based token estimates. The returned amount is
-        /// compared against the caller's USD limit.
-        /// </summary>
-        decimal EstimateCost(int inputTokens, int outputTokens);
     }
 
     /// <summary>

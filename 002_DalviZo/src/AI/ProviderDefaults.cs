@@ -19,12 +19,21 @@ namespace DalviZo.AI
             _ => throw new ArgumentOutOfRangeException(nameof(provider))
         };
 
-        public static string GetDefaultEndpoint(ProviderId provider) => provider switch
+        /// <summary>
+        /// The environment variable MBP_LLM_ENDPOINT, when set, replaces the base URL for every
+        /// provider (e.g. http://127.0.0.1:8765 for the local stand-in server); unset, the public one.
+        /// </summary>
+        public static string GetDefaultEndpoint(ProviderId provider)
         {
-            ProviderId.OpenAI => "https://api.openai.com/v1",
-            ProviderId.Anthropic => "https://api.anthropic.com/v1",
-            ProviderId.Gemini => "https://generativelanguage.googleapis.com/v1beta",
-            _ => throw new ArgumentOutOfRangeException(nameof(provider))
-        };
+            string endpoint = provider switch
+            {
+                ProviderId.OpenAI => "https://api.openai.com/v1",
+                ProviderId.Anthropic => "https://api.anthropic.com/v1",
+                ProviderId.Gemini => "https://generativelanguage.googleapis.com/v1beta",
+                _ => throw new ArgumentOutOfRangeException(nameof(provider))
+            };
+            string overrideUrl = Environment.GetEnvironmentVariable("MBP_LLM_ENDPOINT");
+            return string.IsNullOrWhiteSpace(overrideUrl) ? endpoint : overrideUrl.Trim().TrimEnd('/');
+        }
     }
 }
