@@ -5,6 +5,10 @@
 // Definition: {"components":[{"id":"gen","component":"GenBuilding","inputs":{"BuildingDefinition":"Office, 5F, 4x3"}},
 //              {"id":"v","component":"Validate","inputs":{"Data":"@gen.BuildingData","Open":true}}]}
 // Components are found by Name or NickName, inputs by Name or NickName; "@id.Output" wires an output in; arrays give lists.
+// "user": [{"window": "<title>", "steps": [...]}] acts on a window when it is shown, through its own controls, as a person
+// would; steps in order: {"check": "<check box text>"}, {"set": "<label>", "to": "<text>"} (the text box after that
+// label), {"click": "<button text>", "after": "<label>"} (waits until the button is enabled or the window closes),
+// {"wait": "<text>"} (waits until a label shows it).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,7 +54,9 @@ namespace GrasshopperHost
             }
 
             var doc = new GH_Document();
-            var components = Build(doc, JObject.Parse(File.ReadAllText(args[0])), types);
+            var definition = JObject.Parse(File.ReadAllText(args[0]));
+            ActAsUser(definition["user"] as JArray);
+            var components = Build(doc, definition, types);
             doc.NewSolution(false);
             Report(components);
 
@@ -80,6 +86,74 @@ namespace GrasshopperHost
                 Console.WriteLine($"window open: {w.Title}");
             foreach (var m in Eto.Headless.HeadlessPlatform.Messages)
                 Console.WriteLine($"message box: {m}");
+        }
+
+        private static readonly TimeSpan StepWait = TimeSpan.FromMinutes(6);
+
+        private static void ActAsUser(JArray user)
+        {
+            if (user == null) return;
+            Eto.Headless.HeadlessPlatform.WindowShown += window =>
+            {
+                foreach (var entry in user.OfType<JObject>().Where(e => (string)e["window"] == window.Title))
+                {
+                    foreach (var step in entry["steps"].OfType<JObject>())
+                        Console.WriteLine($"user: {window.Title}: {Step(window, step)}");
+                }
+            };
+        }
+
+        /// <summary>One step on the window's own controls; returns what was done or seen.</summary>
+        private static string Step(Eto.Forms.Window window, JObject step)
+        {
+            // The controls in layout order, from the label named "after" on (all of them without it).
+            List<Eto.Forms.Control> From(string label)
+            {
+                var all = window.Children.ToList();
+                int at = label == null ? 0 : all.FindIndex(c => c is Eto.Forms.Label l && l.Text == label);
+                return at < 0 ? new List<Eto.Forms.Control>() : all.Skip(at).ToList();
+            }
+            bool Until(Func<bool> done)
+            {
+                var end = DateTime.UtcNow + StepWait;
+                while (!done() && Eto.Headless.HeadlessPlatform.OpenWindows.Contains(window) && DateTime.UtcNow < end)
+                {
+                    // Runs what the window's own handlers posted to this (UI) thread, as its message loop would.
+                    System.Windows.Forms.Application.DoEvents();
+                    System.Threading.Thread.Sleep(50);
+                }
+                return done();
+            }
+
+            if (step["check"] != null)
+            {
+                var box = From(null).OfType<Eto.Forms.CheckBox>().FirstOrDefault(c => c.Text == (string)step["check"]);
+                if (box == null) return $"no check box '{step["check"]}'";
+                box.Checked = true;
+                return $"checked '{box.Text}'";
+            }
+            if (step["set"] != null)
+            {
+                var box = From((string)step["set"]).FirstOrDefault(c => c is Eto.Forms.TextBox || c is Eto.Forms.PasswordBox) as Eto.Forms.TextControl;
+                if (box == null) return $"no text box after '{step["set"]}'";
+                box.Text = (string)step["to"];
+                return $"set '{step["set"]}'";
+            }
+            if (step["click"] != null)
+            {
+                Eto.Forms.Button Find() => From((string)step["after"]).OfType<Eto.Forms.Button>()
+                    .FirstOrDefault(b => b.Text == (string)step["click"] && b.Enabled);
+                if (!Until(() => Find() != null))
+                    return Eto.Headless.HeadlessPlatform.OpenWindows.Contains(window) ? $"no enabled button '{step["click"]}'" : "window closed";
+                Find().PerformClick();
+                return $"clicked '{step["click"]}'";
+            }
+            if (step["wait"] != null)
+            {
+                Eto.Forms.Label Seen() => From(null).OfType<Eto.Forms.Label>().FirstOrDefault(l => l.Text.Contains((string)step["wait"]));
+                return Until(() => Seen() != null) ? $"shows '{Seen().Text}'" : $"'{step["wait"]}' not seen";
+            }
+            return "unknown step " + step.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         private static List<Type> LoadPlugins()
