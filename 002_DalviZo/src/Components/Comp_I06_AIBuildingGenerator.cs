@@ -266,7 +266,8 @@ namespace DalviZo.Components
 
                 // Work starts only once the form is shown, so MarkComplete cannot arrive before
                 // the modal loop is running.
-                Action onShown = () => _ = System.Threading.Tasks.Task.Run(async () =>
+                System.Threading.Tasks.Task? generation = null;
+                Action onShown = () => generation = System.Threading.Tasks.Task.Run(async () =>
                 {
                     try
                     {
@@ -297,8 +298,10 @@ namespace DalviZo.Components
                     progressForm.Shown += (s, e) => onShown();
                     progressForm.ShowModal();
                 });
-                // ShowModal returns only after the form closes, so result has been set by then
-                // unless the form was closed while the task was still running.
+                // ShowModal returns once the form closes. The worker closes it itself on completion
+                // (MarkComplete) a moment before the task ends, so the task is awaited unless the
+                // user cancelled or closed the form while it was still running.
+                if (!progressForm.UserCancellationToken.IsCancellationRequested) generation?.Wait();
                 _lastResult = result;
             }
             catch (Exception ex)
