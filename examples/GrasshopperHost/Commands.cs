@@ -28,7 +28,6 @@ namespace GrasshopperHost
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
             if (args.Count == 0) return true;
             Console.WriteLine($"> {line}");
-            int messages = HeadlessPlatform.Messages.Count;
             try
             {
                 switch (args[0])
@@ -72,7 +71,6 @@ namespace GrasshopperHost
                 Console.WriteLine($"  failed: {(ex.InnerException ?? ex).Message}");
                 return true;
             }
-            foreach (var m in HeadlessPlatform.Messages.Skip(messages)) Console.WriteLine($"  message box: {m}");
             solveAndReport();
             return true;
         }

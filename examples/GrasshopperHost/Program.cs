@@ -138,12 +138,15 @@ namespace GrasshopperHost
             Eto.Headless.HeadlessPlatform.Setup();
         }
 
+        private static int _messagesPrinted;
+
         private static void PrintOpenWindows()
         {
             foreach (var w in Eto.Headless.HeadlessPlatform.OpenWindows)
                 Console.WriteLine($"window open: {w.Title}");
-            foreach (var m in Eto.Headless.HeadlessPlatform.Messages)
+            foreach (var m in Eto.Headless.HeadlessPlatform.Messages.Skip(_messagesPrinted))
                 Console.WriteLine($"message box: {m}");
+            _messagesPrinted = Eto.Headless.HeadlessPlatform.Messages.Count;
         }
 
         private static readonly TimeSpan StepWait = TimeSpan.FromMinutes(6);
