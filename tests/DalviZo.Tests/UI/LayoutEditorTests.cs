@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using DalviZo.Components;
 using DalviZo.Data;
@@ -65,6 +66,14 @@ namespace DalviZo.Tests.UI
             cb.OnMouseUp(Canvas, new MouseEventArgs(button, Keys.None, at));
         }
 
+        /// <summary>Clicks a segment of the mode or view switch: the platform selects it and reports the change.</summary>
+        public void Segment(string text)
+        {
+            var seg = Form.Children.OfType<SegmentedButton>().First(s => s.Items.Any(i => i.Text == text));
+            seg.SelectedIndex = seg.Items.IndexOf(seg.Items.First(i => i.Text == text));
+            HeadlessPlatform.Callback<SegmentedButton.ICallback>(seg).OnSelectedIndexesChanged(seg, EventArgs.Empty);
+        }
+
         public void Key(Keys key) =>
             HeadlessPlatform.Callback<Control.ICallback>(Canvas).OnKeyDown(Canvas, new KeyEventArgs(key, KeyEventType.KeyDown));
 
@@ -113,6 +122,27 @@ namespace DalviZo.Tests.UI
             Assert.Equal(warnings - 2, (int)GhSolve.Out1(ed.Val, "WarningCount")); // the beam holds two 1F columns
             Assert.Equal("Layout Editor is already open", GhSolve.Out1(ed.Lay, "Info"));
             Assert.DoesNotContain(" *", ed.Form.Title);
+        }
+
+        [Fact]
+        public void TheWindowHoldsTheFileMarkerUntilOpenTurnsFalse()
+        {
+            HeadlessPlatform.Setup();
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mbp.json");
+            var doc = new GH_Document();
+            var gen = GhSolve.Add<Comp_I04_GenerateBuildingInformation>(doc, ("BuildingDefinition", "Office, 2F, 2x2"));
+            var lay = GhSolve.Add<Comp_D04_LayoutEditor>(doc, ("Open", true), ("File", file));
+            GhSolve.Wire(gen, "BuildingData", lay, "Data");
+            doc.NewSolution(false);
+            var form = HeadlessPlatform.OpenWindows.OfType<LayoutEditorForm>().Last();
+            Assert.True(File.Exists(file + ".gh-editing"));
+
+            GhSolve.Input(lay, "Open").SetPersistentData(false);
+            doc.NewSolution(false);
+            Assert.DoesNotContain(form, HeadlessPlatform.OpenWindows);
+            Assert.False(File.Exists(file + ".gh-editing"));
+            Assert.Equal("Layout Editor closed", GhSolve.Out1(lay, "Info"));
+            Assert.Same(GhSolve.Out1(gen, "BuildingData"), GhSolve.Out1(lay, "Data"));
         }
 
         [Fact]
@@ -169,7 +199,7 @@ namespace DalviZo.Tests.UI
             ed.Floor = "RF";
             ed.Click(0, 0);
             ed.Press("Place");
-            ed.Key(Keys.D2); // Edit mode
+            ed.Segment("✎ Edit");
             ed.Click(0, 0);
             ed.Param("Offset_X (mm)").Text = "500";
             ed.Press("Update"); // moves it 500 mm off its grid point
@@ -194,6 +224,26 @@ namespace DalviZo.Tests.UI
             ed.Shortcut(redo);
             Assert.Null(placed());
             Assert.False(ed.Button("↪ Redo").Enabled);
+        }
+
+        [Fact]
+        public void ACopyTakesTheValuesOfTheMemberClickedFirst()
+        {
+            using var ed = new LayoutEditorSession();
+            ed.Category = "Post";
+            ed.Floor = "1F";
+            ed.TypeId = "P1";
+            ed.Param("Rotation (°)").Text = "30";
+            ed.Click(7200, 7200);
+            ed.Press("Place");
+            ed.TypeId = "P2";
+            ed.Param("Rotation (°)").Text = "0";
+
+            ed.Click(7200, 7200); // selects the post: its values fill the fields
+            ed.Click(0, 7200);
+            ed.Press("Place");
+            Assert.Contains(ed.Data.Layout_Post, p => p.Grid_Intersection == "X1-Y2" && p.Type_ID == "P1" && p.Rotation == 30);
+            Assert.Equal(2, ed.Data.Layout_Post.Count);
         }
 
         [Fact]
