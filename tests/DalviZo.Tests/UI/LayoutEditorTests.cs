@@ -100,10 +100,10 @@ namespace DalviZo.Tests.UI
     public class LayoutEditorTests
     {
         [Fact]
-        public void PlacedMembersReachTheOutputAndTheValidatorAfterApply()
+        public void PlacedMovedAndDeletedMembersReachTheOutputAndTheValidatorAfterApply()
         {
             using var ed = new LayoutEditorSession();
-            int warnings = (int)GhSolve.Out1(ed.Val, "WarningCount"); // 1F columns carry no beam yet
+            var before = (string)GhSolve.Out1(ed.Val, "Report"); // 1F columns carry no beam yet
 
             ed.Floor = "RF";
             ed.Click(7350, 7100); // near X2-Y2: snaps to it
@@ -113,13 +113,25 @@ namespace DalviZo.Tests.UI
             ed.Click(120, -90);
             ed.Click(7200, 60);
             ed.Press("Place");
+            ed.Category = "Column";
+            ed.Segment("✎ Edit");
+            ed.Click(14400, 14400);
+            ed.Param("Offset_X (mm)").Text = "500";
+            ed.Press("Update"); // moves the 1F column at X3-Y3
+            ed.Click(0, 14400);
+            ed.Press("Delete"); // the 1F column at X1-Y3
             ed.Paint();
             ed.Press("Apply Changes");
 
             var data = (BuildingData)GhSolve.Out1(ed.Lay, "Data");
             Assert.Contains(data.Layout_Column, c => c.Floor == "RF" && c.Grid_Intersection == "X2-Y2" && c.Type_ID == "SC_Auto");
             Assert.Contains(data.Layout_MainBeam, b => b.Floor == "1F" && b.Start_Grid == "X1-Y1" && b.End_Grid == "X2-Y1" && b.Type_ID == "G_Auto");
-            Assert.Equal(warnings - 2, (int)GhSolve.Out1(ed.Val, "WarningCount")); // the beam holds two 1F columns
+            Assert.Contains(data.Layout_Column, c => c.Floor == "1F" && c.Grid_Intersection == "X3-Y3" && c.Offset_X == 500);
+            Assert.DoesNotContain(data.Layout_Column, c => c.Floor == "1F" && c.Grid_Intersection == "X1-Y3");
+            var report = (string)GhSolve.Out1(ed.Val, "Report");
+            Assert.Contains("Column at 'X1-Y1' (Floor=1F)", before);
+            Assert.DoesNotContain("Column at 'X1-Y1' (Floor=1F)", report);   // the new beam holds it
+            Assert.Contains("(1F) に柱がありません: 2F/X1-Y3→X2-Y3", report); // the deleted column held this 2F beam
             Assert.Equal("Layout Editor is already open", GhSolve.Out1(ed.Lay, "Info"));
             Assert.DoesNotContain(" *", ed.Form.Title);
         }
