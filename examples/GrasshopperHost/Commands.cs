@@ -6,6 +6,8 @@
 //   click <win> <ctl>             press a button, tick a check box or radio button
 //   set <win> <ctl> <value>       type into a text box, set a number, check state, list/drop-down item, or grid row
 //   cell <win> <grid> <row> <column> <value>   edit a grid cell (column by header text), as the user's edit does
+//   mouse <win> <ctl> <x> <y> [Primary|Alternate]   press and release a mouse button at that point of a control
+//   key <win> <ctl> <key>          press a key on a control, e.g. Delete, Escape, D1, Control+Z
 //   close <win>                   close a window
 //   file <path>                   answer the next file dialog (Eto or WinForms) with this path
 //   answer <yes|no|ok|cancel>     answer the next message boxes
@@ -63,6 +65,18 @@ namespace GrasshopperHost
                     case "click": Click(Control(args[1], args[2])); break;
                     case "set": Set(Control(args[1], args[2]), string.Join(" ", args.Skip(3))); break;
                     case "cell": Cell((GridView)Control(args[1], args[2]), int.Parse(args[3]), args[4], string.Join(" ", args.Skip(5))); break;
+                    case "mouse":
+                        var target = Control(args[1], args[2]);
+                        var at = new Eto.Drawing.PointF(float.Parse(args[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(args[4], System.Globalization.CultureInfo.InvariantCulture));
+                        var button = args.Count > 5 ? (MouseButtons)Enum.Parse(typeof(MouseButtons), args[5], true) : MouseButtons.Primary;
+                        HeadlessPlatform.Callback<Eto.Forms.Control.ICallback>(target).OnMouseDown(target, new MouseEventArgs(button, Keys.None, at));
+                        HeadlessPlatform.Callback<Eto.Forms.Control.ICallback>(target).OnMouseUp(target, new MouseEventArgs(button, Keys.None, at));
+                        break;
+                    case "key":
+                        var focused = Control(args[1], args[2]);
+                        var key = (Keys)Enum.Parse(typeof(Keys), args[3].Replace('+', ','), true);
+                        HeadlessPlatform.Callback<Eto.Forms.Control.ICallback>(focused).OnKeyDown(focused, new KeyEventArgs(key, KeyEventType.KeyDown));
+                        break;
                     default: Console.WriteLine("  unknown command"); return true;
                 }
             }
@@ -97,6 +111,7 @@ namespace GrasshopperHost
             if (c is ListControl list) s += $" [{string.Join(" | ", list.DataStore?.Cast<object>().Select(o => list.ItemTextBinding?.GetValue(o) ?? o?.ToString()) ?? Enumerable.Empty<string>())}] selected {list.SelectedIndex}";
             if (c is GridView grid) s += $" columns [{string.Join(" | ", grid.Columns.Select(k => k.HeaderText))}] rows {grid.DataStore?.Cast<object>().Count() ?? 0}";
             if (c is NumericStepper n) s += $" {n.Value}";
+            if (c is SegmentedButton b) s += $" [{string.Join(" | ", b.Items.Select(i => i.Text))}] selected {b.SelectedIndex}";
             if (c is CheckBox box) s += $" {box.Checked}";
             if (!string.IsNullOrEmpty(c.ID)) s += $" id={c.ID}";
             return s;
@@ -117,6 +132,10 @@ namespace GrasshopperHost
                 case NumericStepper n: n.Value = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
                 case CheckBox k: k.Checked = bool.Parse(value); break;
                 case GridView g: g.SelectRow(int.Parse(value)); break;
+                case SegmentedButton b:
+                    b.SelectedIndex = int.TryParse(value, out int segment) ? segment : b.Items.IndexOf(b.Items.First(i => i.Text == value));
+                    HeadlessPlatform.Callback<SegmentedButton.ICallback>(b).OnSelectedIndexesChanged(b, EventArgs.Empty);
+                    break;
                 case ListControl list:
                     if (!int.TryParse(value, out int index))
                         index = list.DataStore.Cast<object>().Select(o => list.ItemTextBinding?.GetValue(o) ?? o?.ToString()).ToList().IndexOf(value);

@@ -105,6 +105,7 @@ namespace GrasshopperHost
 
                 // A person's clicks and edits: the definition's "commands", then (-i, last file) standard input.
                 var lines = (definition["commands"]?.Values<string>() ?? Enumerable.Empty<string>()).ToList();
+                var shown = Outputs(components);
                 Action solveAndReport = () =>
                 {
                     for (int round = 0; round < MaxIdleRounds; round++)
@@ -113,8 +114,12 @@ namespace GrasshopperHost
                         RhinoApp.RaiseIdle();
                         doc.NewSolution(false);
                         if (before.SequenceEqual(Outputs(components))) break;
+                    }
+                    if (!shown.SequenceEqual(Outputs(components)))
+                    {
                         Console.WriteLine("== Solved again");
                         Report(components);
+                        shown = Outputs(components);
                     }
                     PrintOpenWindows();
                 };
