@@ -72,6 +72,8 @@ namespace Eto.Headless
                 if (HeadlessPlatform.OpenWindows.Contains(dialog))
                     HeadlessPlatform.RaiseClose(dialog);
             }
+            else if (name == "InsertTab" && (int)Get("SelectedIndex", typeof(int)) < 0)
+                values["SelectedIndex"] = 0; // a tab control shows its first page once it has one
             else if (name == "Close" && widget is Window window)
                 HeadlessPlatform.RaiseClose(window);
             else if (name == "ShowDialog" && type == typeof(MessageBox.IHandler))

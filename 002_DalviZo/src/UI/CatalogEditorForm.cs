@@ -167,6 +167,7 @@ namespace DalviZo.UI
             // The baseline is taken after construction, so the editor opens clean against the data
             // exactly as it was passed in.
             _lastAppliedSnapshot = TakeSnapshot();
+            RefreshDirtyTitle();
         }
 
         /// <summary>Replace the edited data and refresh the current tab, keeping the selection when possible.</summary>

@@ -158,6 +158,7 @@ namespace DalviZo.UI
             // The baseline is taken after the lists load, so an editor that is opened and closed
             // unchanged does not count as dirty.
             _lastAppliedSnapshot = TakeSnapshot();
+            RefreshDirtyTitle();
         }
 
         // ── Refresh data after component re-solve ─────────────────────────────────
