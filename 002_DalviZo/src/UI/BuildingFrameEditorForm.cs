@@ -334,6 +334,7 @@ namespace DalviZo.UI
 
             _levelsGrid.CellEditing += (s, e) =>
             {
+                PushLevelUndo(); // before the binding writes the new value
                 // Capture the name before the edit, because the cell binding has already written
                 // the new value into the row by the time CellEdited fires. Only column 0 (Name) is
                 // tracked. Any other column clears the capture so a stale name cannot trigger a
@@ -355,10 +356,9 @@ namespace DalviZo.UI
                                 && !string.IsNullOrEmpty(newName)
                                 && oldName != newName;
 
-                // Every committed cell edit, whatever the column, pushes an undo snapshot,
-                // recomputes elevations and marks the tab dirty. The data itself is not touched
-                // until Apply.
-                PushLevelUndo();
+                // Every committed cell edit, whatever the column, has pushed an undo snapshot when it
+                // started, recomputes elevations and marks the tab dirty. The data itself is not
+                // touched until Apply.
                 RecalcElevations();
                 RefreshLevelsGrid();
                 MarkLevelsDirty();
@@ -502,6 +502,7 @@ namespace DalviZo.UI
 
             _gridsGrid.CellEditing += (s, e) =>
             {
+                PushGridUndo(); // before the binding writes the new value
                 if (e.Column == 1 && e.Row >= 0 && e.Row < _gridRows.Count)
                     _gridLabelBeforeEdit = _gridRows[e.Row].Label;
                 else
@@ -516,7 +517,6 @@ namespace DalviZo.UI
                                  && !string.IsNullOrEmpty(newLabel)
                                  && oldLabel != newLabel;
 
-                PushGridUndo();
                 RecalcDistances();
                 RefreshGridsGrid();
                 MarkGridsDirty();

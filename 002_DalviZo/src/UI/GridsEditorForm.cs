@@ -212,6 +212,7 @@ namespace DalviZo.UI
             // Label 編集の前後を記録（連動ダイアログ判定用）
             _grid.CellEditing += (s2, e2) =>
             {
+                PushUndo(); // before the binding writes the new value
                 // Column 1 is Label. The old value is captured before the edit so CellEdited can
                 // detect a rename.
                 if (e2.Column == 1 && e2.Row >= 0 && e2.Row < _rows.Count)
@@ -231,7 +232,6 @@ namespace DalviZo.UI
                     && !string.IsNullOrEmpty(newLabel)
                     && oldLabel != newLabel;
 
-                PushUndo();
                 RecalcDistances();
                 RefreshGridView();
                 MarkDirty();

@@ -221,6 +221,7 @@ namespace DalviZo.UI
             // Capture old name when editing starts
             _grid.CellEditing += (s2, e2) =>
             {
+                PushUndo(); // before the binding writes the new value
                 // The old name is kept here because the binding has already written the new text
                 // into the row by the time CellEdited fires.
                 if (e2.Column == 0 && e2.Row >= 0 && e2.Row < _rows.Count)
@@ -239,7 +240,6 @@ namespace DalviZo.UI
                                    !string.IsNullOrEmpty(oldName) &&
                                    !string.IsNullOrEmpty(newName) &&
                                    oldName != newName;
-                PushUndo();
                 RecalcElevations();
                 RefreshGridView();
                 MarkDirty();

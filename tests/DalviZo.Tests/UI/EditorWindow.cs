@@ -52,6 +52,10 @@ namespace DalviZo.Tests.UI
             callback.OnCellEdited(grid, args);
         }
 
+        /// <summary>The text a cell shows, read through its binding.</summary>
+        public static string CellText(GridView grid, int row, int column) =>
+            ((TextBoxCell)grid.Columns[column].DataCell).Binding.GetValue(grid.DataStore.ElementAt(row));
+
         public static int Column(GridView grid, string header) => grid.Columns.IndexOf(grid.Columns.First(c => c.HeaderText == header));
 
         /// <summary>Selects rows as a click does: the selection, then SelectionChanged.</summary>

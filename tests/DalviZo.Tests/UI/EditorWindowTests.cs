@@ -104,5 +104,128 @@ namespace DalviZo.Tests.UI
             Assert.Equal("Editor window already open", GhSolve.Out1(editor, "Info"));
             Close(editor);
         }
+
+        [Fact]
+        public void DeletingAGridLabelCascadesOnlyWhenAsked()
+        {
+            var (editor, w) = Open<Comp_D06_GridsEditor, GridsEditorForm>();
+            var grid = All(w).OfType<GridView>().Single();
+
+            Select(grid, 2);
+            OnNext<Dialog<DialogResult>>(d => Button(d, "Delete grid + layout data").PerformClick());
+            Button(w, "Delete").PerformClick();
+            Select(grid, 1);
+            OnNext<Dialog<DialogResult>>(d => Button(d, "Delete grid only (not recommended)").PerformClick());
+            Button(w, "Delete").PerformClick();
+            Button(w, "Apply").PerformClick();
+
+            var data = Output(editor);
+            Assert.Equal(new[] { "X1", "Y1", "Y2", "Y3" }, data.Grids.Select(g => g.Label));
+            Assert.DoesNotContain(data.Layout_Column, c => c.Grid_Intersection.StartsWith("X3-"));
+            Assert.DoesNotContain(data.Layout_MainBeam, b => b.Start_Grid.StartsWith("X3-") || b.End_Grid.StartsWith("X3-"));
+            Assert.Contains(data.Layout_Column, c => c.Grid_Intersection.StartsWith("X2-"));
+            Close(editor);
+        }
+
+        [Fact]
+        public void UndoAndRedoStepThroughCellEdits()
+        {
+            var (grids, gw) = Open<Comp_D06_GridsEditor, GridsEditorForm>();
+            var gridView = All(gw).OfType<GridView>().Single();
+            EditCell(gridView, 1, 2, "5000");
+            Button(gw, "Undo").PerformClick();
+            Assert.Equal("7200", CellText(gridView, 1, 2));
+            Button(gw, "Redo").PerformClick();
+            Assert.Equal("5000", CellText(gridView, 1, 2));
+            Button(gw, "Apply").PerformClick();
+            Assert.Equal(5000, Output(grids).Grids[1].Span);
+            Close(grids);
+
+            var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>();
+            var grid = All(w).OfType<GridView>().Single();
+            All(w).OfType<DropDown>().Single().SelectedValue = "Column";
+            EditCell(grid, 0, Column(grid, "Rotation"), "45");
+            Button(w, "Undo").PerformClick();
+            Assert.Equal(0, Output(editor).Layout_Column[0].Rotation);
+            Button(w, "Redo").PerformClick();
+            Assert.Equal(45, Output(editor).Layout_Column[0].Rotation);
+            Close(editor);
+        }
+
+        [Fact]
+        public void BulkEditSetsAFieldOnTheSelectedRowsAndUndoes()
+        {
+            var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>();
+            var grid = All(w).OfType<GridView>().Single();
+            All(w).OfType<DropDown>().Single().SelectedValue = "Column";
+
+            Select(grid, 0, 1);
+            OnNext<BulkEditDialog>(d =>
+            {
+                All(d).OfType<DropDown>().Single().SelectedValue = "Type_ID";
+                All(d).OfType<TextBox>().Single().Text = "SC_X";
+                Button(d, "OK").PerformClick();
+            });
+            Button(w, "Bulk Edit").PerformClick();
+            Button(w, "Apply Changes").PerformClick();
+
+            var columns = Output(editor).Layout_Column;
+            Assert.Equal(new[] { "SC_X", "SC_X", "SC_Auto" }, columns.Take(3).Select(c => c.Type_ID));
+            Button(w, "Undo").PerformClick();
+            Assert.All(columns, c => Assert.Equal("SC_Auto", c.Type_ID));
+            Close(editor);
+        }
+
+        [Fact]
+        public void EditingLockMarkerStaysWhileTheWindowIsOpen()
+        {
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"lock-{System.Guid.NewGuid():N}.mbp.json");
+            var marker = file + ".gh-editing";
+            void Check<T, W>() where T : Grasshopper.Kernel.GH_Component, new() where W : Window
+            {
+                var (editor, _) = Open<T, W>(file);
+                Assert.True(System.IO.File.Exists(marker), typeof(T).Name);
+                Close(editor);
+                Assert.False(System.IO.File.Exists(marker), typeof(T).Name);
+            }
+            Check<Comp_D03_CatalogEditor, CatalogEditorForm>();
+            Check<Comp_D06_GridsEditor, GridsEditorForm>();
+            Check<Comp_D07_LevelsEditor, LevelsEditorForm>();
+            Check<Comp_D08_LoadSettingEditor, LoadSettingEditorForm>();
+            Check<Comp_D09_BuildingFrameEditor, BuildingFrameEditorForm>();
+        }
+
+        [Fact]
+        public void EmptyOrDuplicatedGridLabelsAndLevelNamesAreRefused()
+        {
+            string Refused(Window w, string apply)
+            {
+                int seen = Eto.Headless.HeadlessPlatform.Messages.Count;
+                Button(w, apply).PerformClick();
+                return Eto.Headless.HeadlessPlatform.Messages.Skip(seen).Single(m => m.StartsWith("Input Error"));
+            }
+
+            var (grids, gw) = Open<Comp_D06_GridsEditor, GridsEditorForm>();
+            EditCell(All(gw).OfType<GridView>().Single(), 0, 1, "");
+            Assert.Contains("Row 1: Label is empty.", Refused(gw, "Apply"));
+            Assert.Equal("X1", Output(grids).Grids[0].Label);
+            Close(grids);
+
+            var (frame, fw) = Open<Comp_D09_BuildingFrameEditor, BuildingFrameEditorForm>();
+            All(fw).OfType<TabControl>().Single().SelectedIndex = 2;
+            EditCell(All(fw).OfType<GridView>().Last(), 1, 1, "X1");
+            Assert.Contains("Axis=X: Label 'X1' is duplicated.", Refused(fw, "Apply Active Tab"));
+            Assert.Equal("X2", Output(frame).Grids[1].Label);
+            Close(frame);
+
+            var (levels, lw) = Open<Comp_D07_LevelsEditor, LevelsEditorForm>();
+            var levelGrid = All(lw).OfType<GridView>().Single();
+            EditCell(levelGrid, 1, 0, "1F");
+            Assert.Contains("Name '1F' is duplicated.", Refused(lw, "Apply"));
+            EditCell(levelGrid, 1, 0, " ");
+            Assert.Contains("Row 2: Name is empty.", Refused(lw, "Apply"));
+            Assert.Equal("2F", Output(levels).Levels[1].Name);
+            Close(levels);
+        }
     }
 }
