@@ -95,6 +95,8 @@ namespace Eto.Headless
                 var size = (Size)Get("Size", typeof(Size));
                 return name == "Width" ? size.Width : size.Height;
             }
+            if (name == "SelectedItems" && values.TryGetValue("DataStore", out var store) && store is IEnumerable<object> rows)
+                return ((IEnumerable<int>)Get("SelectedRows", typeof(IEnumerable<int>))).Select(i => rows.ElementAt(i)).ToList(); // a grid's selected rows
             if (values.TryGetValue(name, out var value))
                 return value;
             value = Default(valueType, name);

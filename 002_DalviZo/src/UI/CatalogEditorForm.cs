@@ -1092,6 +1092,7 @@ namespace DalviZo.UI
                 // non-nullable types, and the callers' catch keeps the old value.
                 return null;
             }
+            targetType = Nullable.GetUnderlyingType(targetType) ?? targetType; // double? and int? parse as double and int
 
             if (targetType == typeof(double))
             {
@@ -1107,7 +1108,7 @@ namespace DalviZo.UI
             {
                 return value.Equals("true", StringComparison.OrdinalIgnoreCase);
             }
-            // Types other than string, double, int and bool get the raw string, which makes
+            // Types other than string, double, int and bool (or their nullable forms) get the raw string, which makes
             // SetValue throw unless the property accepts a string.
             return value;
         }

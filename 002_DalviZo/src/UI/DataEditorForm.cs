@@ -997,7 +997,7 @@ namespace DalviZo.UI
                 var prop = row.GetType().GetProperty(columnName);
                 if (prop != null && prop.CanWrite)
                 {
-                    prop.SetValue(row, value);
+                    new GridRowWrapper { OriginalData = row }.SetProperty(columnName, value); // a bulk edit's redo value is text
                 }
 
                 // The view is refreshed after every single write. A bulk undo that calls this once

@@ -71,6 +71,8 @@ namespace DalviZo.UI
             // String 轉換
             if (value is string strValue)
             {
+                if (Nullable.GetUnderlyingType(targetType) is Type underlying) // double?, int?: blank text is no value
+                    return strValue.Length == 0 ? null : ConvertValue(strValue, underlying);
                 if (targetType == typeof(int))
                     return int.TryParse(strValue, out int intVal) ? intVal : 0;
                 if (targetType == typeof(double))

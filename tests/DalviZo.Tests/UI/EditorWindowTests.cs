@@ -162,17 +162,19 @@ namespace DalviZo.Tests.UI
             Select(grid, 0, 1);
             OnNext<BulkEditDialog>(d =>
             {
-                All(d).OfType<DropDown>().Single().SelectedValue = "Type_ID";
-                All(d).OfType<TextBox>().Single().Text = "SC_X";
+                All(d).OfType<DropDown>().Single().SelectedValue = "Rotation";
+                All(d).OfType<TextBox>().Single().Text = "90";
                 Button(d, "OK").PerformClick();
             });
             Button(w, "Bulk Edit").PerformClick();
             Button(w, "Apply Changes").PerformClick();
 
             var columns = Output(editor).Layout_Column;
-            Assert.Equal(new[] { "SC_X", "SC_X", "SC_Auto" }, columns.Take(3).Select(c => c.Type_ID));
+            Assert.Equal(new double[] { 90, 90, 0 }, columns.Take(3).Select(c => c.Rotation));
             Button(w, "Undo").PerformClick();
-            Assert.All(columns, c => Assert.Equal("SC_Auto", c.Type_ID));
+            Assert.All(columns, c => Assert.Equal(0, c.Rotation));
+            Button(w, "Redo").PerformClick();
+            Assert.Equal(new double[] { 90, 90, 0 }, columns.Take(3).Select(c => c.Rotation));
             Close(editor);
         }
 
@@ -226,6 +228,29 @@ namespace DalviZo.Tests.UI
             Assert.Contains("Row 2: Name is empty.", Refused(lw, "Apply"));
             Assert.Equal("2F", Output(levels).Levels[1].Name);
             Close(levels);
+        }
+
+        [Fact]
+        public void OptionalNumbersTakeTheTypedTextOrNoValue()
+        {
+            var (catalog, cw) = Open<Comp_D03_CatalogEditor, CatalogEditorForm>();
+            All(cw).OfType<TabControl>().Single().SelectedIndex = 9;
+            var material = cw.Children.OfType<TabPage>().Single(p => p.Text == "Material");
+            Field<TextBox>(material, "Density").Text = "7777";
+            Field<TextBox>(material, "CO2_Factor").Text = "";
+            Button(cw, "Apply Changes").PerformClick();
+            Assert.Equal(7777, Output(catalog).Catalog_Material[0].Density);
+            Assert.Null(Output(catalog).Catalog_Material[0].CO2_Factor);
+            Close(catalog);
+
+            var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>();
+            var grid = All(w).OfType<GridView>().Single();
+            All(w).OfType<DropDown>().Single().SelectedValue = "Catalog_Material";
+            EditCell(grid, 1, Column(grid, "Density"), "7000");
+            EditCell(grid, 1, Column(grid, "CO2_Factor"), "");
+            Assert.Equal(7000, Output(editor).Catalog_Material[1].Density);
+            Assert.Null(Output(editor).Catalog_Material[1].CO2_Factor);
+            Close(editor);
         }
     }
 }
