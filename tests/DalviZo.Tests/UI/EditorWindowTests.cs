@@ -91,17 +91,22 @@ namespace DalviZo.Tests.UI
         }
 
         [Fact]
-        public void DataEditorAppliesACellEdit()
+        public void DataEditorAppliesACellEditDownstream()
         {
             var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>();
+            var validator = GhSolve.Add<Comp_V01_BuildingDataValidator>(editor.OnPingDocument());
+            GhSolve.Wire(editor, "Data", validator, "Data");
+            editor.OnPingDocument().NewSolution(false);
             var grid = All(w).OfType<GridView>().Single();
 
             All(w).OfType<DropDown>().Single().SelectedValue = "Column";
-            EditCell(grid, 0, Column(grid, "Rotation"), "45");
+            EditCell(grid, 0, Column(grid, "Type_ID"), "NOPE");
+            Assert.Equal(0, GhSolve.Out1(validator, "ErrorCount"));
             Button(w, "Apply Changes").PerformClick();
 
-            Assert.Equal(45, Output(editor).Layout_Column[0].Rotation);
+            Assert.Equal("NOPE", Output(editor).Layout_Column[0].Type_ID);
             Assert.Equal("Editor window already open", GhSolve.Out1(editor, "Info"));
+            Assert.Contains("NOPE", (string)GhSolve.Out1(validator, "Report"));
             Close(editor);
         }
 
