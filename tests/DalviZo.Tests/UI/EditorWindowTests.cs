@@ -257,5 +257,26 @@ namespace DalviZo.Tests.UI
             Assert.Null(Output(editor).Catalog_Material[1].CO2_Factor);
             Close(editor);
         }
+
+        [Fact]
+        public void ATypeIdRenamedInTheCatalogOnlyLeavesTheLayoutsAsTheyWere()
+        {
+            var (editor, w) = Open<Comp_D03_CatalogEditor, CatalogEditorForm>();
+            All(w).OfType<TabControl>().Single().SelectedIndex = 1;
+            var beams = w.Children.OfType<TabPage>().Single(p => p.Text == "Main Beam");
+            var oldId = Output(editor).Catalog_MainBeam[0].Type_ID;
+
+            Field<TextBox>(beams, "Type_ID").Text = "G9";
+            bool asked = false;
+            OnNext<Dialog<DialogResult>>(d => { asked = true; Button(d, "No, catalog only").PerformClick(); });
+            Button(w, "Apply Changes").PerformClick();
+
+            Assert.True(asked);
+
+            var data = Output(editor);
+            Assert.Equal("G9", data.Catalog_MainBeam[0].Type_ID);
+            Assert.All(data.Layout_MainBeam, b => Assert.Equal(oldId, b.Type_ID));
+            Close(editor);
+        }
     }
 }
