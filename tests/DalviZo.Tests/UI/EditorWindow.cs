@@ -77,7 +77,5 @@ namespace DalviZo.Tests.UI
             };
             HeadlessPlatform.WindowShown += handler;
         }
-
-        public static string LastMessage() => HeadlessPlatform.Messages.LastOrDefault();
     }
 }
