@@ -72,6 +72,8 @@ namespace Eto.Headless
                 if (HeadlessPlatform.OpenWindows.Contains(dialog))
                     HeadlessPlatform.RaiseClose(dialog);
             }
+            else if (name == "InsertTab" && (int)Get("SelectedIndex", typeof(int)) < 0)
+                values["SelectedIndex"] = 0; // a tab control shows its first page once it has one
             else if (name == "Close" && widget is Window window)
                 HeadlessPlatform.RaiseClose(window);
             else if (name == "ShowDialog" && type == typeof(MessageBox.IHandler))
@@ -95,6 +97,8 @@ namespace Eto.Headless
                 var size = (Size)Get("Size", typeof(Size));
                 return name == "Width" ? size.Width : size.Height;
             }
+            if (name == "SelectedItems" && values.TryGetValue("DataStore", out var store) && store is IEnumerable<object> rows)
+                return ((IEnumerable<int>)Get("SelectedRows", typeof(IEnumerable<int>))).Select(i => rows.ElementAt(i)).ToList(); // a grid's selected rows
             if (values.TryGetValue(name, out var value))
                 return value;
             value = Default(valueType, name);

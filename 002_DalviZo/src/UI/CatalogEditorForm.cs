@@ -167,6 +167,7 @@ namespace DalviZo.UI
             // The baseline is taken after construction, so the editor opens clean against the data
             // exactly as it was passed in.
             _lastAppliedSnapshot = TakeSnapshot();
+            RefreshDirtyTitle();
         }
 
         /// <summary>Replace the edited data and refresh the current tab, keeping the selection when possible.</summary>
@@ -1091,6 +1092,7 @@ namespace DalviZo.UI
                 // non-nullable types, and the callers' catch keeps the old value.
                 return null;
             }
+            targetType = Nullable.GetUnderlyingType(targetType) ?? targetType; // double? and int? parse as double and int
 
             if (targetType == typeof(double))
             {
@@ -1106,7 +1108,7 @@ namespace DalviZo.UI
             {
                 return value.Equals("true", StringComparison.OrdinalIgnoreCase);
             }
-            // Types other than string, double, int and bool get the raw string, which makes
+            // Types other than string, double, int and bool (or their nullable forms) get the raw string, which makes
             // SetValue throw unless the property accepts a string.
             return value;
         }
