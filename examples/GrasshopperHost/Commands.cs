@@ -9,6 +9,8 @@
 //   mouse <win> <ctl> <x> <y> [Primary|Alternate]   press and release a mouse button at that point of a control
 //   key <win> <ctl> <key>          press a key on a control, e.g. Delete, Escape, D1, Control+Z
 //   close <win>                   close a window
+//   on <title> <step>             when a window of that title is next shown (a modal dialog), do one "user" step
+//                                 on it, e.g. on "Update Layout References?" {"click":"Yes, update layout"}
 //   file <path>                   answer the next file dialog (Eto or WinForms) with this path
 //   answer <yes|no|ok|cancel>     answer the next message boxes
 //   report | rhino | quit
@@ -62,6 +64,17 @@ namespace GrasshopperHost
                         HeadlessPlatform.MessageBoxAnswer = (DialogResult)Enum.Parse(typeof(DialogResult), args[1], true);
                         return true;
                     case "close": Window(args[1]).Close(); break;
+                    case "on":
+                        var step = Newtonsoft.Json.Linq.JObject.Parse(line.Substring(line.IndexOf('{')));
+                        Action<Window> once = null;
+                        once = w =>
+                        {
+                            if (w.Title != args[1]) return;
+                            HeadlessPlatform.WindowShown -= once;
+                            Console.WriteLine($"  {w.Title}: {Program.Step(w, step)}");
+                        };
+                        HeadlessPlatform.WindowShown += once;
+                        return true;
                     case "click": Click(Control(args[1], args[2])); break;
                     case "set": Set(Control(args[1], args[2]), string.Join(" ", args.Skip(3))); break;
                     case "cell": Cell((GridView)Control(args[1], args[2]), int.Parse(args[3]), args[4], string.Join(" ", args.Skip(5))); break;

@@ -170,7 +170,7 @@ namespace GrasshopperHost
         }
 
         /// <summary>One step on the window's own controls; returns what was done or seen.</summary>
-        private static string Step(Eto.Forms.Window window, JObject step)
+        internal static string Step(Eto.Forms.Window window, JObject step)
         {
             // The controls in layout order, from the label named "after" on (all of them without it).
             List<Eto.Forms.Control> From(string label)
