@@ -6,11 +6,6 @@ using Grasshopper.Kernel.Types;
 
 namespace Speckle.Connectors.GrasshopperShared.Parameters
 {
-    /// <summary>One property value inside a property group.</summary>
-    public interface ISpecklePropertyGoo : IGH_Goo
-    {
-    }
-
     public class SpeckleRootCollectionWrapperGoo : GH_Goo<SpeckleRootCollectionWrapper>
     {
         public SpeckleRootCollectionWrapperGoo(SpeckleRootCollectionWrapper value) : base(value)
@@ -23,15 +18,6 @@ namespace Speckle.Connectors.GrasshopperShared.Parameters
     {
         public SpecklePropertyGroupGoo(Dictionary<string, object> value) : base(value)
         {
-        }
-
-        public SpecklePropertyGroupGoo(Dictionary<string, ISpecklePropertyGoo> value)
-            : base(new Dictionary<string, object>())
-        {
-            foreach (var pair in value)
-            {
-                Value[pair.Key] = pair.Value;
-            }
         }
     }
 }
