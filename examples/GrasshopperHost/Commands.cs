@@ -9,6 +9,7 @@
 //   close <win>                   close a window
 //   file <path>                   answer the next file dialog (Eto or WinForms) with this path
 //   answer <yes|no|ok|cancel>     answer the next message boxes
+//   menu [<item>]                 list the editor's menu bar, or click one of its items (e.g. menu "About DalviZo")
 //   report | rhino | quit
 // <win> is a number from "windows" or part of a title; <ctl> a number from "controls" or a control's text or ID.
 using System;
@@ -61,6 +62,7 @@ namespace GrasshopperHost
                         HeadlessPlatform.MessageBoxAnswer = (DialogResult)Enum.Parse(typeof(DialogResult), args[1], true);
                         return true;
                     case "close": Window(args[1]).Close(); break;
+                    case "menu": Menu(string.Join(" ", args.Skip(1))); break;
                     case "click": Click(Control(args[1], args[2])); break;
                     case "set": Set(Control(args[1], args[2]), string.Join(" ", args.Skip(3))); break;
                     case "cell": Cell((GridView)Control(args[1], args[2]), int.Parse(args[3]), args[4], string.Join(" ", args.Skip(5))); break;
@@ -110,6 +112,25 @@ namespace GrasshopperHost
             else if (c is CheckBox k) k.Checked = !(k.Checked ?? false);
             else if (c is RadioButton r) r.Checked = true;
             else throw new InvalidOperationException($"{c.GetType().Name} can't be clicked");
+        }
+
+        private static IEnumerable<System.Windows.Forms.ToolStripMenuItem> MenuItems(System.Windows.Forms.ToolStripItemCollection items) =>
+            items.OfType<System.Windows.Forms.ToolStripMenuItem>().SelectMany(i => new[] { i }.Concat(MenuItems(i.DropDownItems)));
+
+        /// <summary>Lists the editor's menu bar (no item given), or clicks the item and names the windows it shows.</summary>
+        private static void Menu(string text)
+        {
+            var items = MenuItems(Grasshopper.Instances.DocumentEditor.MainMenuStrip.Items).ToList();
+            if (text == "")
+            {
+                foreach (var i in items) Console.WriteLine($"  {(i.OwnerItem == null ? "" : "  ")}{i.Text}");
+                return;
+            }
+            var item = items.First(i => string.Equals(i.Text, text, StringComparison.OrdinalIgnoreCase));
+            Action<Window> shown = w => Console.WriteLine($"  window shown: {w.Title}");
+            HeadlessPlatform.WindowShown += shown;
+            try { item.PerformClick(); }
+            finally { HeadlessPlatform.WindowShown -= shown; }
         }
 
         private static void Set(Control c, string value)

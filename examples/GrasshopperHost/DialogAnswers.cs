@@ -2,7 +2,8 @@
 // would: through the dialog's own controls. Under Mono a dialog is a form with a file-name box and a Save/Open
 // button, or a folder tree and an OK button. The definition's "dialogs" list gives the answers in order (a file
 // path, or a folder); the folder (or the file's folder) is made first, as a user would with "Make New Folder".
-// With no answer left the dialog is cancelled, so the host never waits on a window nobody sees.
+// With no answer left the dialog is cancelled, so the host never waits on a window nobody sees. A message box
+// (About DalviZo) is printed and answered with its first button.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,6 +35,14 @@ namespace GrasshopperHost
             Answered.Add(form);
             var controls = All(form).ToList();
             var buttons = controls.OfType<Button>().ToList();
+            if (form.GetType().Name == "MessageBoxForm")
+            {
+                // Mono draws the message text rather than putting it in a control.
+                var text = form.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(form);
+                Console.WriteLine($"message box '{form.Text}': {text?.ToString().Replace("\n", "\n      ")}");
+                buttons.First().PerformClick();
+                return;
+            }
             if (Answers.Count == 0)
             {
                 Console.WriteLine($"dialog '{form.Text}': cancelled (no answer left)");

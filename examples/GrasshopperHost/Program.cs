@@ -11,7 +11,7 @@
 // "user": [{"window": "<title>", "steps": [...]}] acts on a window when it is shown, through its own controls, as a person
 // would; steps in order: {"check": "<check box text>"}, {"set": "<label>", "to": "<text>"} (the text box after that
 // label), {"click": "<button text>", "after": "<label>"} (waits until the button is enabled or the window closes),
-// {"wait": "<text>"} (waits until a label shows it).
+// {"wait": "<text>"} (waits until a label or a message box shows it).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,6 +53,9 @@ namespace GrasshopperHost
 
             Instances.CreateDocumentEditor();
             Instances.CreateCanvas();
+            // The editor window is shown, with the menus the plug-ins added, and painted once.
+            Instances.DocumentEditor.Show();
+            System.Windows.Forms.Application.DoEvents();
 
             if (args.Length == 0)
             {
@@ -208,8 +211,9 @@ namespace GrasshopperHost
             }
             if (step["wait"] != null)
             {
-                Eto.Forms.Label Seen() => From(null).OfType<Eto.Forms.Label>().FirstOrDefault(l => l.Text.Contains((string)step["wait"]));
-                return Until(() => Seen() != null) ? $"shows '{Seen().Text}'" : $"'{step["wait"]}' not seen";
+                string Seen() => From(null).OfType<Eto.Forms.Label>().FirstOrDefault(l => l.Text.Contains((string)step["wait"]))?.Text
+                    ?? Eto.Headless.HeadlessPlatform.Messages.ToList().FirstOrDefault(m => m.Contains((string)step["wait"]));
+                return Until(() => Seen() != null) ? $"shows '{Seen()}'" : $"'{step["wait"]}' not seen";
             }
             return "unknown step " + step.ToString(Newtonsoft.Json.Formatting.None);
         }

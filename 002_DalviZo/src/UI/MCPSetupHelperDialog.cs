@@ -275,12 +275,12 @@ namespace DalviZo.UI
                     return;
                 }
 
-                // After 15000 ms the whole process tree is killed and the exit code is not read,
+                // After 15000 ms the process is killed and the exit code is not read,
                 // since it is unavailable while the run is unfinished.
                 bool exited = proc.WaitForExit(15000);  // 15s safety timeout
                 if (!exited)
                 {
-                    try { proc.Kill(true); } catch { }
+                    try { proc.Kill(); } catch { }
                 }
 
                 // The output is read only after the exit wait, so a server that fills a pipe
