@@ -61,7 +61,9 @@ namespace GrasshopperHost
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(answer));
                 controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = answer;
-                buttons.First(b => b.Text == "Save" || b.Text == "Open").PerformClick();
+                // Clicked after this tick returns: an "overwrite?" box opened by the click is then answered by a later tick.
+                var accept = buttons.First(b => b.Text == "Save" || b.Text == "Open");
+                form.BeginInvoke(new Action(accept.PerformClick));
             }
             Console.WriteLine($"dialog '{form.Text}': {answer}");
         }
