@@ -5,6 +5,7 @@
 //   controls <win>                list a window's controls (number, type, text)
 //   click <win> <ctl>             press a button, tick a check box or radio button
 //   set <win> <ctl> <value>       type into a text box, set a number, check state, list/drop-down item, or grid row
+//   rows <win> <grid>             list a grid's (or tree grid's) rows with their cells
 //   cell <win> <grid> <row> <column> <value>   edit a grid cell (column by header text), as the user's edit does
 //   mouse <win> <ctl> <x> <y> [Primary|Alternate]   press and release a mouse button at that point of a control
 //   key <win> <ctl> <key>          press a key on a control, e.g. Delete, Escape, D1, Control+Z
@@ -79,7 +80,13 @@ namespace GrasshopperHost
                     case "menu": Menu(string.Join(" ", args.Skip(1))); break;
                     case "click": Click(Control(args[1], args[2])); break;
                     case "set": Set(Control(args[1], args[2]), string.Join(" ", args.Skip(3))); break;
-                    case "cell": Cell((GridView)Control(args[1], args[2]), int.Parse(args[3]), args[4], string.Join(" ", args.Skip(5))); break;
+                    case "rows":
+                        var table = (Grid)Control(args[1], args[2]);
+                        var items = Rows(table);
+                        for (int i = 0; i < items.Count; i++)
+                            Console.WriteLine($"  {i}: {string.Join(" | ", table.Columns.Select(k => Cell(k, items[i])))}");
+                        return true;
+                    case "cell": Cell((Grid)Control(args[1], args[2]), int.Parse(args[3]), args[4], string.Join(" ", args.Skip(5))); break;
                     case "mouse":
                         var target = Control(args[1], args[2]);
                         var at = new Eto.Drawing.PointF(float.Parse(args[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(args[4], System.Globalization.CultureInfo.InvariantCulture));
@@ -124,7 +131,7 @@ namespace GrasshopperHost
             var text = Text(c);
             var s = text != null ? $"\"{text}\"" : "";
             if (c is ListControl list) s += $" [{string.Join(" | ", list.DataStore?.Cast<object>().Select(o => list.ItemTextBinding?.GetValue(o) ?? o?.ToString()) ?? Enumerable.Empty<string>())}] selected {list.SelectedIndex}";
-            if (c is GridView grid) s += $" columns [{string.Join(" | ", grid.Columns.Select(k => k.HeaderText))}] rows {grid.DataStore?.Cast<object>().Count() ?? 0}";
+            if (c is Grid grid) s += $" columns [{string.Join(" | ", grid.Columns.Select(k => k.HeaderText))}] rows {Rows(grid).Count}";
             if (c is NumericStepper n) s += $" {n.Value}";
             if (c is SegmentedButton b) s += $" [{string.Join(" | ", b.Items.Select(i => i.Text))}] selected {b.SelectedIndex}";
             if (c is CheckBox box) s += $" {box.Checked}";
@@ -165,7 +172,11 @@ namespace GrasshopperHost
             {
                 case NumericStepper n: n.Value = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
                 case CheckBox k: k.Checked = bool.Parse(value); break;
-                case GridView g: g.SelectRow(int.Parse(value)); break;
+                case Grid g:
+                    if (g is TreeGridView tree) tree.SelectedItem = (ITreeGridItem)Rows(g)[int.Parse(value)];
+                    else g.SelectRow(int.Parse(value));
+                    HeadlessPlatform.Callback<Grid.ICallback>(g).OnSelectionChanged(g, EventArgs.Empty);
+                    break;
                 case SegmentedButton b:
                     b.SelectedIndex = int.TryParse(value, out int segment) ? segment : b.Items.IndexOf(b.Items.First(i => i.Text == value));
                     HeadlessPlatform.Callback<SegmentedButton.ICallback>(b).OnSelectedIndexesChanged(b, EventArgs.Empty);
@@ -180,11 +191,29 @@ namespace GrasshopperHost
             }
         }
 
-        private static void Cell(GridView grid, int row, string header, string value)
+        /// <summary>A grid's rows; a tree grid's rows in display order, its items' children under them.</summary>
+        private static List<object> Rows(Grid grid)
+        {
+            IEnumerable<object> Tree(IEnumerable<object> items) =>
+                items.SelectMany(i => new[] { i }.Concat(i is ITreeGridStore<ITreeGridItem> children ? Tree(Enumerable.Range(0, children.Count).Select(k => (object)children[k])) : Enumerable.Empty<object>()));
+            if (grid is TreeGridView tree)
+                return Tree(Enumerable.Range(0, tree.DataStore?.Count ?? 0).Select(k => (object)tree.DataStore[k])).ToList();
+            return ((GridView)grid).DataStore?.Cast<object>().ToList() ?? new List<object>();
+        }
+
+        private static string Cell(GridColumn column, object item) => column.DataCell switch
+        {
+            TextBoxCell t => t.Binding?.GetValue(item),
+            CheckBoxCell k => k.Binding?.GetValue(item)?.ToString(),
+            ComboBoxCell b => b.Binding?.GetValue(item)?.ToString(),
+            _ => ""
+        };
+
+        private static void Cell(Grid grid, int row, string header, string value)
         {
             int index = grid.Columns.IndexOf(grid.Columns.First(k => k.HeaderText == header));
             var column = grid.Columns[index];
-            var item = grid.DataStore.Cast<object>().ElementAt(row);
+            var item = Rows(grid)[row];
             var callback = HeadlessPlatform.Callback<Grid.ICallback>(grid);
             callback.OnCellEditing(grid, new GridViewCellEventArgs(column, row, index, item));
             switch (column.DataCell)
