@@ -2367,7 +2367,9 @@ namespace DalviZo.UI
 
             // The cache key is the row's position in the data source. Any insert, delete or
             // reorder of the source shifts positions, so those paths clear the whole cache rather
-            // than single entries.
+            // than single entries. This runs on a worker while the UI thread may clear or trim
+            // the cache, so every use of it holds its lock.
+            lock (_validationCache)
             for (int i = 0; i < currentData.Count; i++)
             {
                 // Check cache
@@ -2394,7 +2396,7 @@ namespace DalviZo.UI
         /// </summary>
         private void ClearValidationCache()
         {
-            _validationCache?.Clear();
+            if (_validationCache != null) lock (_validationCache) _validationCache.Clear();
         }
 
         /// <summary>
@@ -2402,10 +2404,8 @@ namespace DalviZo.UI
         /// </summary>
         private void InvalidateRowCache(int rowIndex)
         {
-            if (_validationCache != null && _validationCache.ContainsKey(rowIndex))
-            {
-                _validationCache.Remove(rowIndex);
-            }
+            if (_validationCache != null)
+                lock (_validationCache) _validationCache.Remove(rowIndex);
         }
 
         /// <summary>
