@@ -48,16 +48,6 @@ namespace Grasshopper.Kernel
         DisplayPipeline Display { get; }
     }
 
-    public class GH_PreviewArgs : IGH_PreviewArgs
-    {
-        public GH_PreviewArgs(DisplayPipeline display)
-        {
-            Display = display;
-        }
-
-        public DisplayPipeline Display { get; }
-    }
-
     public abstract class GH_InstanceDescription
     {
         protected GH_InstanceDescription(string name, string nickname, string description, string category, string subCategory)
@@ -81,7 +71,6 @@ namespace Grasshopper.Kernel
         string Name { get; }
         string NickName { get; }
         Guid ComponentGuid { get; }
-        Guid InstanceGuid { get; }
         IGH_Attributes Attributes { get; }
         void ExpireSolution(bool recompute);
         GH_Document OnPingDocument();
@@ -97,15 +86,9 @@ namespace Grasshopper.Kernel
 
         public abstract Guid ComponentGuid { get; }
 
-        public Guid InstanceGuid { get; } = Guid.NewGuid();
-
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
 
         protected virtual Bitmap Icon => null;
-
-        protected virtual Bitmap Internal_Icon_24x24 => Icon;
-
-        public Bitmap Icon_24x24 => Internal_Icon_24x24;
 
         public IGH_Attributes Attributes { get; set; } = new GH_Attributes();
 

@@ -148,8 +148,6 @@ namespace Grasshopper.Kernel
 
             public IGH_Param this[int index] => _list[index];
 
-            public int ParamCount => _list.Count;
-
             protected int Add(GH_Param param, params object[] defaults)
             {
                 param.Owner = _owner;

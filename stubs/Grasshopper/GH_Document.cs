@@ -21,9 +21,6 @@ namespace Grasshopper.Kernel
 
         public IList<IGH_DocumentObject> Objects => _objects.AsReadOnly();
 
-        /// <summary>True while NewSolution is solving components.</summary>
-        public bool SolutionRunning => _solving;
-
         /// <summary>Adds an object (expired); with update, a solution runs at once.</summary>
         public bool AddObject(IGH_DocumentObject docObject, bool update)
         {

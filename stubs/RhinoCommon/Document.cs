@@ -72,40 +72,16 @@ namespace Rhino.DocObjects
     {
     }
 
-    public class ObjectAttributes
+    public class ObjectAttributes : Rhino.Runtime.CommonObject
     {
-        private Dictionary<string, string> _userStrings = new Dictionary<string, string>();
-
         public int LayerIndex { get; set; }
         public string Name { get; set; }
 
         public ObjectAttributes Duplicate()
         {
             var copy = (ObjectAttributes)MemberwiseClone();
-            copy._userStrings = new Dictionary<string, string>(_userStrings);
+            copy.CopyUserStrings();
             return copy;
-        }
-
-        public bool SetUserString(string key, string value)
-        {
-            if (key == null)
-            {
-                return false;
-            }
-            if (value == null)
-            {
-                _userStrings.Remove(key);
-            }
-            else
-            {
-                _userStrings[key] = value;
-            }
-            return true;
-        }
-
-        public string GetUserString(string key)
-        {
-            return key != null && _userStrings.TryGetValue(key, out var v) ? v : null;
         }
     }
 

@@ -10,7 +10,37 @@ namespace Rhino.Runtime
 {
     public abstract class CommonObject
     {
+        private Dictionary<string, string> _userStrings = new Dictionary<string, string>();
+
         public virtual bool IsValid => true;
+
+        // A copy made by MemberwiseClone gets its own user strings.
+        protected void CopyUserStrings()
+        {
+            _userStrings = new Dictionary<string, string>(_userStrings);
+        }
+
+        public bool SetUserString(string key, string value)
+        {
+            if (key == null)
+            {
+                return false;
+            }
+            if (value == null)
+            {
+                _userStrings.Remove(key);
+            }
+            else
+            {
+                _userStrings[key] = value;
+            }
+            return true;
+        }
+
+        public string GetUserString(string key)
+        {
+            return key != null && _userStrings.TryGetValue(key, out var v) ? v : null;
+        }
     }
 }
 
@@ -18,8 +48,6 @@ namespace Rhino.Geometry
 {
     public abstract class GeometryBase : Rhino.Runtime.CommonObject
     {
-        private Dictionary<string, string> _userStrings = new Dictionary<string, string>();
-
         // The points the geometry keeps (transforms and bounding boxes work on these).
         internal abstract IEnumerable<Point3d> KeptPoints { get; }
 
@@ -29,7 +57,7 @@ namespace Rhino.Geometry
         internal GeometryBase Copy()
         {
             var copy = (GeometryBase)MemberwiseClone();
-            copy._userStrings = new Dictionary<string, string>(_userStrings);
+            copy.CopyUserStrings();
             copy.CopyData();
             return copy;
         }
@@ -55,28 +83,6 @@ namespace Rhino.Geometry
         {
             ApplyTransform(Rhino.Geometry.Transform.Translation(translationVector));
             return true;
-        }
-
-        public bool SetUserString(string key, string value)
-        {
-            if (key == null)
-            {
-                return false;
-            }
-            if (value == null)
-            {
-                _userStrings.Remove(key);
-            }
-            else
-            {
-                _userStrings[key] = value;
-            }
-            return true;
-        }
-
-        public string GetUserString(string key)
-        {
-            return key != null && _userStrings.TryGetValue(key, out var v) ? v : null;
         }
     }
 
