@@ -68,6 +68,7 @@ namespace DalviZo.Components
             pManager.AddTextParameter("KeyFile", "K",
                 "Absolute path to .mbpkey file. Create via Comp_L02 ApiKeyManager.",
                 GH_ParamAccess.item);
+            pManager[3].Optional = true;
 
             pManager.AddIntegerParameter("MaxTokens", "MT",
                 "Maximum tokens for LLM response (default 16000). Increase for " +
@@ -204,7 +205,7 @@ namespace DalviZo.Components
             {
                 UserPrompt = prompt,
                 Provider = (ProviderId)providerInt,
-                Model = model,
+                Model = string.IsNullOrWhiteSpace(model) ? null : model,
                 KeyFilePath = keyFilePath,
                 MaxTokens = maxTokens,
                 MaxCostUSD = (decimal)maxCostUSD,

@@ -383,7 +383,7 @@ namespace DalviZo.Components
             {
                 try
                 {
-                    string purchaseUrl = "https://store.example/checkout/buy/PRODUCT_ID";
+                    string purchaseUrl = CryptolensConfig.PurchaseUrl;
 
                     // The configuration check runs before Process.Start, so no browser opens while
                     // the flag reports the URL as unset.

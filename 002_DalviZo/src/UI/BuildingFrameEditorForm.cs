@@ -72,6 +72,7 @@ namespace DalviZo.UI
         /// <summary>Update a reused editor instance for the latest component solution data.</summary>
         public void UpdateData(DalviZo.Data.BuildingData data)
         {
+            bool replaced = !ReferenceEquals(data, _data);
             _data = data;
             if (_data.Metadata == null)
             {
@@ -82,14 +83,18 @@ namespace DalviZo.UI
             LoadLevelsFromData();
             LoadGridsFromData();
 
-            // Histories are cleared because their snapshots describe the previous data object and
-            // must not be restored onto the new one.
-            _levelUndo.Clear();
-            _levelRedo.Clear();
-            _gridUndo.Clear();
-            _gridRedo.Clear();
-            _metaUndo.Clear();
-            _metaRedo.Clear();
+            // Histories are cleared when the data object is replaced, because their snapshots describe
+            // the previous one and must not be restored onto the new one. The same object handed
+            // back by the editor's own Apply re-solve keeps them.
+            if (replaced)
+            {
+                _levelUndo.Clear();
+                _levelRedo.Clear();
+                _gridUndo.Clear();
+                _gridRedo.Clear();
+                _metaUndo.Clear();
+                _metaRedo.Clear();
+            }
             UpdateUndoRedoButtons();
             RefreshDirtyTitle();
         }
@@ -576,6 +581,7 @@ namespace DalviZo.UI
             _gridRows = (_data.Grids ?? new List<DalviZo.Data.GridLine>())
                 .Select(g => new GridRowItem(g))
                 .ToList();
+            RecalcDistances();
             _gridsDirty = false;
             RefreshGridsGrid();
         }

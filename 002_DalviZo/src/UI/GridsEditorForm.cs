@@ -69,6 +69,7 @@ namespace DalviZo.UI
             _rows = (_data.Grids ?? new List<GridLine>())
                 .Select(g => new GridRowItem(g))
                 .ToList();
+            RecalcDistances();
             _isDirty = false;
             RefreshDirtyTitle();
         }

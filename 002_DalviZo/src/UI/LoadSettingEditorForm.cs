@@ -165,8 +165,10 @@ namespace DalviZo.UI
 
         public void UpdateData(BuildingData data)
         {
-            // A re-solve replaces the model, so the selections, undo history and baseline snapshot
-            // from the old data are all discarded.
+            // A re-solve that replaces the model discards the undo history of the old data; the same
+            // model handed back (the editor's own Apply, Undo or Redo re-solve) keeps it. The
+            // selections and baseline snapshot are taken anew either way.
+            bool replaced = !ReferenceEquals(data, _buildingData);
             _buildingData = data;
             for (int i = 0; i < Tabs.Length; i++)
             {
@@ -177,8 +179,11 @@ namespace DalviZo.UI
                 _fieldControlsPerTab[i].Clear();
                 ShowEmptyPanel(i);
             }
-            _undoStack.Clear();
-            _redoStack.Clear();
+            if (replaced)
+            {
+                _undoStack.Clear();
+                _redoStack.Clear();
+            }
             _fieldEdited = false;
             _lastAppliedSnapshot = TakeSnapshot();
             UpdateUndoRedoButtons();

@@ -49,10 +49,13 @@ namespace DalviZo.Tests.UI
         {
             var (editor, w) = Open<Comp_D09_BuildingFrameEditor, BuildingFrameEditorForm>();
 
+            var before = Output(editor).Metadata.Project_Name;
             Field<TextBox>(w, "Project_Name:").Text = "Tower A";
             Button(w, "Apply Active Tab").PerformClick();
 
             Assert.Equal("Tower A", Output(editor).Metadata.Project_Name);
+            Button(w, "↩ Undo").PerformClick(); // the history outlives the Apply's own re-solve
+            Assert.Equal(before, Output(editor).Metadata.Project_Name);
             Assert.Equal("Building Frame Editor is already open", GhSolve.Out1(editor, "Info"));
             Close(editor);
         }
@@ -63,11 +66,14 @@ namespace DalviZo.Tests.UI
             var (editor, w) = Open<Comp_D08_LoadSettingEditor, LoadSettingEditorForm>();
             var legacy = w.Children.OfType<TabPage>().Single(p => p.Text == "Legacy (deprecated)");
 
+            var before = Output(editor).Load_Settings[1].DL;
             legacy.Children.OfType<ListBox>().Single().SelectedIndex = 1;
             Field<TextBox>(legacy, "DL:").Text = "1.5";
             Button(w, "Apply Changes").PerformClick();
 
             Assert.Equal(1.5, Output(editor).Load_Settings[1].DL);
+            Button(w, "↩ Undo").PerformClick(); // one Undo reverts the Apply, after its re-solve
+            Assert.Equal(before, Output(editor).Load_Settings[1].DL);
             Assert.Equal("Load Setting Editor is already open", GhSolve.Out1(editor, "Info"));
             Close(editor);
         }
