@@ -50,6 +50,8 @@ namespace DalviZo.Core
         private const string SOURCE_GRIDS = "MBP_Grids";
 
         // 部材群を3Dの実体モデルとして差分同期します
+        // Each model is its parent layer (S01 "MBP_3D", S02 "MB_Str_AnalysisModel"): its objects carry that name as
+        // MB_Source, and a sync finds, replaces and deletes only those, so two models of one building stand side by side.
         public static void SyncMembers(List<PlacedMember> members, BuildingData? data = null, string parentLayerName = LAYER_3D_ROOT)
         {
             var doc = RhinoDoc.ActiveDoc;
@@ -79,17 +81,17 @@ namespace DalviZo.Core
                     
                     int layerIndex = GetOrCreateLayerPath(doc, layerPath, m.Category, data);
 
-                    var existingObj = FindObjectByUUID(doc, m.UUID);
+                    var existingObj = FindObjectByUUID(doc, m.UUID, parentLayerName);
 
                     if (existingObj != null)
                     {
                         // 既存オブジェクトの場合：Hashを見て変更があるか確認
-                        if (UpdateMember(doc, existingObj, m, layerIndex)) updated++;
+                        if (UpdateMember(doc, existingObj, m, layerIndex, parentLayerName)) updated++;
                     }
                     else
                     {
                         // 新規オブジェクトの場合
-                        if (CreateMember(doc, m, layerIndex)) created++;
+                        if (CreateMember(doc, m, layerIndex, parentLayerName)) created++;
                     }
                 }
                 catch (Exception)
@@ -98,8 +100,8 @@ namespace DalviZo.Core
                 }
             }
 
-            // 生存リストにないオブジェクト（MBP_3D管轄のみ）を削除
-            DeleteOldMembers(doc, currentUUIDs);
+            // 生存リストにないオブジェクト（このモデルの管轄のみ）を削除
+            DeleteOldMembers(doc, currentUUIDs, parentLayerName);
 
             // Redraw runs once after all adds and deletes, not once per object.
             doc.Views.Redraw();
@@ -136,14 +138,14 @@ namespace DalviZo.Core
         // Private Internal Methods
         // ---------------------------------------------------------
 
-        private static RhinoObject? FindObjectByUUID(RhinoDoc doc, string uuid)
+        private static RhinoObject? FindObjectByUUID(RhinoDoc doc, string uuid, string source)
         {
             // 全オブジェクトを走査してUUIDで探す
             foreach (var obj in doc.Objects)
             {
-                // This matches on MB_UUID alone, without checking MB_Source. The first object
-                // found wins, so if the UUID is duplicated, only that one is updated.
-                if (obj.Attributes.GetUserString(GUID_KEY) == uuid)
+                // This matches on MB_UUID within the model's MB_Source. The first object found
+                // wins, so if the UUID is duplicated, only that one is updated.
+                if (obj.Attributes.GetUserString(GUID_KEY) == uuid && obj.Attributes.GetUserString(SOURCE_KEY) == source)
                 {
                     // UUID一致なら所有とみなす
                     return obj;
@@ -152,7 +154,7 @@ namespace DalviZo.Core
             return null;
         }
 
-        private static bool CreateMember(RhinoDoc doc, PlacedMember member, int layerIndex)
+        private static bool CreateMember(RhinoDoc doc, PlacedMember member, int layerIndex, string source)
         {
             try
             {
@@ -161,9 +163,9 @@ namespace DalviZo.Core
                 // Example name: "Column_1F_RC_COL_C-400".
                 attr.Name = $"{member.Category}_{member.Floor}_{member.TypeID}";
                 attr.SetUserString(GUID_KEY, member.UUID);
-                attr.SetUserString(HASH_KEY, member.Hash);
+                attr.SetUserString(HASH_KEY, Fingerprint(member));
                 attr.SetUserString(CATEGORY_KEY, member.Category);
-                attr.SetUserString(SOURCE_KEY, SOURCE_3D);
+                attr.SetUserString(SOURCE_KEY, source);
 
                 // Metadata is written after the reserved keys. A metadata entry named MB_UUID,
                 // MB_Hash, MB_Category or MB_Source overrides the value set above.
@@ -182,14 +184,14 @@ namespace DalviZo.Core
             }
         }
 
-        private static bool UpdateMember(RhinoDoc doc, RhinoObject existingObj, PlacedMember member, int layerIndex)
+        private static bool UpdateMember(RhinoDoc doc, RhinoObject existingObj, PlacedMember member, int layerIndex, string source)
         {
             try
             {
                 string existingHash = existingObj.Attributes.GetUserString(HASH_KEY);
 
                 // Hashが一致していれば変更なし（座標計算スキップ）
-                if (existingHash == member.Hash && !string.IsNullOrEmpty(member.Hash))
+                if (existingHash == Fingerprint(member) && !string.IsNullOrEmpty(member.Hash))
                 {
                     return false; 
                 }
@@ -208,9 +210,9 @@ namespace DalviZo.Core
                 attr.LayerIndex = layerIndex;
                 attr.Name = $"{member.Category}_{member.Floor}_{member.TypeID}";
                 attr.SetUserString(GUID_KEY, member.UUID);
-                attr.SetUserString(HASH_KEY, member.Hash);
+                attr.SetUserString(HASH_KEY, Fingerprint(member));
                 attr.SetUserString(CATEGORY_KEY, member.Category);
-                attr.SetUserString(SOURCE_KEY, SOURCE_3D);
+                attr.SetUserString(SOURCE_KEY, source);
 
                 foreach (var kvp in member.Metadata)
                 {
@@ -235,9 +237,22 @@ namespace DalviZo.Core
         }
 
         /// <summary>
+        /// The member's hash with where its geometry stands folded in: the layout record's hash
+        /// alone misses a member moved or stretched by a level height or grid span, which place it
+        /// without changing its record. An empty hash stays empty.
+        /// </summary>
+        private static string Fingerprint(PlacedMember member)
+        {
+            if (string.IsNullOrEmpty(member.Hash) || member.Geometry == null) return member.Hash;
+            var box = member.Geometry.GetBoundingBox(true);
+            return MB_HashCalculator.ComputeHash(FormattableString.Invariant(
+                $"{member.Hash}_{box.Min.X:F3}_{box.Min.Y:F3}_{box.Min.Z:F3}_{box.Max.X:F3}_{box.Max.Y:F3}_{box.Max.Z:F3}"));
+        }
+
+        /// <summary>
         /// The returned count includes objects whose delete may have failed.
         /// </summary>
-        private static int DeleteOldMembers(RhinoDoc doc, HashSet<string> currentUUIDs)
+        private static int DeleteOldMembers(RhinoDoc doc, HashSet<string> currentUUIDs, string source)
         {
             // IDs are collected first and deleted afterwards, so the object table is not changed
             // while it is being enumerated.
@@ -245,8 +260,8 @@ namespace DalviZo.Core
             
             foreach (var obj in doc.Objects)
             {
-                // DalviZoが作った3D部材でない場合はスキップ
-                if (obj.Attributes.GetUserString(SOURCE_KEY) != SOURCE_3D) continue;
+                // このモデルの部材でない場合はスキップ
+                if (obj.Attributes.GetUserString(SOURCE_KEY) != source) continue;
 
                 string uuid = obj.Attributes.GetUserString(GUID_KEY);
                 // An object whose MB_UUID is empty is kept, because it cannot be matched to any

@@ -80,13 +80,23 @@ namespace DalviZo.Tests.Model
             var after = Synced();
 
             Assert.Equal(before.Keys.OrderBy(k => k), after.Keys.OrderBy(k => k));
-            Assert.Equal(new[] { "COL_2F_" + column.Grid_Intersection }, before.Keys.Where(k => before[k] != after[k]));
+            Assert.Equal(new[] { "BEAM_3F_X1-Y1_X2-Y1", "COL_2F_X1-Y1" }, before.Keys.Where(k => before[k] != after[k]).OrderBy(k => k)); // the beam ends at the column's face
+
+            GhSolve.Input(gen, "BuildingDefinition").SetPersistentData("SRC, 3F:4000:3500:3800, 3@6000 x 2@7000");
+            gen.ExpireSolution(true);
+            var moved = Synced(); // 3F is 300 taller: its columns and the roof move; the offset column is back
+            Assert.Equal(after.Keys.OrderBy(k => k), moved.Keys.OrderBy(k => k));
+            Assert.Equal(after.Keys.Where(k => k.StartsWith("COL_3F_") || k.Contains("_RF_") || before[k] != after[k]).OrderBy(k => k),
+                after.Keys.Where(k => moved[k] != after[k]).OrderBy(k => k));
         }
 
         [Fact]
         public void StructuralModelGivesCentreLinesAndMidSurfacesPerCategoryAndSyncsThemToItsLayers()
         {
+            Solve<Comp_S01_BuildModel>(("Sync", true));
+            var built = Synced();
             var (_, c) = Solve<Comp_S02_StructuralAnalysisModel>(("Sync", true));
+            Assert.Equal(built, Synced()); // the analysis model stands beside S01's members, which share its UUIDs
             var columns = GhSolve.Out(c, "ColumnLines").Cast<Line>().ToList();
             Assert.Equal(36, columns.Count);
             Assert.All(columns, l => Assert.True(l.Direction.X == 0 && l.Direction.Y == 0 && l.Direction.Z > 0));

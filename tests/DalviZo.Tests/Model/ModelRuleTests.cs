@@ -134,7 +134,7 @@ namespace DalviZo.Tests.Model
             Assert.Equal(new[] { "A", "B", "D" }, second.Keys.OrderBy(k => k));
             Assert.Equal(first["A"].Id, second["A"].Id);
             Assert.NotEqual(first["B"].Id, second["B"].Id);
-            Assert.Equal("b2", second["B"].Attributes.GetUserString("MB_Hash"));
+            Assert.NotEqual(first["B"].Attributes.GetUserString("MB_Hash"), second["B"].Attributes.GetUserString("MB_Hash"));
             Assert.Equal(1500, second["B"].Geometry.GetBoundingBox(true).Min.X);
             Assert.Contains(doc.Objects, o => o.Id == drawn);
         }
