@@ -834,6 +834,9 @@ namespace DalviZo.UI
                     _metaRedo.Push(JsonConvert.SerializeObject(_data.Metadata));
                     _data.Metadata = JsonConvert.DeserializeObject<DalviZo.Data.BuildingMetadata>(_metaUndo.Pop()) ?? new DalviZo.Data.BuildingMetadata();
                     LoadMetadataFields();
+                    // The snapshot undoes an Apply, so the restored metadata is recomputed downstream
+                    // as the Apply was.
+                    _ownerComponent.ExpireSolution(true);
                     break;
                 case 1:
                     if (_levelUndo.Count == 0) return;
@@ -872,6 +875,7 @@ namespace DalviZo.UI
                     _metaUndo.Push(JsonConvert.SerializeObject(_data.Metadata));
                     _data.Metadata = JsonConvert.DeserializeObject<DalviZo.Data.BuildingMetadata>(_metaRedo.Pop()) ?? new DalviZo.Data.BuildingMetadata();
                     LoadMetadataFields();
+                    _ownerComponent.ExpireSolution(true);
                     break;
                 case 1:
                     if (_levelRedo.Count == 0) return;
