@@ -1,6 +1,8 @@
 // Stand-in for the handlers of an Eto platform (any Eto `IHandler` interface, as Rhino's platform supplies them):
 // one RealProxy answers them all. Properties keep their values, setting a property raises the widget's
-// matching `On<Name>Changed` callback as a platform does, methods return defaults; nothing is drawn.
+// matching `On<Name>Changed` callback as a platform does, a grid keeps its selected rows (SelectRow, UnselectRow,
+// SelectAll, UnselectAll; cleared when its DataStore is replaced), Invoke/AsyncInvoke go to HeadlessPlatform.Post,
+// other methods return defaults; nothing is drawn.
 using System.Collections.Specialized;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -63,7 +65,7 @@ namespace Eto.Headless
                 return Get(name.Substring(4), method.ReturnType);
 
             if ((name == "Invoke" || name == "AsyncInvoke") && args.Length == 1 && args[0] is Action action)
-                action();
+                HeadlessPlatform.Post(action, name == "Invoke");
             else if (name == "Show" && widget is Form form)
                 HeadlessPlatform.RaiseShown(form);
             else if ((name == "ShowModal" || name == "ShowModalAsync") && widget is Dialog dialog)
@@ -74,6 +76,15 @@ namespace Eto.Headless
             }
             else if (name == "InsertTab" && (int)Get("SelectedIndex", typeof(int)) < 0)
                 values["SelectedIndex"] = 0; // a tab control shows its first page once it has one
+            else if (name == "SelectRow" || name == "UnselectRow" || name == "SelectAll" || name == "UnselectAll")
+            {
+                // a grid keeps its selected rows: SelectRow adds one (replaces the selection without multiple selection)
+                var rows = (IEnumerable<int>)Get("SelectedRows", typeof(IEnumerable<int>));
+                values["SelectedRows"] = name == "SelectAll" ? Enumerable.Range(0, (Get("DataStore", typeof(object)) as IEnumerable<object>)?.Count() ?? 0).ToList()
+                    : name == "UnselectAll" ? new List<int>()
+                    : name == "UnselectRow" ? rows.Where(r => r != (int)args[0]).ToList()
+                    : ((bool)Get("AllowMultipleSelection", typeof(bool)) ? rows : new int[0]).Union(new[] { (int)args[0] }).ToList();
+            }
             else if (name == "Close" && widget is Window window)
                 HeadlessPlatform.RaiseClose(window);
             else if (name == "ShowDialog" && type == typeof(MessageBox.IHandler))
@@ -119,6 +130,8 @@ namespace Eto.Headless
             var old = values.TryGetValue(name, out var o) ? o
                 : valueType.IsValueType || valueType == typeof(string) ? Default(valueType, name) : null;
             values[name] = value;
+            if (name == "DataStore")
+                values.Remove("SelectedRows"); // new items: a grid's selection is cleared
             if (name == "DataStore" && value is INotifyCollectionChanged items)
                 items.CollectionChanged += (s, e) => // a selection past the changed list's end is dropped
                 {

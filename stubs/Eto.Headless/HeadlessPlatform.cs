@@ -1,6 +1,9 @@
 // Stand-in for the Eto platform that Rhino supplies (Eto.Forms 2.13.0 has no platform that runs here): every
-// handler interface is answered by one HandlerProxy; windows are kept in a list, nothing is drawn.
+// handler interface is answered by one HandlerProxy; windows are kept in a list, nothing is drawn. UI work that other
+// threads post (Application.Invoke/AsyncInvoke) is queued for the host's loop thread when it has one (RunPosted).
 using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using Eto;
 using Eto.Forms;
 
@@ -24,6 +27,13 @@ namespace Eto.Headless
 
         /// <summary>Raised when a window is shown (after its load events), where a test can act as the user.</summary>
         public static event Action<Window> WindowShown;
+
+        /// <summary>The thread whose loop runs the posted UI work (the host's): Invoke/AsyncInvoke from other threads are
+        /// queued for its RunPosted, as a platform marshals them to its UI thread (Invoke waits until it ran). Unset (tests):
+        /// posted work runs at once on the calling thread.</summary>
+        public static Thread LoopThread;
+
+        static readonly Queue<Action> posted = new Queue<Action>();
 
         public override string ID => "Headless";
 
@@ -60,6 +70,44 @@ namespace Eto.Headless
         public static T Callback<T>(Widget widget) where T : class
         {
             return ((ICallbackSource)widget).Callback as T;
+        }
+
+        /// <summary>Application.Invoke (wait) or AsyncInvoke: runs the action at once on the loop thread (or with none), else queues it.</summary>
+        internal static void Post(Action action, bool wait)
+        {
+            if (LoopThread == null || LoopThread == Thread.CurrentThread)
+            {
+                action();
+                return;
+            }
+            Exception error = null;
+            var done = wait ? new ManualResetEventSlim() : null;
+            lock (posted)
+                posted.Enqueue(() =>
+                {
+                    try { action(); }
+                    catch (Exception ex) when (wait) { error = ex; }
+                    finally { done?.Set(); }
+                });
+            done?.Wait();
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw(); // Invoke's caller gets the exception, as a platform passes it
+        }
+
+        /// <summary>Runs the UI work queued for the loop thread, and what it queues meanwhile; returns whether any ran.</summary>
+        public static bool RunPosted()
+        {
+            for (bool ran = false; ; ran = true)
+            {
+                Action next;
+                lock (posted)
+                {
+                    if (posted.Count == 0)
+                        return ran;
+                    next = posted.Dequeue();
+                }
+                next();
+            }
         }
 
         internal static void RaiseShown(Window window)

@@ -107,6 +107,12 @@ namespace DalviZo.Tests.UI
             Assert.Equal("NOPE", Output(editor).Layout_Column[0].Type_ID);
             Assert.Equal("Editor window already open", GhSolve.Out1(editor, "Info"));
             Assert.Contains("NOPE", (string)GhSolve.Out1(validator, "Report"));
+
+            var columns = Output(editor).Layout_Column.ToList();
+            Select(grid, 1);
+            Button(w, "Delete Data").PerformClick();
+            Button(w, "Apply Changes").PerformClick();
+            Assert.Equal(columns.Where((c, i) => i != 1), Output(editor).Layout_Column);
             Close(editor);
         }
 
