@@ -4,7 +4,8 @@
 //   windows                       list the open windows
 //   controls <win>                list a window's controls (number, type, text)
 //   click <win> <ctl>             press a button, tick a check box or radio button
-//   set <win> <ctl> <value>       type into a text box, set a number, check state, list/drop-down item, or grid row
+//   set <win> <ctl> <value>       type into a text box, set a number, check state, list/drop-down item, tab (number or
+//                                 page text), or grid row(s) (e.g. "3", or "3 4 5": the selection a click or Ctrl+clicks make)
 //   rows <win> <grid>             list a grid's (or tree grid's) rows with their cells
 //   cell <win> <grid> <row> <column> <value>   edit a grid cell (column by header text), as the user's edit does
 //   mouse <win> <ctl> <x> <y> [Primary|Alternate]   press and release a mouse button at that point of a control
@@ -15,7 +16,7 @@
 //   file <path>                   answer the next file dialog (Eto or WinForms) with this path
 //   answer <yes|no|ok|cancel>     answer the next message boxes
 //   menu [<item>]                 list the editor's menu bar, or click one of its items (e.g. menu "About DalviZo")
-//   report | rhino | quit
+//   report | rhino | quit         (quit, as the end of the run, closes the open windows)
 // <win> is a number from "windows" or part of a title; <ctl> a number from "controls" or a control's text or ID.
 using System;
 using System.Collections.Generic;
@@ -132,6 +133,7 @@ namespace GrasshopperHost
             var s = text != null ? $"\"{text}\"" : "";
             if (c is ListControl list) s += $" [{string.Join(" | ", list.DataStore?.Cast<object>().Select(o => list.ItemTextBinding?.GetValue(o) ?? o?.ToString()) ?? Enumerable.Empty<string>())}] selected {list.SelectedIndex}";
             if (c is Grid grid) s += $" columns [{string.Join(" | ", grid.Columns.Select(k => k.HeaderText))}] rows {Rows(grid).Count}";
+            if (c is TabControl tabs) s += $" [{string.Join(" | ", tabs.Pages.Select(p => p.Text))}] selected {tabs.SelectedIndex}";
             if (c is NumericStepper n) s += $" {n.Value}";
             if (c is SegmentedButton b) s += $" [{string.Join(" | ", b.Items.Select(i => i.Text))}] selected {b.SelectedIndex}";
             if (c is CheckBox box) s += $" {box.Checked}";
@@ -141,6 +143,7 @@ namespace GrasshopperHost
 
         private static void Click(Control c)
         {
+            if (!c.Enabled) throw new InvalidOperationException($"{c.GetType().Name} \"{Text(c)}\" is disabled. {c.ToolTip}".Trim());
             if (c is Button b) b.PerformClick();
             else if (c is CheckBox k) k.Checked = !(k.Checked ?? false);
             else if (c is RadioButton r) r.Checked = true;
@@ -174,12 +177,15 @@ namespace GrasshopperHost
                 case CheckBox k: k.Checked = bool.Parse(value); break;
                 case Grid g:
                     if (g is TreeGridView tree) tree.SelectedItem = (ITreeGridItem)Rows(g)[int.Parse(value)];
-                    else g.SelectRow(int.Parse(value));
+                    else g.SelectedRows = value.Split(' ').Select(int.Parse).ToList();
                     HeadlessPlatform.Callback<Grid.ICallback>(g).OnSelectionChanged(g, EventArgs.Empty);
                     break;
                 case SegmentedButton b:
                     b.SelectedIndex = int.TryParse(value, out int segment) ? segment : b.Items.IndexOf(b.Items.First(i => i.Text == value));
                     HeadlessPlatform.Callback<SegmentedButton.ICallback>(b).OnSelectedIndexesChanged(b, EventArgs.Empty);
+                    break;
+                case TabControl tabs:
+                    tabs.SelectedIndex = int.TryParse(value, out int page) ? page : tabs.Pages.IndexOf(tabs.Pages.First(p => p.Text == value));
                     break;
                 case ListControl list:
                     if (!int.TryParse(value, out int index))

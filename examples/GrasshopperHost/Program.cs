@@ -8,8 +8,8 @@
 //              {"id":"v","component":"Validate","inputs":{"Data":"@gen.BuildingData","Open":true}}]}
 // Components are found by Name or NickName, inputs by Name or NickName; "@id.Output" wires an output in; arrays give lists.
 // Optional: "dialogs": [paths] answers the file dialogs opened on Idle (DialogAnswers.cs); "wait": seconds keeps it running.
-// "user": [{"window": "<title>", "steps": [...]}] acts on a window when it is shown, through its own controls, as a person
-// would; steps in order: {"check": "<check box text>"}, {"set": "<label>", "to": "<text>"} (the text box after that
+// "user": [{"window": "<title>", "steps": [...]}] acts on a window shown while that file is solved, through its own controls,
+// as a person would; steps in order: {"check": "<check box text>"}, {"set": "<label>", "to": "<text>"} (the text box after that
 // label), {"click": "<button text>", "after": "<label>"} (waits until the button is enabled or the window closes),
 // {"wait": "<text>"} (waits until a label or a message box shows it).
 using System;
@@ -70,7 +70,7 @@ namespace GrasshopperHost
                 if (args.Length > 1) Console.WriteLine($"== {file}");
                 var doc = new GH_Document();
                 var definition = JObject.Parse(File.ReadAllText(file));
-                ActAsUser(definition["user"] as JArray);
+                var user = ActAsUser(definition["user"] as JArray);
                 var components = Build(doc, definition, types);
                 doc.NewSolution(false);
                 Report(components);
@@ -96,6 +96,7 @@ namespace GrasshopperHost
                 while (DateTime.Now < wait)
                 {
                     System.Threading.Thread.Sleep(100);
+                    Pump();
                     RhinoApp.RaiseIdle();
                     doc.NewSolution(false);
                     var now = Outputs(components);
@@ -111,6 +112,7 @@ namespace GrasshopperHost
                 var shown = Outputs(components);
                 Action solveAndReport = () =>
                 {
+                    Settle();
                     for (int round = 0; round < MaxIdleRounds; round++)
                     {
                         var before = Outputs(components);
@@ -133,6 +135,14 @@ namespace GrasshopperHost
                     string line;
                     while ((line = Console.ReadLine()) != null && Commands.Run(line, solveAndReport, () => Report(components), rhino)) { }
                 }
+                Eto.Headless.HeadlessPlatform.WindowShown -= user; // this file's "user" steps end with it
+            }
+            // The end of the run (or quit) closes the windows left open, as closing the application does, so their
+            // closing code runs (e.g. the Grids Editor's .gh-editing marker is removed); a refused close stays listed.
+            foreach (var w in Eto.Headless.HeadlessPlatform.OpenWindows.ToList())
+            {
+                Console.WriteLine($"closing window: {w.Title}");
+                w.Close();
             }
             PrintOpenWindows();
             return 0;
@@ -144,6 +154,33 @@ namespace GrasshopperHost
         private static void SetUpEtoPlatform()
         {
             Eto.Headless.HeadlessPlatform.Setup();
+            Eto.Headless.HeadlessPlatform.LoopThread = System.Threading.Thread.CurrentThread; // this thread runs posted UI work
+        }
+
+        private static readonly TimeSpan SettleQuiet = TimeSpan.FromMilliseconds(600);
+        private static readonly TimeSpan SettleLimit = TimeSpan.FromSeconds(30);
+
+        /// <summary>Runs the UI work posted to this thread once: WinForms' (an await's continuation, BeginInvoke) and Eto's
+        /// (Invoke/AsyncInvoke from other threads); returns whether Eto work ran.</summary>
+        private static bool Pump()
+        {
+            System.Windows.Forms.Application.DoEvents();
+            return Eto.Headless.HeadlessPlatform.RunPosted();
+        }
+
+        /// <summary>Runs posted UI work, as Rhino's message loop does between a person's actions, until none is left and no
+        /// pool thread (a background task or timer that may post more) has run for SettleQuiet, or SettleLimit has passed.</summary>
+        private static void Settle()
+        {
+            var end = DateTime.UtcNow + SettleLimit;
+            var quiet = DateTime.UtcNow + SettleQuiet;
+            while (DateTime.UtcNow < quiet && DateTime.UtcNow < end)
+            {
+                System.Threading.ThreadPool.GetAvailableThreads(out int idle, out _);
+                System.Threading.ThreadPool.GetMaxThreads(out int max, out _);
+                if (Pump() || idle < max) quiet = DateTime.UtcNow + SettleQuiet;
+                System.Threading.Thread.Sleep(10);
+            }
         }
 
         private static int _messagesPrinted;
@@ -159,10 +196,11 @@ namespace GrasshopperHost
 
         private static readonly TimeSpan StepWait = TimeSpan.FromMinutes(6);
 
-        private static void ActAsUser(JArray user)
+        /// <summary>Acts on the windows shown while this file is solved; returns the handler, to remove after the file.</summary>
+        private static Action<Eto.Forms.Window> ActAsUser(JArray user)
         {
-            if (user == null) return;
-            Eto.Headless.HeadlessPlatform.WindowShown += window =>
+            if (user == null) return null;
+            Action<Eto.Forms.Window> act = window =>
             {
                 foreach (var entry in user.OfType<JObject>().Where(e => (string)e["window"] == window.Title))
                 {
@@ -170,6 +208,8 @@ namespace GrasshopperHost
                         Console.WriteLine($"user: {window.Title}: {Step(window, step)}");
                 }
             };
+            Eto.Headless.HeadlessPlatform.WindowShown += act;
+            return act;
         }
 
         /// <summary>One step on the window's own controls; returns what was done or seen.</summary>
@@ -188,7 +228,7 @@ namespace GrasshopperHost
                 while (!done() && Eto.Headless.HeadlessPlatform.OpenWindows.Contains(window) && DateTime.UtcNow < end)
                 {
                     // Runs what the window's own handlers posted to this (UI) thread, as its message loop would.
-                    System.Windows.Forms.Application.DoEvents();
+                    Pump();
                     System.Threading.Thread.Sleep(50);
                 }
                 return done();
