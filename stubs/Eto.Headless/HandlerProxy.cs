@@ -1,7 +1,7 @@
 // Stand-in for the handlers of an Eto platform (any Eto `IHandler` interface, as Rhino's platform supplies them):
 // one RealProxy answers them all. Properties keep their values, setting a property raises the widget's
-// matching `On<Name>Changed` callback as a platform does, a grid keeps its selected rows (SelectRow, UnselectRow,
-// SelectAll, UnselectAll; cleared when its DataStore is replaced), Invoke/AsyncInvoke go to HeadlessPlatform.Post,
+// matching `On<Name>Changed` callback as a platform does, a grid keeps its selected rows (SelectRow, UnselectAll;
+// cleared when its DataStore is replaced), Invoke/AsyncInvoke go to HeadlessPlatform.Post,
 // other methods return defaults; nothing is drawn.
 using System.Collections.Specialized;
 using System.Reflection;
@@ -76,13 +76,11 @@ namespace Eto.Headless
             }
             else if (name == "InsertTab" && (int)Get("SelectedIndex", typeof(int)) < 0)
                 values["SelectedIndex"] = 0; // a tab control shows its first page once it has one
-            else if (name == "SelectRow" || name == "UnselectRow" || name == "SelectAll" || name == "UnselectAll")
+            else if (name == "SelectRow" || name == "UnselectAll")
             {
                 // a grid keeps its selected rows: SelectRow adds one (replaces the selection without multiple selection)
                 var rows = (IEnumerable<int>)Get("SelectedRows", typeof(IEnumerable<int>));
-                values["SelectedRows"] = name == "SelectAll" ? Enumerable.Range(0, (Get("DataStore", typeof(object)) as IEnumerable<object>)?.Count() ?? 0).ToList()
-                    : name == "UnselectAll" ? new List<int>()
-                    : name == "UnselectRow" ? rows.Where(r => r != (int)args[0]).ToList()
+                values["SelectedRows"] = name == "UnselectAll" ? new List<int>()
                     : ((bool)Get("AllowMultipleSelection", typeof(bool)) ? rows : new int[0]).Union(new[] { (int)args[0] }).ToList();
             }
             else if (name == "Close" && widget is Window window)

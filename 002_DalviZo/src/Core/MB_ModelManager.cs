@@ -46,7 +46,6 @@ namespace DalviZo.Core
         public const string LAYER_2D_ROOT = "MBP_2D_Plan";
 
         // MB3D 非破壊的同期エンジン
-        private const string SOURCE_3D = "MBP_3D";
         private const string SOURCE_GRIDS = "MBP_Grids";
 
         // 部材群を3Dの実体モデルとして差分同期します
