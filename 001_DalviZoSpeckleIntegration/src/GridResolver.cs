@@ -250,7 +250,7 @@ namespace DalviZo.SpeckleIntegration
             if (idx < _levels.Count - 1)
             {
                 var upper = _levels[idx + 1];
-                if (upper != null && _floorZ.TryGetValue(upper.Name, out double upperBaseZ))
+                if (upper != null && !string.IsNullOrEmpty(upper.Name) && _floorZ.TryGetValue(upper.Name, out double upperBaseZ))
                 {
                     double top = upperBaseZ + upper.Top_of_Beam_Offset;
                     return (bottom, top);
