@@ -212,7 +212,7 @@ public partial class MBPToSpeckleConverter
             // fallback below.
             Dictionary<string, LayoutSecondaryBeam> sbByInstanceId = data.Layout_SecondaryBeam
                 .Where(sb => sb != null && !string.IsNullOrWhiteSpace(sb.Instance_ID))
-                .GroupBy(sb => sb.Instance_ID!)
+                .GroupBy(sb => sb.Instance_ID!, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             foreach (LayoutTertiaryBeam tb in data.Layout_TertiaryBeam)
