@@ -500,7 +500,7 @@ namespace DalviZo.SpeckleIntegration.Structural
                     var nEnd = _nodeEngine.GetOrCreate(endX, endY, zOpt.Value);
 
                     string instanceId = string.IsNullOrEmpty(tb.Instance_ID)
-                        ? $"tb_{tb.Floor}_span{i}"
+                        ? $"tb_{tb.Floor}_{tb.Parent_Instance_ID}_{parentSpanIdx}_span{i}"
                         : $"{tb.Instance_ID}#span{i}";
 
                     var member = MakeMember(instanceId, "TertiaryBeam",
