@@ -130,10 +130,11 @@ namespace DalviZo.AI
                 // spans and floor height are counted by CountExtracted but are not carried here.
                 var partial = ConvertExtractedToPartialBuildingData(extracted);
                 var sanitized = PromptSanitizer.Sanitize(partial);
-                // The sanitized JSON is part of the cache key and the usage-log payload. The raw
-                // user prompt is not part of the cache key, so two prompts that extract to the
-                // same fields share one cache entry.
+                // The sanitized JSON is part of the cache key and the usage-log payload. A hash of
+                // the raw user prompt is also part of the cache key, so prompts that extract to the
+                // same fields but differ otherwise get separate cache entries.
                 var sanitizedJson = PromptSanitizer.ToJsonForPrompt(sanitized);
+                var cacheKey = sanitizedJson + "|" + req.UserPrompt;
 
                 // Cache check
                 if (_useCache)
@@ -141,7 +142,7 @@ namespace DalviZo.AI
                     Emit(req, "Cache", "Checking response cache...");
                     // A null Model is keyed as "", so requests that rely on the provider's default
                     // model share one cache slot per provider.
-                    var cached = _cache.TryGet(req.Provider, req.Model ?? "", sanitizedJson, req.MaxTokens);
+                    var cached = _cache.TryGet(req.Provider, req.Model ?? "", cacheKey, req.MaxTokens);
                     if (cached != null && cached.IsSuccess)
                     {
                         result.Logs.Add("Cache hit. Skipping LLM call.");
@@ -273,7 +274,7 @@ namespace DalviZo.AI
                         {
                             // Only validated responses are cached, so a later hit normally passes
                             // validation unless the validator rules have changed.
-                            _cache.Set(req.Provider, req.Model ?? "", sanitizedJson, req.MaxTokens, llmResp);
+                            _cache.Set(req.Provider, req.Model ?? "", cacheKey, req.MaxTokens, llmResp);
                         }
 
                         UsageLogger.Log(
