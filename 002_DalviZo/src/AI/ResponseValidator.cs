@@ -1053,7 +1053,7 @@ namespace DalviZo.AI
                 {
                     // Bounds are inclusive, so 0 and 100000 pass. Any negative or larger value
                     // gets one warning per grid, with no deduplication.
-                    if (g.Span < 0 || g.Span > 100000)
+                    if (g != null && (g.Span < 0 || g.Span > 100000))
                         result.Warnings.Add($"Grid '{g.Label}' has unrealistic Span: {g.Span}");
                 }
             }
@@ -1063,7 +1063,7 @@ namespace DalviZo.AI
                 {
                     // Heights from 0 to 50000 inclusive pass. Each level outside that range is
                     // reported separately.
-                    if (lv.Height < 0 || lv.Height > 50000)
+                    if (lv != null && (lv.Height < 0 || lv.Height > 50000))
                         result.Warnings.Add($"Level '{lv.Name}' has unrealistic Height: {lv.Height}");
                 }
             }
