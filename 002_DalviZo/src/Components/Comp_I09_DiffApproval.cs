@@ -245,13 +245,16 @@ namespace DalviZo.Components
 
                 Application.Instance.Invoke(() =>
                 {
-                    _form = new DiffApprovalForm(_lastChanges, this);
+                    var formChanges = _lastChanges;
+                    _form = new DiffApprovalForm(formChanges, this);
                     _form.Closed += (s, e) =>
                     {
                         // Closed handler runs on UI thread.
                         // We mark _pendingResult + clear _form, then trigger a recompute so the
                         // next SolveInstance sees the cleaned state and can re-open if needed.
                         _pendingResult = _form?.Result ?? "cancelled";
+                        // Apply and the audit log use the list the user actually reviewed.
+                        if (_pendingResult == "applied") _lastChanges = formChanges;
                         _selectedChange = null;
                         _form = null;
 
