@@ -179,6 +179,31 @@ namespace DalviZo.Components
                         }
                     }
                 }
+                // Post footprints are needed before beams, walls and cantilevers are trimmed.
+                if (data.Layout_Post != null)
+                {
+                    foreach (var prePostLayout in data.Layout_Post)
+                    {
+                        if (prePostLayout.Is_Void)
+                            continue;
+                        try
+                        {
+                            if (!(data.FindCatalog(prePostLayout.Type_ID, "Post") is Data.PostCatalog prePostCatalog))
+                                continue;
+                            var prePostPt = gridSystem.GetIntersection(prePostLayout.Grid_Intersection);
+                            var prePostProfile = Core.MB_GeometryFactory.Get2DPostProfile(
+                                new Rhino.Geometry.Point3d(
+                                    (prePostPt.X * conversionFactor) + (prePostLayout.Position_X * conversionFactor),
+                                    (prePostPt.Y * conversionFactor) + (prePostLayout.Position_Y * conversionFactor), 0),
+                                prePostCatalog, prePostLayout.Rotation);
+                            if (prePostProfile != null)
+                                postProfiles2D[$"{prePostLayout.Floor}_{prePostLayout.Grid_Intersection}"] = prePostProfile;
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                }
                 bool hasMoreBeams = false;
                 int mainBeamTotalCount = 0;
                 if (data.Layout_MainBeam != null)
