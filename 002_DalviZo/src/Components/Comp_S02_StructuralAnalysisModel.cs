@@ -432,10 +432,9 @@ namespace DalviZo.Components
 
                             // Convert Offset_Base/Offset_Top (meters → model unit)
                             var offsetBase = postLayout.Offset_Base * conversionFactor;
-                            var offsetTop = postLayout.Offset_Top * conversionFactor;
 
                             // A temporary LayoutColumn reuses the column height rule. The offsets
-                            // are passed here in meters and added again below in model units.
+                            // are passed here in meters; the base offset is added again below in model units.
                             var postHeight = heightCalc.CalculateColumnHeight(new LayoutColumn
                             {
                                 Floor = postLayout.Floor,
@@ -452,7 +451,7 @@ namespace DalviZo.Components
                             var topPoint = new Point3d(
                                 postPosition.X,
                                 postPosition.Y,
-                                beamTop + postHeight + offsetTop
+                                beamTop + offsetBase + postHeight
                             );
 
                             // 5.4. Create centerline
@@ -958,15 +957,14 @@ namespace DalviZo.Components
                                 var beamLine = new Line(pts[0], pts[1]);
                                 beamLines.Add(beamLine);
 
-                                // The hash and UUID are keyed by the parent area and the beam
-                                // index but not the parent span index. Two tertiary rows in
-                                // different bays of the same area and direction therefore share
-                                // IDs.
+                                // The hash and UUID are keyed by the parent area, the parent span
+                                // index and the beam index, so tertiary rows in different bays of
+                                // the same area and direction get distinct IDs.
                                 string tbHash = MB_HashCalculator.ComputeHash(
-                                    $"{tb.Floor}_{tb.Parent_Area_Code}_{tb.Direction}_T{bi}_{beamTypeID}{MB_GridSystem.NodeOffsetHashSig(data, AreaCornerGridRefs(parentSBLayout.Area_Code))}");
+                                    $"{tb.Floor}_{tb.Parent_Area_Code}_{tb.Direction}_S{spanIndex}_T{bi}_{beamTypeID}{MB_GridSystem.NodeOffsetHashSig(data, AreaCornerGridRefs(parentSBLayout.Area_Code))}");
                                 var sm = new StructuralMember
                                 {
-                                    UUID = $"TERTBEAM_{tb.Floor}_{tb.Parent_Area_Code}_{tb.Direction}_T{bi}",
+                                    UUID = $"TERTBEAM_{tb.Floor}_{tb.Parent_Area_Code}_{tb.Direction}_S{spanIndex}_T{bi}",
                                     Category = "TertiaryBeam",
                                     Floor = tb.Floor,
                                     TypeID = beamTypeID,
@@ -1590,12 +1588,12 @@ namespace DalviZo.Components
 
                                 var sm = new StructuralMember
                                 {
-                                    UUID = $"TERTSLAB_{tb.Floor}_{tb.Parent_Area_Code}_T_{ti}",
+                                    UUID = $"TERTSLAB_{tb.Floor}_{tb.Parent_Area_Code}_S{spanIndex}_T_{ti}",
                                     Category = "TertiarySlab",
                                     Floor = tb.Floor,
                                     TypeID = stID,
                                     Geometry = slabSurface.ToBrep(),
-                                    Hash = MB_HashCalculator.ComputeHash($"{tb.Floor}_{tb.Parent_Area_Code}_T_{ti}_{stID}{MB_GridSystem.NodeOffsetHashSig(data, AreaCornerGridRefs(parentSBLayout.Area_Code))}")
+                                    Hash = MB_HashCalculator.ComputeHash($"{tb.Floor}_{tb.Parent_Area_Code}_S{spanIndex}_T_{ti}_{stID}{MB_GridSystem.NodeOffsetHashSig(data, AreaCornerGridRefs(parentSBLayout.Area_Code))}")
                                 };
                                 sm.Metadata["AreaCode"] = tb.Parent_Area_Code;
                                 sm.Metadata["ParentSpanIndex"] = spanIndex.ToString();
