@@ -109,10 +109,10 @@ namespace DalviZo.Core
                         cat.Member_Type == "W" ? cat.ShapeType_W : cat.ShapeType_RC,
                         cat.Member_Type == "S" || cat.Member_Type == "SRC" ? cat.Section_Profile_S_Start :
                         cat.Member_Type == "W" ? cat.Section_Profile_W_Start : cat.Section_Profile_RC_Start) * len;
-                    // The density comes from the first non-null material of S, RC or W. This is
-                    // not the material shown in the row. For an SRC column with a steel grade set,
-                    // the steel grade's density is used.
-                    double density = GetDensity(cat.Material_S ?? cat.Material_RC ?? cat.Material_W, cat.Member_Type);
+                    // For an SRC column the density comes from the first non-null material of S,
+                    // RC or W, so a set steel grade's density is used. Other member types use the
+                    // material shown in the row.
+                    double density = GetDensity(cat.Member_Type == "SRC" ? cat.Material_S ?? cat.Material_RC ?? cat.Material_W : mat, cat.Member_Type);
                     // Weight = mm³ × 1e-9 → m³, then × density in kg/m³ gives kg. Example: a 8192
                     // mm² section 3500 mm long is 2.867e7 mm³, which is 0.02867 m³ and about 225
                     // kg at 7850.
@@ -512,7 +512,7 @@ namespace DalviZo.Core
                         if (trailingThickness > 0) {
                             double area = usedQuad
                                 ? (xDir ? areaQuad.SubQuadV(sb.Division, sb.Division) : areaQuad.SubQuadU(sb.Division, sb.Division)).Area()
-                                : (xDir ? spanX * (spanY / (sb.Division + 1)) : spanX / (sb.Division + 1) * spanY);
+                                : nominalArea;
                             double vol = area * trailingThickness;
                             records.Add(new InternalRecord
                             {
