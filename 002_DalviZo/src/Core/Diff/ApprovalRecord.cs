@@ -14,6 +14,7 @@ namespace DalviZo.Core.Diff
     {
         public string SchemaVersion { get; set; } = "1.0";
         public List<ApprovalSession> Sessions { get; set; } = new List<ApprovalSession>();
+        private bool _loadFailed;
 
         public static string GetApprovalPath(string mbpPath)
         {
@@ -30,8 +31,8 @@ namespace DalviZo.Core.Diff
 
         public static ApprovalRecord Load(string approvalPath)
         {
-            // A missing, unreadable or corrupt sidecar gives an empty record. The next save then
-            // replaces the old file and its earlier sessions are lost.
+            // A missing, unreadable or corrupt sidecar gives an empty record. One that could not be
+            // read is marked, so AppendSession leaves the old file and its sessions in place.
             if (string.IsNullOrEmpty(approvalPath) || !File.Exists(approvalPath))
             {
                 return new ApprovalRecord();
@@ -43,7 +44,7 @@ namespace DalviZo.Core.Diff
             }
             catch (Exception)
             {
-                return new ApprovalRecord();
+                return new ApprovalRecord { _loadFailed = true };
             }
         }
 
@@ -73,6 +74,7 @@ namespace DalviZo.Core.Diff
             // Appending is a load, add and save with no lock, so two writers at the same time can
             // drop each other's sessions.
             var record = Load(approvalPath);
+            if (record._loadFailed) return;
             record.Sessions.Add(session);
             record.Save(approvalPath);
         }
