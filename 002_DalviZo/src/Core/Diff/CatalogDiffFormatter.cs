@@ -133,7 +133,7 @@ namespace DalviZo.Core.Diff
         {
             if (v == null) return "(null)";
             if (v is string s) return $"\"{s}\"";
-            if (v.GetType().IsPrimitive || v is decimal) return v.ToString();
+            if (v.GetType().IsPrimitive || v is decimal || v is Enum || v is DateTime || v is Guid) return v.ToString();
             // Complex values show only their type name, e.g. "<List`1>", to keep each line short.
             return "<" + v.GetType().Name + ">";
         }
