@@ -180,8 +180,8 @@ public class BuildingDataCsvWriter : IDataWriter
             .ToList();
         // This is the only category that writes no file at all when it has nothing to write. A
         // reader must treat a missing Grid_Nodes.csv as meaning every node has a zero offset.
-        if (nonZero.Count == 0) return;
         string filePath = Path.Combine(folderPath, "Grid_Nodes.csv");
+        if (nonZero.Count == 0) { File.Delete(filePath); return; }
         CsvHelperUtility.WriteRecords(filePath, nonZero);
     }
 
