@@ -105,8 +105,8 @@ namespace DalviZo.Core.IO.IFC
             _w.AppendLine("HEADER;");
             _w.AppendLine("FILE_DESCRIPTION(('ViewDefinition [ReferenceView]'),'2;1');");
 
-            string fileName = Path.GetFileName(filePath);
-            _w.AppendLine($"FILE_NAME('{fileName}','{now}',(''),('')," +
+            string fileName = IfcWriter.IfcText(Path.GetFileName(filePath));
+            _w.AppendLine($"FILE_NAME({fileName},'{now}',(''),('')," +
                           $"'IFC4 Add2','{ApplicationId} {ApplicationVer}','');");
             _w.AppendLine("FILE_SCHEMA(('IFC4'));");
             _w.AppendLine("ENDSEC;");
@@ -179,7 +179,7 @@ namespace DalviZo.Core.IO.IFC
             int unitLength = _w.NextId();
             // All lengths in the file are millimetres. Every coordinate, thickness and offset
             // below is written in mm without conversion.
-            _w.AppendLine($"#{unitLength}=IFCSIUNIT(*,.LENGTHUNIT.,MILLI,.METRE.);");
+            _w.AppendLine($"#{unitLength}=IFCSIUNIT(*,.LENGTHUNIT.,.MILLI.,.METRE.);");
 
             int unitAngle = _w.NextId();
             _w.AppendLine($"#{unitAngle}=IFCSIUNIT(*,.PLANEANGLEUNIT.,$,.RADIAN.);");
@@ -2766,7 +2766,7 @@ namespace DalviZo.Core.IO.IFC
         }
 
         // 大梁/小梁用の配置（始点に置き、局所X軸を始点→終点方向に向ける）
-        // AXIS(Z軸)は常にグローバル +Z
+        // AXIS(Z軸)は梁方向に直交する鉛直面内の方向（水平な梁ではグローバル +Z）
         private int WriteBeamPlacement(double x1, double y1, double z1,
                                        double x2, double y2, double z2)
         {
@@ -2782,8 +2782,18 @@ namespace DalviZo.Core.IO.IFC
             int refDir = _w.NextId();
             _w.AppendLine($"#{refDir}=IFCDIRECTION({IfcWriter.Dir3(dx / len, dy / len, dz / len)});");
 
+            int axisId = _idDirectionZ;
+            double bux = dx / len, buy = dy / len, buz = dz / len;
+            double axX = -buz * bux, axY = -buz * buy, axZ = 1.0 - buz * buz;
+            double axL = Math.Sqrt(axX * axX + axY * axY + axZ * axZ);
+            if (Math.Abs(buz) > 1e-9 && axL > 1e-9)
+            {
+                axisId = _w.NextId();
+                _w.AppendLine($"#{axisId}=IFCDIRECTION({IfcWriter.Dir3(axX / axL, axY / axL, axZ / axL)});");
+            }
+
             int ax = _w.NextId();
-            _w.AppendLine($"#{ax}=IFCAXIS2PLACEMENT3D(#{pt},#{_idDirectionZ},#{refDir});");
+            _w.AppendLine($"#{ax}=IFCAXIS2PLACEMENT3D(#{pt},#{axisId},#{refDir});");
 
             int lp = _w.NextId();
             _w.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
