@@ -28,7 +28,28 @@ internal class IfcWriter
         // IFC STRING은 ' ' 사이, ' 포함 시 '' 로 이스케이프
         if (s == null) return "$";
         // A quote is doubled, so O'Neil becomes 'O''Neil'.
-        return "'" + s.Replace("'", "''") + "'";
+        return "'" + EscapeStep(s) + "'";
+    }
+
+    // \ 는 \\ 로, 비ASCII 문자는 \X2\hhhh\X0\ 로 인코딩
+    private static string EscapeStep(string s)
+    {
+        var sb = new StringBuilder(s.Length);
+        int i = 0;
+        while (i < s.Length)
+        {
+            char c = s[i];
+            if (c == '\'') { sb.Append("''"); i++; }
+            else if (c == '\\') { sb.Append("\\\\"); i++; }
+            else if (c < 0x80) { sb.Append(c); i++; }
+            else
+            {
+                sb.Append("\\X2\\");
+                while (i < s.Length && s[i] >= 0x80) { sb.Append(((int)s[i]).ToString("X4", CultureInfo.InvariantCulture)); i++; }
+                sb.Append("\\X0\\");
+            }
+        }
+        return sb.ToString();
     }
     /// <summary>
     /// Empty or whitespace-only text is written as the unset marker $.
