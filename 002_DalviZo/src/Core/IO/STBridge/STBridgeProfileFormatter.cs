@@ -220,8 +220,8 @@ namespace DalviZo.Core.IO.STBridge
             // SplitToDoubles normalises again; this does no harm because the stripping stops once
             // no prefix remains.
             string s = NormalizeProfile(profile);
-            // A leading "D" is not among the known prefixes, so "D300" fails to parse and returns
-            // 0.
+            // A leading "D" is not among the known prefixes, so it is removed here before parsing.
+            if (s.StartsWith("D", StringComparison.OrdinalIgnoreCase)) s = s.Substring(1);
             var nums = SplitToDoubles(s, 1);
             return nums[0];
         }
