@@ -644,7 +644,7 @@ namespace DalviZo.Core.IO.STBridge
                         steel.Add(new XElement("StbSecSteelFigureColumn_S",
                             new XElement("StbSecSteelColumn_S_Same",
                                 new XAttribute("shape", shape),
-                                new XAttribute("strength", cat.Material_S ?? "SN490B"))));
+                                new XAttribute("strength_main", cat.Material_S ?? "SN490B"))));
                     }
 
                     result.Add(steel);
