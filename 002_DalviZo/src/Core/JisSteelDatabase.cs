@@ -203,8 +203,8 @@ namespace DalviZo.Core
         private static readonly List<JisSteelSection> _builtinSections;
 
         /// <summary>
-        /// The key is the normalized profile only, without the shape type, so a string first cached
-        /// under one shape is returned for any shape type.
+        /// The key is the shape category plus the normalized profile, so the same string requested
+        /// under different shape types is cached separately.
         /// </summary>
         private static readonly Dictionary<string, JisSteelSection> _cache = new Dictionary<string, JisSteelSection>(StringComparer.OrdinalIgnoreCase);
         private static readonly object _cacheLock = new object();
@@ -241,8 +241,9 @@ namespace DalviZo.Core
         {
             if (string.IsNullOrWhiteSpace(profileStr) || string.IsNullOrWhiteSpace(shapeTypeS)) return null;
 
-            // 正規化した断面名をキャッシュキーにする（空白除去・小文字化）
-            string cacheKey = NormalizeProfile(profileStr);
+            // 断面種別と正規化した断面名をキャッシュキーにする（空白除去・小文字化）
+            if (!TryConvertCategory(shapeTypeS, out var cacheCat)) return null;
+            string cacheKey = cacheCat + ":" + NormalizeProfile(profileStr);
 
             // The lock is released during parsing, so two threads may both parse the same key. The
             // last write wins, and both results hold equal values.
@@ -426,7 +427,7 @@ namespace DalviZo.Core
             double iy = System.Math.Sqrt(Iy / A);
 
             // 単位重量 kg/m（鋼密度7850kg/m³）
-            double weightPerM = A * 7.85e-6;
+            double weightPerM = A * 7.85e-3;
 
             return new JisSteelSection
             {
@@ -485,7 +486,7 @@ namespace DalviZo.Core
             double Zy = Iy / (B / 2.0);
             double ix = System.Math.Sqrt(Ix / A);
             double iy = System.Math.Sqrt(Iy / A);
-            double weightPerM = A * 7.85e-6;
+            double weightPerM = A * 7.85e-3;
 
             return new JisSteelSection
             {
@@ -519,7 +520,7 @@ namespace DalviZo.Core
             double Za = Ix / (D / 2.0);
             // 回転半径 i = √(I/A)
             double iy = System.Math.Sqrt(Ix / A);
-            double weightPerM = A * 7.85e-6;
+            double weightPerM = A * 7.85e-3;
 
             // A pipe is symmetric, so Iy = Ix, Zy = Zx and ix = iy. H and B both hold the outer
             // diameter, so FindMinForBeam compares diameter.
