@@ -20,9 +20,17 @@ namespace DalviZo.Core
                 return result;
             }
 
-            // Commas split top-level tokens, so a per-bay list such as "3@6000,7200" is split
-            // apart too: the span token keeps only "3@6000" and "7200" falls to the option loop.
+            // Commas split top-level tokens; numeric pieces that follow a per-bay span token such
+            // as "3@6000,7200" are joined back onto it before the option loop.
             var tokens = prompt.Split(',').Select(t => t.Trim()).ToList();
+            if (tokens.Count > 2 && tokens[2].Contains("@"))
+            {
+                while (tokens.Count > 3 && Regex.IsMatch(tokens[3], @"^[\d.]") && !tokens[3].Contains("="))
+                {
+                    tokens[2] += "," + tokens[3];
+                    tokens.RemoveAt(3);
+                }
+            }
 
             // ① Template name
             if (tokens.Count >= 1 && !string.IsNullOrWhiteSpace(tokens[0]))
