@@ -1927,16 +1927,16 @@ namespace DalviZo.Core
                 var pts = new List<Point3d>();
                 // H形（工字鋼）の輪郭頂点を作成
                 pts.Add(new Point3d(halfB, halfH, 0));          // 1. 右フランジ上端
-                pts.Add(new Point3d(halfT1, halfH, 0));         // 2. Web右側上端
+                pts.Add(new Point3d(halfB, halfH - t2, 0));     // 2. 右上フランジ下端
                 pts.Add(new Point3d(halfT1, halfH - t2, 0));    // 3. Web右側上フランジ付け根
                 pts.Add(new Point3d(halfT1, -halfH + t2, 0));   // 4. Web右側下フランジ付け根
-                pts.Add(new Point3d(halfT1, -halfH, 0));        // 5. Web右側下端
+                pts.Add(new Point3d(halfB, -halfH + t2, 0));    // 5. 右下フランジ上端
                 pts.Add(new Point3d(halfB, -halfH, 0));         // 6. 右フランジ下端
                 pts.Add(new Point3d(-halfB, -halfH, 0));        // 7. 左フランジ下端
-                pts.Add(new Point3d(-halfT1, -halfH, 0));       // 8. Web左側下端
+                pts.Add(new Point3d(-halfB, -halfH + t2, 0));   // 8. 左下フランジ上端
                 pts.Add(new Point3d(-halfT1, -halfH + t2, 0));  // 9. Web左側下フランジ付け根
                 pts.Add(new Point3d(-halfT1, halfH - t2, 0));   // 10. Web左側上フランジ付け根
-                pts.Add(new Point3d(-halfT1, halfH, 0));        // 11. Web左側上端
+                pts.Add(new Point3d(-halfB, halfH - t2, 0));    // 11. 左上フランジ下端
                 pts.Add(new Point3d(-halfB, halfH, 0));         // 12. 左フランジ上端
                 pts.Add(pts[0]); // 閉じたループ
 
@@ -2358,9 +2358,8 @@ namespace DalviZo.Core
                         // sloping beam.
                         double rcMidZ = (startFloorLevel + endFloorLevel) / 2.0;
                         double steelFloorLevel = CalculateSteelFloorLevelForSRC(catalog, rcMidZ, conversionFactor, sections);
-                        // alignToCenter is passed only here. It has an effect only in the 2- and
-                        // 3-section paths; in the single-section path the flag is not forwarded to
-                        // CreateBeamFromProfile.
+                        // alignToCenter is passed only here, so the steel is centred on the
+                        // computed level in every section path.
                         breps.AddRange(CreateSteelBeam(catalog, startPoint, endPoint, steelFloorLevel, steelFloorLevel, conversionFactor, rotation, sections, columnOffsetStart, columnOffsetEnd, alignToCenter: true));
                     }
                     break;
@@ -2388,8 +2387,8 @@ namespace DalviZo.Core
 
         /// <summary>
         /// This returns the centre Z for the steel section so that its bottom sits on the RC
-        /// bottom. The RC level is treated as the RC centre. For example, level 3000 with RC depth
-        /// 600 puts the bottom at 2700; a steel depth of 300 then gives a centre of 2850.
+        /// bottom. The RC level is treated as the RC top. For example, level 3000 with RC depth
+        /// 600 puts the bottom at 2400; a steel depth of 300 then gives a centre of 2550.
         /// </summary>
         private static double CalculateSteelFloorLevelForSRC(MainBeamCatalog catalog, double rcFloorLevel, double conversionFactor, string numberOfSections)
         {
@@ -2439,7 +2438,7 @@ namespace DalviZo.Core
             }
 
             // Steel梁の高さをRC梁の下端に配置
-            double rcBottomZ = rcFloorLevel - (rcDepth / 2.0);
+            double rcBottomZ = rcFloorLevel - rcDepth;
 
             // Steel梁の断面高さを取得
             double steelDepth = 0.0;
@@ -2507,7 +2506,8 @@ namespace DalviZo.Core
                     if (!string.IsNullOrWhiteSpace(catalog.Section_Profile_S_Start))
                     {
                         var profile = SectionProfileParser.Parse(catalog.ShapeType_S, catalog.Section_Profile_S_Start);
-                        var brep = CreateBeamFromProfile(profile, startPoint, endPoint, startFloorLevel, endFloorLevel, conversionFactor, rotation);
+                        double topShift = alignToCenter ? GetProfileDepth(profile, conversionFactor) / 2.0 : 0.0;
+                        var brep = CreateBeamFromProfile(profile, startPoint, endPoint, startFloorLevel + topShift, endFloorLevel + topShift, conversionFactor, rotation);
                         breps.Add(brep);
                     }
                     break;
