@@ -407,7 +407,7 @@ namespace DalviZo.Core
                 {
                     // X方向は下端の外側に配置
                     double minY = _data.Grids.Where(g => g.Axis.Equals("Y", StringComparison.OrdinalIgnoreCase))
-                                             .Min(g => g.Distance) * _conversionFactor;
+                                             .Select(g => g.Distance).DefaultIfEmpty(0).Min() * _conversionFactor;
                     double extStart = _settings.Grid_Extension_Start * _conversionFactor;
                     labelPos = new Point3d(grid.Distance * _conversionFactor + xOffset, minY - extStart - labelOffset, 0);
                 }
@@ -415,7 +415,7 @@ namespace DalviZo.Core
                 {
                     // Y方向は左に配置
                     double minX = _data.Grids.Where(g => g.Axis.Equals("X", StringComparison.OrdinalIgnoreCase))
-                                             .Min(g => g.Distance) * _conversionFactor;
+                                             .Select(g => g.Distance).DefaultIfEmpty(0).Min() * _conversionFactor;
                     double extStart = _settings.Grid_Extension_Start * _conversionFactor;
                     labelPos = new Point3d(minX - extStart - labelOffset + xOffset, grid.Distance * _conversionFactor, 0);
                 }
@@ -2601,10 +2601,12 @@ namespace DalviZo.Core
                 {
                     new Point3d(width - halfWeb, halfHeight, 0),                 // 点1: 上フランジ先端
                     new Point3d(-halfWeb, halfHeight, 0),                        // 点2: ウェブ外側上端
-                    new Point3d(-halfWeb, halfHeight - flangeThickness, 0),      // 点3
-                    new Point3d(-halfWeb, -halfHeight + flangeThickness, 0),     // 点4
-                    new Point3d(-halfWeb, -halfHeight, 0),                       // 点5: ウェブ外側下端
-                    new Point3d(width - halfWeb, -halfHeight, 0)                 // 点6: 下フランジ先端
+                    new Point3d(-halfWeb, -halfHeight, 0),                       // 点3: ウェブ外側下端
+                    new Point3d(width - halfWeb, -halfHeight, 0),                // 点4: 下フランジ先端
+                    new Point3d(width - halfWeb, -halfHeight + flangeThickness, 0), // 点5: 下フランジ先端内側
+                    new Point3d(halfWeb, -halfHeight + flangeThickness, 0),      // 点6: ウェブ内側下端
+                    new Point3d(halfWeb, halfHeight - flangeThickness, 0),       // 点7: ウェブ内側上端
+                    new Point3d(width - halfWeb, halfHeight - flangeThickness, 0) // 点8: 上フランジ先端内側
                 };
 
                 // 各点を center 中心に回転させてから、最後に閉じる
