@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -97,7 +98,7 @@ namespace DalviZo.Core
             normalized = StripMemberTypePrefix(normalized);
 
             // Step 3: dispatch on shape type.
-            return shapeType.Trim().ToUpper() switch
+            return shapeType.Trim().ToUpperInvariant() switch
             {
                 "BOX" => ParseBox(normalized),
                 "RECT" => ParseRect(normalized),
@@ -129,9 +130,9 @@ namespace DalviZo.Core
                     $"Invalid Box profile format: '{profile}'. " +
                     "Expected format: 'WidthxDepthxThickness' (e.g., '600x600x16')");
 
-            double width = double.Parse(match.Groups[1].Value);
-            double depth = double.Parse(match.Groups[2].Value);
-            double thickness = double.Parse(match.Groups[3].Value);
+            double width = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+            double depth = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+            double thickness = double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
 
             // The pattern allows "0" and "0.0", so zero values are only caught here.
             if (width <= 0) throw new FormatException($"Width must be > 0, got: {width}");
@@ -160,8 +161,8 @@ namespace DalviZo.Core
                     $"Invalid Rect profile format: '{profile}'. " +
                     "Expected format: 'WidthxDepth' (e.g., '800x800')");
 
-            double width = double.Parse(match.Groups[1].Value);
-            double depth = double.Parse(match.Groups[2].Value);
+            double width = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+            double depth = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
 
             if (width <= 0) throw new FormatException($"Width must be > 0, got: {width}");
             if (depth <= 0) throw new FormatException($"Depth must be > 0, got: {depth}");
@@ -186,10 +187,10 @@ namespace DalviZo.Core
                     "Expected format: 'H-HeightxWidthxWebThicknessxFlangeThickness' " +
                     "(e.g., 'H-400x200x8x13' or '400x200x8x13')");
 
-            double height = double.Parse(match.Groups[1].Value);
-            double flangeWidth = double.Parse(match.Groups[2].Value);
-            double webThickness = double.Parse(match.Groups[3].Value);
-            double flangeThickness = double.Parse(match.Groups[4].Value);
+            double height = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+            double flangeWidth = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+            double webThickness = double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
+            double flangeThickness = double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture);
 
             var section = new HSection
             {
@@ -224,8 +225,8 @@ namespace DalviZo.Core
                     "Expected format: 'Pipe-OuterDiameterxThickness' " +
                     "(e.g., 'Pipe-318.5x9' or '318.5x9')");
 
-            double outerDiameter = double.Parse(match.Groups[1].Value);
-            double thickness = double.Parse(match.Groups[2].Value);
+            double outerDiameter = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+            double thickness = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
 
             // These checks repeat PipeSection.Validate so that a failure surfaces as a
             // FormatException. For example, "100x50" fails because 50 is not below the radius of
@@ -255,10 +256,10 @@ namespace DalviZo.Core
                     "Expected format: 'C-HeightxWidthxWebThicknessxFlangeThickness' " +
                     "(e.g., 'C-200x80x7.5x11' or '200x80x7.5x11')");
 
-            double height = double.Parse(match.Groups[1].Value);
-            double flangeWidth = double.Parse(match.Groups[2].Value);
-            double webThickness = double.Parse(match.Groups[3].Value);
-            double flangeThickness = double.Parse(match.Groups[4].Value);
+            double height = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+            double flangeWidth = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+            double webThickness = double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
+            double flangeThickness = double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture);
 
             var section = new CSection
             {
@@ -292,9 +293,9 @@ namespace DalviZo.Core
                     "Expected format: 'L-LegALengthxLegBLengthxThickness' " +
                     "(e.g., 'L-90x90x7' or 'L-150x90x12')");
 
-            double legALength = double.Parse(match.Groups[1].Value);
-            double legBLength = double.Parse(match.Groups[2].Value);
-            double thickness = double.Parse(match.Groups[3].Value);
+            double legALength = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+            double legBLength = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+            double thickness = double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
 
             var section = new LSection
             {
