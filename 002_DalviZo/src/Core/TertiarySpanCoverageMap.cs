@@ -41,10 +41,10 @@ namespace DalviZo.Core
                     set.Add(parentSpan);
                 }
 
-                // Each layout is recorded under both keys, so lookups by instance ID and by
-                // address agree.
+                // Only layouts without a parent instance ID are recorded under the address key,
+                // which serves as the fallback for pre-Phase-A data.
                 string addr = MakeAddressKey(layout.Floor, layout.Parent_Area_Code, layout.Parent_Direction);
-                if (!string.IsNullOrEmpty(addr))
+                if (string.IsNullOrEmpty(layout.Parent_Instance_ID) && !string.IsNullOrEmpty(addr))
                 {
                     if (!map._byAddress.TryGetValue(addr, out HashSet<int> set))
                     {
