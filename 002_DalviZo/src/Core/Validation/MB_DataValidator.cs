@@ -72,7 +72,7 @@ namespace DalviZo.Core.Validation
                 IEnumerable<ValidationMessage> messages;
                 try
                 {
-                    messages = rule.Validate(data);
+                    messages = rule.Validate(data)?.ToList();
                 }
                 catch (Exception ex)
                 {
