@@ -63,12 +63,13 @@ public class Rule_WallOpening_OverlapAndOverflow : IValidationRule
                 }
             }
 
-            // 水平・垂直の重なり判定は同一親壁内の隣接対のみ
+            // 水平・垂直の重なり判定は同一親壁内の全対
             var ordered = openings.OrderBy(op => op.Offset_From_Start).ToList();
             for (int i = 0; i < ordered.Count - 1; i++)
+            for (int j = i + 1; j < ordered.Count; j++)
             {
                 var a = ordered[i];
-                var b = ordered[i + 1];
+                var b = ordered[j];
 
                 // 水平範囲の重なり
                 double aRight = a.Offset_From_Start + a.Width;
