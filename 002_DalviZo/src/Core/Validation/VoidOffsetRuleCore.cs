@@ -293,7 +293,7 @@ namespace DalviZo.Core.Validation
 
             void AddNode(Dictionary<string, HashSet<(int, int)>> map, string floor, string grid)
             {
-                if (TrySplitIntersection(grid, out string gx, out string gy)
+                if (!string.IsNullOrWhiteSpace(floor) && TrySplitIntersection(grid, out string gx, out string gy)
                     && m.X.Index.TryGetValue(gx, out int ix) && m.Y.Index.TryGetValue(gy, out int iy))
                 {
                     if (!map.TryGetValue(floor, out var s)) { s = new HashSet<(int, int)>(); map[floor] = s; }
