@@ -310,52 +310,52 @@ namespace DalviZo.Data
             {
                 case "Column":
                     if (Catalog_Column != null)
-                        foreach (var c in Catalog_Column) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_Column) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "MainBeam":
                     if (Catalog_MainBeam != null)
-                        foreach (var c in Catalog_MainBeam) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_MainBeam) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "SecondaryBeam":
                 // Tertiary and cantilever beams take their types from the secondary beam catalog.
                 case "TertiaryBeam":
                 case "CantileverBeam":
                     if (Catalog_SecondaryBeam != null)
-                        foreach (var c in Catalog_SecondaryBeam) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_SecondaryBeam) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "Wall":
                     if (Catalog_Wall != null)
-                        foreach (var c in Catalog_Wall) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_Wall) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 // Cantilever slabs share the general slab catalog.
                 case "CantileverSlab":
                 case "Slab":
                     if (Catalog_Slab != null)
-                        foreach (var c in Catalog_Slab) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_Slab) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "Brace":
                     if (Catalog_Brace != null)
-                        foreach (var c in Catalog_Brace) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_Brace) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "Post":
                     if (Catalog_Post != null)
-                        foreach (var c in Catalog_Post) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_Post) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "IsolatedFoundation":
                     if (Catalog_IsolatedFoundation != null)
-                        foreach (var c in Catalog_IsolatedFoundation) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_IsolatedFoundation) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "StripFoundation":
                     if (Catalog_StripFoundation != null)
-                        foreach (var c in Catalog_StripFoundation) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_StripFoundation) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "MatFoundation":
                     if (Catalog_MatFoundation != null)
-                        foreach (var c in Catalog_MatFoundation) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_MatFoundation) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
                 case "Pile":
                     if (Catalog_Pile != null)
-                        foreach (var c in Catalog_Pile) dict[c.Type_ID] = c;
+                        foreach (var c in Catalog_Pile) if (c?.Type_ID != null) dict[c.Type_ID] = c;
                     break;
             }
 
@@ -384,8 +384,10 @@ namespace DalviZo.Data
             // O(1) 検索
             if (_catalogCache.TryGetValue(typeId, out var catalog))
             {
-                // layoutCategory is not used in the lookup. A Type_ID shared across catalogs
-                // returns whichever entry BuildCatalogCache added last.
+                // An entry from the requested category's own catalog is preferred. Otherwise a
+                // Type_ID shared across catalogs returns whichever entry BuildCatalogCache added last.
+                if (GetCatalogByCategory(layoutCategory).TryGetValue(typeId, out var byCategory) && byCategory is ICatalog categoryCatalog)
+                    return categoryCatalog;
                 return catalog;
             }
 
