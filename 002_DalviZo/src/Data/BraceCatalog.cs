@@ -160,7 +160,7 @@ namespace DalviZo.Data
             get
             {
                 if (string.IsNullOrWhiteSpace(Section_Profile)) return 0;
-                // Uses the same legacy parser as Width, so "Box-300x16" yields a depth of 16 here.
+                // Uses the same legacy parser as Width, so "Box-300x16" yields a depth of 300 here.
                 return Helpers.MB_CatalogHelper.ParseDepth(Section_Profile, ShapeType);
             }
         }

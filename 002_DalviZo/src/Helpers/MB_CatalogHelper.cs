@@ -344,9 +344,11 @@ namespace DalviZo.Helpers
                 if (sectionProfile.StartsWith("Box-", StringComparison.OrdinalIgnoreCase))
                 {
                     string[] parts = sectionProfile.Substring(4).Split('x');
-                    // Depth is read from parts[1]. For "Box-300x300x16" that gives 300, but for
-                    // the two-number form "Box-300x16" it gives 16.
-                    if (parts.Length >= 2 && double.TryParse(parts[1], out double depth))
+                    // Depth is read from parts[1] for "Box-300x300x16", giving 300. The two-number
+                    // form "Box-300x16" is square, so depth equals the size in parts[0].
+                    if (parts.Length == 2 && double.TryParse(parts[0], out double size))
+                        return size; // Width = Depth for square
+                    if (parts.Length >= 3 && double.TryParse(parts[1], out double depth))
                         return depth;
                 }
 
