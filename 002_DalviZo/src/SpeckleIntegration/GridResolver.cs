@@ -165,7 +165,7 @@ namespace DalviZo.SpeckleIntegration
             if (idx < _levels.Count - 1)
             {
                 var next = _levels[idx + 1];
-                if (next != null && _floorZ.TryGetValue(next.Name, out double nextFloorZ))
+                if (next != null && next.Name != null && _floorZ.TryGetValue(next.Name, out double nextFloorZ))
                 {
                     // Column top is the next level's beam top; e.g. floor 4000, offsets -100 and
                     // -150, next floor 7500 give 3900 to 7350.
