@@ -526,7 +526,7 @@ namespace DalviZo.SpeckleIntegration.Structural
                     var n1 = _nodeEngine.GetOrCreate(startX, startY, zResult.Value);
                     var n2 = _nodeEngine.GetOrCreate(endX, endY, zResult.Value);
 
-                    var iid = !string.IsNullOrEmpty(tb.Instance_ID) ? $"{tb.Instance_ID}#span{seg}" : $"tb_{tb.Floor}_span{seg}";
+                    var iid = !string.IsNullOrEmpty(tb.Instance_ID) ? $"{tb.Instance_ID}#span{seg}" : $"tb_{tb.Floor}_{parent.Instance_ID}_{tb.Parent_Span_Index}_span{seg}";
                     _members.Add(MakeMember(
                         instanceId: iid,
                         memberCategory: "TertiaryBeam",
