@@ -191,7 +191,9 @@ namespace DalviZo.UI
             if (!string.IsNullOrEmpty(_filePathBox.Text))
             {
                 // Opens the picker in the folder of the path currently typed in the box.
-                dialog.Directory = new Uri(Path.GetDirectoryName(_filePathBox.Text));
+                string dir = Path.GetDirectoryName(_filePathBox.Text);
+                if (Path.IsPathRooted(dir))
+                    dialog.Directory = new Uri(Path.GetFullPath(dir));
             }
             // Browse only fills in the path. Loading needs the Load button, and writing happens
             // only on Save.
