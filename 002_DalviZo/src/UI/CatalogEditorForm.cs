@@ -315,7 +315,8 @@ namespace DalviZo.UI
                 var lb = _listBoxes[idx];
                 if (lb.DataStore != null && lb.DataStore.Cast<string>().Any())
                 {
-                    lb.SelectedIndex = 0;
+                    if (lb.SelectedIndex == 0) OnListSelectionChanged(idx);
+                    else lb.SelectedIndex = 0;
                 }
                 else
                 {
@@ -711,7 +712,15 @@ namespace DalviZo.UI
                 Slab              = _buildingData.Catalog_Slab,
                 Brace             = _buildingData.Catalog_Brace,
                 Post              = _buildingData.Catalog_Post,
-                Material          = _buildingData.Catalog_Material
+                Material          = _buildingData.Catalog_Material,
+                IsolatedFoundation = _buildingData.Catalog_IsolatedFoundation,
+                StripFoundation   = _buildingData.Catalog_StripFoundation,
+                MatFoundation     = _buildingData.Catalog_MatFoundation,
+                Pile              = _buildingData.Catalog_Pile,
+                Connection        = _buildingData.Catalog_Connection,
+                WallLoad          = _buildingData.Catalog_WallLoad,
+                PointLoad         = _buildingData.Catalog_PointLoad,
+                LineLoad          = _buildingData.Catalog_LineLoad
             };
             // Dirty tracking compares these strings directly. Two snapshots are equal only when
             // serialization produces identical text, so anything that changes property order or
@@ -738,6 +747,14 @@ namespace DalviZo.UI
             ReplaceList(_buildingData.Catalog_Brace,         snapshot.Brace);
             ReplaceList(_buildingData.Catalog_Post,          snapshot.Post);
             ReplaceList(_buildingData.Catalog_Material,      snapshot.Material);
+            ReplaceList(_buildingData.Catalog_IsolatedFoundation, snapshot.IsolatedFoundation);
+            ReplaceList(_buildingData.Catalog_StripFoundation,    snapshot.StripFoundation);
+            ReplaceList(_buildingData.Catalog_MatFoundation,      snapshot.MatFoundation);
+            ReplaceList(_buildingData.Catalog_Pile,               snapshot.Pile);
+            ReplaceList(_buildingData.Catalog_Connection,         snapshot.Connection);
+            ReplaceList(_buildingData.Catalog_WallLoad,           snapshot.WallLoad);
+            ReplaceList(_buildingData.Catalog_PointLoad,          snapshot.PointLoad);
+            ReplaceList(_buildingData.Catalog_LineLoad,           snapshot.LineLoad);
 
             _buildingData.ClearCatalogCache();
         }
@@ -753,6 +770,14 @@ namespace DalviZo.UI
             public List<BraceCatalog>               Brace           { get; set; }
             public List<PostCatalog>                Post            { get; set; }
             public List<MaterialCatalog>            Material        { get; set; }
+            public List<IsolatedFoundationCatalog>  IsolatedFoundation { get; set; }
+            public List<StripFoundationCatalog>     StripFoundation { get; set; }
+            public List<MatFoundationCatalog>       MatFoundation   { get; set; }
+            public List<PileCatalog>                Pile            { get; set; }
+            public List<ConnectionCatalog>          Connection      { get; set; }
+            public List<WallLoadCatalog>            WallLoad        { get; set; }
+            public List<PointLoadCatalog>           PointLoad       { get; set; }
+            public List<LineLoadCatalog>            LineLoad        { get; set; }
         }
 
         private static void ReplaceList<T>(List<T> target, List<T> source)
