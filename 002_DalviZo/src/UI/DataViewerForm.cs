@@ -730,9 +730,8 @@ namespace DalviZo.UI
 
             // Case-insensitive set of floor names
             var floors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            // Only these nine member lists contribute floor names. Tertiary beams, openings,
-            // foundations, piles and loads appear under a floor node only when that floor name is
-            // also used by one of these lists.
+            // Every member list with a floor contributes floor names, so each member with a floor
+            // appears under a floor node.
             Collect(_data.Layout_Column,         c => c.Floor, floors);
             Collect(_data.Layout_MainBeam,       b => b.Floor, floors);
             Collect(_data.Layout_SecondaryBeam,  sb => sb.Floor, floors);
@@ -742,6 +741,15 @@ namespace DalviZo.UI
             Collect(_data.Layout_Post,           p => p.Floor, floors);
             Collect(_data.Layout_CantileverBeam, cb => cb.Floor, floors);
             Collect(_data.Layout_CantileverSlab, cs => cs.Floor, floors);
+            Collect(_data.Layout_TertiaryBeam,   tb => tb.Floor, floors);
+            Collect(_data.Layout_WallOpening,    wo => wo.Floor, floors);
+            Collect(_data.Layout_SlabOpening,    so => so.Floor, floors);
+            Collect(_data.Layout_IsolatedFoundation, f => f.Floor, floors);
+            Collect(_data.Layout_StripFoundation,    f => f.Floor, floors);
+            Collect(_data.Layout_MatFoundation,      f => f.Floor, floors);
+            Collect(_data.Layout_Pile,           pl => pl.Floor, floors);
+            Collect(_data.Layout_BeamPointLoad,  l => l.Floor, floors);
+            Collect(_data.Layout_BeamLineLoad,   l => l.Floor, floors);
             // The collector already skips empty names, so these removals only guard entries that
             // could get in some other way.
             floors.Remove("");
