@@ -79,6 +79,17 @@ namespace DalviZo.UI
                     return double.TryParse(strValue, out double doubleVal) ? doubleVal : 0.0;
                 if (targetType == typeof(bool))
                     return bool.TryParse(strValue, out bool boolVal) ? boolVal : false;
+                if (typeof(IConvertible).IsAssignableFrom(targetType))
+                {
+                    try
+                    {
+                        return Convert.ChangeType(strValue, targetType);
+                    }
+                    catch
+                    {
+                        return Activator.CreateInstance(targetType);
+                    }
+                }
                 return strValue;
             }
 
