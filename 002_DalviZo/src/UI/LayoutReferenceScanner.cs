@@ -153,18 +153,16 @@ namespace DalviZo.UI
                 if (r.Item == null) continue;
 
                 // Span-based beams have no single Type_ID, so every span and the trailing slab
-                // type are rewritten instead. Only values exactly equal to oldTypeId change.
+                // type are rewritten instead. Only values or slash segments equal to oldTypeId change.
                 if (r.Item is LayoutSecondaryBeam secondary)
                 {
                     ReplaceInSpans(secondary.Spans, oldTypeId, newTypeId);
-                    if (secondary.Trailing_Slab_Type_ID == oldTypeId)
-                        secondary.Trailing_Slab_Type_ID = newTypeId;
+                    secondary.Trailing_Slab_Type_ID = ReplaceTypeIdSegments(secondary.Trailing_Slab_Type_ID, oldTypeId, newTypeId);
                 }
                 else if (r.Item is LayoutTertiaryBeam tertiary)
                 {
                     ReplaceInSpans(tertiary.Spans, oldTypeId, newTypeId);
-                    if (tertiary.Trailing_Slab_Type_ID == oldTypeId)
-                        tertiary.Trailing_Slab_Type_ID = newTypeId;
+                    tertiary.Trailing_Slab_Type_ID = ReplaceTypeIdSegments(tertiary.Trailing_Slab_Type_ID, oldTypeId, newTypeId);
                 }
                 else
                 {
@@ -174,10 +172,11 @@ namespace DalviZo.UI
                     if (prop != null && prop.CanWrite)
                     {
                         var val = prop.GetValue(r.Item) as string;
-                        // The value is replaced only when it equals oldTypeId exactly, so a
-                        // reference found by a slash segment match is not rewritten here.
-                        if (val == oldTypeId)
-                            prop.SetValue(r.Item, newTypeId);
+                        // The whole value or any slash segment equal to oldTypeId is replaced,
+                        // matching how FindUsages detects references.
+                        var newVal = ReplaceTypeIdSegments(val, oldTypeId, newTypeId);
+                        if (newVal != val)
+                            prop.SetValue(r.Item, newVal);
                     }
                 }
             }
@@ -191,9 +190,16 @@ namespace DalviZo.UI
                 if (s == null) continue;
                 // Type_ID and Slab_Type_ID are checked independently, so a span that uses
                 // oldTypeId for both gets both replaced.
-                if (s.Type_ID == oldTypeId) s.Type_ID = newTypeId;
-                if (s.Slab_Type_ID == oldTypeId) s.Slab_Type_ID = newTypeId;
+                s.Type_ID = ReplaceTypeIdSegments(s.Type_ID, oldTypeId, newTypeId);
+                s.Slab_Type_ID = ReplaceTypeIdSegments(s.Slab_Type_ID, oldTypeId, newTypeId);
             }
+        }
+
+        private static string ReplaceTypeIdSegments(string stored, string oldTypeId, string newTypeId)
+        {
+            if (stored == null) return null;
+            if (!stored.Contains('/')) return stored == oldTypeId ? newTypeId : stored;
+            return string.Join("/", stored.Split('/').Select(s => s == oldTypeId ? newTypeId : s));
         }
 
         /// <summary>
@@ -422,6 +428,7 @@ namespace DalviZo.UI
             Add(data.Layout_Post, x => x.Floor, x => x.Grid_Intersection, "Post");
             Add(data.Layout_MainBeam, x => x.Floor, x => x.Start_Grid + "→" + x.End_Grid, "MainBeam");
             Add(data.Layout_SecondaryBeam, x => x.Floor, x => x.Area_Code, "SecondaryBeam");
+            Add(data.Layout_TertiaryBeam, x => x.Floor, x => $"parent={x.Parent_Area_Code} span={x.Parent_Span_Index}", "TertiaryBeam");
             Add(data.Layout_Slab, x => x.Floor, x => x.Area_Code, "Slab");
             Add(data.Layout_CantileverSlab, x => x.Floor, x => x.Base_Grid, "CantileverSlab");
             Add(data.Layout_Wall, x => x.Floor, x => x.Start_Grid + "→" + x.End_Grid, "Wall");
@@ -456,6 +463,7 @@ namespace DalviZo.UI
             Replace(data.Layout_Post, x => x.Floor, (x, v) => x.Floor = v);
             Replace(data.Layout_MainBeam, x => x.Floor, (x, v) => x.Floor = v);
             Replace(data.Layout_SecondaryBeam, x => x.Floor, (x, v) => x.Floor = v);
+            Replace(data.Layout_TertiaryBeam, x => x.Floor, (x, v) => x.Floor = v);
             Replace(data.Layout_Slab, x => x.Floor, (x, v) => x.Floor = v);
             Replace(data.Layout_CantileverSlab, x => x.Floor, (x, v) => x.Floor = v);
             Replace(data.Layout_Wall, x => x.Floor, (x, v) => x.Floor = v);
