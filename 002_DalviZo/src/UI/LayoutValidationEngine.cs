@@ -558,8 +558,8 @@ namespace DalviZo.UI
             if (columns == null) return false;
             return columns.Any(c =>
                 !c.Is_Void &&
-                c.Floor.Equals(floor, StringComparison.OrdinalIgnoreCase) &&
-                c.Grid_Intersection.Equals(gridIntersection, StringComparison.OrdinalIgnoreCase));
+                string.Equals(c.Floor, floor, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(c.Grid_Intersection, gridIntersection, StringComparison.OrdinalIgnoreCase));
         }
 
         private string GetLowerFloor(string floor)
@@ -591,7 +591,7 @@ namespace DalviZo.UI
 
             // 外周4辺のいずれかに主梁がある
             var beams = _data.Layout_MainBeam?
-                .Where(b => !b.Is_Void && b.Floor.Equals(cs.Floor, StringComparison.OrdinalIgnoreCase))
+                .Where(b => !b.Is_Void && string.Equals(b.Floor, cs.Floor, StringComparison.OrdinalIgnoreCase))
                 ?? Enumerable.Empty<LayoutMainBeam>();
 
             // An edge matches only when a beam spans the full corner-to-corner length, in either
@@ -701,9 +701,9 @@ namespace DalviZo.UI
             if (mainBeams == null) return false;
             return mainBeams.Any(b =>
                 !b.Is_Void &&
-                b.Floor.Equals(floor, StringComparison.OrdinalIgnoreCase) &&
-                ((b.Start_Grid.Equals(grid1, StringComparison.OrdinalIgnoreCase) && b.End_Grid.Equals(grid2, StringComparison.OrdinalIgnoreCase)) ||
-                 (b.Start_Grid.Equals(grid2, StringComparison.OrdinalIgnoreCase) && b.End_Grid.Equals(grid1, StringComparison.OrdinalIgnoreCase))));
+                string.Equals(b.Floor, floor, StringComparison.OrdinalIgnoreCase) &&
+                ((string.Equals(b.Start_Grid, grid1, StringComparison.OrdinalIgnoreCase) && string.Equals(b.End_Grid, grid2, StringComparison.OrdinalIgnoreCase)) ||
+                 (string.Equals(b.Start_Grid, grid2, StringComparison.OrdinalIgnoreCase) && string.Equals(b.End_Grid, grid1, StringComparison.OrdinalIgnoreCase))));
         }
 
         // ═════════════════════════════════════════════════════════════
