@@ -20,7 +20,8 @@ namespace DalviZo.Util
                     // A missing resource or an unreadable image returns null, so a component is
                     // shown with no icon rather than failing to load.
                     if (stream == null) return null!;
-                    return new Bitmap(stream);
+                    using (var image = new Bitmap(stream))
+                        return new Bitmap(image);
                 }
             }
             catch (Exception)
