@@ -165,7 +165,7 @@ public partial class MBPToSpeckleConverter
             // Parent lookup by Instance_ID first, falling back to (Floor, Area_Code, Direction)
             var sbIndex = data.Layout_SecondaryBeam
                 .Where(sb => sb is not null && !string.IsNullOrWhiteSpace(sb.Instance_ID))
-                .GroupBy(sb => sb.Instance_ID)
+                .GroupBy(sb => sb.Instance_ID, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             foreach (var tb in data.Layout_TertiaryBeam)
             {
