@@ -410,6 +410,7 @@ namespace DalviZo.UI
                     case "Post":       _data.Layout_Post?.Remove(r.Item as DalviZo.Data.LayoutPost); break;
                     case "MainBeam":   _data.Layout_MainBeam?.Remove(r.Item as DalviZo.Data.LayoutMainBeam); break;
                     case "SecondaryBeam": _data.Layout_SecondaryBeam?.Remove(r.Item as DalviZo.Data.LayoutSecondaryBeam); break;
+                    case "TertiaryBeam": _data.Layout_TertiaryBeam?.Remove(r.Item as DalviZo.Data.LayoutTertiaryBeam); break;
                     case "Slab":       _data.Layout_Slab?.Remove(r.Item as DalviZo.Data.LayoutSlab); break;
                     case "CantileverSlab": _data.Layout_CantileverSlab?.Remove(r.Item as DalviZo.Data.LayoutCantileverSlab); break;
                     case "Wall":       _data.Layout_Wall?.Remove(r.Item as DalviZo.Data.LayoutWall); break;
