@@ -1022,6 +1022,9 @@ namespace DalviZo.UI
                     case "SecondaryBeam":
                         _data.Layout_SecondaryBeam?.Remove(r.Item as DalviZo.Data.LayoutSecondaryBeam);
                         break;
+                    case "TertiaryBeam":
+                        _data.Layout_TertiaryBeam?.Remove(r.Item as DalviZo.Data.LayoutTertiaryBeam);
+                        break;
                     case "Slab":
                         _data.Layout_Slab?.Remove(r.Item as DalviZo.Data.LayoutSlab);
                         break;
