@@ -104,7 +104,7 @@ namespace DalviZo.Components
                 // Determine maximum X grid position in Excel unit
                 double maxGridX_Excel = data.Grids
                     .Where(g => g.Axis.Equals("X", StringComparison.OrdinalIgnoreCase))
-                    .Max(g => g.Distance);
+                    .Select(g => g.Distance).DefaultIfEmpty(0).Max();
 
                 // Fixed 20m gap between floors (matching Excel unit system)
                 double gapDistance = 20000.0; // Always 20m, regardless of Excel unit
