@@ -2468,7 +2468,7 @@ namespace DalviZo.Core
                     // 不足分はフォールバック
                     double defaultSize = _isExcelMetric ? 400.0 : 15.75;  // metric=400mm / imperial=15.75inch
                     double widthForCalc = parts.Length >= 1 ? double.Parse(parts[0]) * _conversionFactor : defaultSize * _conversionFactor;
-                    double depthForCalc = parts.Length >= 2 ? double.Parse(parts[1]) * _conversionFactor : defaultSize * _conversionFactor;
+                    double depthForCalc = parts.Length >= 2 ? widthForCalc : defaultSize * _conversionFactor;
                     var defaultRect = CreateRotatedRectangle(center, widthForCalc, depthForCalc, rotationDeg);
                     curves.Add(defaultRect.ToNurbsCurve());
                     return curves;
