@@ -1976,12 +1976,12 @@ namespace DalviZo.Core
                 }
 
                 string[] parts = dimensions.Split('x');
-                // With fewer than three parts, a rectangle is built from what is present, with 400
-                // for each missing value.
+                // With fewer than three parts, a rectangle is built from what is present: the
+                // two-part "size x thickness" form is square, and a missing size is 400.
                 if (parts.Length < 3)
                 {
                     double width = (parts.Length >= 1 ? double.Parse(parts[0]) : 400.0);
-                    double height = (parts.Length >= 2 ? double.Parse(parts[1]) : 400.0);
+                    double height = (parts.Length >= 2 ? width : 400.0);
                     return CreateRect2DProfile(center, width, height, rotation);
                 }
 
