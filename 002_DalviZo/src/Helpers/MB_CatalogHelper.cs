@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using DalviZo.Data;
 
 namespace DalviZo.Helpers
@@ -247,7 +248,7 @@ namespace DalviZo.Helpers
                     // double.TryParse without a format provider follows the current culture, so a
                     // decimal point may not be read as expected on machines that use a comma. For
                     // "H-200x100x5.5x8", parts[1] is "100", giving the flange width.
-                    if (parts.Length >= 2 && double.TryParse(parts[1], out double width))
+                    if (parts.Length >= 2 && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double width))
                         return width; // Flange width
                 }
 
@@ -256,7 +257,7 @@ namespace DalviZo.Helpers
                 {
                     string[] parts = sectionProfile.Substring(4).Split('x');
                     // For "Box-300x16", parts[0] is "300".
-                    if (parts.Length >= 1 && double.TryParse(parts[0], out double size))
+                    if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double size))
                         return size; // Width = Depth for square
                 }
 
@@ -265,7 +266,7 @@ namespace DalviZo.Helpers
                 {
                     string[] parts = sectionProfile.Substring(5).Split('x');
                     // A pipe has the same width and depth: both are its outer diameter, parts[0].
-                    if (parts.Length >= 1 && double.TryParse(parts[0], out double outerDia))
+                    if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double outerDia))
                         return outerDia;
                 }
 
@@ -274,7 +275,7 @@ namespace DalviZo.Helpers
                 {
                     string[] parts = sectionProfile.Substring(2).Split('x');
                     // For "C-180x75x7x10", parts[1] is "75", the flange width.
-                    if (parts.Length >= 2 && double.TryParse(parts[1], out double flangeWidth))
+                    if (parts.Length >= 2 && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double flangeWidth))
                         return flangeWidth;
                 }
 
@@ -283,7 +284,7 @@ namespace DalviZo.Helpers
                 {
                     string[] parts = sectionProfile.Substring(2).Split('x');
                     // For "L-90x90x7", parts[0] is "90", leg A.
-                    if (parts.Length >= 1 && double.TryParse(parts[0], out double legA))
+                    if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double legA))
                         return legA;
                 }
 
@@ -292,12 +293,12 @@ namespace DalviZo.Helpers
                 {
                     string[] parts = sectionProfile.Split('x');
                     // An unprefixed "450x800" gives the width 450 from parts[0].
-                    if (parts.Length >= 1 && double.TryParse(parts[0], out double width))
+                    if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double width))
                         return width;
                 }
                 
                 // 単純な数値
-                if (double.TryParse(sectionProfile, out double simpleValue))
+                if (double.TryParse(sectionProfile, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double simpleValue))
                     return simpleValue;
 
                 return 0;
@@ -336,7 +337,7 @@ namespace DalviZo.Helpers
                 {
                     string[] parts = sectionProfile.Substring(2).Split('x');
                     // For "H-200x100x5.5x8", parts[0] is "200", the section height.
-                    if (parts.Length >= 1 && double.TryParse(parts[0], out double depth))
+                    if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double depth))
                         return depth;
                 }
 
@@ -346,9 +347,9 @@ namespace DalviZo.Helpers
                     string[] parts = sectionProfile.Substring(4).Split('x');
                     // Depth is read from parts[1] for "Box-300x300x16", giving 300. The two-number
                     // form "Box-300x16" is square, so depth equals the size in parts[0].
-                    if (parts.Length == 2 && double.TryParse(parts[0], out double size))
+                    if (parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double size))
                         return size; // Width = Depth for square
-                    if (parts.Length >= 3 && double.TryParse(parts[1], out double depth))
+                    if (parts.Length >= 3 && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double depth))
                         return depth;
                 }
 
@@ -356,7 +357,7 @@ namespace DalviZo.Helpers
                 if (sectionProfile.StartsWith("Pipe-", StringComparison.OrdinalIgnoreCase))
                 {
                     string[] parts = sectionProfile.Substring(5).Split('x');
-                    if (parts.Length >= 1 && double.TryParse(parts[0], out double outerDia))
+                    if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double outerDia))
                         return outerDia;
                 }
 
@@ -365,7 +366,7 @@ namespace DalviZo.Helpers
                 {
                     string[] parts = sectionProfile.Substring(2).Split('x');
                     // For "C-180x75x7x10", parts[0] is "180".
-                    if (parts.Length >= 1 && double.TryParse(parts[0], out double flangeHeight))
+                    if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double flangeHeight))
                         return flangeHeight;
                 }
 
@@ -375,7 +376,7 @@ namespace DalviZo.Helpers
                     string[] parts = sectionProfile.Substring(2).Split('x');
                     // For "L-90x90x7", parts[1] is "90", leg B. A single-number "L-90" falls
                     // through and ends as 0.
-                    if (parts.Length >= 2 && double.TryParse(parts[1], out double legB))
+                    if (parts.Length >= 2 && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double legB))
                         return legB;
                 }
 
@@ -385,12 +386,12 @@ namespace DalviZo.Helpers
                     string[] parts = sectionProfile.Split('x');
                     // An unprefixed "450x800" gives the depth 800 from parts[1]. A string with
                     // only one number before or after the 'x' falls through.
-                    if (parts.Length >= 2 && double.TryParse(parts[1], out double depth))
+                    if (parts.Length >= 2 && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double depth))
                         return depth;
                 }
                 
                 // 単純な数値
-                if (double.TryParse(sectionProfile, out double simpleValue))
+                if (double.TryParse(sectionProfile, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double simpleValue))
                     return simpleValue;
 
                 return 0;
