@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using Rhino.Geometry;
 using DalviZo.Data;
@@ -1907,17 +1908,17 @@ namespace DalviZo.Core
                 if (parts.Length < 4)
                 {
                     // デフォルト寸法を返す
-                    double width = (parts.Length >= 2 ? double.Parse(parts[1]) : 200.0);
-                    double height = (parts.Length >= 1 ? double.Parse(parts[0]) : 300.0);
+                    double width = (parts.Length >= 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) : 200.0);
+                    double height = (parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) : 300.0);
                     return CreateRect2DProfile(center, width, height, rotation);
                 }
 
                 // double.Parse follows the current culture. A value that does not parse throws,
                 // and the catch returns the fallback 200 × 300 rectangle.
-                double H = double.Parse(parts[0]); // 高さ
-                double B = double.Parse(parts[1]); // 幅
-                double t1 = double.Parse(parts[2]); // Web厚
-                double t2 = double.Parse(parts[3]); // フランジ厚
+                double H = double.Parse(parts[0], CultureInfo.InvariantCulture); // 高さ
+                double B = double.Parse(parts[1], CultureInfo.InvariantCulture); // 幅
+                double t1 = double.Parse(parts[2], CultureInfo.InvariantCulture); // Web厚
+                double t2 = double.Parse(parts[3], CultureInfo.InvariantCulture); // フランジ厚
 
                 // 正確なH形プロファイルを生成（中心を原点とする）
                 double halfH = H / 2.0;
@@ -1980,13 +1981,13 @@ namespace DalviZo.Core
                 // two-part "size x thickness" form is square, and a missing size is 400.
                 if (parts.Length < 3)
                 {
-                    double width = (parts.Length >= 1 ? double.Parse(parts[0]) : 400.0);
+                    double width = (parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) : 400.0);
                     double height = (parts.Length >= 2 ? width : 400.0);
                     return CreateRect2DProfile(center, width, height, rotation);
                 }
 
-                double H = double.Parse(parts[0]); // 高さ
-                double B = double.Parse(parts[1]); // 幅
+                double H = double.Parse(parts[0], CultureInfo.InvariantCulture); // 高さ
+                double B = double.Parse(parts[1], CultureInfo.InvariantCulture); // 幅
 
                 // The Box outline is its outer rectangle only. Part 0 is passed as the width along
                 // local X and part 1 as the depth along local Y.
@@ -2014,14 +2015,14 @@ namespace DalviZo.Core
                 string[] parts = dimensions.Split('x');
                 if (parts.Length < 2)
                 {
-                    double diameter = (parts.Length >= 1 ? double.Parse(parts[0]) : 300.0);
+                    double diameter = (parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) : 300.0);
                     // The pipe outline is the outer circle only. The rotation is not used, since a
                     // circle does not change under it.
                     Circle circle = new Circle(new Plane(center, Vector3d.ZAxis), diameter / 2.0);
                     return circle.ToNurbsCurve();
                 }
 
-                double D = double.Parse(parts[0]); // 外径
+                double D = double.Parse(parts[0], CultureInfo.InvariantCulture); // 外径
 
                 Circle pipCircle = new Circle(new Plane(center, Vector3d.ZAxis), D / 2.0);
                 return pipCircle.ToNurbsCurve();
@@ -2051,15 +2052,15 @@ namespace DalviZo.Core
                 {
                     // With fewer than four parts, a rectangle is built from what is present, with
                     // 80 wide and 200 deep for missing values.
-                    double width = (parts.Length >= 2 ? double.Parse(parts[1]) : 80.0);
-                    double height = (parts.Length >= 1 ? double.Parse(parts[0]) : 200.0);
+                    double width = (parts.Length >= 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) : 80.0);
+                    double height = (parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) : 200.0);
                     return CreateRect2DProfile(center, width, height, rotation);
                 }
 
-                double H = double.Parse(parts[0]); // 高さ
-                double B = double.Parse(parts[1]); // 幅
-                double t1 = double.Parse(parts[2]); // Web厚
-                double t2 = double.Parse(parts[3]); // フランジ厚
+                double H = double.Parse(parts[0], CultureInfo.InvariantCulture); // 高さ
+                double B = double.Parse(parts[1], CultureInfo.InvariantCulture); // 幅
+                double t1 = double.Parse(parts[2], CultureInfo.InvariantCulture); // Web厚
+                double t2 = double.Parse(parts[3], CultureInfo.InvariantCulture); // フランジ厚
 
                 // 正確なC形プロファイルを生成（中心を原点、Web中心をX=0に配置）
                 double halfH = H / 2.0;
@@ -2116,14 +2117,14 @@ namespace DalviZo.Core
                 // for each missing value.
                 if (parts.Length < 3)
                 {
-                    double width = (parts.Length >= 1 ? double.Parse(parts[0]) : 90.0);
-                    double height = (parts.Length >= 2 ? double.Parse(parts[1]) : 90.0);
+                    double width = (parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) : 90.0);
+                    double height = (parts.Length >= 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) : 90.0);
                     return CreateRect2DProfile(center, width, height, rotation);
                 }
 
-                double A = double.Parse(parts[0]); // 脚Aの長さ
-                double B = double.Parse(parts[1]); // 脚Bの長さ
-                double t = double.Parse(parts[2]); // 板厚
+                double A = double.Parse(parts[0], CultureInfo.InvariantCulture); // 脚Aの長さ
+                double B = double.Parse(parts[1], CultureInfo.InvariantCulture); // 脚Bの長さ
+                double t = double.Parse(parts[2], CultureInfo.InvariantCulture); // 板厚
 
                 // 正確なL形プロファイルを生成（原点を基準）
                 var pts = new List<Point3d>();
@@ -3609,7 +3610,7 @@ namespace DalviZo.Core
                 throw new ArgumentException($"Wall '{catalog.Type_ID}': Section_Profile_RC_Start is empty");
 
             // 壁厚を数値として解釈
-            double thickness = double.Parse(catalog.Section_Profile_RC_Start) * conversionFactor;
+            double thickness = double.Parse(catalog.Section_Profile_RC_Start, CultureInfo.InvariantCulture) * conversionFactor;
 
             return CreateWall(startPoint, endPoint, thickness, baseZ, topZ);
         }
@@ -3632,7 +3633,7 @@ namespace DalviZo.Core
                 throw new ArgumentException($"Slab '{catalog.Type_ID}': Section_Profile_RC_Start is empty");
 
             // 床厚を数値として解釈
-            double thickness = double.Parse(catalog.Section_Profile_RC_Start) * conversionFactor;
+            double thickness = double.Parse(catalog.Section_Profile_RC_Start, CultureInfo.InvariantCulture) * conversionFactor;
 
             // CreateSlab appends a closing point to boundaryPoints when the first and last points
             // differ, so the caller's list is changed.
