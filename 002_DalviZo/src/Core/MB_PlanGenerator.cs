@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry;
@@ -2390,18 +2391,18 @@ namespace DalviZo.Core
                     double defaultDepth = _isExcelMetric ? 300.0 : 11.81;  // metric=300mm / imperial=11.81inch
                     // double.Parse uses the current culture, so a comma-decimal locale can reject
                     // "7.5" and fall into the placeholder.
-                    double widthForCalc = parts.Length >= 2 ? double.Parse(parts[1]) * _conversionFactor : defaultWidth * _conversionFactor;
-                    double depthForCalc = parts.Length >= 1 ? double.Parse(parts[0]) * _conversionFactor : defaultDepth * _conversionFactor;
+                    double widthForCalc = parts.Length >= 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) * _conversionFactor : defaultWidth * _conversionFactor;
+                    double depthForCalc = parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor : defaultDepth * _conversionFactor;
                     var defaultRect = CreateRotatedRectangle(center, widthForCalc, depthForCalc, rotationDeg);
                     curves.Add(defaultRect.ToNurbsCurve());
                     return curves;
                 }
 
                 // H形鋼の場合は4つの値を使用
-                double depth = double.Parse(parts[0]) * _conversionFactor;  // 全せい
-                double width = double.Parse(parts[1]) * _conversionFactor;  // フランジ幅
-                double webThickness = double.Parse(parts[2]) * _conversionFactor;  // ウェブ厚
-                double flangeThickness = double.Parse(parts[3]) * _conversionFactor;  // フランジ厚
+                double depth = double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor;  // 全せい
+                double width = double.Parse(parts[1], CultureInfo.InvariantCulture) * _conversionFactor;  // フランジ幅
+                double webThickness = double.Parse(parts[2], CultureInfo.InvariantCulture) * _conversionFactor;  // ウェブ厚
+                double flangeThickness = double.Parse(parts[3], CultureInfo.InvariantCulture) * _conversionFactor;  // フランジ厚
 
                 double halfDepth = depth / 2;
 
@@ -2467,7 +2468,7 @@ namespace DalviZo.Core
                 {
                     // 不足分はフォールバック
                     double defaultSize = _isExcelMetric ? 400.0 : 15.75;  // metric=400mm / imperial=15.75inch
-                    double widthForCalc = parts.Length >= 1 ? double.Parse(parts[0]) * _conversionFactor : defaultSize * _conversionFactor;
+                    double widthForCalc = parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor : defaultSize * _conversionFactor;
                     double depthForCalc = parts.Length >= 2 ? widthForCalc : defaultSize * _conversionFactor;
                     var defaultRect = CreateRotatedRectangle(center, widthForCalc, depthForCalc, rotationDeg);
                     curves.Add(defaultRect.ToNurbsCurve());
@@ -2475,9 +2476,9 @@ namespace DalviZo.Core
                 }
 
                 // 通常処理
-                double width = double.Parse(parts[0]) * _conversionFactor;  // 外側幅
-                double depth = double.Parse(parts[1]) * _conversionFactor;  // 外側奥行
-                double thickness = double.Parse(parts[2]) * _conversionFactor;  // 板厚
+                double width = double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor;  // 外側幅
+                double depth = double.Parse(parts[1], CultureInfo.InvariantCulture) * _conversionFactor;  // 外側奥行
+                double thickness = double.Parse(parts[2], CultureInfo.InvariantCulture) * _conversionFactor;  // 板厚
 
                 // 外側矩形
                 var outer = CreateRotatedRectangle(center, width, depth, rotationDeg);
@@ -2527,15 +2528,15 @@ namespace DalviZo.Core
                 {
                     // 不足分はフォールバック
                     double defaultDiameter = _isExcelMetric ? 300.0 : 11.81;  // metric=300mm / imperial=11.81inch
-                    double diameterForCalc = parts.Length >= 1 ? double.Parse(parts[0]) * _conversionFactor : defaultDiameter * _conversionFactor;
+                    double diameterForCalc = parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor : defaultDiameter * _conversionFactor;
                     var defaultCircle = new Circle(new Plane(center, Vector3d.ZAxis), diameterForCalc / 2);
                     curves.Add(defaultCircle.ToNurbsCurve());
                     return curves;
                 }
 
                 // 通常処理
-                double diameter = double.Parse(parts[0]) * _conversionFactor;  // 外径
-                double wallThickness = double.Parse(parts[1]) * _conversionFactor;  // 肉厚
+                double diameter = double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor;  // 外径
+                double wallThickness = double.Parse(parts[1], CultureInfo.InvariantCulture) * _conversionFactor;  // 肉厚
 
                 // 外側円
                 var outerCircle = new Circle(new Plane(center, Vector3d.ZAxis), diameter / 2);
@@ -2580,18 +2581,18 @@ namespace DalviZo.Core
                     // 不足分はフォールバック
                     double defaultWidth = _isExcelMetric ? 80.0 : 3.15;    // metric=80mm / imperial=3.15inch
                     double defaultDepth = _isExcelMetric ? 200.0 : 7.87;   // metric=200mm / imperial=7.87inch
-                    double widthForCalc = parts.Length >= 2 ? double.Parse(parts[1]) * _conversionFactor : defaultWidth * _conversionFactor;
-                    double depthForCalc = parts.Length >= 1 ? double.Parse(parts[0]) * _conversionFactor : defaultDepth * _conversionFactor;
+                    double widthForCalc = parts.Length >= 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) * _conversionFactor : defaultWidth * _conversionFactor;
+                    double depthForCalc = parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor : defaultDepth * _conversionFactor;
                     var defaultRect = CreateRotatedRectangle(center, widthForCalc, depthForCalc, rotationDeg);
                     curves.Add(defaultRect.ToNurbsCurve());
                     return curves;
                 }
 
                 // 通常処理
-                double height = double.Parse(parts[0]) * _conversionFactor;    // 高さ
-                double width = double.Parse(parts[1]) * _conversionFactor;     // フランジ幅
-                double webThickness = double.Parse(parts[2]) * _conversionFactor;  // ウェブ厚
-                double flangeThickness = double.Parse(parts[3]) * _conversionFactor; // フランジ厚
+                double height = double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor;    // 高さ
+                double width = double.Parse(parts[1], CultureInfo.InvariantCulture) * _conversionFactor;     // フランジ幅
+                double webThickness = double.Parse(parts[2], CultureInfo.InvariantCulture) * _conversionFactor;  // ウェブ厚
+                double flangeThickness = double.Parse(parts[3], CultureInfo.InvariantCulture) * _conversionFactor; // フランジ厚
 
                 double halfHeight = height / 2;
                 double halfWeb = webThickness / 2;
@@ -2659,17 +2660,17 @@ namespace DalviZo.Core
                 if (parts.Length < 3)
                 {
                     // 不足分はフォールバック
-                    double defaultWidth = parts.Length >= 1 ? double.Parse(parts[0]) * _conversionFactor : 90.0 * _conversionFactor;
-                    double defaultDepth = parts.Length >= 2 ? double.Parse(parts[1]) * _conversionFactor : 90.0 * _conversionFactor;
+                    double defaultWidth = parts.Length >= 1 ? double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor : 90.0 * _conversionFactor;
+                    double defaultDepth = parts.Length >= 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) * _conversionFactor : 90.0 * _conversionFactor;
                     var defaultRect = CreateRotatedRectangle(center, defaultWidth, defaultDepth, rotationDeg);
                     curves.Add(defaultRect.ToNurbsCurve());
                     return curves;
                 }
 
                 // 通常処理
-                double height = double.Parse(parts[0]) * _conversionFactor;        // X方向脚長
-                double width = double.Parse(parts[1]) * _conversionFactor;         // Y方向脚長
-                double thickness = double.Parse(parts[2]) * _conversionFactor;      // 板厚
+                double height = double.Parse(parts[0], CultureInfo.InvariantCulture) * _conversionFactor;        // X方向脚長
+                double width = double.Parse(parts[1], CultureInfo.InvariantCulture) * _conversionFactor;         // Y方向脚長
+                double thickness = double.Parse(parts[2], CultureInfo.InvariantCulture) * _conversionFactor;      // 板厚
 
                 // L型の6つの点を定義（ローカル座標系で左下基準）
                 var localPoints = new List<Point3d>
