@@ -1520,7 +1520,7 @@ namespace DalviZo.Components
                                             slabTypeID, s.Offset_Slab_Z, slabIdx,
                                             data, gridSystem, heightCalc, conversionFactor,
                                             subArea: childSlabRect, quadCorners: childSlabCorners,
-                                            ref slabs, ref slabCount, ref allMembers);
+                                            ref slabs, ref slabCount, ref allMembers, $"_T{targetSpanIndex}");
                                     }
                                 }
                             }
@@ -2644,7 +2644,7 @@ namespace DalviZo.Components
                 return null;
             }
         }
-        private void GenerateSingleSlab(Data.LayoutSecondaryBeam secBeamLayout, string slabTypeID, double offsetSlabZ, int subIndex, Data.BuildingData data, Core.MB_GridSystem gridSystem, Core.MB_HeightCalculator heightCalc, double conversionFactor, Rhino.Geometry.Rectangle3d? subArea, Rhino.Geometry.Point3d[] quadCorners, ref System.Collections.Generic.List<Rhino.Geometry.Brep> slabs, ref int slabCount, ref System.Collections.Generic.List<Core.MB_ModelManager.PlacedMember> placedMembers)
+        private void GenerateSingleSlab(Data.LayoutSecondaryBeam secBeamLayout, string slabTypeID, double offsetSlabZ, int subIndex, Data.BuildingData data, Core.MB_GridSystem gridSystem, Core.MB_HeightCalculator heightCalc, double conversionFactor, Rhino.Geometry.Rectangle3d? subArea, Rhino.Geometry.Point3d[] quadCorners, ref System.Collections.Generic.List<Rhino.Geometry.Brep> slabs, ref int slabCount, ref System.Collections.Generic.List<Core.MB_ModelManager.PlacedMember> placedMembers, string tertiarySpanTag = "")
         {
             try
             {
@@ -2727,10 +2727,10 @@ namespace DalviZo.Components
                 var slabBrep = joined[0];
                 ApplyHighlightColor(slabBrep, "Slab", slabCount, GetDefaultColor("Slab"));
                 slabs.Add(slabBrep);
-                string slabHash = Core.MB_HashCalculator.ComputeHash($"{secBeamLayout.Floor}_{secBeamLayout.Area_Code}_{slabTypeID}_SUB{subIndex}_SLAB_FROM_SECBEAM{Core.MB_GridSystem.NodeOffsetHashSig(data, AreaCornerGridRefs(secBeamLayout.Area_Code))}");
+                string slabHash = Core.MB_HashCalculator.ComputeHash($"{secBeamLayout.Floor}_{secBeamLayout.Area_Code}_{slabTypeID}_SUB{subIndex}{tertiarySpanTag}_SLAB_FROM_SECBEAM{Core.MB_GridSystem.NodeOffsetHashSig(data, AreaCornerGridRefs(secBeamLayout.Area_Code))}");
                 var placedSlab = new Core.MB_ModelManager.PlacedMember
                 {
-                    UUID = $"SLAB_{secBeamLayout.Floor}_{secBeamLayout.Area_Code}_SUB{subIndex}_SECBEAM",
+                    UUID = $"SLAB_{secBeamLayout.Floor}_{secBeamLayout.Area_Code}_SUB{subIndex}{tertiarySpanTag}_SECBEAM",
                     Category = "Slab",
                     Floor = secBeamLayout.Floor,
                     TypeID = slabTypeID,
