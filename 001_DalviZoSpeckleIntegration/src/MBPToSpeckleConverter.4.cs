@@ -31,7 +31,7 @@ public partial class MBPToSpeckleConverter
       if (w != null)
         return !string.IsNullOrWhiteSpace(w.Instance_ID);
       return false;
-    })).GroupBy<LayoutWall, string>((Func<LayoutWall, string>) (w => w.Instance_ID)).ToDictionary<IGrouping<string, LayoutWall>, string, LayoutWall>((Func<IGrouping<string, LayoutWall>, string>) (g => g.Key), (Func<IGrouping<string, LayoutWall>, LayoutWall>) (g => g.First<LayoutWall>()), (IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+    })).GroupBy<LayoutWall, string>((Func<LayoutWall, string>) (w => w.Instance_ID), (IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase).ToDictionary<IGrouping<string, LayoutWall>, string, LayoutWall>((Func<IGrouping<string, LayoutWall>, string>) (g => g.Key), (Func<IGrouping<string, LayoutWall>, LayoutWall>) (g => g.First<LayoutWall>()), (IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
     foreach (LayoutWallOpening layoutWallOpening in data.Layout_WallOpening)
     {
       LayoutWallOpening wo = layoutWallOpening;
