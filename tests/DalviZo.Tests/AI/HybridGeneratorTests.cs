@@ -82,6 +82,20 @@ namespace DalviZo.Tests.AI
         }
 
         [Fact]
+        public void PromptsThatDifferOnlyInTheirSpansGetTheirOwnRepliesFromTheCache()
+        {
+            var cache = new ResponseCache();
+            Stand.Reply(Stand.Building);
+            var first = Generate("A 2-storey steel office with 6 m bays", GenerationMode.LLMOnly, cache: cache);
+            Stand.Reply(Stand.Building.Replace("\"Span\":6000", "\"Span\":9000"));
+            var second = Generate("A 2-storey steel office with 9 m bays", GenerationMode.LLMOnly, cache: cache);
+
+            Assert.True(first.Success && second.Success);
+            Assert.Equal(new[] { 0.0, 6000, 6000 }, first.Data.Grids.Where(g => g.Axis == "X").Select(g => g.Span));
+            Assert.Equal(new[] { 0.0, 9000, 9000 }, second.Data.Grids.Where(g => g.Axis == "X").Select(g => g.Span));
+        }
+
+        [Fact]
         public void RateAndCostLimitsRefuseBeforeAnyRequest()
         {
             var perMinute = new RateLimiter { MaxPerMinute = 2 };

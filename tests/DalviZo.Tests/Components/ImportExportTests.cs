@@ -100,6 +100,7 @@ namespace DalviZo.Tests.Components
             Assert.True((bool)GhSolve.Out1(c, "Success"));
             var ifc = File.ReadAllText(file);
             Assert.StartsWith("ISO-10303-21;", ifc);
+            Assert.Contains("=IFCSIUNIT(*,.LENGTHUNIT.,.MILLI.,.METRE.);", ifc);
             Assert.Equal(data.Layout_Column.Count(m => !m.Is_Void), Regex.Matches(ifc, "=IFCCOLUMN\\(").Count);
             Assert.Equal(data.Layout_MainBeam.Count(m => !m.Is_Void) + data.Layout_SecondaryBeam.Where(m => !m.Is_Void).Sum(m => m.Division),
                 Regex.Matches(ifc, "=IFCBEAM\\(").Count);
@@ -123,6 +124,22 @@ namespace DalviZo.Tests.Components
             }
             Assert.Equal(data.Layout_Column.Count(m => !m.Is_Void), stb.Descendants().Count(e => e.Name.LocalName == "StbColumn"));
             Assert.Equal(data.Layout_MainBeam.Count(m => !m.Is_Void), stb.Descendants().Count(e => e.Name.LocalName == "StbGirder"));
+        }
+
+        [Fact]
+        public void StbExportWritesTheDiameterOfARoundConcreteColumn()
+        {
+            var file = Path.Combine(_dir, "round.stb");
+            var data = Generate();
+            var column = data.Catalog_Column[0];
+            column.Member_Type = "RC";
+            column.ShapeType_RC = "Round";
+            column.Section_Profile_RC_Start = "D600";
+            var c = GhSolve.Solve<Comp_E07_STBridge_Export>(("Data", data), ("FilePath", file), ("Export", true));
+
+            Assert.True((bool)GhSolve.Out1(c, "Success"));
+            var stb = System.Xml.Linq.XDocument.Load(file).Root;
+            Assert.Equal(new[] { "600" }, stb.Descendants().Where(e => e.Name.LocalName == "StbSecColumn_RC_Circle").Select(e => (string)e.Attribute("D")).Distinct());
         }
 
         [Fact]

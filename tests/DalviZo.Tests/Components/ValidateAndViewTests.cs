@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using DalviZo.Components;
+using DalviZo.Core;
 using DalviZo.Data;
 using DalviZo.UI;
 using Eto.Forms;
@@ -97,6 +98,21 @@ namespace DalviZo.Tests.Components
             Assert.Contains(",大梁,SN400,G_Auto,31,223.20,-,2.473,19.413", lines);
             Assert.Contains(",床,Fc21,S_Auto,48,-,622.08,93.312,223.949", lines);
             Assert.Equal("Fc21,466.560,1119.744", lines[lines.ToList().IndexOf("Material,Total Volume [m³],Total Weight [t]") + 1]);
+        }
+
+        [Fact]
+        public void DataViewerWeighsAConcreteColumnAsConcreteThoughASteelGradeIsLeftOnIt()
+        {
+            var data = Generated();
+            var column = data.Catalog_Column[0]; // Material_S stays SN490
+            column.Member_Type = "RC";
+            column.ShapeType_RC = "Rect";
+            column.Section_Profile_RC_Start = "600x600";
+            column.Material_RC = "Fc21";
+
+            var rows = new DashboardCalculator(data).CalculateQuantityTable().Where(r => r.Category == "柱").ToList();
+            Assert.NotEmpty(rows);
+            Assert.All(rows, r => Assert.Equal(2.4, r.Weight_t / r.Volume_m3, 6));
         }
     }
 }

@@ -26,6 +26,15 @@ namespace DalviZo.Tests.Core
         }
 
         [Fact]
+        public void PerBaySpanListsGiveTheListedSpans()
+        {
+            var r = MB_BuildingPromptParser.Parse("Office, 3F, 3@6000,7200,6000 x 2@7000,8000");
+            Assert.Equal(new[] { 6000.0, 7200.0, 6000.0 }, r.XSpans);
+            Assert.Equal(new[] { 7000.0, 8000.0 }, r.YSpans);
+            Assert.Empty(r.Warnings);
+        }
+
+        [Fact]
         public void OptionsAndCutClausesAreCollected()
         {
             var r = MB_BuildingPromptParser.Parse("Office, 5F, 4x3, Structure=SRC, cut:NE 1x2@3F+, cut:Q 1x1");

@@ -107,6 +107,66 @@ namespace DalviZo.Tests.Model
         }
 
         [Fact]
+        public void BuildModelEndsAMainBeamAtTheFaceOfAPostStandingAtItsEnd()
+        {
+            var (gen, c) = Solve<Comp_S01_BuildModel>(("Sync", true));
+            var data = (BuildingData)GhSolve.Out1(gen, "BuildingData");
+            data.Layout_Column.First(l => l.Floor == "2F" && l.Grid_Intersection == "X2-Y1").Is_Void = true; // a post stands there instead
+            data.Catalog_Post.Add(new PostCatalog { Type_ID = "P1", Member_Type = "S", ShapeType_S = "Box", Section_Profile_S_Start = "200x200x9" });
+            data.Layout_Post.Add(new LayoutPost { Floor = "2F", Grid_Intersection = "X2-Y1", Type_ID = "P1" });
+            data.ClearCatalogCache();
+            c.ExpireSolution(true);
+
+            var id = Synced()["BEAM_3F_X1-Y1_X2-Y1"];
+            var beam = RhinoDoc.ActiveDoc.Objects.First(o => o.Id == id);
+            Assert.Equal(6000 - 100, beam.Geometry.GetBoundingBox(true).Max.X, 6); // the 200 box post's face
+        }
+
+        [Fact]
+        public void BuildModelTakesASecondaryBeamTypeFromItsOwnCatalogWhenABraceTypeHasTheSameId()
+        {
+            var (gen, c) = Solve<Comp_S01_BuildModel>();
+            var data = (BuildingData)GhSolve.Out1(gen, "BuildingData");
+            data.Catalog_Brace.Add(new BraceCatalog { Type_ID = data.Catalog_SecondaryBeam[0].Type_ID, Member_Type = "S" });
+            data.ClearCatalogCache();
+            c.ExpireSolution(true);
+
+            Assert.Contains("Secondary Beams: 54\n", (string)GhSolve.Out1(c, "Info"));
+        }
+
+        [Fact]
+        public void StructuralModelRunsAPostLineFromItsBaseOffsetToItsTopOffset()
+        {
+            var (gen, c) = Solve<Comp_S02_StructuralAnalysisModel>();
+            var data = (BuildingData)GhSolve.Out1(gen, "BuildingData");
+            data.Catalog_Post.Add(new PostCatalog { Type_ID = "P1", Member_Type = "S", ShapeType_S = "Box", Section_Profile_S_Start = "200x200x9" });
+            data.Layout_Post.Add(new LayoutPost { Floor = "1F", Grid_Intersection = "X2-Y2", Type_ID = "P1", Offset_Base = 100, Offset_Top = 200 });
+            data.ClearCatalogCache();
+            c.ExpireSolution(true);
+
+            var post = Assert.IsType<Line>(Assert.Single(GhSolve.Out(c, "PostLines")));
+            Assert.Equal(-200 + 100, post.From.Z); // beam tops: 1F at -200, 2F at 4000 - 200
+            Assert.Equal(3800 - 200, post.To.Z);
+        }
+
+        [Fact]
+        public void StructuralModelKeepsTheTertiaryBeamsOfTwoBaysOfOneSecondaryBeamOnSync()
+        {
+            var (gen, c) = Solve<Comp_S02_StructuralAnalysisModel>(("Sync", true));
+            var data = (BuildingData)GhSolve.Out1(gen, "BuildingData");
+            var parent = data.Layout_SecondaryBeam.First(b => b.Floor == "2F");
+            foreach (int bay in new[] { 1, 2 })
+                data.Layout_TertiaryBeam.Add(new LayoutTertiaryBeam
+                {
+                    Floor = "2F", Parent_Instance_ID = parent.Instance_ID, Parent_Area_Code = parent.Area_Code, Parent_Direction = parent.Direction,
+                    Parent_Span_Index = bay, Direction = "Y", Division = 1, Spans = { new SpanEntry { Span_Index = 1, Type_ID = parent.Spans[0].Type_ID } },
+                });
+            c.ExpireSolution(true);
+
+            Assert.Equal(2, OnLayer("MB_Str_AnalysisModel::2F::TertiaryBeam").Count);
+        }
+
+        [Fact]
         public void PlansGiveAPlanPerFloorAndTheNodeOffsetTagsFollowTheSavedMenuToggle()
         {
             var (gen, c) = Solve<Comp_S03_GeneratePlans>();

@@ -89,6 +89,24 @@ namespace DalviZo.Tests.Model
         }
 
         [Fact]
+        public void ATertiaryBeamCoversOnlyItsOwnParentsSpanNotThatOfAnotherBeamInTheSameBay()
+        {
+            var data = Building();
+            var parent = data.Layout_SecondaryBeam.First(b => b.Floor == "2F");
+            var other = new LayoutSecondaryBeam { Floor = parent.Floor, Area_Code = parent.Area_Code, Direction = parent.Direction, Division = 1 };
+            data.Layout_SecondaryBeam.Add(other);
+            data.Layout_TertiaryBeam.Add(new LayoutTertiaryBeam
+            {
+                Floor = "2F", Parent_Instance_ID = parent.Instance_ID, Parent_Area_Code = parent.Area_Code, Parent_Direction = parent.Direction,
+                Parent_Span_Index = 1, Direction = "Y", Division = 1,
+            });
+
+            var map = TertiarySpanCoverageMap.Build(data);
+            Assert.True(map.IsCoveredByTertiary(parent, 1));
+            Assert.False(map.IsCoveredByTertiary(other, 1));
+        }
+
+        [Fact]
         public void AMembersHashChangesWithItAndNotWithANodeElsewhere()
         {
             var data = Building();

@@ -290,5 +290,23 @@ namespace DalviZo.Tests.UI
             Assert.All(data.Layout_MainBeam, b => Assert.Equal(oldId, b.Type_ID));
             Close(editor);
         }
+
+        [Fact]
+        public void CatalogEditorAppliesAnEditMadeAfterComingBackToATab()
+        {
+            var (editor, w) = Open<Comp_D03_CatalogEditor, CatalogEditorForm>();
+            var tabs = All(w).OfType<TabControl>().Single();
+            tabs.SelectedIndex = 1;
+            tabs.SelectedIndex = 0;
+            tabs.SelectedIndex = 1; // Main Beam's list is still at its first entry
+            var beams = w.Children.OfType<TabPage>().Single(p => p.Text == "Main Beam");
+
+            Field<TextBox>(beams, "Type_ID").Text = "G9";
+            OnNext<Dialog<DialogResult>>(d => Button(d, "No, catalog only").PerformClick());
+            Button(w, "Apply Changes").PerformClick();
+
+            Assert.Equal("G9", Output(editor).Catalog_MainBeam[0].Type_ID);
+            Close(editor);
+        }
     }
 }
