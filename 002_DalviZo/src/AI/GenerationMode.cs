@@ -1,7 +1,7 @@
 namespace DalviZo.AI
 {
     /// <summary>
-    /// 自動生成のモード (v5.9 P3)。
+    /// 自動生成のモード。
     /// <list type="bullet">
     ///   <item><description><see cref="Hybrid"/>  : Rule → 検証 → （任意）LLM refinement → 再検証</description></item>
     ///   <item><description><see cref="RuleOnly"/>: API を呼ばず <c>AutoGenerateRules.GenerateAllLogic</c> のみで完結</description></item>

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace DalviZo.AI
 {
     /// <summary>
-    /// 対応 LLM ProviderId (v5.9 P3 拡張)。
+    /// 対応 LLM ProviderId。
     /// </summary>
     public enum ProviderId
     {
@@ -18,7 +18,7 @@ namespace DalviZo.AI
     }
 
     /// <summary>
-    /// 全 LLM プロバイダ共通の I/F (v5.9 P3)。
+    /// 全 LLM プロバイダ共通の I/F。
     /// プロンプトの組み立てと HTTP 通信はすべて各実装クラスで完結し、
     /// 呼び出し側はプロバイダ依存しない形で `GenerateAsync` を呼ぶ。
     /// </summary>

@@ -21,7 +21,7 @@ namespace DalviZo.Components
     {
         private GridsEditorForm _editorForm;
 
-        // .mbp.json edit-coordination lock (Issue: GH × MCP Server)
+        // .mbp.json edit-coordination lock (shared with the MCP server)
         private GhEditingLock _ghLock;
 
         // プレビュー用データ（UIから来るのでスレッドセーフに管理）
@@ -115,7 +115,7 @@ namespace DalviZo.Components
                     }
                     else
                     {
-                        // Issue: GH × MCP Server coordination.
+                        // Coordination with the MCP server:
                         // Acquire a .gh-editing marker for the JSON file the user wired
                         // in (param 'File'). MCP Server's atomic_write checks this lock
                         // and blocks writes from external tools while Rhino holds it.

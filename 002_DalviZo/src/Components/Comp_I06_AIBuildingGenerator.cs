@@ -15,14 +15,13 @@ namespace DalviZo.Components
     ///
     /// Output is a BuildingData object (not file path) — load only.
     /// Privacy: confidential fields (X_*) are automatically removed by the
-    /// AIInputSanitizer pipeline before the prompt is sent to the LLM
-    /// [spec_sheets/spec_sheet_AI-driven-edit_v1.md §13, §16].
+    /// AIInputSanitizer pipeline before the prompt is sent to the LLM.
     /// </summary>
     public class Comp_I06_AIBuildingGenerator : GH_Component
     {
-        // DE-28: heavy service classes are static singletons shared across components
+        // Heavy service classes are static singletons shared across components
         // Static: shared across hot-reloads / 複数 component instance で rate-limit /
-        // cache が分かれて穴が空く問題を防ぐ (Codex Review #6 #P1-4)。
+        // cache が分かれて穴が空く問題を防ぐ。
         private static readonly RateLimiter _rateLimiter = new RateLimiter();
         private static readonly ResponseCache _cache = new ResponseCache();
 
@@ -165,8 +164,8 @@ namespace DalviZo.Components
                 return;
             }
 
-            // R1-#1 fix: enum-range validate before casting (DA is the only path that
-            // bypasses boxing-time validation; plan §15.1.1 [P2-4]).
+            // Enum-range validate before casting (DA is the only path that
+            // bypasses boxing-time validation).
             if (!Enum.IsDefined(typeof(ProviderId), providerInt))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
@@ -183,7 +182,7 @@ namespace DalviZo.Components
             // undefined enum values.
             var mode = (GenerationMode)modeInt;
 
-            // DE-22: ensure privacy notice is shown when required.
+            // Ensure privacy notice is shown when required.
             if (mode != GenerationMode.RuleOnly && !PrivacyNoticeForm.HasConsented())
             {
                 bool consented = false;
@@ -336,7 +335,7 @@ namespace DalviZo.Components
 
         private void EmitResult(IGH_DataAccess DA)
         {
-            // DE-04 fix: use SetData/SetDataList to avoid duplicating outputs in DataTree.
+            // Use SetData/SetDataList to avoid duplicating outputs in DataTree.
             if (_lastResult is null)
             {
                 // Placeholders are emitted so every output has exactly one item even before the

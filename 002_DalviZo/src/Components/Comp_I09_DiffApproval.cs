@@ -198,7 +198,7 @@ namespace DalviZo.Components
                     _lastApproved = ApprovalApplier.Apply(original, modified, _lastChanges);
                     int approvedCount = _lastChanges.Count(c => c.Approved);
                     // Apply result count goes to Runtime info banner so Log (String Trim)
-                    // output stays noise-free and aligned with v0.27 cleanup.
+                    // output stays noise-free.
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
                         $"Applied {approvedCount} / {_lastChanges.Count} changes.");
                 }
@@ -310,7 +310,7 @@ namespace DalviZo.Components
             DA.SetData(2, "(no data)");
             DA.SetData(3, false);
             DA.SetData(4, null);
-            // DE-07: emit SelectedInfo + ChangesList placeholders (was missing → count mismatch)
+            // Emit SelectedInfo + ChangesList placeholders (was missing → count mismatch)
             DA.SetData(5, "");
             DA.SetDataList(6, new List<Change>());
         }

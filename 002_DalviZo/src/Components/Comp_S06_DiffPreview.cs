@@ -10,7 +10,7 @@ using Rhino.Geometry;
 namespace DalviZo.Components;
 
 /// <summary>
-/// S6.2 / Phase 6.2: Diff Preview。指定変更のハイライト geometry + color を生成。
+/// Diff Preview。指定変更のハイライト geometry + color を生成。
 /// 出力をカスタム Preview コンポーネント (または DocumentObjects.AddCurve など) に接続して使う。
 /// </summary>
 public class Comp_S06_DiffPreview : GH_Component

@@ -10,7 +10,7 @@ using Rhino.Geometry;
 namespace DalviZo.Components;
 
 /// <summary>
-/// S7.B.2: Cascade-aware preview for Catalog_* changes. Unlike
+/// Cascade-aware preview for Catalog_* changes. Unlike
 /// <see cref="Comp_S06_DiffPreview"/>, which skips Catalog_* changes because the
 /// Catalog entity itself has no 3D curve of its own,
 /// this component resolves every Layout_* member that REFERENCES the changed

@@ -11,7 +11,7 @@ using DalviZo.Util;
 namespace DalviZo.Components;
 
 /// <summary>
-/// Phase 7.2 (v5.0.1): BuildingData 構造検証 + 構造的問題検知。
+/// BuildingData 構造検証 + 構造的問題検知。
 /// 親解決失敗、幾何的重複、Schema 違反を検知。
 /// プロセスフローの早い段階 (Import 直後) に挿入して早期エラー検出を促す。
 ///
@@ -102,7 +102,7 @@ public class Comp_V01_BuildingDataValidator : GH_Component
         bool throwOnError = true;
         DA.GetData(2, ref throwOnError);
 
-        // ---- v5.0.1 検証 ----
+        // ---- 検証 ----
         DalviZo.Core.ValidationResult result;
         try
         {
@@ -183,7 +183,7 @@ public class Comp_V01_BuildingDataValidator : GH_Component
             }
             else
             {
-                // v5.0.8: Owner パラメーターを渡して参照を明確化
+                // Owner パラメーターを渡して参照を明確化
                 _viewerForm = new ValidationViewerForm(data, this);
                 _viewerForm.Show();
             }
@@ -193,7 +193,7 @@ public class Comp_V01_BuildingDataValidator : GH_Component
             CloseViewerIfOpen();
         }
 
-        // ---- DA に流す値 (v5.0.1: Throw 時の System.Exception スロー削除) ----
+        // ---- DA に流す値 ----
         DA.SetData(0, throwOnError && !isValid ? (object?)null : data);
         DA.SetData(1, report);
         DA.SetData(2, errCount);

@@ -15,7 +15,6 @@ namespace DalviZo.Core;
 
 // ══════════════════════════════════════════════════════════════════
 // MB_ExcelReader.cs
-// System Rebuild Phase3:
 //   - Global_Settings: Origin_X/Y/Z を読み込む追加対応
 //   - Grid_Line: Distance → Span 変換ロジック追加（Span カラム優先）
 //   - Catalog_XX: Structural_Color / Type_Color → Revit_Family / Revit_Family_Type 対応済み
@@ -557,8 +556,8 @@ public class MB_ExcelReader
             var name             = GetCellValue(GetCellByColumnName(row, "A"), wbPart);
             var label            = GetCellValue(GetCellByColumnName(row, "B"), wbPart);
             var height_text      = GetCellValue(GetCellByColumnName(row, "C"), wbPart);
-            var topOfBeamOffset  = GetCellValue(GetCellByColumnName(row, "D"), wbPart);  // ★ NEW-1
-            var slOffset         = GetCellValue(GetCellByColumnName(row, "E"), wbPart);  // ★ NEW-3
+            var topOfBeamOffset  = GetCellValue(GetCellByColumnName(row, "D"), wbPart);
+            var slOffset         = GetCellValue(GetCellByColumnName(row, "E"), wbPart);
             var level_type_text  = GetCellValue(GetCellByColumnName(row, "F"), wbPart);
             var slabOnBeamText   = GetCellValue(GetCellByColumnName(row, "H"), wbPart);
 
@@ -569,7 +568,7 @@ public class MB_ExcelReader
             // one before it.
             double height = ParseDouble(height_text);
 
-            // ★ NEW-1: TopOfBeamOffset / SLOffset 読み込み（空→0.0 フォールバック）
+            // TopOfBeamOffset / SLOffset 読み込み（空→0.0 フォールバック）
             double tob = ParseDouble(topOfBeamOffset);
             double sl  = ParseDouble(slOffset);
 
@@ -588,8 +587,8 @@ public class MB_ExcelReader
                 Name                 = name.Trim(),
                 Label                = label.Trim(),
                 Height               = isGL ? 0 : height,   // GL は Revit で 0 から作るので Height は無視
-                Top_of_Beam_Offset   = tob,                 // ★ NEW-1
-                SL_Offset            = sl,                  // ★ NEW-3
+                Top_of_Beam_Offset   = tob,
+                SL_Offset            = sl,
                 Level_Type           = level_type_text.Trim(),
                 Is_GL                = isGL,
                 Slab_On_Beam         = slabOnBeam,
@@ -650,7 +649,7 @@ public class MB_ExcelReader
         foreach (var row in sheetData.Elements<Row>().Skip(1))
         {
             // 26 values are always returned, so index 25 is in range even when the row is shorter.
-            var values = GetRowValues(row, wbPart, 26); // ★ BRACE-1+3 user Excel: 26 columns
+            var values = GetRowValues(row, wbPart, 26); // User Excel: 26 columns
             if (!string.IsNullOrWhiteSpace(values[0]))
             {
                 catalogs.Add(new ColumnCatalog
@@ -826,7 +825,7 @@ public class MB_ExcelReader
         var sheetData = GetSheetData(wbPart, sheet);
         if (sheetData == null) return catalogs;
 
-        // ★ FIX: 17列目 CustomProperties (Q列) を読み込み
+        // 17列目 CustomProperties (Q列) を読み込み
         foreach (var row in sheetData.Elements<Row>().Skip(1))
         {
             // 17 columns, A to Q. Column E holds the RC section and F the RC shape, which is the
@@ -858,7 +857,7 @@ public class MB_ExcelReader
 
         foreach (var row in sheetData.Elements<Row>().Skip(1))
         {
-            // ★ FIX: 16列目 CustomProperties (P列) 読み込み
+            // 16列目 CustomProperties (P列) 読み込み
             var values = GetRowValues(row, wbPart, 16);
             if (!string.IsNullOrWhiteSpace(values[0]))
                 catalogs.Add(new SlabCatalog
@@ -876,7 +875,7 @@ public class MB_ExcelReader
     }
 
     // ──────────────────────────────────────────────────────────────
-    // Catalog_Brace  ★ BRACE-1 Phase 2
+    // Catalog_Brace
     // ──────────────────────────────────────────────────────────────
 
     private static List<BraceCatalog> ReadCatalogBrace(WorkbookPart wbPart)
@@ -987,7 +986,7 @@ public class MB_ExcelReader
     }
 
     // ──────────────────────────────────────────────────────────────
-    // Catalog_Material ★ Phase5: Unit カラム追加対応
+    // Catalog_Material ★ Unit カラム追加対応
     // ──────────────────────────────────────────────────────────────
 
     private static List<MaterialCatalog> ReadCatalogMaterial(WorkbookPart wbPart, List<string> warnings)
@@ -1014,7 +1013,7 @@ public class MB_ExcelReader
         {
             rowNum++;
             // ★ v5.1 拡張: F=E_Modulus, G=G_Modulus, H=Poisson_Ratio (+3 列)
-            // ★ FIX: 11列目 CustomProperties (K列) 読み込みを追加
+            // 11列目 CustomProperties (K列) 読み込みを追加
             var values = GetRowValues(row, wbPart, 11);
 
             // A row without a Material_ID is skipped silently, but it still advances rowNum.
@@ -1050,7 +1049,7 @@ public class MB_ExcelReader
                     Poisson_Ratio  = ParseNullableDouble(values[7]),
                     Standard       = values[8]?.Trim() ?? "",
                     Notes          = values[9]?.Trim() ?? "",
-                    CustomProperties = ParseCustomProperties(values[10]), // ★ FIX: K列読み込み
+                    CustomProperties = ParseCustomProperties(values[10]), // K列読み込み
                 });
             }
         }
@@ -1244,7 +1243,7 @@ public class MB_ExcelReader
 
         // v7.0.0: Column_Base_Type column introduced between Type_ID and Rotation.
         // v9.2.0: Restraint_Code (N) / Column_Base_Joint (O) / Base_End_Release_Code (P) /
-        // Column_Top_Joint (Q) / Top_End_Release_Code (R)。Phase 2 Connection 列は撤去済み。
+        // Column_Top_Joint (Q) / Top_End_Release_Code (R)。Connection 列は撤去済み。
         foreach (var row in sheetData.Elements<Row>().Skip(1))
         {
             var cellA  = GetCellByColumnName(row, "A");
@@ -1307,7 +1306,7 @@ public class MB_ExcelReader
                 Is_Void              = voidFlag,
                 Notes                = notes?.Trim() ?? "",
                 CustomProperties     = ParseCustomProperties(customProperties),
-                // v9.2.0: Phase 3 Code references + Column top joint / top release (replaces Phase 2 Connection)
+                // v9.2.0: Code references + Column top joint / top release (replaces Connection)
                 Restraint_Code            = restraintCode?.Trim() ?? "",
                 Column_Base_Joint         = string.IsNullOrWhiteSpace(columnBaseJoint) ? "Rigid" : columnBaseJoint.Trim(),
                 Base_End_Release_Code     = baseEndReleaseCode?.Trim() ?? "",
@@ -1538,7 +1537,7 @@ public class MB_ExcelReader
         {
             var cellA = GetCellByColumnName(row, "A");
             var cellB = GetCellByColumnName(row, "B");
-            var cellC = GetCellByColumnName(row, "C"); // ★ v5.0.0: Zone → AreaCode（MC-L4）
+            var cellC = GetCellByColumnName(row, "C"); // ★ v5.0.0: Zone → AreaCode
             var cellD = GetCellByColumnName(row, "D");
             var cellE = GetCellByColumnName(row, "E");
             var cellF = GetCellByColumnName(row, "F");
@@ -1791,7 +1790,7 @@ public class MB_ExcelReader
                 case "Dimension_Offset":          settings.Dimension_Offset          = ParseDouble(value); break;
                 case "Brace_Line_Offset":         settings.Brace_Line_Offset         = ParseDouble(value); break;
                 case "Brace_Cutback":             settings.Brace_Cutback             = ParseDouble(value); break;
-                // ★ v5.5.0 b9.8.4: ブレース芯をはり芯に合わせる flag
+                // ★ v5.5.0: ブレース芯をはり芯に合わせる flag
                 // （ParseDouble で 0/1 を一旦受け、bool には >0 で変換する）
                 case "Brace_Snap_To_Beam_Center":
                 {
@@ -1804,17 +1803,17 @@ public class MB_ExcelReader
                 case "Grid_Extension_Start":      settings.Grid_Extension_Start      = ParseDouble(value); break;
                 case "Grid_Extension_End":        settings.Grid_Extension_End        = ParseDouble(value); break;
                 case "Grid_Balloon_Offset_Base":  settings.Grid_Balloon_Offset_Base  = ParseDouble(value); break;
-                // ★ NEW-1: 4本の寸法ギャップ設定
+                // 4本の寸法ギャップ設定
                 case "Dimension_Gap_Y1":          settings.Dimension_Gap_Y1          = ParseDouble(value); break;
                 case "Dimension_Gap_Y2":          settings.Dimension_Gap_Y2          = ParseDouble(value); break;
                 case "Dimension_Gap_X1":          settings.Dimension_Gap_X1          = ParseDouble(value); break;
                 case "Dimension_Gap_X2":          settings.Dimension_Gap_X2          = ParseDouble(value); break;
                 case "Dimension_Base_Offset_Y":   settings.Dimension_Base_Offset_Y   = ParseDouble(value); break;
                 case "Dimension_Base_Offset_X":   settings.Dimension_Base_Offset_X   = ParseDouble(value); break;
-                // ★ v5.12.x C-1: Link Planning UI 用追加プロパティ
+                // ★ v5.12.x: Link Planning UI 用追加プロパティ
                 case "Label_Offset_Column":       settings.Label_Offset_Column       = ParseDouble(value); break;
                 case "Post_Display_Tolerance":    settings.Post_Display_Tolerance    = ParseDouble(value); break;
-                // ★ v5.13.0 β-3b: 施工図 GL レベル
+                // ★ v5.13.0: 施工図 GL レベル
                 case "GL_Level":                  settings.GL_Level                  = ParseDouble(value); break;
             }
         }
@@ -2763,7 +2762,7 @@ public class MB_ExcelReader
     }
 
     // ──────────────────────────────────────────────────────────────
-    // Layout_Brace  ★ v6.1 新規（M17）
+    // Layout_Brace  ★ v6.1 新規
     // ──────────────────────────────────────────────────────────────
 
     private static List<LayoutBrace> ReadLayoutBrace(WorkbookPart wbPart)

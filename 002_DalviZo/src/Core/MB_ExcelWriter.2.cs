@@ -7,7 +7,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 namespace DalviZo.Core
 {
     /// <summary>
-    /// Excel (.xlsx) ライター（DJ-20）
+    /// Excel (.xlsx) ライター
     /// EOJ向けExcelファイルを生成する
     /// </summary>
     public partial class MB_ExcelWriter

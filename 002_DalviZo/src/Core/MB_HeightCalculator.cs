@@ -132,7 +132,7 @@ namespace DalviZo.Core
         }
 
         /// <summary>
-        /// スラブ天端高さを ToB ベースで算定 (Specification_Analytical_Physical_v1 § 3.3)。
+        /// スラブ天端高さを ToB ベースで算定。
         /// スラブ天端 = ToB + (Slab_On_Beam ? thickness : 0) + SL_Offset
         /// </summary>
         /// <param name="floor">階名（例: "2FL", "1FL", "RFL"）</param>

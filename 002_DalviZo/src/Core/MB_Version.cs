@@ -1,7 +1,7 @@
 namespace DalviZo.Core
 {
     /// <summary>
-    /// DalviZo のバージョン定数 (v5.9 P2-7)。
+    /// DalviZo のバージョン定数。
     /// </summary>
     public static class MB_Version
     {

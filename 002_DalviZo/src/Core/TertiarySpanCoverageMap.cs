@@ -6,7 +6,7 @@ namespace DalviZo.Core
 {
     /// <summary>
     /// Lookup of secondary spans that already have at least one non-void Tertiary child.
-    /// Primary match: parent Instance_ID. Fallback for pre-Phase-A data: floor + area family
+    /// Primary match: parent Instance_ID. Fallback for data without a parent Instance_ID: floor + area family
     /// + direction + Parent_Span_Index (same key as Secondary Layout Manager).
     /// </summary>
     public class TertiarySpanCoverageMap
@@ -42,7 +42,7 @@ namespace DalviZo.Core
                 }
 
                 // Only layouts without a parent instance ID are recorded under the address key,
-                // which serves as the fallback for pre-Phase-A data.
+                // which serves as the fallback for data without a parent Instance_ID.
                 string addr = MakeAddressKey(layout.Floor, layout.Parent_Area_Code, layout.Parent_Direction);
                 if (string.IsNullOrEmpty(layout.Parent_Instance_ID) && !string.IsNullOrEmpty(addr))
                 {

@@ -7,7 +7,7 @@ using Rhino;
 namespace DalviZo.Data
 {
     /// <summary>
-    /// 建物データの統合クラス（Phase 1: 設計フェーズ対応版）
+    /// 建物データの統合クラス（設計フェーズ対応版）
     /// </summary>
     public class BuildingData
     {

@@ -16,7 +16,7 @@ namespace DalviZo.Data
         public string Client_Name { get; set; } = "";
         public string Architect_Name { get; set; } = "";
         
-        // Phase 1: 設計フェーズ
+        // 設計フェーズ
         /// <summary>
         /// 設計フェーズ: SchematicDesign, SimplifiedCheck, DetailedAnalysis, As_BuiltRecord
         /// </summary>

@@ -5,7 +5,7 @@ using System.Linq;
 namespace DalviZo.UI
 {
     /// <summary>
-    /// 선택 항목 하이라이트 정보 (v2.1: 다중 카테고리 지원)
+    /// 선택 항목 하이라이트 정보 (다중 카테고리 지원)
     /// </summary>
     public class HighlightInfo
     {
@@ -36,13 +36,13 @@ namespace DalviZo.UI
         /// Each category maps to its own list, so a category can have several highlighted indices
         /// at once, each with its own colour.
         /// </summary>
-        private Dictionary<string, List<HighlightInfo>> _highlights; // v2.1: Category → 여러 항목 지원
-        private static readonly object _instanceLock = new object(); // v10.1.2 FIX: Static lock for Singleton
+        private Dictionary<string, List<HighlightInfo>> _highlights; // Category → 여러 항목 지원
+        private static readonly object _instanceLock = new object(); // Static lock for Singleton
         /// <summary>
         /// The data lock is separate from the static instance lock, so reads and writes of the
         /// dictionary never wait on singleton creation.
         /// </summary>
-        private object _dataLock = new object(); // v10.1.2 FIX: Instance lock for data consistency
+        private object _dataLock = new object(); // Instance lock for data consistency
 
         /// <summary>
         /// Singleton 인스턴스
@@ -55,7 +55,7 @@ namespace DalviZo.UI
                 // the lock stops two threads that both saw null from each building an instance.
                 if (_instance == null)
                 {
-                    lock (_instanceLock) // v10.1.2 FIX: Static lock for Singleton creation
+                    lock (_instanceLock) // Static lock for Singleton creation
                     {
                         if (_instance == null)
                         {
@@ -73,11 +73,11 @@ namespace DalviZo.UI
         }
 
         /// <summary>
-        /// 하이라이트 추가 (v2.1: 다중 카테고리 지원)
+        /// 하이라이트 추가 (다중 카테고리 지원)
         /// </summary>
         public void AddHighlight(string category, int index, Color color)
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 // An unknown category gets an empty list on first use, so the lines after this can
                 // index the dictionary without a missing-key error.
@@ -99,7 +99,7 @@ namespace DalviZo.UI
         /// </summary>
         public void RemoveHighlight(string category, int index)
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 // An unknown category or index is ignored here, with no exception.
                 if (_highlights.ContainsKey(category))
@@ -114,7 +114,7 @@ namespace DalviZo.UI
         /// </summary>
         public List<HighlightInfo> GetHighlights(string category)
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 if (_highlights.ContainsKey(category))
                 {
@@ -131,7 +131,7 @@ namespace DalviZo.UI
         /// </summary>
         public void ClearHighlights(string category)
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 if (_highlights.ContainsKey(category))
                 {
@@ -147,7 +147,7 @@ namespace DalviZo.UI
         /// </summary>
         public void ClearAllHighlights()
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 _highlights.Clear();
             }
@@ -158,7 +158,7 @@ namespace DalviZo.UI
         /// </summary>
         public bool IsHighlighted(string category, int index)
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 if (_highlights.ContainsKey(category))
                 {
@@ -173,7 +173,7 @@ namespace DalviZo.UI
         /// </summary>
         public Color? GetHighlightColor(string category, int index)
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 if (_highlights.ContainsKey(category))
                 {
@@ -189,7 +189,7 @@ namespace DalviZo.UI
         // ========== Legacy methods (하위 호환성) ==========
 
         /// <summary>
-        /// 하이라이트할 항목 설정 (Legacy: v2.0 호환, 단일 카테고리)
+        /// 하이라이트할 항목 설정 (Legacy 호환, 단일 카테고리)
         /// </summary>
         [System.Obsolete("Use AddHighlight() instead")]
         public void SetHighlightedIndex(int index, string category = "")
@@ -203,12 +203,12 @@ namespace DalviZo.UI
         }
 
         /// <summary>
-        /// 하이라이트된 항목의 인덱스 반환 (Legacy: v2.0 호환)
+        /// 하이라이트된 항목의 인덱스 반환 (Legacy 호환)
         /// </summary>
         [System.Obsolete("Use GetHighlights() instead")]
         public int GetHighlightedIndex()
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 // 모든 카테고리에서 첫 번째 하이라이트 반환
                 foreach (var highlightList in _highlights.Values)
@@ -222,12 +222,12 @@ namespace DalviZo.UI
         }
 
         /// <summary>
-        /// 하이라이트할 카테고리 가져오기 (Legacy: v2.0 호환)
+        /// 하이라이트할 카테고리 가져오기 (Legacy 호환)
         /// </summary>
         [System.Obsolete("Use GetHighlights() instead")]
         public string GetHighlightedCategory()
         {
-            lock (_dataLock) // v10.1.2 FIX: Instance lock for data consistency
+            lock (_dataLock) // Instance lock for data consistency
             {
                 // 모든 카테고리 중 첫 번째 반환
                 foreach (var kvp in _highlights)
@@ -242,7 +242,7 @@ namespace DalviZo.UI
         }
 
         /// <summary>
-        /// 하이라이트 초기화 (Legacy: v2.0 호환)
+        /// 하이라이트 초기화 (Legacy 호환)
         /// </summary>
         public void ClearHighlight()
         {

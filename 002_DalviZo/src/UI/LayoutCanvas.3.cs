@@ -46,7 +46,7 @@ namespace DalviZo.UI
         }
 
         /// <summary>
-        /// 平面図上にマットフーティング(M-0-6)を描画する。
+        /// 平面図上にマットフーティングを描画する。
         /// 交点座標から1プレート分を囲む矩形領域を描画し、不要な線を排除する。
         /// </summary>
         private void DrawPlanMatFoundations(Graphics g)
@@ -138,7 +138,7 @@ namespace DalviZo.UI
         }
 
         /// <summary>
-        /// 平面図上に帯基礎(M-0-7)を描画する。
+        /// 平面図上に帯基礎を描画する。
         /// 太実線で表示する。
         /// </summary>
         private void DrawPlanStripFoundations(Graphics g)
@@ -172,7 +172,7 @@ namespace DalviZo.UI
         }
 
         /// <summary>
-        /// 平面図上に独立基礎(M-0-4)を描画する。
+        /// 平面図上に独立基礎を描画する。
         /// </summary>
         private void DrawPlanIsolatedFoundations(Graphics g)
         {
@@ -209,7 +209,7 @@ namespace DalviZo.UI
         }
 
         /// <summary>
-        /// 平面図上に杭(M-0-5)を描画する。
+        /// 平面図上に杭を描画する。
         /// </summary>
         private void DrawPlanPiles(Graphics g)
         {

@@ -39,7 +39,7 @@ namespace DalviZo.UI
                 ["StripFoundation"] = System.Text.Json.JsonSerializer.Serialize(_data.Layout_StripFoundation ?? new List<LayoutStripFoundation>(), options),
                 ["MatFoundation"] = System.Text.Json.JsonSerializer.Serialize(_data.Layout_MatFoundation ?? new List<LayoutMatFoundation>(), options),
                 ["Pile"] = System.Text.Json.JsonSerializer.Serialize(_data.Layout_Pile ?? new List<LayoutPile>(), options),
-                // v5.6 A2: wall openings + beam CFS loads.
+                // Wall openings + beam CFS loads.
                 ["WallOpening"] = System.Text.Json.JsonSerializer.Serialize(_data.Layout_WallOpening ?? new List<LayoutWallOpening>(), options),
                 ["BeamPointLoad"] = System.Text.Json.JsonSerializer.Serialize(_data.Layout_BeamPointLoad ?? new List<LayoutBeamPointLoad>(), options),
                 ["BeamLineLoad"] = System.Text.Json.JsonSerializer.Serialize(_data.Layout_BeamLineLoad ?? new List<LayoutBeamLineLoad>(), options)
@@ -94,7 +94,7 @@ namespace DalviZo.UI
                 if (snap.TryGetValue("Pile", out var pile))
                     _data.Layout_Pile = System.Text.Json.JsonSerializer.Deserialize<List<LayoutPile>>(pile, options) ?? new List<LayoutPile>();
 
-                // v5.6 A2: wall openings + beam CFS loads.
+                // Wall openings + beam CFS loads.
                 if (snap.TryGetValue("WallOpening", out var wallOpen))
                     _data.Layout_WallOpening = System.Text.Json.JsonSerializer.Deserialize<List<LayoutWallOpening>>(wallOpen, options) ?? new List<LayoutWallOpening>();
                 if (snap.TryGetValue("BeamPointLoad", out var beamPt))

@@ -3,8 +3,8 @@ using Eto.Forms;
 namespace DalviZo.UI
 {
     /// <summary>
-    /// MZU-20: single source of truth for main-editor keyboard shortcuts.
-    /// Ctrl = Eto Application.CommonModifier (Mac Cmd+S / Cmd+Z per D-09).
+    /// Single source of truth for main-editor keyboard shortcuts.
+    /// Ctrl = Eto Application.CommonModifier (Mac Cmd+S / Cmd+Z).
     /// </summary>
     internal static class LayoutEditorShortcuts
     {

@@ -11,9 +11,9 @@ using Newtonsoft.Json.Linq;
 namespace DalviZo.AI.Providers
 {
     /// <summary>
-    /// OpenAI Chat Completions — v5.9 P4-D3.
+    /// OpenAI Chat Completions.
     ///
-    /// 仕様 (DESIGN.md §5.1.2):
+    /// 仕様:
     /// <code>
     ///   POST /chat/completions
     ///   model: "gpt-4o-mini"
@@ -62,7 +62,7 @@ namespace DalviZo.AI.Providers
                     new JObject { ["role"] = "system", ["content"] = req.SystemPrompt ?? "" },
                     new JObject { ["role"] = "user",   ["content"] = req.UserPrompt   ?? "" },
                 },
-                // ── v5.9 P4-D3: JSON Mode を強制 ──
+                // ── JSON Mode を強制 ──
                 ["response_format"] = new JObject { ["type"] = "json_object" },
             };
 

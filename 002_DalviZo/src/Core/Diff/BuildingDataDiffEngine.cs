@@ -9,7 +9,7 @@ using CsvHelper.Configuration.Attributes;
 
 namespace DalviZo.Core.Diff
 {
-    // Phase 4-A-3 — BuildingData 의 두 인스턴스를 reflection 으로 깊게 비교해
+    // BuildingData 의 두 인스턴스를 reflection 으로 깊게 비교해
     // 의미 있는 변경 목록으로 반환. Sheet1~6 모든 카테고리 커버.
     public class BuildingDataDiffEngine
     {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using DalviZo.Core.Localization;
 using DalviZo.Data;
 
-// PLF-107 v5.12: 等変分布荷重 (Layout_BeamLineLoad) のレンジ妥当性検証。
+// 等変分布荷重 (Layout_BeamLineLoad) のレンジ妥当性検証。
 namespace DalviZo.Core.Validation.Rules
 {
     /// <summary>

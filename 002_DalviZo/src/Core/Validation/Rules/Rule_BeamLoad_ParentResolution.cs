@@ -4,7 +4,7 @@ using System.Linq;
 using DalviZo.Core.Localization;
 using DalviZo.Data;
 
-// PLF-107 v5.12: BeamLoad の親 Beam 解決整合性検証。
+// BeamLoad の親 Beam 解決整合性検証。
 // 対象: Layout_BeamPointLoad (集中荷重) / Layout_BeamLineLoad (等変分布荷重)。
 // 親 Beam の解決と Load_ID のカタログ参照の双方で妥当性を確認する。
 //

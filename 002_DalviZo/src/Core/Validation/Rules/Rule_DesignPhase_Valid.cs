@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DalviZo.Core.Localization;
 using DalviZo.Data;
 
-// v5.12 フェーズ99: BuildingData.Metadata.Design_Phase の値検証。
+// BuildingData.Metadata.Design_Phase の値検証。
 // スキーマは free-form string なので、ランタイムで enum に照合して未知値を検出する。
 namespace DalviZo.Core.Validation.Rules
 {

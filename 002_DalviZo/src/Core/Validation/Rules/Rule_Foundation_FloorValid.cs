@@ -3,7 +3,7 @@ using System.Linq;
 using DalviZo.Core.Localization;
 using DalviZo.Data;
 
-// v5.12 フェーズ99: Layout_*Foundation.Floor の値検証
+// Layout_*Foundation.Floor の値検証
 // - 旧文字列 "GL" は deprecated (migration 後に残ってはならない)
 // - Levels[].Name のいずれかにマッチしなければならない
 namespace DalviZo.Core.Validation.Rules

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using DalviZo.Core.Localization;
 using DalviZo.Data;
 
-// v5.12: Grid_Nodes (グリッド交点移動) の健全性を検証するルール。
+// Grid_Nodes (グリッド交点移動) の健全性を検証するルール。
 namespace DalviZo.Core.Validation.Rules
 {
     public class Rule_GridNodes_Valid : IValidationRule

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using DalviZo.Core.Localization;
 using DalviZo.Data;
 
-// v5.12 フェーズ99: Beam/Brace Layout の Justification 値を検証する。
+// Beam/Brace Layout の Justification 値を検証する。
 // 許容値: Top / Center / Bottom。null/空白は default として許容。
 namespace DalviZo.Core.Validation.Rules
 {
