@@ -149,12 +149,6 @@ namespace DalviZo.UI
             "SlabOpening"
         };
 
-        /// <summary>
-        /// Same set instance as CanvasPlacementPendingCategories, not a copy, so changing one
-        /// changes both.
-        /// </summary>
-        private static readonly HashSet<string> V5PendingCategories = CanvasPlacementPendingCategories;
-
         // View-aware palette buckets: the categories offered in plan and in elevation view.
         private static readonly (string Title, string[] Members)[] PlanCategoryGroups = new[]
         {

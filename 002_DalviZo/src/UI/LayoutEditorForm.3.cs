@@ -400,13 +400,13 @@ namespace DalviZo.UI
                     break;
                 case "SlabOpening":
                     // SlabOpening gets a placeholder panel. The Type ID row is also hidden below
-                    // for any category in V5PendingCategories.
-                    panel = BuildV5PendingPanel(category);
+                    // for any category in CanvasPlacementPendingCategories.
+                    panel = BuildViewOnlyPanel(category);
                     break;
             }
             // The label and the combo share one rule, so they are always shown or hidden together.
-            _lblTypeId.Visible = showTypeView && !V5PendingCategories.Contains(category);
-            _cbTypeId.Visible = showTypeView && !V5PendingCategories.Contains(category);
+            _lblTypeId.Visible = showTypeView && !CanvasPlacementPendingCategories.Contains(category);
+            _cbTypeId.Visible = showTypeView && !CanvasPlacementPendingCategories.Contains(category);
             // Setting the content swaps the panel in one step, after every control and handler is
             // ready.
             _paramPanel.Content = panel;

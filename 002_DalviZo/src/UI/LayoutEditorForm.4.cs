@@ -10,10 +10,10 @@ namespace DalviZo.UI
 {
     public partial class LayoutEditorForm : MbpEditorFormBase
     {
-        private DynamicLayout BuildV5PendingPanel(string category)
+        private DynamicLayout BuildViewOnlyPanel(string category)
         {
             // The count comes from _data and is 0 when the data or the list is missing.
-            int count = GetV5LayoutCount(category);
+            int count = GetCategoryLayoutCount(category);
             var layout = new DynamicLayout { Spacing = new Size(2, 6), Padding = new Padding(4) };
             layout.BeginVertical();
             layout.Add(new Label
@@ -34,7 +34,7 @@ namespace DalviZo.UI
             });
             // An empty field string, returned for unknown categories, suppresses the Fields label
             // entirely.
-            string fields = GetV5CategoryFieldsInfo(category);
+            string fields = GetViewOnlyFieldsInfo(category);
             if (!string.IsNullOrEmpty(fields))
             {
                 layout.Add(new Label
@@ -49,7 +49,7 @@ namespace DalviZo.UI
             return layout;
         }
 
-        private static string GetV5CategoryFieldsInfo(string category)
+        private static string GetViewOnlyFieldsInfo(string category)
         {
             switch (category)
             {
@@ -70,13 +70,13 @@ namespace DalviZo.UI
                 case "BeamLineLoad":
                     return "Floor, Parent_Member_Type, Parent_Span_Index, Start_Grid, End_Grid, Load_ID, Range_Start, Range_End";
                 default:
-                    // "" signals an unknown category, and BuildV5PendingPanel then omits the
+                    // "" signals an unknown category, and BuildViewOnlyPanel then omits the
                     // fields line.
                     return "";
             }
         }
 
-        private int GetV5LayoutCount(string category)
+        private int GetCategoryLayoutCount(string category)
         {
             // A null list or an unknown category counts as 0 rather than failing.
             if (_data == null) return 0;
