@@ -119,7 +119,7 @@ namespace DalviZo.AI
             CheckDimensionSanity(data, result);
 
             // Enum validation — warnings only, so a typo'd enum does not block generation.
-            CheckV550Enums(data, result);
+            CheckEnumValues(data, result);
 
             // Void_Rules / offset-limit validation; errors go to result.Errors.
             CheckVoidAndOffsetErrors(data, result);
@@ -239,7 +239,7 @@ namespace DalviZo.AI
         /// Each bad value produces its own warning. Unlike the Type_ID and grid checks, nothing
         /// here is deduplicated.
         /// </summary>
-        private static void CheckV550Enums(BuildingData data, ResponseValidationResult result)
+        private static void CheckEnumValues(BuildingData data, ResponseValidationResult result)
         {
             // A missing or empty Design_Phase is accepted without comment. Only non-empty unknown
             // values produce a warning.

@@ -2024,14 +2024,14 @@ namespace DalviZo.Components
                         if (fnd.Is_Void) continue;
                         try
                         {
-                            if (!(data.FindCatalog(fnd.Type_ID, "IsolatedFoundation") is IsolatedFoundationCatalog fndCatV2)) continue;
+                            if (!(data.FindCatalog(fnd.Type_ID, "IsolatedFoundation") is IsolatedFoundationCatalog fndCat)) continue;
 
                             var fndPos = gridSystem.GetIntersection(fnd.Grid_Intersection);
                             // Foundation top = beam top level + Offset_Top
                             double fndTop = heightCalc.GetTopOfBeamLevel(fnd.Floor) * conversionFactor
                                           + fnd.Offset_Top * conversionFactor;
-                            double fw = fndCatV2.Width_X * conversionFactor;
-                            double fd = fndCatV2.Width_Y * conversionFactor;
+                            double fw = fndCat.Width_X * conversionFactor;
+                            double fd = fndCat.Width_Y * conversionFactor;
                             if (fw <= 0 || fd <= 0) continue;
 
                             // The grid point and offset are both in meters, so the sum is scaled
@@ -2058,7 +2058,7 @@ namespace DalviZo.Components
                         if (fnd.Is_Void) continue;
                         try
                         {
-                            if (!(data.FindCatalog(fnd.Type_ID, "StripFoundation") is StripFoundationCatalog fndCatV2)) continue;
+                            if (!(data.FindCatalog(fnd.Type_ID, "StripFoundation") is StripFoundationCatalog fndCat)) continue;
 
                             var ptA = gridSystem.GetIntersection(fnd.Start_Grid);
                             var ptB = gridSystem.GetIntersection(fnd.End_Grid);
@@ -2075,7 +2075,7 @@ namespace DalviZo.Components
                             double stripLength = (ptB - ptA).Length;
                             if (stripLength < 1e-6) continue;
 
-                            double stripWidth = fndCatV2.Footing_Width * conversionFactor;
+                            double stripWidth = fndCat.Footing_Width * conversionFactor;
                             if (stripWidth <= 0) continue;
 
                             var midPt = (ptA + ptB) / 2.0;

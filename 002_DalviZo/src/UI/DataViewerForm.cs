@@ -351,12 +351,12 @@ namespace DalviZo.UI
             _validationIssues = engine.Validate();
 
             // v5.0 validation (DataValidator)
-            var v5Result = MB_DataValidator.Validate(_data);
-            foreach (var err in v5Result.Errors)
+            var schemaResult = MB_DataValidator.Validate(_data);
+            foreach (var err in schemaResult.Errors)
                 _validationIssues.Add(new LayoutValidationEngine.ValidationIssue(
                     LayoutValidationEngine.Severity.Error, "v5 Schema",
                     err.Location ?? "", err.Message ?? ""));
-            foreach (var warn in v5Result.Warnings)
+            foreach (var warn in schemaResult.Warnings)
                 _validationIssues.Add(new LayoutValidationEngine.ValidationIssue(
                     LayoutValidationEngine.Severity.Warning, "v5 Schema",
                     warn.Location ?? "", warn.Message ?? ""));
