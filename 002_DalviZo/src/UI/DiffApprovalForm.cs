@@ -97,13 +97,13 @@ namespace DalviZo.UI
             // These counts are taken once when the bar is built. The label does not change after
             // that.
             int n = _changes.Count;
-            int maj = _changes.Count(c => c.Kind == ChangeKind.Add);
-            int mod = _changes.Count(c => c.Kind == ChangeKind.Remove);
-            int rem = _changes.Count(c => c.Kind == ChangeKind.Modify);
+            int addCount = _changes.Count(c => c.Kind == ChangeKind.Add);
+            int removeCount = _changes.Count(c => c.Kind == ChangeKind.Remove);
+            int modifyCount = _changes.Count(c => c.Kind == ChangeKind.Modify);
 
             var summary = new Label
             {
-                Text = $"検出された変更 / Changes: {n} 件 (Modify: {rem}, Add: {maj}, Remove: {mod})",
+                Text = $"検出された変更 / Changes: {n} 件 (Modify: {modifyCount}, Add: {addCount}, Remove: {removeCount})",
                 Font = new Font(SystemFont.Bold, 10),
             };
 
