@@ -17,7 +17,7 @@ namespace DalviZo.Core.IO.IFC
         private readonly BuildingData _data;
         private readonly List<string> _log = new List<string>();
 
-        private readonly IfcWriter _w = new IfcWriter();
+        private readonly IfcWriter _writer = new IfcWriter();
         private readonly IfcCache _cache = new IfcCache();
 
         // ---- IFCプロジェクト上のid (共有) ----
@@ -83,7 +83,7 @@ namespace DalviZo.Core.IO.IFC
                 WriteDataSection();
                 WriteFooter();
 
-                File.WriteAllText(filePath, _w.Build(), new UTF8Encoding(false));
+                File.WriteAllText(filePath, _writer.Build(), new UTF8Encoding(false));
                 _log.Insert(0, "Export complete: " + Path.GetFileName(filePath));
                 return (true, _log);
             }
@@ -101,16 +101,16 @@ namespace DalviZo.Core.IO.IFC
         {
             string now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss");
 
-            _w.AppendLine("ISO-10303-21;");
-            _w.AppendLine("HEADER;");
-            _w.AppendLine("FILE_DESCRIPTION(('ViewDefinition [ReferenceView]'),'2;1');");
+            _writer.AppendLine("ISO-10303-21;");
+            _writer.AppendLine("HEADER;");
+            _writer.AppendLine("FILE_DESCRIPTION(('ViewDefinition [ReferenceView]'),'2;1');");
 
             string fileName = IfcWriter.IfcText(Path.GetFileName(filePath));
-            _w.AppendLine($"FILE_NAME({fileName},'{now}',(''),('')," +
+            _writer.AppendLine($"FILE_NAME({fileName},'{now}',(''),('')," +
                           $"'IFC4 Add2','{ApplicationId} {ApplicationVer}','');");
-            _w.AppendLine("FILE_SCHEMA(('IFC4'));");
-            _w.AppendLine("ENDSEC;");
-            _w.AppendLine("DATA;");
+            _writer.AppendLine("FILE_SCHEMA(('IFC4'));");
+            _writer.AppendLine("ENDSEC;");
+            _writer.AppendLine("DATA;");
         }
 
         // ================================================================
@@ -118,8 +118,8 @@ namespace DalviZo.Core.IO.IFC
         // ================================================================
         private void WriteFooter()
         {
-            _w.AppendLine("ENDSEC;");
-            _w.AppendLine("END-ISO-10303-21;");
+            _writer.AppendLine("ENDSEC;");
+            _writer.AppendLine("END-ISO-10303-21;");
         }
 
         // ================================================================
@@ -143,30 +143,30 @@ namespace DalviZo.Core.IO.IFC
         // ================================================================
         private void WriteSharedGeometryEntities()
         {
-            _idCartesianPointOrigin3D = _w.NextId();
-            _w.AppendLine($"#{_idCartesianPointOrigin3D}=IFCCARTESIANPOINT((0.,0.,0.));");
+            _idCartesianPointOrigin3D = _writer.NextId();
+            _writer.AppendLine($"#{_idCartesianPointOrigin3D}=IFCCARTESIANPOINT((0.,0.,0.));");
 
-            _idDirectionZ = _w.NextId();
-            _w.AppendLine($"#{_idDirectionZ}=IFCDIRECTION((0.,0.,1.));");
+            _idDirectionZ = _writer.NextId();
+            _writer.AppendLine($"#{_idDirectionZ}=IFCDIRECTION((0.,0.,1.));");
 
-            _idDirectionX = _w.NextId();
-            _w.AppendLine($"#{_idDirectionX}=IFCDIRECTION((1.,0.,0.));");
+            _idDirectionX = _writer.NextId();
+            _writer.AppendLine($"#{_idDirectionX}=IFCDIRECTION((1.,0.,0.));");
 
-            _idDirectionY = _w.NextId();
-            _w.AppendLine($"#{_idDirectionY}=IFCDIRECTION((0.,1.,0.));");
+            _idDirectionY = _writer.NextId();
+            _writer.AppendLine($"#{_idDirectionY}=IFCDIRECTION((0.,1.,0.));");
 
             // 通常部材用
-            _idAxis2Placement3DOrigin = _w.NextId();
-            _w.AppendLine($"#{_idAxis2Placement3DOrigin}=IFCAXIS2PLACEMENT3D(" +
+            _idAxis2Placement3DOrigin = _writer.NextId();
+            _writer.AppendLine($"#{_idAxis2Placement3DOrigin}=IFCAXIS2PLACEMENT3D(" +
                           $"#{_idCartesianPointOrigin3D},#{_idDirectionZ},#{_idDirectionX});");
 
             // 梁・ブレース用（局所X軸方向に押し出し）
-            _idAxis2Placement3DForBeams = _w.NextId();
+            _idAxis2Placement3DForBeams = _writer.NextId();
             // The solid's position has its local Z along global X and its reference along global
             // Y. Extruding along (0,0,1) in that position therefore runs the profile along the
             // member's local X. The profile's height then lies on global Z once the beam placement
             // turns local X toward the far end.
-            _w.AppendLine($"#{_idAxis2Placement3DForBeams}=IFCAXIS2PLACEMENT3D(" +
+            _writer.AppendLine($"#{_idAxis2Placement3DForBeams}=IFCAXIS2PLACEMENT3D(" +
                           $"#{_idCartesianPointOrigin3D},#{_idDirectionX},#{_idDirectionY});");
         }
 
@@ -176,26 +176,26 @@ namespace DalviZo.Core.IO.IFC
         private void WriteUnitsAndContext()
         {
             // SI単位
-            int unitLength = _w.NextId();
+            int unitLength = _writer.NextId();
             // All lengths in the file are millimetres. Every coordinate, thickness and offset
             // below is written in mm without conversion.
-            _w.AppendLine($"#{unitLength}=IFCSIUNIT(*,.LENGTHUNIT.,.MILLI.,.METRE.);");
+            _writer.AppendLine($"#{unitLength}=IFCSIUNIT(*,.LENGTHUNIT.,.MILLI.,.METRE.);");
 
-            int unitAngle = _w.NextId();
-            _w.AppendLine($"#{unitAngle}=IFCSIUNIT(*,.PLANEANGLEUNIT.,$,.RADIAN.);");
+            int unitAngle = _writer.NextId();
+            _writer.AppendLine($"#{unitAngle}=IFCSIUNIT(*,.PLANEANGLEUNIT.,$,.RADIAN.);");
 
-            int unitAssign = _w.NextId();
-            _w.AppendLine($"#{unitAssign}=IFCUNITASSIGNMENT((#{unitLength},#{unitAngle}));");
+            int unitAssign = _writer.NextId();
+            _writer.AppendLine($"#{unitAssign}=IFCUNITASSIGNMENT((#{unitLength},#{unitAngle}));");
 
             // ジオメトリコンテキスト
-            _idGeomContext = _w.NextId();
-            _w.AppendLine($"#{_idGeomContext}=IFCGEOMETRICREPRESENTATIONCONTEXT(" +
+            _idGeomContext = _writer.NextId();
+            _writer.AppendLine($"#{_idGeomContext}=IFCGEOMETRICREPRESENTATIONCONTEXT(" +
                           $"$,'Model',3,1.E-5,#{_idAxis2Placement3DOrigin},$);");
 
             // プロジェクト
-            _idProject = _w.NextId();
+            _idProject = _writer.NextId();
             string projName = IfcWriter.IfcText("DalviZo Project");
-            _w.AppendLine($"#{_idProject}=IFCPROJECT('{IfcGuid.New()}',$,{projName},$,$,$,$," +
+            _writer.AppendLine($"#{_idProject}=IFCPROJECT('{IfcGuid.New()}',$,{projName},$,$,$,$," +
                           $"(#{_idGeomContext}),#{unitAssign});");
         }
 
@@ -206,16 +206,16 @@ namespace DalviZo.Core.IO.IFC
         {
             // サイト
             int sitePlacement = WritePlacement(0, 0, 0);
-            _idSite = _w.NextId();
-            _w.AppendLine($"#{_idSite}=IFCSITE('{IfcGuid.New()}',$,'Site',$,$," +
+            _idSite = _writer.NextId();
+            _writer.AppendLine($"#{_idSite}=IFCSITE('{IfcGuid.New()}',$,'Site',$,$," +
                           $"#{sitePlacement},$,$,.ELEMENT.,$,$,$,$,$);");
 
             // 建物
             double ox = _data.Global?.Origin_X ?? 0.0;
             double oy = _data.Global?.Origin_Y ?? 0.0;
             int bldgPlacement = WritePlacement(ox, oy, 0);
-            _idBuilding = _w.NextId();
-            _w.AppendLine($"#{_idBuilding}=IFCBUILDING('{IfcGuid.New()}',$,'Building',$,$," +
+            _idBuilding = _writer.NextId();
+            _writer.AppendLine($"#{_idBuilding}=IFCBUILDING('{IfcGuid.New()}',$,'Building',$,$," +
                           $"#{bldgPlacement},$,$,.ELEMENT.,$,$,$);");
 
             // 各ストーリー
@@ -224,9 +224,9 @@ namespace DalviZo.Core.IO.IFC
                 double elev = level.Distance;
                 int storyPlacement = WritePlacement(0, 0, elev);
 
-                int storyId = _w.NextId();
+                int storyId = _writer.NextId();
                 string storyName = IfcWriter.IfcText(level.Label ?? level.Name);
-                _w.AppendLine($"#{storyId}=IFCBUILDINGSTOREY('{IfcGuid.New()}',$,{storyName},$,$," +
+                _writer.AppendLine($"#{storyId}=IFCBUILDINGSTOREY('{IfcGuid.New()}',$,{storyName},$,$," +
                               $"#{storyPlacement},$,$,.ELEMENT.,{IfcWriter.R(elev)});");
 
                 // Keyed by level.Name. A repeated name overwrites the earlier storey id here while
@@ -237,13 +237,13 @@ namespace DalviZo.Core.IO.IFC
             }
 
             // 集約 IFCProject -> IFCSite
-            int relSite = _w.NextId();
-            _w.AppendLine($"#{relSite}=IFCRELAGGREGATES('{IfcGuid.New()}',$,$,$," +
+            int relSite = _writer.NextId();
+            _writer.AppendLine($"#{relSite}=IFCRELAGGREGATES('{IfcGuid.New()}',$,$,$," +
                           $"#{_idProject},(#{_idSite}));");
 
             // IFCSite -> IFCBuilding
-            int relBldg = _w.NextId();
-            _w.AppendLine($"#{relBldg}=IFCRELAGGREGATES('{IfcGuid.New()}',$,$,$," +
+            int relBldg = _writer.NextId();
+            _writer.AppendLine($"#{relBldg}=IFCRELAGGREGATES('{IfcGuid.New()}',$,$,$," +
                           $"#{_idSite},(#{_idBuilding}));");
 
             // IFCBuilding -> IFCBuildingStorey（全て）
@@ -253,8 +253,8 @@ namespace DalviZo.Core.IO.IFC
                     .Distinct()
                     .Select(id => "#" + id));
 
-                int relStoreys = _w.NextId();
-                _w.AppendLine($"#{relStoreys}=IFCRELAGGREGATES('{IfcGuid.New()}',$,$,$," +
+                int relStoreys = _writer.NextId();
+                _writer.AppendLine($"#{relStoreys}=IFCRELAGGREGATES('{IfcGuid.New()}',$,$,$," +
                               $"#{_idBuilding},({storeyRefs}));");
             }
         }
@@ -324,8 +324,8 @@ namespace DalviZo.Core.IO.IFC
                 int prodId = WriteProdDefShape(repId);
                 int placementId = WritePlacementRot(px, py, baseZ, lc.Rotation);
 
-                int id = _w.NextId();
-                _w.AppendLine($"#{id}=IFCCOLUMN('{IfcGuid.New()}',$,{IfcWriter.IfcText(lc.Type_ID)},$,$," +
+                int id = _writer.NextId();
+                _writer.AppendLine($"#{id}=IFCCOLUMN('{IfcGuid.New()}',$,{IfcWriter.IfcText(lc.Type_ID)},$,$," +
                               $"#{placementId},#{prodId},$,.COLUMN.);");
 
                 AttachPset(id, cat, lc.Type_ID);
@@ -372,8 +372,8 @@ namespace DalviZo.Core.IO.IFC
                 int prodId = WriteProdDefShape(repId);
                 int placementId = WritePlacementRot(px, py, baseZ, lp.Rotation);
 
-                int id = _w.NextId();
-                _w.AppendLine($"#{id}=IFCCOLUMN('{IfcGuid.New()}',$,{IfcWriter.IfcText(lp.Type_ID)},$,$," +
+                int id = _writer.NextId();
+                _writer.AppendLine($"#{id}=IFCCOLUMN('{IfcGuid.New()}',$,{IfcWriter.IfcText(lp.Type_ID)},$,$," +
                               $"#{placementId},#{prodId},$,.COLUMN.);");
 
                 AttachPsetRaw(id, lp.Type_ID, cat.Member_Type, cat.Material1, null);
@@ -484,8 +484,8 @@ namespace DalviZo.Core.IO.IFC
                 // direction including slope.
                 int placementId = WriteBeamPlacement(x1, y1, z1, x2, y2, z2);
 
-                int id = _w.NextId();
-                _w.AppendLine($"#{id}=IFCBEAM('{IfcGuid.New()}',$,{IfcWriter.IfcText(lb.Type_ID)},$,$," +
+                int id = _writer.NextId();
+                _writer.AppendLine($"#{id}=IFCBEAM('{IfcGuid.New()}',$,{IfcWriter.IfcText(lb.Type_ID)},$,$," +
                               $"#{placementId},#{prodId},$,.BEAM.);");
 
                 AttachPset(id, cat, lb.Type_ID);
@@ -625,8 +625,8 @@ namespace DalviZo.Core.IO.IFC
                         start1, start2, z1,
                         end1, end2, z1);
 
-                    int id = _w.NextId();
-                    _w.AppendLine($"#{id}=IFCBEAM('{IfcGuid.New()}',$,{IfcWriter.IfcText(typeId)},$,$," +
+                    int id = _writer.NextId();
+                    _writer.AppendLine($"#{id}=IFCBEAM('{IfcGuid.New()}',$,{IfcWriter.IfcText(typeId)},$,$," +
                                   $"#{placementId},#{prodId},$,.BEAM.);");
 
                     AttachPset(id, cat, typeId);
@@ -751,10 +751,10 @@ namespace DalviZo.Core.IO.IFC
                 int prodId = WriteProdDefShape(repId);
                 int placementId = WriteBeamPlacement(x1, y1, z, x2, y2, z);
 
-                int id = _w.NextId();
+                int id = _writer.NextId();
                 // Cantilever beams are typed USERDEFINED, unlike the .BEAM. used for main and
                 // secondary beams.
-                _w.AppendLine($"#{id}=IFCBEAM('{IfcGuid.New()}',$,{IfcWriter.IfcText(cb.Type_ID)},$,$," +
+                _writer.AppendLine($"#{id}=IFCBEAM('{IfcGuid.New()}',$,{IfcWriter.IfcText(cb.Type_ID)},$,$," +
                               $"#{placementId},#{prodId},$,.USERDEFINED.);");
 
                 AttachPsetRaw(id, cb.Type_ID, cat.Member_Type, cat.Material1, null);
@@ -919,8 +919,8 @@ namespace DalviZo.Core.IO.IFC
                 ax + lb.Offset_Start_X, ay + lb.Offset_Start_Y, baseZ,
                 ux, uy, uz);
 
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCMEMBER('{IfcGuid.New()}',$,{IfcWriter.IfcText(lb.Type_ID)},$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCMEMBER('{IfcGuid.New()}',$,{IfcWriter.IfcText(lb.Type_ID)},$,$," +
                           $"#{placementId},#{prodId},$,.BRACE.);");
 
             AttachPsetRaw(id, lb.Type_ID, cat.Member_Type, cat.Material1, null);
@@ -1095,9 +1095,9 @@ namespace DalviZo.Core.IO.IFC
                     NumberStyles.Float, CultureInfo.InvariantCulture, out double th))
                 thickness = th;
 
-            int profileId = _w.NextId();
+            int profileId = _writer.NextId();
             int axId = WriteAxis2Placement2DOrigin();
-            _w.AppendLine($"#{profileId}=IFCRECTANGLEPROFILEDEF(.AREA.,$," +
+            _writer.AppendLine($"#{profileId}=IFCRECTANGLEPROFILEDEF(.AREA.,$," +
                           $"#{axId},{IfcWriter.R(w)},{IfcWriter.R(d)});");
 
             // スラブ下面 (zTop - 厚さ) に配置し、上方向に押し出す
@@ -1105,14 +1105,14 @@ namespace DalviZo.Core.IO.IFC
             int repId = WriteShapeRepresentation(solidId, "Body", "SweptSolid");
             int prodId = WriteProdDefShape(repId);
 
-            int ptId = _w.NextId();
-            _w.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(xMin + w / 2, yMin + d / 2, zTop - thickness)});");
+            int ptId = _writer.NextId();
+            _writer.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(xMin + w / 2, yMin + d / 2, zTop - thickness)});");
             int axPlacement = WriteAxis2Placement3DAtPoint(ptId);
-            int localPlacement = _w.NextId();
-            _w.AppendLine($"#{localPlacement}=IFCLOCALPLACEMENT($,#{axPlacement});");
+            int localPlacement = _writer.NextId();
+            _writer.AppendLine($"#{localPlacement}=IFCLOCALPLACEMENT($,#{axPlacement});");
 
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCSLAB('{IfcGuid.New()}',$,{IfcWriter.IfcText(typeId)},$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCSLAB('{IfcGuid.New()}',$,{IfcWriter.IfcText(typeId)},$,$," +
                           $"#{localPlacement},#{prodId},$,.FLOOR.);");
 
             AttachPsetRaw(id, typeId, cat.Member_Type, cat.Material1, null);
@@ -1138,14 +1138,14 @@ namespace DalviZo.Core.IO.IFC
             int repId = WriteShapeRepresentation(solidId, "Body", "SweptSolid");
             int prodId = WriteProdDefShape(repId);
 
-            int ptId = _w.NextId();
-            _w.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(cx, cy, zTop - thickness)});");
+            int ptId = _writer.NextId();
+            _writer.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(cx, cy, zTop - thickness)});");
             int axPlacement = WriteAxis2Placement3DAtPoint(ptId);
-            int localPlacement = _w.NextId();
-            _w.AppendLine($"#{localPlacement}=IFCLOCALPLACEMENT($,#{axPlacement});");
+            int localPlacement = _writer.NextId();
+            _writer.AppendLine($"#{localPlacement}=IFCLOCALPLACEMENT($,#{axPlacement});");
 
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCSLAB('{IfcGuid.New()}',$,{IfcWriter.IfcText(typeId)},$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCSLAB('{IfcGuid.New()}',$,{IfcWriter.IfcText(typeId)},$,$," +
                           $"#{localPlacement},#{prodId},$,.FLOOR.);");
             AttachPsetRaw(id, typeId, cat.Member_Type, cat.Material1, null);
             AddMember(floor, id);
@@ -1159,14 +1159,14 @@ namespace DalviZo.Core.IO.IFC
             var ptIds = new int[corners.Length];
             for (int i = 0; i < corners.Length; i++)
             {
-                ptIds[i] = _w.NextId();
-                _w.AppendLine($"#{ptIds[i]}=IFCCARTESIANPOINT({IfcWriter.Pt2(corners[i].X - cx, corners[i].Y - cy)});");
+                ptIds[i] = _writer.NextId();
+                _writer.AppendLine($"#{ptIds[i]}=IFCCARTESIANPOINT({IfcWriter.Pt2(corners[i].X - cx, corners[i].Y - cy)});");
             }
-            int polyId = _w.NextId();
+            int polyId = _writer.NextId();
             // The first point is repeated at the end so the polyline closes.
-            _w.AppendLine($"#{polyId}=IFCPOLYLINE(({string.Join(",", ptIds.Select(id => "#" + id))},#{ptIds[0]}));");
-            int profileId = _w.NextId();
-            _w.AppendLine($"#{profileId}=IFCARBITRARYCLOSEDPROFILEDEF(.AREA.,$,#{polyId});");
+            _writer.AppendLine($"#{polyId}=IFCPOLYLINE(({string.Join(",", ptIds.Select(id => "#" + id))},#{ptIds[0]}));");
+            int profileId = _writer.NextId();
+            _writer.AppendLine($"#{profileId}=IFCARBITRARYCLOSEDPROFILEDEF(.AREA.,$,#{polyId});");
             return profileId;
         }
 
@@ -1344,9 +1344,9 @@ namespace DalviZo.Core.IO.IFC
                 double wallLen = Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1));
                 if (wallLen < 1.0) continue;
 
-                int profileId = _w.NextId();
+                int profileId = _writer.NextId();
                 int axId = WriteAxis2Placement2DOrigin();
-                _w.AppendLine($"#{profileId}=IFCRECTANGLEPROFILEDEF(.AREA.,$," +
+                _writer.AppendLine($"#{profileId}=IFCRECTANGLEPROFILEDEF(.AREA.,$," +
                               $"#{axId},{IfcWriter.R(wallLen)},{IfcWriter.R(wallThickness)});");
 
                 int solidId = WriteExtrudedSolid(profileId, storyH);
@@ -1361,8 +1361,8 @@ namespace DalviZo.Core.IO.IFC
                 // each way.
                 int placementId = WriteBeamPlacement(cx2, cy2, baseZ, x2, y2, baseZ);
 
-                int id = _w.NextId();
-                _w.AppendLine($"#{id}=IFCWALL('{IfcGuid.New()}',$,{IfcWriter.IfcText(lw.Type_ID)},$,$," +
+                int id = _writer.NextId();
+                _writer.AppendLine($"#{id}=IFCWALL('{IfcGuid.New()}',$,{IfcWriter.IfcText(lw.Type_ID)},$,$," +
                               $"#{placementId},#{prodId},$,.STANDARD.);");
 
                 AttachPsetRaw(id, lw.Type_ID, cat.Member_Type, cat.Material1, null);
@@ -1408,8 +1408,8 @@ namespace DalviZo.Core.IO.IFC
 
                 int placementId = WritePlacement(gx + lf.Offset_X, gy + lf.Offset_Y, baseZ);
 
-                int id = _w.NextId();
-                _w.AppendLine($"#{id}=IFCFOOTING('{IfcGuid.New()}',$,{IfcWriter.IfcText(lf.Type_ID)},$,$," +
+                int id = _writer.NextId();
+                _writer.AppendLine($"#{id}=IFCFOOTING('{IfcGuid.New()}',$,{IfcWriter.IfcText(lf.Type_ID)},$,$," +
                               $"#{placementId},#{prodId},$,.PAD_FOOTING.);");
 
                 AttachPsetRaw(id, lf.Type_ID, cat.Member_Type, cat.Material_RC, null);
@@ -1473,8 +1473,8 @@ namespace DalviZo.Core.IO.IFC
 
                 int placementId = WritePlacementRot(sx, sy, baseZ, angle);
 
-                int id = _w.NextId();
-                _w.AppendLine($"#{id}=IFCFOOTING('{IfcGuid.New()}',$,{IfcWriter.IfcText(lf.Type_ID)},$,$," +
+                int id = _writer.NextId();
+                _writer.AppendLine($"#{id}=IFCFOOTING('{IfcGuid.New()}',$,{IfcWriter.IfcText(lf.Type_ID)},$,$," +
                               $"#{placementId},#{prodId},$,.STRIP_FOOTING.);");
 
                 AttachPsetRaw(id, lf.Type_ID, cat.Member_Type, cat.Material_RC, null);
@@ -1525,8 +1525,8 @@ namespace DalviZo.Core.IO.IFC
                     int prodId = WriteProdDefShape(repId);
                     int placementId = WritePlacement(qcx, qcy, baseZ);
 
-                    int id = _w.NextId();
-                    _w.AppendLine($"#{id}=IFCSLAB('{IfcGuid.New()}',$,{IfcWriter.IfcText(lm.Type_ID)},$,$," +
+                    int id = _writer.NextId();
+                    _writer.AppendLine($"#{id}=IFCSLAB('{IfcGuid.New()}',$,{IfcWriter.IfcText(lm.Type_ID)},$,$," +
                                   $"#{placementId},#{prodId},$,.BASESLAB.);");
 
                     AttachPsetRaw(id, lm.Type_ID, cat.Member_Type, cat.Material_RC, null);
@@ -1550,8 +1550,8 @@ namespace DalviZo.Core.IO.IFC
                     int prodId = WriteProdDefShape(repId);
                     int placementId = WritePlacement(px, py, baseZ);
 
-                    int id = _w.NextId();
-                    _w.AppendLine($"#{id}=IFCSLAB('{IfcGuid.New()}',$,{IfcWriter.IfcText(lm.Type_ID)},$,$," +
+                    int id = _writer.NextId();
+                    _writer.AppendLine($"#{id}=IFCSLAB('{IfcGuid.New()}',$,{IfcWriter.IfcText(lm.Type_ID)},$,$," +
                                   $"#{placementId},#{prodId},$,.BASESLAB.);");
 
                     AttachPsetRaw(id, lm.Type_ID, cat.Member_Type, cat.Material_RC, null);
@@ -1599,8 +1599,8 @@ namespace DalviZo.Core.IO.IFC
                     int prodId = WriteProdDefShape(repId);
                     int placementId = WritePlacement(gx + ox, gy + oy, baseZ);
 
-                    int id = _w.NextId();
-                    _w.AppendLine($"#{id}=IFCPILE('{IfcGuid.New()}',$,{IfcWriter.IfcText(lp.Type_ID)},$,$," +
+                    int id = _writer.NextId();
+                    _writer.AppendLine($"#{id}=IFCPILE('{IfcGuid.New()}',$,{IfcWriter.IfcText(lp.Type_ID)},$,$," +
                                   $"#{placementId},#{prodId},$,.{pileType}.,$);");
 
                     AttachPsetRaw(id, lp.Type_ID, cat.Member_Type, cat.Material_RC, null);
@@ -1747,8 +1747,8 @@ namespace DalviZo.Core.IO.IFC
         private int WriteCircleProfileLocal(double radius)
         {
             int axId = WriteAxis2Placement2DOrigin();
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCCIRCLEPROFILEDEF(.AREA.,$,#{axId},{IfcWriter.R(radius)});");
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCCIRCLEPROFILEDEF(.AREA.,$,#{axId},{IfcWriter.R(radius)});");
             return id;
         }
 
@@ -1813,9 +1813,9 @@ namespace DalviZo.Core.IO.IFC
 
                 // 開口のプロフィール：壁長方向に幅，壁厚方向に（厚+余裕）
                 double depth = thick + 10.0;
-                int profile = _w.NextId();
+                int profile = _writer.NextId();
                 int ax2d = WriteAxis2Placement2DOrigin();
-                _w.AppendLine($"#{profile}=IFCRECTANGLEPROFILEDEF(.AREA.,$," +
+                _writer.AppendLine($"#{profile}=IFCRECTANGLEPROFILEDEF(.AREA.,$," +
                               $"#{ax2d},{IfcWriter.R(op.Width)},{IfcWriter.R(depth)});");
 
                 int solid = WriteExtrudedSolid(profile, op.Height);
@@ -1826,8 +1826,8 @@ namespace DalviZo.Core.IO.IFC
                 int place = WriteBeamPlacement(openCx, openCy, openZ, openCx + ux, openCy + uy, openZ);
 
                 string type = string.IsNullOrEmpty(op.Opening_Type) ? "Opening" : op.Opening_Type;
-                int openId = _w.NextId();
-                _w.AppendLine($"#{openId}=IFCOPENINGELEMENT('{IfcGuid.New()}',$,{IfcWriter.IfcText(type)},$," +
+                int openId = _writer.NextId();
+                _writer.AppendLine($"#{openId}=IFCOPENINGELEMENT('{IfcGuid.New()}',$,{IfcWriter.IfcText(type)},$," +
                               $"{IfcWriter.IfcText(type)},#{place},#{prod},$,.OPENING.);");
 
                 WriteRelVoidsElement(wallId, openId);
@@ -1935,9 +1935,9 @@ namespace DalviZo.Core.IO.IFC
                     }
                     else
                     {
-                        profileId = _w.NextId();
+                        profileId = _writer.NextId();
                         int axId = WriteAxis2Placement2DOrigin();
-                        _w.AppendLine($"#{profileId}=IFCRECTANGLEPROFILEDEF(.AREA.,$,#{axId},{IfcWriter.R(op.Width)},{IfcWriter.R(op.Depth)});");
+                        _writer.AppendLine($"#{profileId}=IFCRECTANGLEPROFILEDEF(.AREA.,$,#{axId},{IfcWriter.R(op.Width)},{IfcWriter.R(op.Depth)});");
                     }
                 }
 
@@ -1945,15 +1945,15 @@ namespace DalviZo.Core.IO.IFC
                 int repId = WriteShapeRepresentation(solidId, "Body", "SweptSolid");
                 int prodId = WriteProdDefShape(repId);
 
-                int ptId = _w.NextId();
-                _w.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(cx, cy, baseZ)});");
+                int ptId = _writer.NextId();
+                _writer.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(cx, cy, baseZ)});");
                 int axPlace = WriteAxis2Placement3DAtPoint(ptId);
-                int localPlace = _w.NextId();
-                _w.AppendLine($"#{localPlace}=IFCLOCALPLACEMENT($,#{axPlace});");
+                int localPlace = _writer.NextId();
+                _writer.AppendLine($"#{localPlace}=IFCLOCALPLACEMENT($,#{axPlace});");
 
                 string type = isCircle ? "RoundOpening" : "RectOpening";
-                int openId = _w.NextId();
-                _w.AppendLine($"#{openId}=IFCOPENINGELEMENT('{IfcGuid.New()}',$,{IfcWriter.IfcText(type)},$," +
+                int openId = _writer.NextId();
+                _writer.AppendLine($"#{openId}=IFCOPENINGELEMENT('{IfcGuid.New()}',$,{IfcWriter.IfcText(type)},$," +
                               $"{IfcWriter.IfcText(type)},#{localPlace},#{prodId},$,.OPENING.);");
 
                 WriteRelVoidsElement(slabId, openId);
@@ -1963,8 +1963,8 @@ namespace DalviZo.Core.IO.IFC
 
         private void WriteRelVoidsElement(int hostId, int openingId)
         {
-            int rvId = _w.NextId();
-            _w.AppendLine($"#{rvId}=IFCRELVOIDSELEMENT('{IfcGuid.New()}',$,$,$," +
+            int rvId = _writer.NextId();
+            _writer.AppendLine($"#{rvId}=IFCRELVOIDSELEMENT('{IfcGuid.New()}',$,$,$," +
                           $"#{hostId},#{openingId});");
         }
 
@@ -2113,8 +2113,8 @@ namespace DalviZo.Core.IO.IFC
             else
                 loadType = ".NOTDEFINED.";
 
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCSTRUCTURALLOADGROUP('{IfcGuid.New()}',$,{IfcWriter.IfcText(name)},$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCSTRUCTURALLOADGROUP('{IfcGuid.New()}',$,{IfcWriter.IfcText(name)},$,$," +
                           $".LOAD_GROUP.,{loadType},.NOTDEFINED.,$,$);");
             return id;
         }
@@ -2122,8 +2122,8 @@ namespace DalviZo.Core.IO.IFC
         // IFCSTRUCTURALLOADSINGLEFORCE - Z方向の集中荷重（単位 N）
         private int WriteStructuralLoadSingleForce(string name, double forceZN)
         {
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCSTRUCTURALLOADSINGLEFORCE({IfcWriter.IfcText(name)},$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCSTRUCTURALLOADSINGLEFORCE({IfcWriter.IfcText(name)},$,$," +
                           $"{IfcWriter.R(forceZN)},$,$,$);");
             return id;
         }
@@ -2132,8 +2132,8 @@ namespace DalviZo.Core.IO.IFC
         private int WriteStructuralLoadLinearForce(string name, double forceZNm)
         {
             string forceVal = IfcWriter.R(forceZNm);
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCSTRUCTURALLOADLINEARFORCE({IfcWriter.IfcText(name)},$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCSTRUCTURALLOADLINEARFORCE({IfcWriter.IfcText(name)},$,$," +
                           $"{forceVal},$,$,$);");
             return id;
         }
@@ -2141,14 +2141,14 @@ namespace DalviZo.Core.IO.IFC
         // IFCSTRUCTURALPOINTACTION
         private int WriteStructuralPointAction(double x, double y, double z, int loadId, string name)
         {
-            int ptId = _w.NextId();
-            _w.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(x, y, z)});");
+            int ptId = _writer.NextId();
+            _writer.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(x, y, z)});");
             int axPlace = WriteAxis2Placement3DAtPoint(ptId);
-            int localPlace = _w.NextId();
-            _w.AppendLine($"#{localPlace}=IFCLOCALPLACEMENT($,#{axPlace});");
+            int localPlace = _writer.NextId();
+            _writer.AppendLine($"#{localPlace}=IFCLOCALPLACEMENT($,#{axPlace});");
 
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCSTRUCTURALPOINTACTION('{IfcGuid.New()}',$,{IfcWriter.IfcText(name)},$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCSTRUCTURALPOINTACTION('{IfcGuid.New()}',$,{IfcWriter.IfcText(name)},$,$," +
                           $"#{localPlace},$,#{loadId}," +
                           $".GLOBAL_COORDS.,.F.,.NOTDEFINED.);");
             return id;
@@ -2163,14 +2163,14 @@ namespace DalviZo.Core.IO.IFC
             // The action is placed at the midpoint of the loaded range. The range ends themselves
             // are not written.
             double cx = (sx + ex) / 2.0, cy = (sy + ey) / 2.0, cz = (sz + ez) / 2.0;
-            int ptId = _w.NextId();
-            _w.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(cx, cy, cz)});");
+            int ptId = _writer.NextId();
+            _writer.AppendLine($"#{ptId}=IFCCARTESIANPOINT({IfcWriter.Pt3(cx, cy, cz)});");
             int axPlace = WriteAxis2Placement3DAtPoint(ptId);
-            int localPlace = _w.NextId();
-            _w.AppendLine($"#{localPlace}=IFCLOCALPLACEMENT($,#{axPlace});");
+            int localPlace = _writer.NextId();
+            _writer.AppendLine($"#{localPlace}=IFCLOCALPLACEMENT($,#{axPlace});");
 
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCSTRUCTURALLINEARACTION('{IfcGuid.New()}',$,{IfcWriter.IfcText(name)},$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCSTRUCTURALLINEARACTION('{IfcGuid.New()}',$,{IfcWriter.IfcText(name)},$,$," +
                           $"#{localPlace},$,#{loadId}," +
                           $".GLOBAL_COORDS.,.F.,.NOTDEFINED.,.PROJECTED_LENGTH.);");
             return id;
@@ -2185,8 +2185,8 @@ namespace DalviZo.Core.IO.IFC
                 if (i > 0) sb.Append(",");
                 sb.Append("#").Append(actionIds[i]);
             }
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCRELASSIGNSTOGROUP('{IfcGuid.New()}',$,$,$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCRELASSIGNSTOGROUP('{IfcGuid.New()}',$,$,$," +
                           $"({sb}),$,#{groupId});");
         }
 
@@ -2351,8 +2351,8 @@ namespace DalviZo.Core.IO.IFC
                     // then runs the solid along local X for segLen.
                     int placementId = WritePlacementRot(x1b, y1b, z1, angleXY);
 
-                    int id = _w.NextId();
-                    _w.AppendLine($"#{id}=IFCBEAM('{IfcGuid.New()}',$,{IfcWriter.IfcText(typeId)},{IfcWriter.IfcText("Tertiary")},$," +
+                    int id = _writer.NextId();
+                    _writer.AppendLine($"#{id}=IFCBEAM('{IfcGuid.New()}',$,{IfcWriter.IfcText(typeId)},{IfcWriter.IfcText("Tertiary")},$," +
                                   $"#{placementId},#{prodId},$,.BEAM.);");
 
                     AttachPset(id, cat, typeId);
@@ -2446,8 +2446,8 @@ namespace DalviZo.Core.IO.IFC
                 if (!_cache.StoreyId.TryGetValue(kv.Key, out int storyId)) continue;
 
                 string memberRefs = string.Join(",", kv.Value.Select(id => "#" + id));
-                int relId = _w.NextId();
-                _w.AppendLine($"#{relId}=IFCRELCONTAINEDINSPATIALSTRUCTURE(" +
+                int relId = _writer.NextId();
+                _writer.AppendLine($"#{relId}=IFCRELCONTAINEDINSPATIALSTRUCTURE(" +
                               $"'{IfcGuid.New()}',$,$,$,({memberRefs}),#{storyId});");
             }
         }
@@ -2563,12 +2563,12 @@ namespace DalviZo.Core.IO.IFC
             double rad = rotDeg * Math.PI / 180.0;
             // The 2D profile placement is turned by rotDeg, so the section rotates about the beam
             // axis.
-            int ptOrigin = _w.NextId();
-            _w.AppendLine($"#{ptOrigin}=IFCCARTESIANPOINT((0.,0.));");
-            int refDir = _w.NextId();
-            _w.AppendLine($"#{refDir}=IFCDIRECTION(({IfcWriter.R(Math.Cos(rad))},{IfcWriter.R(Math.Sin(rad))}));");
-            int axRot = _w.NextId();
-            _w.AppendLine($"#{axRot}=IFCAXIS2PLACEMENT2D(#{ptOrigin},#{refDir});");
+            int ptOrigin = _writer.NextId();
+            _writer.AppendLine($"#{ptOrigin}=IFCCARTESIANPOINT((0.,0.));");
+            int refDir = _writer.NextId();
+            _writer.AppendLine($"#{refDir}=IFCDIRECTION(({IfcWriter.R(Math.Cos(rad))},{IfcWriter.R(Math.Sin(rad))}));");
+            int axRot = _writer.NextId();
+            _writer.AppendLine($"#{axRot}=IFCAXIS2PLACEMENT2D(#{ptOrigin},#{refDir});");
 
             switch (shapeType)
             {
@@ -2585,8 +2585,8 @@ namespace DalviZo.Core.IO.IFC
             double h = d.H > 0 ? d.H : 400.0;
             double tw = d.Tw > 0 ? d.Tw : 8.0;
             double tf = d.Tf > 0 ? d.Tf : 13.0;
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCISHAPEPROFILEDEF(.AREA.,$,#{axId}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCISHAPEPROFILEDEF(.AREA.,$,#{axId}," +
                           $"{IfcWriter.R(b)},{IfcWriter.R(h)}," +
                           $"{IfcWriter.R(tw)},{IfcWriter.R(tf)},$);");
             return id;
@@ -2600,8 +2600,8 @@ namespace DalviZo.Core.IO.IFC
             // to the web value.
             double wall = d.Tw > 0 ? d.Tw : (d.T > 0 ? d.T : 9.0);
             double fw = d.Tf > 0 ? d.Tf : wall;
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCRECTANGLEHOLLOWPROFILEDEF(.AREA.,$,#{axId}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCRECTANGLEHOLLOWPROFILEDEF(.AREA.,$,#{axId}," +
                           $"{IfcWriter.R(h)},{IfcWriter.R(b)}," +
                           $"{IfcWriter.R(wall)},{IfcWriter.R(fw)},$,$);");
             return id;
@@ -2614,8 +2614,8 @@ namespace DalviZo.Core.IO.IFC
             double r = (d.R > 0 ? d.R : 200.0) / 2.0;
             double wall = d.T > 0 ? d.T : 6.0;
             int ppAx = WriteAxis2Placement2DOrigin();
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCCIRCLEHOLLOWPROFILEDEF(.AREA.,$,#{ppAx}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCCIRCLEHOLLOWPROFILEDEF(.AREA.,$,#{ppAx}," +
                           $"{IfcWriter.R(r)},{IfcWriter.R(wall)});");
             return id;
         }
@@ -2627,8 +2627,8 @@ namespace DalviZo.Core.IO.IFC
             double wall = d.Tw > 0 ? d.Tw : 6.0;
             double fw = d.Tf > 0 ? d.Tf : 10.0;
             int axId = WriteAxis2Placement2DOrigin();
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCCSHAPEPROFILEDEF(.AREA.,$,#{axId}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCCSHAPEPROFILEDEF(.AREA.,$,#{axId}," +
                           $"{IfcWriter.R(h)},{IfcWriter.R(b)}," +
                           $"{IfcWriter.R(wall)},{IfcWriter.R(fw)},$,$);");
             return id;
@@ -2640,8 +2640,8 @@ namespace DalviZo.Core.IO.IFC
             double b = d.B > 0 ? d.B : 90.0;
             double wall = d.T > 0 ? d.T : 10.0;
             int axId = WriteAxis2Placement2DOrigin();
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCLSHAPEPROFILEDEF(.AREA.,$,#{axId}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCLSHAPEPROFILEDEF(.AREA.,$,#{axId}," +
                           $"{IfcWriter.R(h)},{IfcWriter.R(b)},{IfcWriter.R(wall)},$,$,$);");
             return id;
         }
@@ -2654,8 +2654,8 @@ namespace DalviZo.Core.IO.IFC
                 // Round sections use R, then B, as the diameter, and finally 600 mm.
                 double r = (d.R > 0 ? d.R : (d.B > 0 ? d.B : 600)) / 2.0;
                 int ax = WriteAxis2Placement2DOrigin();
-                int id = _w.NextId();
-                _w.AppendLine($"#{id}=IFCCIRCLEPROFILEDEF(.AREA.,$,#{ax},{IfcWriter.R(r)});");
+                int id = _writer.NextId();
+                _writer.AppendLine($"#{id}=IFCCIRCLEPROFILEDEF(.AREA.,$,#{ax},{IfcWriter.R(r)});");
                 return id;
             }
             else // Rectangle
@@ -2669,8 +2669,8 @@ namespace DalviZo.Core.IO.IFC
         private int WriteDefaultRectProfile(double width, double depth)
         {
             int ax = WriteAxis2Placement2DOrigin();
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCRECTANGLEPROFILEDEF(.AREA.,$,#{ax}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCRECTANGLEPROFILEDEF(.AREA.,$,#{ax}," +
                           $"{IfcWriter.R(width)},{IfcWriter.R(depth)});");
             return id;
         }
@@ -2680,24 +2680,24 @@ namespace DalviZo.Core.IO.IFC
         // ================================================================
         private int WriteExtrudedSolid(int profileId, double depth)
         {
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCEXTRUDEDAREASOLID(#{profileId}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCEXTRUDEDAREASOLID(#{profileId}," +
                           $"#{_idAxis2Placement3DOrigin},#{_idDirectionZ},{IfcWriter.R(depth)});");
             return id;
         }
 
         private int WriteExtrudedSolidAlongBeam(int profileId, double length)
         {
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCEXTRUDEDAREASOLID(#{profileId}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCEXTRUDEDAREASOLID(#{profileId}," +
                           $"#{_idAxis2Placement3DForBeams},#{_idDirectionZ},{IfcWriter.R(length)});");
             return id;
         }
 
         private int WriteExtrudedSolidTaperedAlongBeam(int profileStartId, int profileEndId, double length)
         {
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCEXTRUDEDAREASOLIDTAPERED(#{profileStartId}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCEXTRUDEDAREASOLIDTAPERED(#{profileStartId}," +
                           $"#{_idAxis2Placement3DForBeams},#{_idDirectionZ},{IfcWriter.R(length)}," +
                           $"#{profileEndId});");
             return id;
@@ -2705,43 +2705,43 @@ namespace DalviZo.Core.IO.IFC
 
         private int WriteShapeRepresentation(int solidId, string identifier, string repType)
         {
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCSHAPEREPRESENTATION(#{_idGeomContext}," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCSHAPEREPRESENTATION(#{_idGeomContext}," +
                           $"'{identifier}','{repType}',(#{solidId}));");
             return id;
         }
 
         private int WriteProdDefShape(int shapeId)
         {
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCPRODUCTDEFINITIONSHAPE($,$,(#{shapeId}));");
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCPRODUCTDEFINITIONSHAPE($,$,(#{shapeId}));");
             return id;
         }
 
         private int WriteAxis2Placement2DOrigin()
         {
-            int ptId = _w.NextId();
-            _w.AppendLine($"#{ptId}=IFCCARTESIANPOINT((0.,0.));");
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCAXIS2PLACEMENT2D(#{ptId},$);");
+            int ptId = _writer.NextId();
+            _writer.AppendLine($"#{ptId}=IFCCARTESIANPOINT((0.,0.));");
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCAXIS2PLACEMENT2D(#{ptId},$);");
             return id;
         }
 
         private int WriteAxis2Placement3DAtPoint(int ptId)
         {
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCAXIS2PLACEMENT3D(#{ptId},#{_idDirectionZ},#{_idDirectionX});");
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCAXIS2PLACEMENT3D(#{ptId},#{_idDirectionZ},#{_idDirectionX});");
             return id;
         }
 
         // ローカルプレイメント作成（位置のみ、回転なし）
         private int WritePlacement(double x, double y, double z)
         {
-            int pt = _w.NextId();
-            _w.AppendLine($"#{pt}=IFCCARTESIANPOINT({IfcWriter.Pt3(x, y, z)});");
+            int pt = _writer.NextId();
+            _writer.AppendLine($"#{pt}=IFCCARTESIANPOINT({IfcWriter.Pt3(x, y, z)});");
             int ax = WriteAxis2Placement3DAtPoint(pt);
-            int lp = _w.NextId();
-            _w.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
+            int lp = _writer.NextId();
+            _writer.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
             return lp;
         }
 
@@ -2751,17 +2751,17 @@ namespace DalviZo.Core.IO.IFC
             double rad = rotDeg * Math.PI / 180.0;
             double cos = Math.Cos(rad), sin = Math.Sin(rad);
 
-            int pt = _w.NextId();
-            _w.AppendLine($"#{pt}=IFCCARTESIANPOINT({IfcWriter.Pt3(x, y, z)});");
+            int pt = _writer.NextId();
+            _writer.AppendLine($"#{pt}=IFCCARTESIANPOINT({IfcWriter.Pt3(x, y, z)});");
 
-            int refDir = _w.NextId();
-            _w.AppendLine($"#{refDir}=IFCDIRECTION(({IfcWriter.R(cos)},{IfcWriter.R(sin)},0.0));");
+            int refDir = _writer.NextId();
+            _writer.AppendLine($"#{refDir}=IFCDIRECTION(({IfcWriter.R(cos)},{IfcWriter.R(sin)},0.0));");
 
-            int ax = _w.NextId();
-            _w.AppendLine($"#{ax}=IFCAXIS2PLACEMENT3D(#{pt},#{_idDirectionZ},#{refDir});");
+            int ax = _writer.NextId();
+            _writer.AppendLine($"#{ax}=IFCAXIS2PLACEMENT3D(#{pt},#{_idDirectionZ},#{refDir});");
 
-            int lp = _w.NextId();
-            _w.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
+            int lp = _writer.NextId();
+            _writer.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
             return lp;
         }
 
@@ -2775,12 +2775,12 @@ namespace DalviZo.Core.IO.IFC
             // Coincident points would divide by zero, so len 1 leaves a zero reference direction.
             if (len < 1e-9) len = 1.0;
 
-            int pt = _w.NextId();
-            _w.AppendLine($"#{pt}=IFCCARTESIANPOINT({IfcWriter.Pt3(x1, y1, z1)});");
+            int pt = _writer.NextId();
+            _writer.AppendLine($"#{pt}=IFCCARTESIANPOINT({IfcWriter.Pt3(x1, y1, z1)});");
 
             // 梁方向ベクトル (局所X軸)
-            int refDir = _w.NextId();
-            _w.AppendLine($"#{refDir}=IFCDIRECTION({IfcWriter.Dir3(dx / len, dy / len, dz / len)});");
+            int refDir = _writer.NextId();
+            _writer.AppendLine($"#{refDir}=IFCDIRECTION({IfcWriter.Dir3(dx / len, dy / len, dz / len)});");
 
             int axisId = _idDirectionZ;
             double bux = dx / len, buy = dy / len, buz = dz / len;
@@ -2788,15 +2788,15 @@ namespace DalviZo.Core.IO.IFC
             double axL = Math.Sqrt(axX * axX + axY * axY + axZ * axZ);
             if (Math.Abs(buz) > 1e-9 && axL > 1e-9)
             {
-                axisId = _w.NextId();
-                _w.AppendLine($"#{axisId}=IFCDIRECTION({IfcWriter.Dir3(axX / axL, axY / axL, axZ / axL)});");
+                axisId = _writer.NextId();
+                _writer.AppendLine($"#{axisId}=IFCDIRECTION({IfcWriter.Dir3(axX / axL, axY / axL, axZ / axL)});");
             }
 
-            int ax = _w.NextId();
-            _w.AppendLine($"#{ax}=IFCAXIS2PLACEMENT3D(#{pt},#{axisId},#{refDir});");
+            int ax = _writer.NextId();
+            _writer.AppendLine($"#{ax}=IFCAXIS2PLACEMENT3D(#{pt},#{axisId},#{refDir});");
 
-            int lp = _w.NextId();
-            _w.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
+            int lp = _writer.NextId();
+            _writer.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
             return lp;
         }
 
@@ -2818,16 +2818,16 @@ namespace DalviZo.Core.IO.IFC
                 rx /= rl; ry /= rl;
             }
 
-            int pt = _w.NextId();
-            _w.AppendLine($"#{pt}=IFCCARTESIANPOINT({IfcWriter.Pt3(x, y, z)});");
-            int axZ = _w.NextId();
-            _w.AppendLine($"#{axZ}=IFCDIRECTION({IfcWriter.Dir3(rx, ry, rz)});");
-            int refDir = _w.NextId();
-            _w.AppendLine($"#{refDir}=IFCDIRECTION({IfcWriter.Dir3(ux, uy, uz)});");
-            int ax = _w.NextId();
-            _w.AppendLine($"#{ax}=IFCAXIS2PLACEMENT3D(#{pt},#{axZ},#{refDir});");
-            int lp = _w.NextId();
-            _w.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
+            int pt = _writer.NextId();
+            _writer.AppendLine($"#{pt}=IFCCARTESIANPOINT({IfcWriter.Pt3(x, y, z)});");
+            int axZ = _writer.NextId();
+            _writer.AppendLine($"#{axZ}=IFCDIRECTION({IfcWriter.Dir3(rx, ry, rz)});");
+            int refDir = _writer.NextId();
+            _writer.AppendLine($"#{refDir}=IFCDIRECTION({IfcWriter.Dir3(ux, uy, uz)});");
+            int ax = _writer.NextId();
+            _writer.AppendLine($"#{ax}=IFCAXIS2PLACEMENT3D(#{pt},#{axZ},#{refDir});");
+            int lp = _writer.NextId();
+            _writer.AppendLine($"#{lp}=IFCLOCALPLACEMENT($,#{ax});");
             return lp;
         }
 
@@ -2871,19 +2871,19 @@ namespace DalviZo.Core.IO.IFC
 
             string propRefs = string.Join(",", props.Select(id => "#" + id));
 
-            int psetId = _w.NextId();
-            _w.AppendLine($"#{psetId}=IFCPROPERTYSET('{IfcGuid.New()}',$," +
+            int psetId = _writer.NextId();
+            _writer.AppendLine($"#{psetId}=IFCPROPERTYSET('{IfcGuid.New()}',$," +
                           $"'Pset_DalviZo',$,({propRefs}));");
 
-            int relId = _w.NextId();
-            _w.AppendLine($"#{relId}=IFCRELDEFINESBYPROPERTIES('{IfcGuid.New()}',$,$,$," +
+            int relId = _writer.NextId();
+            _writer.AppendLine($"#{relId}=IFCRELDEFINESBYPROPERTIES('{IfcGuid.New()}',$,$,$," +
                           $"(#{entityId}),#{psetId});");
         }
 
         private int WritePropText(string name, string value)
         {
-            int id = _w.NextId();
-            _w.AppendLine($"#{id}=IFCPROPERTYSINGLEVALUE('{name}',$," +
+            int id = _writer.NextId();
+            _writer.AppendLine($"#{id}=IFCPROPERTYSINGLEVALUE('{name}',$," +
                           $"IFCTEXT({IfcWriter.IfcText(value)}),$);");
             return id;
         }
