@@ -269,10 +269,10 @@ namespace DalviZo.Components
             
             // Elevation view: X = Grid X, Z = Level Distance
             // Use minimum X position for the wall elevation
-            double bX = x0 - 8.0 * 1000 * cf; // Offset to left
+            double wallLineX = x0 - 8.0 * 1000 * cf; // Offset to left
             // The wall line sits 8000 mm and the dimension line 6000 mm left of the footprint
             // edge, both converted by cf.
-            double dX = x0 - 6.0 * 1000 * cf; // Elevation position
+            double dimensionLineX = x0 - 6.0 * 1000 * cf; // Elevation position
             
             // Sort levels by Distance
             var sortedLevels = levels.OrderBy(l => l.Distance).ToList();
@@ -292,8 +292,8 @@ namespace DalviZo.Components
             
             // Wall line (on the left)
             display.DrawLine(
-                new Point3d(bX, y0, zMin),
-                new Point3d(bX, y0, zMax + 800 * cf), // Add extra height above top level
+                new Point3d(wallLineX, y0, zMin),
+                new Point3d(wallLineX, y0, zMax + 800 * cf), // Add extra height above top level
                 gridColor, 1);
             
             // Draw levels
@@ -325,13 +325,13 @@ namespace DalviZo.Components
                     display.DrawLine(elPts[j], elPts[(j + 1) % 4], lineColor, thickness);
                 }
                 
-                // Level tick mark on wall line (bX position)
+                // Level tick mark on wall line (wallLineX position)
                 double tickLen = 800 * cf;
                 double textOffsetX = 3.0 * 1000 * cf;
                 
                 display.DrawLine(
-                    new Point3d(bX - tickLen * 0.3, y0, z),
-                    new Point3d(bX + tickLen * 0.3, y0, z),
+                    new Point3d(wallLineX - tickLen * 0.3, y0, z),
+                    new Point3d(wallLineX + tickLen * 0.3, y0, z),
                     gridColor, 1);
                 
                 // Level label with LEVEL and DISTANCE
@@ -341,7 +341,7 @@ namespace DalviZo.Components
                 display.Draw2dText(
                     levelInfo,
                     isHighlighted ? highlightColor : textColor,
-                    new Point3d(bX - textOffsetX, y0, z),
+                    new Point3d(wallLineX - textOffsetX, y0, z),
                     false, 11);
                 
                 // Story height dimension (vertical) to next story (H)
@@ -357,7 +357,7 @@ namespace DalviZo.Components
                     }
                     
                     // Story height dimension
-                    DrawVerticalDimension(display, dX, y0,
+                    DrawVerticalDimension(display, dimensionLineX, y0,
                         z, nextZ,
                         sortedLevels[i + 1].Height.ToString("F0"),
                         levelColor,

@@ -134,12 +134,12 @@ namespace DalviZo.Components
             }
             catch (Exception ex)
             {
-                var le = new Exceptions.MBException(
+                var mbEx = new Exceptions.MBException(
                     "An unexpected error occurred in Load Setting Editor.",
                     $"UnexpectedError in {Name}: {ex.Message}\nStackTrace: {ex.StackTrace}",
                     Name, ex);
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, le.UserMessage);
-                status = "Error: " + le.UserMessage;
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, mbEx.UserMessage);
+                status = "Error: " + mbEx.UserMessage;
             }
 
             // Outputs are set after the try block, so Data passes through and Info carries the

@@ -1523,7 +1523,7 @@ namespace DalviZo.Core
                         // The coverage map is rebuilt for every beam inside the loop. It decides
                         // which 1-based spans already receive slabs from tertiary beams, so that
                         // area is not also drawn as a plain span slab.
-                        TertiarySpanCoverageMap kc = TertiarySpanCoverageMap.Build(_data);
+                        TertiarySpanCoverageMap coverage = TertiarySpanCoverageMap.Build(_data);
                         for (int i = 0; i < typeIds.Length && i < expected; i++)
                         {
                             string typeId = typeIds[i].Trim();
@@ -1531,7 +1531,7 @@ namespace DalviZo.Core
 
                             // The index is 0-based and the coverage map takes 1-based spans, hence
                             // i+1.
-                            if (kc.IsCoveredByTertiary(beam, i + 1)) continue;
+                            if (coverage.IsCoveredByTertiary(beam, i + 1)) continue;
 
                             if (beamGW)
                             {

@@ -735,10 +735,10 @@ namespace DalviZo.UI
             if (warnings.Count > 0)
             {
                 Topmost = false;
-                var mb = MessageBox.Show(this, "[Warning]\n" + string.Join("\n", warnings) + "\n\nApply anyway?", "Confirm",
+                var answer = MessageBox.Show(this, "[Warning]\n" + string.Join("\n", warnings) + "\n\nApply anyway?", "Confirm",
                     MessageBoxButtons.YesNo, MessageBoxType.Warning);
                 Topmost = true;
-                if (mb != DialogResult.Yes) return;
+                if (answer != DialogResult.Yes) return;
             }
 
             // ToLevel does not carry Elevation. Distances on the new levels are filled in by
@@ -802,10 +802,10 @@ namespace DalviZo.UI
             if (warnings.Count > 0)
             {
                 Topmost = false;
-                var mb = MessageBox.Show(this, "[Warning]\n" + string.Join("\n", warnings) + "\n\nApply anyway?", "Confirm",
+                var answer = MessageBox.Show(this, "[Warning]\n" + string.Join("\n", warnings) + "\n\nApply anyway?", "Confirm",
                     MessageBoxButtons.YesNo, MessageBoxType.Warning);
                 Topmost = true;
-                if (mb != DialogResult.Yes) return;
+                if (answer != DialogResult.Yes) return;
             }
 
             // ToGridLine omits Distance. AccumulateGridDistances fills it in on the list just

@@ -755,9 +755,9 @@ namespace DalviZo.UI
                 }
             };
             Topmost = false;
-            bool go = dlg.ShowModal(this);
+            bool confirmed = dlg.ShowModal(this);
             Topmost = true;
-            if (!go) return;
+            if (!confirmed) return;
 
             string? sel = (lineDrop.SelectedValue as ListItem)?.Key;
             // The key is built as "axis/label". Splitting at the first '/' keeps any '/' inside a

@@ -467,11 +467,11 @@ namespace DalviZo.UI
             // cantilever on the same floor with the same direction.
             if (len <= 0 && _data?.Layout_CantileverBeam != null)
             {
-                var sch = _data.Layout_CantileverBeam.FirstOrDefault(c => c != null && !c.Is_Void
+                var sameDirectionBeam = _data.Layout_CantileverBeam.FirstOrDefault(c => c != null && !c.Is_Void
                     && string.Equals(c.Type, "Beam", StringComparison.OrdinalIgnoreCase)
                     && string.Equals(c.Floor, bnose.Floor, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(c.Direction, bnose.Direction, StringComparison.OrdinalIgnoreCase));
-                if (sch != null) len = sch.Length;
+                if (sameDirectionBeam != null) len = sameDirectionBeam.Length;
             }
             // An unknown direction or a length that is still not positive gives no offset.
             if (len <= 0 || string.IsNullOrEmpty(bnose.Direction)) return (0.0, 0.0);
