@@ -3,8 +3,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using DalviZo.Core;
 using DalviZo.Data;
-using MbpFont = Eto.Drawing.Font;
-using MbpSystemFont = Eto.Drawing.SystemFont;
 
 namespace DalviZo.UI
 {
@@ -121,7 +119,7 @@ namespace DalviZo.UI
                     _sbSpanGrid = BuildSbSpanGrid();
                     _sbSpanExpander = new Expander
                     {
-                        Header = new Label { Text = "Span Details…", Font = new MbpFont(MbpSystemFont.Bold, 9f) },
+                        Header = new Label { Text = "Span Details…", Font = new Font(SystemFont.Bold, 9f) },
                         Expanded = false,
                         Content = _sbSpanGrid
                     };
@@ -379,7 +377,7 @@ namespace DalviZo.UI
                     _tbSpanGrid = BuildTbSpanGrid();
                     _tbSpanExpander = new Expander
                     {
-                        Header = new Label { Text = "Span Details…", Font = new MbpFont(MbpSystemFont.Bold, 9f) },
+                        Header = new Label { Text = "Span Details…", Font = new Font(SystemFont.Bold, 9f) },
                         Expanded = false,
                         Content = _tbSpanGrid
                     };
