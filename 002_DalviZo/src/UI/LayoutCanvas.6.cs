@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions; 
-using MTask = System.Threading.Tasks.Task;
 
 namespace DalviZo.UI
 {

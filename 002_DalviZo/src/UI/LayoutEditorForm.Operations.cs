@@ -11,9 +11,6 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
-using WinButton = Eto.Forms.Button;
-using WinLabel = Eto.Forms.Label;
-using WinKeys = Eto.Forms.Keys;
 
 namespace DalviZo.UI
 {
