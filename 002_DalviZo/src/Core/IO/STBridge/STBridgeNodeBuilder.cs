@@ -62,10 +62,10 @@ namespace DalviZo.Core.IO.STBridge
                 // above, whatever order the data lists them in.
                 _levelsSorted = data.Levels
                     .Where(l => !string.IsNullOrEmpty(l?.Name))
-                    .OrderBy(l => (double)l.Distance)
+                    .OrderBy(l => l.Distance)
                     .ToList();
                 foreach (var lv in _levelsSorted)
-                    _levelZ[lv.Name] = (double)lv.Distance;
+                    _levelZ[lv.Name] = lv.Distance;
             }
             else
             {
@@ -117,13 +117,13 @@ namespace DalviZo.Core.IO.STBridge
             if (idx < 0) return 0;
             // Example: with levels at 0, 350 and 700, GetZAbove of the middle level returns 700.
             if (idx + 1 < _levelsSorted.Count)
-                return (double)_levelsSorted[idx + 1].Distance;
+                return _levelsSorted[idx + 1].Distance;
 
             // v5.12.3: 最上階より上にレベルが無い床（屋根直下の床等）のフォールバック。
             // 上床が定義されていない場合は現床の天端レベル（Distance + Height）を使う。
             Level current = _levelsSorted[idx];
             // Example: a top level at Distance 700 with Height 300 returns 1000.
-            return (double)current.Distance + (double)current.Height;
+            return current.Distance + current.Height;
         }
 
         /// <summary>指定床のZ座標（Level.Distance）を返す。未定義なら 0。「床の上に配置する」場合はGetZAbove()を使う。</summary>
