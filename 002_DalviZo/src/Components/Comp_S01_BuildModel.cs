@@ -55,15 +55,13 @@ namespace DalviZo.Components
                 {
                     string errorMsg = "Building data is null";
                     string internalMsg = "NullData";
-                    string comp = Name;
-                    throw new Exceptions.MBDataException(errorMsg, internalMsg, null, null, null, comp);
+                    throw new Exceptions.MBDataException(errorMsg, internalMsg, null, null, null, Name);
                 }
                 if (data.Global == null)
                 {
                     string errorMsg = "Global settings not found";
                     string internalMsg = "MissingGlobalSettings";
-                    string comp = Name;
-                    throw new Exceptions.MBDataException(errorMsg, internalMsg, null, null, null, comp);
+                    throw new Exceptions.MBDataException(errorMsg, internalMsg, null, null, null, Name);
                 }
                 Core.MB_GridSystem gridSystem = new Core.MB_GridSystem(data);
                 Core.MB_HeightCalculator heightCalc = new Core.MB_HeightCalculator(data.Global, data.Levels);
@@ -1201,16 +1199,14 @@ namespace DalviZo.Components
                                 string errorMsg = $"Post catalog not found: {postLayout.Type_ID}\n" +
                                                  $"Floor: {postLayout.Floor}, Grid: {postLayout.Grid_Intersection}";
                                 string internalMsg = $"PostCatalogNotFound: {postLayout.Type_ID}";
-                                string comp = Name;
-                                throw new Exceptions.MBDataException(errorMsg, internalMsg, null, null, null, comp);
+                                throw new Exceptions.MBDataException(errorMsg, internalMsg, null, null, null, Name);
                             }
                             if (!(postCatalogInfo is Data.PostCatalog postTypeCatalog))
                             {
                                 string errorMsg = $"Post catalog not found: {postLayout.Type_ID}\n" +
                                                  $"Floor: {postLayout.Floor}, Grid: {postLayout.Grid_Intersection}";
                                 string internalMsg = $"PostCatalogNotFound: {postLayout.Type_ID}";
-                                string comp = Name;
-                                throw new Exceptions.MBDataException(errorMsg, internalMsg, null, null, null, comp);
+                                throw new Exceptions.MBDataException(errorMsg, internalMsg, null, null, null, Name);
                             }
                             double baseZ = heightCalc.GetTopOfBeamLevel(postLayout.Floor) * conversionFactor;
                             var intersection = gridSystem.GetIntersection(postLayout.Grid_Intersection);

@@ -181,9 +181,7 @@ namespace DalviZo.Core
             double tob_upper = floorLevel.Distance + floorLevel.Top_of_Beam_Offset;
 
             // 単一部材：上階のT.O.B - 下階のT.O.B - Offset_Base - Offset_Top
-            double height = tob_upper - tob_lower - column.Offset_Base - column.Offset_Top;
-
-            return height;
+            return tob_upper - tob_lower - column.Offset_Base - column.Offset_Top;
         }
 
         /// <summary>

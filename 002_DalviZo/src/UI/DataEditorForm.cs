@@ -2549,8 +2549,7 @@ namespace DalviZo.UI
 
             try
             {
-                var result = await Task.Run(() => ValidateAll(), _validationCts.Token);
-                return result;
+                return await Task.Run(() => ValidateAll(), _validationCts.Token);
             }
             catch (OperationCanceledException)
             {

@@ -24,9 +24,7 @@ namespace DalviZo.UI
             var property = OriginalData.GetType().GetProperty(propertyName);
             if (property == null) return null;
 
-            var value = property.GetValue(OriginalData);
-
-            return value;
+            return property.GetValue(OriginalData);
         }
 
         public void SetProperty(string propertyName, object value)

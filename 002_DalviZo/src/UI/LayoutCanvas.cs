@@ -456,9 +456,7 @@ namespace DalviZo.UI
         SnapInfo ComputeHoverSnap(PointF screenPt)
         {
             if (_data == null || string.IsNullOrEmpty(_selectedCategory)) return default;
-            string cat = _selectedCategory;
-
-            switch (cat)
+            switch (_selectedCategory)
             {
                 case "Column": case "Post": case "Wall": case "Pile":
                 case "MainBeam": case "Brace":

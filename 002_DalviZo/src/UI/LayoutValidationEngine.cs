@@ -572,12 +572,11 @@ namespace DalviZo.UI
                 .OrderBy(l => l.Distance)
                 .Select(l => l.Name ?? l.Label)
                 .ToList();
-            var floors = levelNames;
-            if (floors == null) return null;
-            int idx = floors.FindIndex(f => f.Equals(floor, StringComparison.OrdinalIgnoreCase));
+            if (levelNames == null) return null;
+            int idx = levelNames.FindIndex(f => f.Equals(floor, StringComparison.OrdinalIgnoreCase));
             // Index 0 is the lowest level and so has no lower floor; a name not found gives -1,
             // which also returns null.
-            return idx > 0 ? floors[idx - 1] : null;
+            return idx > 0 ? levelNames[idx - 1] : null;
         }
 
         private bool HasSupportingBeamForCantileverSlab(LayoutCantileverSlab cs)

@@ -372,8 +372,7 @@ namespace DalviZo.Core.IO.CSV
 
             try
             {
-                var materials = CsvHelperUtility.ReadRecords<MaterialCatalog>(path);
-                return materials;
+                return CsvHelperUtility.ReadRecords<MaterialCatalog>(path);
             }
             catch (Exception ex)
             {

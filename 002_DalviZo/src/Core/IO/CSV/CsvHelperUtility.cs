@@ -133,8 +133,7 @@ namespace DalviZo.Core.IO.CSV
                 {
                     // ToList forces every row to be read while the reader is still open, because
                     // the lazy sequence would fail once it is disposed.
-                    var records = csv.GetRecords<T>().ToList();
-                    return records;
+                    return csv.GetRecords<T>().ToList();
                 }
             }
             catch (Exception ex) when (!(ex is FileNotFoundException))

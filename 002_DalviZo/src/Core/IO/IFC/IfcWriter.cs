@@ -90,8 +90,7 @@ internal static class IfcGuid
 
         // Character counts 6+3+3+3+4+3 give the fixed 22-character length; each chunk is
         // left-padded, so the total never varies.
-        string s = Encode(n0, 6) + Encode(n1, 3) + Encode(n2, 3) + Encode(a0, 3) + Encode(a1, 4) + Encode(a2, 3);
-        return s; // 22자
+        return Encode(n0, 6) + Encode(n1, 3) + Encode(n2, 3) + Encode(a0, 3) + Encode(a1, 4) + Encode(a2, 3); // 22자
     }
 
     private static string Encode(uint num, int len)

@@ -70,9 +70,7 @@ namespace DalviZo.Core.IO.JSON
                     throw new DataValidationException(new List<string> { Lang.Get("io.json.root_null") });
 
                 // JSONルートオブジェクトをBuildingDataに変換
-                var buildingData = ConvertToBuildingData(root);
-
-                return buildingData;
+                return ConvertToBuildingData(root);
             }
             catch (JsonException ex)
             {
@@ -109,9 +107,7 @@ namespace DalviZo.Core.IO.JSON
                 if (root == null)
                     throw new DataValidationException(new List<string> { Lang.Get("io.json.root_null") });
 
-                var buildingData = ConvertToBuildingData(root);
-
-                return buildingData;
+                return ConvertToBuildingData(root);
             }
             catch (JsonException ex)
             {
