@@ -109,7 +109,7 @@ namespace DalviZo.UI
                 if (!MatchesSelectedFloor(iso.Floor)) continue;
                 if (!TryParseIntersectionActual(iso.Grid_Intersection, out double cx, out double cy)) continue;
                 var sc = WorldToScreen(cx, cy);
-                if (Distance(sp, sc) <= 10f) return iso;
+                if (Distance(sp, sc) <= HIT_THRESHOLD_PX) return iso;
             }
             return null;
         }
@@ -121,8 +121,6 @@ namespace DalviZo.UI
         /// </summary>
         private object HitTestPile(PointF sp)
         {
-            const float threshold = 10f;
-
             if (_viewMode == ViewMode.Elevation)
             {
                 foreach (var p in _data.Layout_Pile ?? Enumerable.Empty<LayoutPile>())
@@ -130,7 +128,7 @@ namespace DalviZo.UI
                     if (p == null || p.Is_Void) continue;
                     if (TryGetPileElevationLine(p, out var tipPt, out var topPt, out var halfPx))
                     {
-                        if (DistanceToSegment(sp, tipPt, topPt) <= threshold || Distance(sp, tipPt) <= Math.Max(halfPx, threshold)) return p;
+                        if (DistanceToSegment(sp, tipPt, topPt) <= HIT_THRESHOLD_PX || Distance(sp, tipPt) <= Math.Max(halfPx, HIT_THRESHOLD_PX)) return p;
                     }
                 }
                 return null;
@@ -150,7 +148,7 @@ namespace DalviZo.UI
                     // The tail sits diagonally down-right of the node by the arrow height on both
                     // axes.
                     var arrowTail = new PointF(sc.X + _pileArrowHeight, sc.Y + _pileArrowHeight);
-                    if (Distance(sp, arrowTail) <= threshold) return pl;
+                    if (Distance(sp, arrowTail) <= HIT_THRESHOLD_PX) return pl;
                 }
             }
             return null;
@@ -163,8 +161,6 @@ namespace DalviZo.UI
         /// </summary>
         private object HitTestColumn(PointF sp)
         {
-            const float threshold = 10f;
-
             if (_viewMode == ViewMode.Plan)
             {
                 foreach (var item in _data.Layout_Column ?? Enumerable.Empty<LayoutColumn>())
@@ -173,7 +169,7 @@ namespace DalviZo.UI
                         TryParseIntersectionActual(item.Grid_Intersection, out double cx, out double cy))
                     {
                         var sc = WorldToScreen(cx, cy);
-                        if (Distance(sp, sc) <= threshold) return item;
+                        if (Distance(sp, sc) <= HIT_THRESHOLD_PX) return item;
                     }
                 }
             }
@@ -192,7 +188,7 @@ namespace DalviZo.UI
                         var pBot = ElevationToScreen(hc, zBot);
                         var pTop = ElevationToScreen(hc, zTop);
 
-                        if (DistanceToSegment(sp, pBot, pTop) <= threshold) return item;
+                        if (DistanceToSegment(sp, pBot, pTop) <= HIT_THRESHOLD_PX) return item;
                     }
                 }
             }
@@ -205,7 +201,6 @@ namespace DalviZo.UI
         /// </summary>
         private object HitTestMainBeam(PointF sp)
         {
-            const float threshold = 10f;
             foreach (var item in _data.Layout_MainBeam ?? Enumerable.Empty<LayoutMainBeam>())
             {
                 if (!PassesFilter(item)) continue;
@@ -232,7 +227,7 @@ namespace DalviZo.UI
                         p1 = ElevationToScreen(start1, z);
                         p2 = ElevationToScreen(start2, z);
                     }
-                    if (DistanceToSegment(sp, p1, p2) <= threshold) return item;
+                    if (DistanceToSegment(sp, p1, p2) <= HIT_THRESHOLD_PX) return item;
                 }
             }
             return null;
@@ -245,7 +240,6 @@ namespace DalviZo.UI
         /// </summary>
         private object HitTestWall(PointF sp)
         {
-            const float threshold = 10f;
             foreach (var item in _data.Layout_Wall ?? Enumerable.Empty<LayoutWall>())
             {
                 if (!PassesFilter(item)) continue;
@@ -258,7 +252,7 @@ namespace DalviZo.UI
                         ApplyNodeOffset(item.Start_Grid, ref sx, ref sy);
                         ApplyNodeOffset(item.End_Grid, ref ex, ref ey);
                         PointF p1 = WorldToScreen(sx, sy), p2 = WorldToScreen(ex, ey);
-                        if (DistanceToSegment(sp, p1, p2) <= threshold) return item;
+                        if (DistanceToSegment(sp, p1, p2) <= HIT_THRESHOLD_PX) return item;
                     }
                     else
                     {
@@ -331,7 +325,6 @@ namespace DalviZo.UI
         /// </summary>
         private object HitTestPost(PointF sp)
         {
-            const float threshold = 10f;
             foreach (var item in _data.Layout_Post ?? Enumerable.Empty<LayoutPost>())
             {
                 if (!PassesFilter(item)) continue;
@@ -352,7 +345,7 @@ namespace DalviZo.UI
                         double yz = GetFloorZ(item.Floor);
                         sc = ElevationToScreen(hc, yz);
                     }
-                    if (Distance(sp, sc) <= threshold) return item;
+                    if (Distance(sp, sc) <= HIT_THRESHOLD_PX) return item;
                 }
             }
             return null;
@@ -364,7 +357,6 @@ namespace DalviZo.UI
         /// </summary>
         private object HitTestBrace(PointF sp)
         {
-            const float threshold = 10f;
             foreach (var item in _data.Layout_Brace ?? Enumerable.Empty<LayoutBrace>())
             {
                 if (!PassesFilter(item)) continue;
@@ -391,7 +383,7 @@ namespace DalviZo.UI
                         p1 = ElevationToScreen(h1, zBot);
                         p2 = ElevationToScreen(h2, zTop);
                     }
-                    if (DistanceToSegment(sp, p1, p2) <= threshold) return item;
+                    if (DistanceToSegment(sp, p1, p2) <= HIT_THRESHOLD_PX) return item;
                 }
             }
             return null;
@@ -424,7 +416,7 @@ namespace DalviZo.UI
                     double z = GetFloorZ(item.Floor);
                     PointF p1 = ElevationToScreen(hc1, z);
                     PointF p2 = ElevationToScreen(hc2, z);
-                    if (DistanceToSegment(sp, p1, p2) <= 10f) return item;
+                    if (DistanceToSegment(sp, p1, p2) <= HIT_THRESHOLD_PX) return item;
                 }
                 else
                 {
@@ -441,13 +433,13 @@ namespace DalviZo.UI
                         var p1 = WorldToScreen(x1 + dx, y1 + dy);
                         var p2 = WorldToScreen(x2 + dx, y2 + dy);
                         
-                        if (DistanceToSegment(sp, p1, p2) <= 10f) return item;
+                        if (DistanceToSegment(sp, p1, p2) <= HIT_THRESHOLD_PX) return item;
                     }
                     else // 그 외: 기준 교점으로 판정
                     {
                         if (!TryParseIntersectionActual(item.Base_Grid, out double baseX, out double baseY)) continue;
                         var sc = WorldToScreen(baseX, baseY);
-                        if (Distance(sp, sc) <= 10f) return item;
+                        if (Distance(sp, sc) <= HIT_THRESHOLD_PX) return item;
                     }
                 }
             }
@@ -472,13 +464,13 @@ namespace DalviZo.UI
                 {
                     var tl = WorldToScreen(qc[0].Item1, qc[0].Item2);
                     var br = WorldToScreen(qc[3].Item1, qc[3].Item2);
-                    if (DistanceToSegment(sp, tl, br) <= 10f) return item;
+                    if (DistanceToSegment(sp, tl, br) <= HIT_THRESHOLD_PX) return item;
                 }
                 else if (TryParseAreaCode(item.Base_Grid, out double x1, out double y1, out double x2, out double y2))
                 {
                     var tl = WorldToScreen(x1, y1);
                     var br = WorldToScreen(x2, y2);
-                    if (DistanceToSegment(sp, tl, br) <= 10f) return item;
+                    if (DistanceToSegment(sp, tl, br) <= HIT_THRESHOLD_PX) return item;
                 }
             }
             return null;

@@ -694,7 +694,7 @@ namespace DalviZo.UI
                 var p2 = WorldToScreen(x2, y2);
                 // The hit tolerance is 10 px from the segment between the offset-aware end
                 // intersections.
-                if (DistanceToSegment(sp, p1, p2) <= 10) return ft;
+                if (DistanceToSegment(sp, p1, p2) <= HIT_THRESHOLD_PX) return ft;
             }
             return null;
         }
