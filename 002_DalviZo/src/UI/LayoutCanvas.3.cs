@@ -282,7 +282,7 @@ namespace DalviZo.UI
             using var labelFont = new Font(SystemFont.Default, MEMBER_LABEL_FONT_SIZE, FontDecoration.None);
             
             // The column radius is 150 world units scaled by zoom, clamped to 3–15 px.
-            float r = (float)(150 * _zoom);
+            float r = (float)(COLUMN_RADIUS_WORLD * _zoom);
             r = Math.Max(3f, Math.Min(r, 15f));
 
             // Unlike the foundation methods, this loop does not test for null items or void flags

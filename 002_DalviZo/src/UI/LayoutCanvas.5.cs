@@ -152,7 +152,7 @@ namespace DalviZo.UI
             var grids = GetElevationGrids();
             if (grids.Count == 0 || _levels.Count == 0) return;
 
-            const float balloonRadiusPx = 14f;
+            const float balloonRadiusPx = BALLOON_RADIUS;
             // This method treats the first level as top and the last as bottom, while the grid
             // method treats them as bottom and top. Balloon placement depends on that pairing, so
             // change both methods together.
@@ -160,7 +160,7 @@ namespace DalviZo.UI
             double bottomZ = _levels.Last().Pos;
             double minH = grids.First().Pos;
 
-            using (var font = new Font(SystemFont.Default, 10))
+            using (var font = new Font(SystemFont.Default, GRID_LABEL_FONT_SIZE))
             using (var ringPen = new Pen(Colors.DarkGray, 1f))
             {
                 foreach (var gr in grids)

@@ -365,8 +365,8 @@ namespace DalviZo.UI
         private static void DrawLoadPointArrow(Graphics g, Pen pen, PointF tip)
         {
             g.DrawLine(pen, tip.X, tip.Y - POINT_LOAD_ARROW_H, tip.X, tip.Y);
-            g.DrawLine(pen, tip.X - 5f, tip.Y - 5f, tip.X, tip.Y);
-            g.DrawLine(pen, tip.X + 5f, tip.Y - 5f, tip.X, tip.Y);
+            g.DrawLine(pen, tip.X - POINT_LOAD_HEAD, tip.Y - POINT_LOAD_HEAD, tip.X, tip.Y);
+            g.DrawLine(pen, tip.X + POINT_LOAD_HEAD, tip.Y - POINT_LOAD_HEAD, tip.X, tip.Y);
         }
 
         /// <summary>
@@ -395,12 +395,12 @@ namespace DalviZo.UI
                 nx = -nx;
                 ny = -ny;
             }
-            var bandStart = new PointF(a.X + nx * 14f, a.Y + ny * 14f);
-            var bandEnd = new PointF(b.X + nx * 14f, b.Y + ny * 14f);
+            var bandStart = new PointF(a.X + nx * LINE_LOAD_BAND_H, a.Y + ny * LINE_LOAD_BAND_H);
+            var bandEnd = new PointF(b.X + nx * LINE_LOAD_BAND_H, b.Y + ny * LINE_LOAD_BAND_H);
             g.DrawLine(pen, bandStart, bandEnd);
             // One arrow per 14 screen pixels plus one, never fewer than two. Example: a 70 px band
             // gives (int)(70/14)+1 = 6 arrows.
-            int arrowCount = Math.Max(2, (int)(len / 14f) + 1);
+            int arrowCount = Math.Max(2, (int)(len / LINE_LOAD_SPACING) + 1);
             for (int i = 0; i < arrowCount; i++)
             {
                 // Arrow tips are spread evenly from a to b inclusive, so the first and last arrows
@@ -408,12 +408,12 @@ namespace DalviZo.UI
                 // zero.
                 float t = (float)i / (arrowCount - 1);
                 var tip = Lerp(a, b, t);
-                var tail = new PointF(tip.X + nx * 14f, tip.Y + ny * 14f);
+                var tail = new PointF(tip.X + nx * LINE_LOAD_BAND_H, tip.Y + ny * LINE_LOAD_BAND_H);
                 g.DrawLine(pen, tail, tip);
                 // The two head strokes run back from the tip at 45 degrees to either side of the
                 // normal, each 3 px along both axes.
-                g.DrawLine(pen, tip.X + (nx + ny) * 3f, tip.Y + (ny - nx) * 3f, tip.X, tip.Y);
-                g.DrawLine(pen, tip.X + (nx - ny) * 3f, tip.Y + (ny + nx) * 3f, tip.X, tip.Y);
+                g.DrawLine(pen, tip.X + (nx + ny) * LINE_LOAD_HEAD, tip.Y + (ny - nx) * LINE_LOAD_HEAD, tip.X, tip.Y);
+                g.DrawLine(pen, tip.X + (nx - ny) * LINE_LOAD_HEAD, tip.Y + (ny + nx) * LINE_LOAD_HEAD, tip.X, tip.Y);
             }
             bandMid = new PointF((bandStart.X + bandEnd.X) / 2f, (bandStart.Y + bandEnd.Y) / 2f);
         }

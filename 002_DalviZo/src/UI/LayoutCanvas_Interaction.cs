@@ -626,9 +626,9 @@ namespace DalviZo.UI
 
             // This must equal the radius in DrawBalloon so the balloon edge sits exactly on the
             // end of the 60 px overshoot.
-            float balloonR = 14f;
+            float balloonR = BALLOON_RADIUS;
 
-            using (var font = new Eto.Drawing.Font(Eto.Drawing.SystemFont.Default, 10f))
+            using (var font = new Eto.Drawing.Font(Eto.Drawing.SystemFont.Default, GRID_LABEL_FONT_SIZE))
             using (var penGray = new Eto.Drawing.Pen(Eto.Drawing.Colors.DarkGray, 1f))
             {
                 //X-axis title (the top/bottom note on the nodal X-axis slightly 60pt outside the endpoint).
@@ -676,7 +676,7 @@ namespace DalviZo.UI
         {
             // The radius is fixed at 14 px, and the text is centred by its measured size without
             // shrinking, so long labels can overflow the circle.
-            float r = 14f;
+            float r = BALLOON_RADIUS;
             g.DrawEllipse(pen, center.X - r, center.Y - r, r * 2, r * 2);
             Eto.Drawing.SizeF sz = g.MeasureString(font, text);
             g.DrawText(font, Eto.Drawing.Colors.Black, center.X - sz.Width / 2f, center.Y - sz.Height / 2f, text);
