@@ -224,14 +224,14 @@ namespace DalviZo.Components
             var display = args.Display;
             bool isSelected = this.Attributes.Selected;
 
-            // モデル単位変換（UIはメートル単位で保持）
+            // モデル単位変換（UIはミリメートル単位で保持）
             var doc = Rhino.RhinoDoc.ActiveDoc;
             double cf = 1.0;
             if (doc != null)
             {
                 var unitSystem = doc.ModelUnitSystem;
-                // Grid distances are stored in metres and scaled by cf into model units; with a
-                // millimetre model, cf turns 6 m into 6000.
+                // Grid distances are stored in millimetres and scaled by cf into model units; cf is
+                // 1.0 for any metric model.
                 cf = MB_UnitConverter.CalculateConversionFactor("metric", unitSystem);
             }
 

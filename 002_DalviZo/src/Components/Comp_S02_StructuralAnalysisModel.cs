@@ -327,7 +327,7 @@ namespace DalviZo.Components
                                     columnLayout.Floor);
                             }
 
-                            // Apply unit conversion (Excel meters → model document unit)
+                            // Apply unit conversion (Excel millimetres → model document unit)
                             columnPosition.X *= conversionFactor;
                             columnPosition.Y *= conversionFactor;
 
@@ -430,11 +430,11 @@ namespace DalviZo.Components
                             // 5.3. Calculate heights using unified Offset_Base/Offset_Top (converted to model unit)
                             var beamTop = heightCalc.GetTopOfBeamLevel(postLayout.Floor) * conversionFactor;
 
-                            // Convert Offset_Base/Offset_Top (meters → model unit)
+                            // Convert Offset_Base/Offset_Top (millimetres → model unit)
                             var offsetBase = postLayout.Offset_Base * conversionFactor;
 
                             // A temporary LayoutColumn reuses the column height rule. The offsets
-                            // are passed here in meters; the base offset is added again below in model units.
+                            // are passed here in millimetres; the base offset is added again below in model units.
                             var postHeight = heightCalc.CalculateColumnHeight(new LayoutColumn
                             {
                                 Floor = postLayout.Floor,
@@ -543,7 +543,7 @@ namespace DalviZo.Components
                                     mainBeamLayout.Floor);
                             }
 
-                            // Apply unit conversion (Excel meters → model document unit)
+                            // Apply unit conversion (Excel millimetres → model document unit)
                             startPosition.X *= conversionFactor;
                             startPosition.Y *= conversionFactor;
                             endPosition.X *= conversionFactor;
@@ -1024,7 +1024,7 @@ namespace DalviZo.Components
                                 // Beam mode: Base_Grid is single intersection (e.g., "X0Y1")
                                 // Beam extends from base grid in the direction given
                                 var basePos = gridSystem.GetIntersection(cantBeamLayout.Base_Grid);
-                                // Apply unit conversion (Excel meters → model document unit)
+                                // Apply unit conversion (Excel millimetres → model document unit)
                                 basePos.X *= conversionFactor;
                                 basePos.Y *= conversionFactor;
                                 var direction = MB_GeometryFactory.ParseDirection(cantBeamLayout.Direction);
@@ -1059,7 +1059,7 @@ namespace DalviZo.Components
                                     var posANose = gridSystem.GetIntersection(gridANose);
                                     var posBNose = gridSystem.GetIntersection(gridBNose);
 
-                                    // Apply unit conversion (Excel meters → model document unit)
+                                    // Apply unit conversion (Excel millimetres → model document unit)
                                     posANose.X *= conversionFactor;
                                     posANose.Y *= conversionFactor;
                                     posBNose.X *= conversionFactor;
@@ -1179,7 +1179,7 @@ namespace DalviZo.Components
                                     wallLayout.Floor);
                             }
 
-                            // Apply unit conversion (Excel meters → model document unit)
+                            // Apply unit conversion (Excel millimetres → model document unit)
                             startPosition.X *= conversionFactor;
                             startPosition.Y *= conversionFactor;
                             endPosition.X *= conversionFactor;
@@ -1805,7 +1805,7 @@ namespace DalviZo.Components
                             Point3d startPosition = gridSystem.GetIntersection(braceLayout.Start_Grid);
                             Point3d endPosition = gridSystem.GetIntersection(braceLayout.End_Grid);
 
-                            // Apply unit conversion (Excel meters → model document unit)
+                            // Apply unit conversion (Excel millimetres → model document unit)
                             startPosition.X *= conversionFactor;
                             startPosition.Y *= conversionFactor;
                             endPosition.X *= conversionFactor;
