@@ -22,22 +22,22 @@ public partial class MBPToSpeckleConverter
       return speckleDataObjectWrapperList;
     if (this._mode == SpeckleExportMode.Analytical)
       return speckleDataObjectWrapperList;
-    List<string> rootPath1 = new List<string>((IEnumerable<string>) rootPath)
+    List<string> rootPath1 = new List<string>(rootPath)
     {
       "WallOpenings"
     };
-    Dictionary<string, LayoutWall> dictionary1 = ((IEnumerable<LayoutWall>) (data.Layout_Wall ?? new List<LayoutWall>())).Where<LayoutWall>((Func<LayoutWall, bool>) (w =>
+    Dictionary<string, LayoutWall> dictionary1 = (data.Layout_Wall ?? new List<LayoutWall>()).Where(w =>
     {
       if (w != null)
         return !string.IsNullOrWhiteSpace(w.Instance_ID);
       return false;
-    })).GroupBy<LayoutWall, string>((Func<LayoutWall, string>) (w => w.Instance_ID), (IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase).ToDictionary<IGrouping<string, LayoutWall>, string, LayoutWall>((Func<IGrouping<string, LayoutWall>, string>) (g => g.Key), (Func<IGrouping<string, LayoutWall>, LayoutWall>) (g => g.First<LayoutWall>()), (IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+    }).GroupBy(w => w.Instance_ID, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
     foreach (LayoutWallOpening layoutWallOpening in data.Layout_WallOpening)
     {
       LayoutWallOpening wo = layoutWallOpening;
       if (wo != null && !wo.Is_Void)
       {
-                LayoutWall layoutWall1 = (LayoutWall) null;
+                LayoutWall layoutWall1 = null;
                 LayoutWall layoutWall2;
                 if (!string.IsNullOrWhiteSpace(wo.Parent_Instance_ID) && dictionary1.TryGetValue(wo.Parent_Instance_ID, out layoutWall2))
         {
@@ -48,16 +48,16 @@ public partial class MBPToSpeckleConverter
           string floor = wo.Floor;
           string start_Grid = wo.Start_Grid;
           string end_Grid = wo.End_Grid;
-          layoutWall1 = ((IEnumerable<LayoutWall>) (data.Layout_Wall ?? new List<LayoutWall>())).FirstOrDefault<LayoutWall>((Func<LayoutWall, bool>) (w =>
+          layoutWall1 = (data.Layout_Wall ?? new List<LayoutWall>()).FirstOrDefault(w =>
           {
             if (w != null && string.Equals(w.Floor, floor, StringComparison.OrdinalIgnoreCase) && string.Equals(w.Start_Grid, start_Grid, StringComparison.OrdinalIgnoreCase))
               return string.Equals(w.End_Grid, end_Grid, StringComparison.OrdinalIgnoreCase);
             return false;
-          }));
+          });
         }
         if (layoutWall1 == null)
         {
-          this._reporter.RecordSkip("WallOpenings", string.Format("parent Wall not found: {0} {1}→{2}", (object) wo.Floor, (object) wo.Start_Grid, (object) wo.End_Grid));
+          this._reporter.RecordSkip("WallOpenings", string.Format("parent Wall not found: {0} {1}→{2}", wo.Floor, wo.Start_Grid, wo.End_Grid));
         }
         else
         {
@@ -110,25 +110,25 @@ public partial class MBPToSpeckleConverter
                   },
                   properties = new Dictionary<string, object>()
                   {
-                    ["mbp_member_type"] = (object) "WallOpening",
-                    ["mbp_floor"] = (object) (wo.Floor ?? ""),
-                    ["mbp_parent_instance_id"] = (object) (layoutWall1.Instance_ID ?? ""),
-                    ["mbp_parent_start_grid"] = (object) (layoutWall1.Start_Grid ?? ""),
-                    ["mbp_parent_end_grid"] = (object) (layoutWall1.End_Grid ?? ""),
-                    ["mbp_start_grid"] = (object) (wo.Start_Grid ?? ""),
-                    ["mbp_end_grid"] = (object) (wo.End_Grid ?? ""),
-                    ["mbp_offset_from_start"] = (object) wo.Offset_From_Start,
-                    ["mbp_width"] = (object) wo.Width,
-                    ["mbp_height"] = (object) wo.Height,
-                    ["mbp_sill_height"] = (object) wo.Sill_Height_From_FL,
-                    ["mbp_opening_type"] = (object) (wo.Opening_Type ?? ""),
-                    ["mbp_notes"] = (object) (wo.Notes ?? ""),
-                    ["mbp_custom_properties_json"] = (object) MBPToSpeckleConverter.SerializeCustomProperties(wo.CustomProperties)
+                    ["mbp_member_type"] = "WallOpening",
+                    ["mbp_floor"] = wo.Floor ?? "",
+                    ["mbp_parent_instance_id"] = layoutWall1.Instance_ID ?? "",
+                    ["mbp_parent_start_grid"] = layoutWall1.Start_Grid ?? "",
+                    ["mbp_parent_end_grid"] = layoutWall1.End_Grid ?? "",
+                    ["mbp_start_grid"] = wo.Start_Grid ?? "",
+                    ["mbp_end_grid"] = wo.End_Grid ?? "",
+                    ["mbp_offset_from_start"] = wo.Offset_From_Start,
+                    ["mbp_width"] = wo.Width,
+                    ["mbp_height"] = wo.Height,
+                    ["mbp_sill_height"] = wo.Sill_Height_From_FL,
+                    ["mbp_opening_type"] = wo.Opening_Type ?? "",
+                    ["mbp_notes"] = wo.Notes ?? "",
+                    ["mbp_custom_properties_json"] = MBPToSpeckleConverter.SerializeCustomProperties(wo.CustomProperties)
                   },
                   applicationId = !string.IsNullOrEmpty(wo.Instance_ID) ? wo.Instance_ID : Guid.NewGuid().ToString()
                 };
                 SpeckleDataObjectWrapper speckleDataObjectWrapper = new SpeckleDataObjectWrapper();
-                ((SpeckleWrapper) speckleDataObjectWrapper).Base = (Base) dataObject;
+                ((SpeckleWrapper) speckleDataObjectWrapper).Base = dataObject;
                 speckleDataObjectWrapper.DataObject = dataObject;
                                 speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geometryWrapper };
                 speckleDataObjectWrapper.Path = rootPath1;
@@ -213,7 +213,7 @@ public partial class MBPToSpeckleConverter
     if (data.Layout_SlabOpening == null)
       return dataObjectWrapperList;
 
-    List<string> rootPath1 = new List<string>((IEnumerable<string>) rootPath)
+    List<string> rootPath1 = new List<string>(rootPath)
     {
       "SlabOpenings"
     };
@@ -230,7 +230,7 @@ public partial class MBPToSpeckleConverter
         }
         else if (op.Width <= 0.0)
         {
-          this._reporter.RecordSkip("SlabOpenings", string.Format("invalid Width: {0}", (object) op.Width));
+          this._reporter.RecordSkip("SlabOpenings", string.Format("invalid Width: {0}", op.Width));
         }
         else
         {
@@ -241,12 +241,12 @@ public partial class MBPToSpeckleConverter
           string area_Code = op.Area_Code;
           if (data.Layout_Slab != null)
           {
-            LayoutSlab layoutSlab = ((IEnumerable<LayoutSlab>) data.Layout_Slab).FirstOrDefault<LayoutSlab>((Func<LayoutSlab, bool>) (s =>
+            LayoutSlab layoutSlab = data.Layout_Slab.FirstOrDefault(s =>
             {
               if (s != null && !s.Is_Void && string.Equals(s.Floor, floor, StringComparison.OrdinalIgnoreCase))
                 return string.Equals(s.Area_Code, area_Code, StringComparison.OrdinalIgnoreCase);
               return false;
-            }));
+            });
             if (layoutSlab != null)
             {
               str1 = layoutSlab.Instance_ID ?? "";
@@ -291,7 +291,7 @@ public partial class MBPToSpeckleConverter
             List<(double x, double y, double z)> valueTupleList = new List<(double, double, double)>();
             for (int index = 0; index < 24; ++index)
             {
-              double num10 = 2.0 * Math.PI * (double) index / 24.0;
+              double num10 = 2.0 * Math.PI * index / 24.0;
               valueTupleList.Add((x2 + x1 * Math.Cos(num10), num9 + x1 * Math.Sin(num10), z));
             }
             geometryWrapper1 = CreatePolygonMeshGeometryWrapper(valueTupleList, rootPath1);
@@ -300,7 +300,7 @@ public partial class MBPToSpeckleConverter
           {
             if (op.Depth <= 0.0)
             {
-              this._reporter.RecordSkip("SlabOpenings", string.Format("invalid Depth: {0}", (object) op.Depth));
+              this._reporter.RecordSkip("SlabOpenings", string.Format("invalid Depth: {0}", op.Depth));
               continue;
             }
             double num11 = op.Width / 2.0;
@@ -313,7 +313,7 @@ public partial class MBPToSpeckleConverter
               (num3 - num11, num4 + num12, z)
             };
             if (flag)
-              pts = pts.Select<(double, double, double), (double, double, double)>(new Func<(double, double, double), (double, double, double)>(hy)).ToList<(double, double, double)>();
+              pts = pts.Select(hy).ToList();
             geometryWrapper1 = CreatePolygonMeshGeometryWrapper(pts, rootPath1);
           }
           if (geometryWrapper1 != null)
@@ -327,22 +327,22 @@ public partial class MBPToSpeckleConverter
               },
               properties = new Dictionary<string, object>()
               {
-                ["mbp_member_type"] = (object) "SlabOpening",
-                ["mbp_floor"] = (object) (op.Floor ?? ""),
-                ["mbp_area_code"] = (object) (op.Area_Code ?? ""),
-                ["mbp_parent_instance_id"] = (object) str1,
-                ["mbp_center_x"] = (object) op.Center_X,
-                ["mbp_center_y"] = (object) op.Center_Y,
-                ["mbp_width"] = (object) op.Width,
-                ["mbp_depth"] = (object) op.Depth,
-                ["mbp_shape"] = (object) (op.Shape ?? "Rect"),
-                ["mbp_notes"] = (object) (op.Notes ?? ""),
-                ["mbp_custom_properties_json"] = (object) MBPToSpeckleConverter.SerializeCustomProperties(op.CustomProperties)
+                ["mbp_member_type"] = "SlabOpening",
+                ["mbp_floor"] = op.Floor ?? "",
+                ["mbp_area_code"] = op.Area_Code ?? "",
+                ["mbp_parent_instance_id"] = str1,
+                ["mbp_center_x"] = op.Center_X,
+                ["mbp_center_y"] = op.Center_Y,
+                ["mbp_width"] = op.Width,
+                ["mbp_depth"] = op.Depth,
+                ["mbp_shape"] = op.Shape ?? "Rect",
+                ["mbp_notes"] = op.Notes ?? "",
+                ["mbp_custom_properties_json"] = MBPToSpeckleConverter.SerializeCustomProperties(op.CustomProperties)
               },
               applicationId = !string.IsNullOrEmpty(op.Instance_ID) ? op.Instance_ID : Guid.NewGuid().ToString()
             };
             SpeckleDataObjectWrapper speckleDataObjectWrapper = new SpeckleDataObjectWrapper();
-            ((SpeckleWrapper) speckleDataObjectWrapper).Base = (Base) dataObject;
+            ((SpeckleWrapper) speckleDataObjectWrapper).Base = dataObject;
             speckleDataObjectWrapper.DataObject = dataObject;
             speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geometryWrapper1 };
             speckleDataObjectWrapper.Path = rootPath1;
@@ -363,7 +363,7 @@ public partial class MBPToSpeckleConverter
         List<SpeckleDataObjectWrapper> speckleDataObjectWrapperList = new List<SpeckleDataObjectWrapper>();
     if (data.Layout_SecondaryBeam == null)
       return speckleDataObjectWrapperList;
-    List<string> rootPath1 = new List<string>((IEnumerable<string>) rootPath)
+    List<string> rootPath1 = new List<string>(rootPath)
     {
       "SecondaryBeams"
     };
@@ -380,7 +380,7 @@ public partial class MBPToSpeckleConverter
         }
         else
         {
-          List<SpanEntry> list = i.Spans != null ? i.Spans.OrderBy<SpanEntry, int>((Func<SpanEntry, int>) (s => s.Span_Index)).ToList<SpanEntry>() : (List<SpanEntry>) null;
+          List<SpanEntry> list = i.Spans != null ? i.Spans.OrderBy(s => s.Span_Index).ToList() : null;
           if (list == null)
             list = new List<SpanEntry>();
           List<SpanEntry> spans = list;
@@ -396,7 +396,7 @@ public partial class MBPToSpeckleConverter
             double z;
             if (isXDir)
             {
-              double num3 = nullable1.Value.Item3 + (nullable1.Value.Item4 - nullable1.Value.Item3) * (double) splitIndex / (double) (i.Division + 1);
+              double num3 = nullable1.Value.Item3 + (nullable1.Value.Item4 - nullable1.Value.Item3) * splitIndex / (i.Division + 1);
               x1 = nullable1.Value.Item1;
               num2 = num3;
               x2 = nullable1.Value.Item2;
@@ -415,7 +415,7 @@ public partial class MBPToSpeckleConverter
             }
             else
             {
-              double num5 = nullable1.Value.Item1 + (nullable1.Value.Item2 - nullable1.Value.Item1) * (double) splitIndex / (double) (i.Division + 1);
+              double num5 = nullable1.Value.Item1 + (nullable1.Value.Item2 - nullable1.Value.Item1) * splitIndex / (i.Division + 1);
               x1 = num5;
               num2 = nullable1.Value.Item3;
               x2 = num5;
@@ -432,7 +432,7 @@ public partial class MBPToSpeckleConverter
                 z = tuple4.y;
               }
             }
-            SpanEntry span = spans.FirstOrDefault<SpanEntry>((Func<SpanEntry, bool>) (s => s.Span_Index == splitIndex)) ?? (splitIndex - 1 < spans.Count ? spans[splitIndex - 1] : (SpanEntry) null);
+            SpanEntry span = spans.FirstOrDefault(s => s.Span_Index == splitIndex) ?? (splitIndex - 1 < spans.Count ? spans[splitIndex - 1] : null);
             double offsetStartZ = span != null ? span.Offset_Start_Z : 0.0;
             double offsetEndZ = span != null ? span.Offset_End_Z : 0.0;
             double rotation = span != null ? span.Rotation : 0.0;
@@ -444,10 +444,10 @@ public partial class MBPToSpeckleConverter
             double num7 = this._mode == SpeckleExportMode.Analytical ? 0.0 : offsetEndZ;
             double num8 = num1.Value + num6;
             double num9 = num1.Value + num7;
-            SpeckleGeometryWrapper geometryWrapper = (SpeckleGeometryWrapper) null;
+            SpeckleGeometryWrapper geometryWrapper = null;
             if (this._mode == SpeckleExportMode.Physical && data.Catalog_SecondaryBeam != null && !string.IsNullOrEmpty(typeId))
             {
-              SecondaryBeamCatalog secondaryBeamCatalog = data.Catalog_SecondaryBeam.FirstOrDefault<SecondaryBeamCatalog>((Func<SecondaryBeamCatalog, bool>) (c => string.Equals(c.Type_ID, typeId, StringComparison.OrdinalIgnoreCase)));
+              SecondaryBeamCatalog secondaryBeamCatalog = data.Catalog_SecondaryBeam.FirstOrDefault(c => string.Equals(c.Type_ID, typeId, StringComparison.OrdinalIgnoreCase));
               if (secondaryBeamCatalog != null)
               {
                 ValueTuple<double, double> sectionDims1 = JustificationHelper.GetSectionDims(secondaryBeamCatalog);
@@ -474,7 +474,7 @@ public partial class MBPToSpeckleConverter
             }
             if (geometryWrapper == null)
               geometryWrapper = CreateLineGeometryWrapper(x1, num2, num8, x2, z, num9, rootPath1);
-            string objectName = string.IsNullOrEmpty(i.Instance_ID) ? Guid.NewGuid().ToString() : string.Format("{0}#span{1}", (object) i.Instance_ID, (object) splitIndex);
+            string objectName = string.IsNullOrEmpty(i.Instance_ID) ? Guid.NewGuid().ToString() : string.Format("{0}#span{1}", i.Instance_ID, splitIndex);
             DataObject dataObject = new DataObject()
             {
               name = objectName,
@@ -484,31 +484,31 @@ public partial class MBPToSpeckleConverter
               },
               properties = new Dictionary<string, object>()
               {
-                ["mbp_member_type"] = (object) "SecondaryBeam",
-                ["mbp_floor"] = (object) (i.Floor ?? ""),
-                ["mbp_parent_instance_id"] = (object) (i.Instance_ID ?? ""),
-                ["mbp_parent_area_code"] = (object) (i.Area_Code ?? ""),
-                ["mbp_parent_direction"] = (object) (i.Direction ?? "X"),
-                ["mbp_parent_division"] = (object) i.Division,
-                ["mbp_span_index"] = (object) splitIndex,
-                ["mbp_type_id"] = (object) typeId,
-                ["mbp_slab_type_id"] = (object) slabTypeId,
-                ["mbp_offset_start_z"] = (object) offsetStartZ,
-                ["mbp_offset_end_z"] = (object) offsetEndZ,
-                ["mbp_offset_slab_z"] = (object) offsetSlabZ,
-                ["mbp_rotation"] = (object) rotation,
-                ["mbp_justification"] = (object) str1,
-                ["mbp_joint_start"] = (object) (i.Joint_Start ?? "Pin"),
-                ["mbp_joint_end"] = (object) (i.Joint_End ?? "Pin"),
-                ["mbp_trailing_slab_type_id"] = (object) (splitIndex == i.Division ? i.Trailing_Slab_Type_ID ?? "" : ""),
-                ["mbp_trailing_offset_slab_z"] = (object) (splitIndex == i.Division ? i.Trailing_Offset_Slab_Z : 0.0),
-                ["mbp_notes"] = (object) (splitIndex == 1 ? i.Notes ?? "" : ""),
-                ["mbp_custom_properties_json"] = (object) (splitIndex == 1 ? MBPToSpeckleConverter.SerializeCustomProperties(i.CustomProperties) : "")
+                ["mbp_member_type"] = "SecondaryBeam",
+                ["mbp_floor"] = i.Floor ?? "",
+                ["mbp_parent_instance_id"] = i.Instance_ID ?? "",
+                ["mbp_parent_area_code"] = i.Area_Code ?? "",
+                ["mbp_parent_direction"] = i.Direction ?? "X",
+                ["mbp_parent_division"] = i.Division,
+                ["mbp_span_index"] = splitIndex,
+                ["mbp_type_id"] = typeId,
+                ["mbp_slab_type_id"] = slabTypeId,
+                ["mbp_offset_start_z"] = offsetStartZ,
+                ["mbp_offset_end_z"] = offsetEndZ,
+                ["mbp_offset_slab_z"] = offsetSlabZ,
+                ["mbp_rotation"] = rotation,
+                ["mbp_justification"] = str1,
+                ["mbp_joint_start"] = i.Joint_Start ?? "Pin",
+                ["mbp_joint_end"] = i.Joint_End ?? "Pin",
+                ["mbp_trailing_slab_type_id"] = splitIndex == i.Division ? i.Trailing_Slab_Type_ID ?? "" : "",
+                ["mbp_trailing_offset_slab_z"] = splitIndex == i.Division ? i.Trailing_Offset_Slab_Z : 0.0,
+                ["mbp_notes"] = splitIndex == 1 ? i.Notes ?? "" : "",
+                ["mbp_custom_properties_json"] = splitIndex == 1 ? MBPToSpeckleConverter.SerializeCustomProperties(i.CustomProperties) : ""
               },
               applicationId = objectName
             };
             SpeckleDataObjectWrapper speckleDataObjectWrapper = new SpeckleDataObjectWrapper();
-            ((SpeckleWrapper) speckleDataObjectWrapper).Base = (Base) dataObject;
+            ((SpeckleWrapper) speckleDataObjectWrapper).Base = dataObject;
             speckleDataObjectWrapper.DataObject = dataObject;
             speckleDataObjectWrapper.Geometries = new List<Speckle.Connectors.GrasshopperShared.Parameters.SpeckleGeometryWrapper>() { geometryWrapper };
             speckleDataObjectWrapper.Path = rootPath1;
