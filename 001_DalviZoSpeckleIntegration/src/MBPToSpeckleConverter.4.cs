@@ -32,9 +32,8 @@ public partial class MBPToSpeckleConverter
         return !string.IsNullOrWhiteSpace(w.Instance_ID);
       return false;
     }).GroupBy(w => w.Instance_ID, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-    foreach (LayoutWallOpening layoutWallOpening in data.Layout_WallOpening)
+    foreach (LayoutWallOpening wo in data.Layout_WallOpening)
     {
-      LayoutWallOpening wo = layoutWallOpening;
       if (wo != null && !wo.Is_Void)
       {
                 LayoutWall layoutWall1 = null;
@@ -45,13 +44,10 @@ public partial class MBPToSpeckleConverter
         }
         else
         {
-          string floor = wo.Floor;
-          string start_Grid = wo.Start_Grid;
-          string end_Grid = wo.End_Grid;
           layoutWall1 = (data.Layout_Wall ?? new List<LayoutWall>()).FirstOrDefault(w =>
           {
-            if (w != null && string.Equals(w.Floor, floor, StringComparison.OrdinalIgnoreCase) && string.Equals(w.Start_Grid, start_Grid, StringComparison.OrdinalIgnoreCase))
-              return string.Equals(w.End_Grid, end_Grid, StringComparison.OrdinalIgnoreCase);
+            if (w != null && string.Equals(w.Floor, wo.Floor, StringComparison.OrdinalIgnoreCase) && string.Equals(w.Start_Grid, wo.Start_Grid, StringComparison.OrdinalIgnoreCase))
+              return string.Equals(w.End_Grid, wo.End_Grid, StringComparison.OrdinalIgnoreCase);
             return false;
           });
         }
@@ -132,8 +128,7 @@ public partial class MBPToSpeckleConverter
                 speckleDataObjectWrapper.DataObject = dataObject;
                                 speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geometryWrapper };
                 speckleDataObjectWrapper.Path = rootPath1;
-                SpeckleDataObjectWrapper dataObjectWrapper = speckleDataObjectWrapper;
-                speckleDataObjectWrapperList.Add(dataObjectWrapper);
+                speckleDataObjectWrapperList.Add(speckleDataObjectWrapper);
                 this._reporter.RecordSuccess("WallOpenings");
               }
             }
@@ -156,9 +151,8 @@ public partial class MBPToSpeckleConverter
         List<(double minX, double maxX, double minY, double maxY)> valueTupleList1 = new List<(double, double, double, double)>() { (xMin, xMax, yMin, yMax) };
     if (openings == null)
       return valueTupleList1;
-    foreach (LayoutSlabOpening opening in openings)
+    foreach (LayoutSlabOpening op in openings)
     {
-      LayoutSlabOpening op = opening;
       if (op != null && !op.Is_Void && !(op.Width <= 0.0))
       {
         double x = op.Width;
@@ -237,14 +231,12 @@ public partial class MBPToSpeckleConverter
           string str1 = "";
           double num2 = 0.0;
           string str2 = "";
-          string floor = op.Floor;
-          string area_Code = op.Area_Code;
           if (data.Layout_Slab != null)
           {
             LayoutSlab layoutSlab = data.Layout_Slab.FirstOrDefault(s =>
             {
-              if (s != null && !s.Is_Void && string.Equals(s.Floor, floor, StringComparison.OrdinalIgnoreCase))
-                return string.Equals(s.Area_Code, area_Code, StringComparison.OrdinalIgnoreCase);
+              if (s != null && !s.Is_Void && string.Equals(s.Floor, op.Floor, StringComparison.OrdinalIgnoreCase))
+                return string.Equals(s.Area_Code, op.Area_Code, StringComparison.OrdinalIgnoreCase);
               return false;
             });
             if (layoutSlab != null)
@@ -254,10 +246,8 @@ public partial class MBPToSpeckleConverter
               str2 = layoutSlab.Type_ID ?? "";
             }
           }
-          ValueTuple<double, double, double, double> valueTuple1 = nullable1.Value;
-          double num3 = valueTuple1.Item1 + op.Center_X;
-          valueTuple1 = nullable1.Value;
-          double num4 = valueTuple1.Item3 + op.Center_Y;
+          double num3 = nullable1.Value.Item1 + op.Center_X;
+          double num4 = nullable1.Value.Item3 + op.Center_Y;
                     double num5 = MBPToSpeckleConverter.ResolveSlabCatalogThickness(data, str2);
                     double num6;
           if (this._mode != SpeckleExportMode.Analytical)
@@ -267,12 +257,10 @@ public partial class MBPToSpeckleConverter
           }
           else
             num6 = num1.Value;
-          double z = num6;
           MB_GridGeometry.GridQuad quad;
           bool flag = this._grid.TryGetMovedAreaQuad(op.Area_Code, out quad);
           double num7 = nullable1.Value.Item2 - nullable1.Value.Item1;
-          valueTuple1 = nullable1.Value;
-          double num8 = valueTuple1.Item4 - nullable1.Value.Item3;
+          double num8 = nullable1.Value.Item4 - nullable1.Value.Item3;
           // Maps a point of the area rectangle into the moved quad (bilinear, as in BuildSlabWrappers).
           (double, double) hx(double px, double py) => quad.PointAt((px - nullable1.Value.Item1) / num7, (py - nullable1.Value.Item3) / num8);
           (double, double, double) hy((double, double, double) p) { var (qx, qy) = hx(p.Item1, p.Item2); return (qx, qy, p.Item3); }
@@ -292,7 +280,7 @@ public partial class MBPToSpeckleConverter
             for (int index = 0; index < 24; ++index)
             {
               double num10 = 2.0 * Math.PI * index / 24.0;
-              valueTupleList.Add((x2 + x1 * Math.Cos(num10), num9 + x1 * Math.Sin(num10), z));
+              valueTupleList.Add((x2 + x1 * Math.Cos(num10), num9 + x1 * Math.Sin(num10), num6));
             }
             geometryWrapper1 = CreatePolygonMeshGeometryWrapper(valueTupleList, rootPath1);
           }
@@ -307,10 +295,10 @@ public partial class MBPToSpeckleConverter
             double num12 = op.Depth / 2.0;
             List<(double x, double y, double z)> pts = new List<(double, double, double)>()
             {
-              (num3 - num11, num4 - num12, z),
-              (num3 + num11, num4 - num12, z),
-              (num3 + num11, num4 + num12, z),
-              (num3 - num11, num4 + num12, z)
+              (num3 - num11, num4 - num12, num6),
+              (num3 + num11, num4 - num12, num6),
+              (num3 + num11, num4 + num12, num6),
+              (num3 - num11, num4 + num12, num6)
             };
             if (flag)
               pts = pts.Select(hy).ToList();
@@ -346,8 +334,7 @@ public partial class MBPToSpeckleConverter
             speckleDataObjectWrapper.DataObject = dataObject;
             speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geometryWrapper1 };
             speckleDataObjectWrapper.Path = rootPath1;
-            SpeckleDataObjectWrapper dataObjectWrapper = speckleDataObjectWrapper;
-            dataObjectWrapperList.Add(dataObjectWrapper);
+            dataObjectWrapperList.Add(speckleDataObjectWrapper);
             this._reporter.RecordSuccess("SlabOpenings");
           }
         }
@@ -367,9 +354,8 @@ public partial class MBPToSpeckleConverter
     {
       "SecondaryBeams"
     };
-    foreach (LayoutSecondaryBeam layoutSecondaryBeam in data.Layout_SecondaryBeam)
+    foreach (LayoutSecondaryBeam i in data.Layout_SecondaryBeam)
     {
-      LayoutSecondaryBeam i = layoutSecondaryBeam;
       if (i != null && !i.Is_Void && i.Division > 0)
       {
                 (double, double, double, double)? nullable1 = this._grid.ParseAreaCode(i.Area_Code);
@@ -380,16 +366,14 @@ public partial class MBPToSpeckleConverter
         }
         else
         {
-          List<SpanEntry> list = i.Spans != null ? i.Spans.OrderBy(s => s.Span_Index).ToList() : null;
-          if (list == null)
-            list = new List<SpanEntry>();
-          List<SpanEntry> spans = list;
+          List<SpanEntry> spans = i.Spans != null ? i.Spans.OrderBy(s => s.Span_Index).ToList() : null;
+          if (spans == null)
+            spans = new List<SpanEntry>();
           bool isXDir = string.Equals(i.Direction, "X", StringComparison.OrdinalIgnoreCase);
           MB_GridGeometry.GridQuad quad;
           bool quadAreacode = this._grid.TryGetMovedAreaQuad(i.Area_Code, out quad);
-          for (int index = 1; index <= i.Division; ++index)
+          for (int splitIndex = 1; splitIndex <= i.Division; ++splitIndex)
           {
-            int splitIndex = index;
             double x1;
             double num2;
             double x2;
@@ -512,8 +496,7 @@ public partial class MBPToSpeckleConverter
             speckleDataObjectWrapper.DataObject = dataObject;
             speckleDataObjectWrapper.Geometries = new List<Speckle.Connectors.GrasshopperShared.Parameters.SpeckleGeometryWrapper>() { geometryWrapper };
             speckleDataObjectWrapper.Path = rootPath1;
-            SpeckleDataObjectWrapper dataObjectWrapper = speckleDataObjectWrapper;
-            speckleDataObjectWrapperList.Add(dataObjectWrapper);
+            speckleDataObjectWrapperList.Add(speckleDataObjectWrapper);
             this._reporter.RecordSuccess("SecondaryBeams");
           }
         }
