@@ -17,16 +17,16 @@ public partial class MBPToSpeckleConverter
     BuildingData data,
     List<string> rootPath)
   {
-    List<SpeckleDataObjectWrapper> speckleDataObjectWrapperList = new List<SpeckleDataObjectWrapper>();
+    List<SpeckleDataObjectWrapper> result = new List<SpeckleDataObjectWrapper>();
     if (data.Layout_WallOpening == null)
-      return speckleDataObjectWrapperList;
+      return result;
     if (this._mode == SpeckleExportMode.Analytical)
-      return speckleDataObjectWrapperList;
-    List<string> rootPath1 = new List<string>(rootPath)
+      return result;
+    List<string> path = new List<string>(rootPath)
     {
       "WallOpenings"
     };
-    Dictionary<string, LayoutWall> dictionary1 = (data.Layout_Wall ?? new List<LayoutWall>()).Where(w =>
+    Dictionary<string, LayoutWall> wallById = (data.Layout_Wall ?? new List<LayoutWall>()).Where(w =>
     {
       if (w != null)
         return !string.IsNullOrWhiteSpace(w.Instance_ID);
@@ -36,65 +36,65 @@ public partial class MBPToSpeckleConverter
     {
       if (wo != null && !wo.Is_Void)
       {
-                LayoutWall layoutWall1 = null;
-                LayoutWall layoutWall2;
-                if (!string.IsNullOrWhiteSpace(wo.Parent_Instance_ID) && dictionary1.TryGetValue(wo.Parent_Instance_ID, out layoutWall2))
+                LayoutWall parentWall = null;
+                LayoutWall byId;
+                if (!string.IsNullOrWhiteSpace(wo.Parent_Instance_ID) && wallById.TryGetValue(wo.Parent_Instance_ID, out byId))
         {
-          layoutWall1 = layoutWall2;
+          parentWall = byId;
         }
         else
         {
-          layoutWall1 = (data.Layout_Wall ?? new List<LayoutWall>()).FirstOrDefault(w =>
+          parentWall = (data.Layout_Wall ?? new List<LayoutWall>()).FirstOrDefault(w =>
           {
             if (w != null && string.Equals(w.Floor, wo.Floor, StringComparison.OrdinalIgnoreCase) && string.Equals(w.Start_Grid, wo.Start_Grid, StringComparison.OrdinalIgnoreCase))
               return string.Equals(w.End_Grid, wo.End_Grid, StringComparison.OrdinalIgnoreCase);
             return false;
           });
         }
-        if (layoutWall1 == null)
+        if (parentWall == null)
         {
           this._reporter.RecordSkip("WallOpenings", string.Format("parent Wall not found: {0} {1}→{2}", wo.Floor, wo.Start_Grid, wo.End_Grid));
         }
         else
         {
-                    (double, double)? nullable1 = this._grid.ResolveGridIntersection(layoutWall1.Start_Grid);
-          (double, double)? nullable2 = this._grid.ResolveGridIntersection(layoutWall1.End_Grid);
-          (double, double)? nullable3 = this._grid.ResolveWallZ(layoutWall1.Floor);
-          if (!nullable1.HasValue || !nullable2.HasValue || !nullable3.HasValue)
+                    (double, double)? startGrid = this._grid.ResolveGridIntersection(parentWall.Start_Grid);
+          (double, double)? endGrid = this._grid.ResolveGridIntersection(parentWall.End_Grid);
+          (double, double)? wallZ = this._grid.ResolveWallZ(parentWall.Floor);
+          if (!startGrid.HasValue || !endGrid.HasValue || !wallZ.HasValue)
           {
             this._reporter.RecordSkip("WallOpenings", "parent wall resolve failed: " + wo.Floor);
           }
           else
           {
-            double num1 = nullable1.Value.Item1 + layoutWall1.Offset_Start_X;
-            double num2 = nullable1.Value.Item2 + layoutWall1.Offset_Start_Y;
-            double x = nullable2.Value.Item1 + layoutWall1.Offset_End_X;
-            double y = nullable2.Value.Item2 + layoutWall1.Offset_End_Y;
-            double num3 = nullable3.Value.Item1;
-            double num4 = x - num1;
-            double num5 = y - num2;
-            double num6 = Math.Sqrt(num4 * num4 + num5 * num5);
-            if (num6 < 1E-09)
+            double startX = startGrid.Value.Item1 + parentWall.Offset_Start_X;
+            double startY = startGrid.Value.Item2 + parentWall.Offset_Start_Y;
+            double endX = endGrid.Value.Item1 + parentWall.Offset_End_X;
+            double endY = endGrid.Value.Item2 + parentWall.Offset_End_Y;
+            double wallBaseZ = wallZ.Value.Item1;
+            double dx = endX - startX;
+            double dy = endY - startY;
+            double wallLength = Math.Sqrt(dx * dx + dy * dy);
+            if (wallLength < 1E-09)
             {
               this._reporter.RecordSkip("WallOpenings", "parent wall length=0: " + wo.Floor);
             }
             else
             {
-              double num7 = num4 / num6;
-              double num8 = num5 / num6;
-              double x1 = num1 + num7 * wo.Offset_From_Start;
-              double y1 = num2 + num8 * wo.Offset_From_Start;
-              double x2 = num1 + num7 * (wo.Offset_From_Start + wo.Width);
-              double y2 = num2 + num8 * (wo.Offset_From_Start + wo.Width);
-              double num9 = num3 + wo.Sill_Height_From_FL;
-              double z = num9 + wo.Height;
+              double ux = dx / wallLength;
+              double uy = dy / wallLength;
+              double fromX = startX + ux * wo.Offset_From_Start;
+              double fromY = startY + uy * wo.Offset_From_Start;
+              double toX = startX + ux * (wo.Offset_From_Start + wo.Width);
+              double toY = startY + uy * (wo.Offset_From_Start + wo.Width);
+              double sillZ = wallBaseZ + wo.Sill_Height_From_FL;
+              double headZ = sillZ + wo.Height;
               SpeckleGeometryWrapper geometryWrapper = CreatePolygonMeshGeometryWrapper(new List<(double, double, double)>()
               {
-                (x1, y1, num9),
-                (x2, y2, num9),
-                (x2, y2, z),
-                (x1, y1, z)
-              }, rootPath1);
+                (fromX, fromY, sillZ),
+                (toX, toY, sillZ),
+                (toX, toY, headZ),
+                (fromX, fromY, headZ)
+              }, path);
               if (geometryWrapper != null)
               {
                 DataObject dataObject = new DataObject()
@@ -108,9 +108,9 @@ public partial class MBPToSpeckleConverter
                   {
                     ["mbp_member_type"] = "WallOpening",
                     ["mbp_floor"] = wo.Floor ?? "",
-                    ["mbp_parent_instance_id"] = layoutWall1.Instance_ID ?? "",
-                    ["mbp_parent_start_grid"] = layoutWall1.Start_Grid ?? "",
-                    ["mbp_parent_end_grid"] = layoutWall1.End_Grid ?? "",
+                    ["mbp_parent_instance_id"] = parentWall.Instance_ID ?? "",
+                    ["mbp_parent_start_grid"] = parentWall.Start_Grid ?? "",
+                    ["mbp_parent_end_grid"] = parentWall.End_Grid ?? "",
                     ["mbp_start_grid"] = wo.Start_Grid ?? "",
                     ["mbp_end_grid"] = wo.End_Grid ?? "",
                     ["mbp_offset_from_start"] = wo.Offset_From_Start,
@@ -127,8 +127,8 @@ public partial class MBPToSpeckleConverter
                 ((SpeckleWrapper) speckleDataObjectWrapper).Base = dataObject;
                 speckleDataObjectWrapper.DataObject = dataObject;
                                 speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geometryWrapper };
-                speckleDataObjectWrapper.Path = rootPath1;
-                speckleDataObjectWrapperList.Add(speckleDataObjectWrapper);
+                speckleDataObjectWrapper.Path = path;
+                result.Add(speckleDataObjectWrapper);
                 this._reporter.RecordSuccess("WallOpenings");
               }
             }
@@ -136,7 +136,7 @@ public partial class MBPToSpeckleConverter
         }
       }
     }
-    return speckleDataObjectWrapperList;
+    return result;
   }
 
   private static List<(double minX, double maxX, double minY, double maxY)> SubtractOpeningsFromSlab(
