@@ -148,55 +148,55 @@ public partial class MBPToSpeckleConverter
     double areaMinY,
     List<LayoutSlabOpening> openings)
   {
-        List<(double minX, double maxX, double minY, double maxY)> valueTupleList1 = new List<(double, double, double, double)>() { (xMin, xMax, yMin, yMax) };
+        List<(double minX, double maxX, double minY, double maxY)> remaining = new List<(double, double, double, double)>() { (xMin, xMax, yMin, yMax) };
     if (openings == null)
-      return valueTupleList1;
+      return remaining;
     foreach (LayoutSlabOpening op in openings)
     {
       if (op != null && !op.Is_Void && !(op.Width <= 0.0))
       {
-        double x = op.Width;
-        double num = op.Depth > 0.0 ? op.Depth : op.Width;
-        double num1 = areaMinX + op.Center_X;
-        double num2 = areaMinY + op.Center_Y;
-        double num3 = num1 - x / 2.0;
-        double x1 = num1 + x / 2.0;
-        double y = num2 - num / 2.0;
-        double y1 = num2 + num / 2.0;
-        double num4 = Math.Max(xMin, num3);
-        double num5 = Math.Min(xMax, x1);
-        double num6 = Math.Max(yMin, y);
-        double num7 = Math.Min(yMax, y1);
-        if (!(num5 <= num4 + 1E-06) && !(num7 <= num6 + 1E-06))
+        double width = op.Width;
+        double depth = op.Depth > 0.0 ? op.Depth : op.Width;
+        double centerX = areaMinX + op.Center_X;
+        double centerY = areaMinY + op.Center_Y;
+        double openMinX = centerX - width / 2.0;
+        double openMaxX = centerX + width / 2.0;
+        double openMinY = centerY - depth / 2.0;
+        double openMaxY = centerY + depth / 2.0;
+        double clipMinX = Math.Max(xMin, openMinX);
+        double clipMaxX = Math.Min(xMax, openMaxX);
+        double clipMinY = Math.Max(yMin, openMinY);
+        double clipMaxY = Math.Min(yMax, openMaxY);
+        if (!(clipMaxX <= clipMinX + 1E-06) && !(clipMaxY <= clipMinY + 1E-06))
         {
-          List<(double minX, double maxX, double minY, double maxY)> valueTupleList2 = new List<(double, double, double, double)>();
-          foreach (var valueTuple1 in valueTupleList1)
+          List<(double minX, double maxX, double minY, double maxY)> next = new List<(double, double, double, double)>();
+          foreach (var rect in remaining)
           {
-                        double x2 = Math.Max(valueTuple1.minX, num4);
-                        double x3 = Math.Min(valueTuple1.maxX, num5);
-            double valueY1 = Math.Max(valueTuple1.minY, num6);
-                        double y2 = Math.Min(valueTuple1.maxY, num7);
-                        if (x3 <= x2 + 1E-06 || y2 <= valueY1 + 1E-06)
+                        double cutMinX = Math.Max(rect.minX, clipMinX);
+                        double cutMaxX = Math.Min(rect.maxX, clipMaxX);
+            double cutMinY = Math.Max(rect.minY, clipMinY);
+                        double cutMaxY = Math.Min(rect.maxY, clipMaxY);
+                        if (cutMaxX <= cutMinX + 1E-06 || cutMaxY <= cutMinY + 1E-06)
             {
-              valueTupleList2.Add(valueTuple1);
+              next.Add(rect);
             }
             else
             {
-                            if (valueTuple1.maxY > y2 + 1E-06)
-                valueTupleList2.Add((valueTuple1.minX, valueTuple1.maxX, y2, valueTuple1.maxY));
-                            if (valueY1 > valueTuple1.minY + 1E-06)
-                valueTupleList2.Add((valueTuple1.minX, valueTuple1.maxX, valueTuple1.minY, valueY1));
-                            if (x2 > valueTuple1.minX + 1E-06)
-                valueTupleList2.Add((valueTuple1.minX, x2, valueY1, y2));
-                            if (valueTuple1.maxX > x3 + 1E-06)
-                valueTupleList2.Add((x3, valueTuple1.maxX, valueY1, y2));
+                            if (rect.maxY > cutMaxY + 1E-06)
+                next.Add((rect.minX, rect.maxX, cutMaxY, rect.maxY));
+                            if (cutMinY > rect.minY + 1E-06)
+                next.Add((rect.minX, rect.maxX, rect.minY, cutMinY));
+                            if (cutMinX > rect.minX + 1E-06)
+                next.Add((rect.minX, cutMinX, cutMinY, cutMaxY));
+                            if (rect.maxX > cutMaxX + 1E-06)
+                next.Add((cutMaxX, rect.maxX, cutMinY, cutMaxY));
             }
           }
-          valueTupleList1 = valueTupleList2;
+          remaining = next;
         }
       }
     }
-    return valueTupleList1;
+    return remaining;
   }
 
   private List<SpeckleDataObjectWrapper> BuildSlabOpeningWrappers(
