@@ -203,22 +203,22 @@ public partial class MBPToSpeckleConverter
     BuildingData data,
     List<string> rootPath)
   {
-        List<SpeckleDataObjectWrapper> dataObjectWrapperList = new List<SpeckleDataObjectWrapper>();
+        List<SpeckleDataObjectWrapper> result = new List<SpeckleDataObjectWrapper>();
     if (data.Layout_SlabOpening == null)
-      return dataObjectWrapperList;
+      return result;
 
-    List<string> rootPath1 = new List<string>(rootPath)
+    List<string> path = new List<string>(rootPath)
     {
       "SlabOpenings"
     };
     foreach (LayoutSlabOpening op in data.Layout_SlabOpening)
     {
-            (double, double, double, double)? nullable1;
+            (double, double, double, double)? area;
       if (op != null && !op.Is_Void)
       {
-        nullable1 = this._grid.ParseAreaCode(op.Area_Code);
-        double? num1 = this._grid.ResolveBeamTopZ(op.Floor);
-        if (!nullable1.HasValue || !num1.HasValue)
+        area = this._grid.ParseAreaCode(op.Area_Code);
+        double? beamTopZ = this._grid.ResolveBeamTopZ(op.Floor);
+        if (!area.HasValue || !beamTopZ.HasValue)
         {
           this._reporter.RecordSkip("SlabOpenings", "resolve failed: " + op.Floor + " " + op.Area_Code);
         }
@@ -228,9 +228,9 @@ public partial class MBPToSpeckleConverter
         }
         else
         {
-          string str1 = "";
-          double num2 = 0.0;
-          string str2 = "";
+          string parentSlabId = "";
+          double slabOffsetZ = 0.0;
+          string slabTypeId = "";
           if (data.Layout_Slab != null)
           {
             LayoutSlab layoutSlab = data.Layout_Slab.FirstOrDefault(s =>
@@ -241,48 +241,48 @@ public partial class MBPToSpeckleConverter
             });
             if (layoutSlab != null)
             {
-              str1 = layoutSlab.Instance_ID ?? "";
-              num2 = layoutSlab.Offset_Z;
-              str2 = layoutSlab.Type_ID ?? "";
+              parentSlabId = layoutSlab.Instance_ID ?? "";
+              slabOffsetZ = layoutSlab.Offset_Z;
+              slabTypeId = layoutSlab.Type_ID ?? "";
             }
           }
-          double num3 = nullable1.Value.Item1 + op.Center_X;
-          double num4 = nullable1.Value.Item3 + op.Center_Y;
-                    double num5 = MBPToSpeckleConverter.ResolveSlabCatalogThickness(data, str2);
-                    double num6;
+          double centerX = area.Value.Item1 + op.Center_X;
+          double centerY = area.Value.Item3 + op.Center_Y;
+                    double slabThickness = MBPToSpeckleConverter.ResolveSlabCatalogThickness(data, slabTypeId);
+                    double openingZ;
           if (this._mode != SpeckleExportMode.Analytical)
           {
-            double? nullable2 = this._grid.ResolveSlabTopZ(op.Floor, num5);
-            num6 = (nullable2.HasValue ? nullable2.GetValueOrDefault() : num1.Value) + num2;
+            double? slabTopZ = this._grid.ResolveSlabTopZ(op.Floor, slabThickness);
+            openingZ = (slabTopZ.HasValue ? slabTopZ.GetValueOrDefault() : beamTopZ.Value) + slabOffsetZ;
           }
           else
-            num6 = num1.Value;
+            openingZ = beamTopZ.Value;
           MB_GridGeometry.GridQuad quad;
-          bool flag = this._grid.TryGetMovedAreaQuad(op.Area_Code, out quad);
-          double num7 = nullable1.Value.Item2 - nullable1.Value.Item1;
-          double num8 = nullable1.Value.Item4 - nullable1.Value.Item3;
+          bool hasMovedQuad = this._grid.TryGetMovedAreaQuad(op.Area_Code, out quad);
+          double areaWidth = area.Value.Item2 - area.Value.Item1;
+          double areaDepth = area.Value.Item4 - area.Value.Item3;
           // Maps a point of the area rectangle into the moved quad (bilinear, as in BuildSlabWrappers).
-          (double, double) hx(double px, double py) => quad.PointAt((px - nullable1.Value.Item1) / num7, (py - nullable1.Value.Item3) / num8);
-          (double, double, double) hy((double, double, double) p) { var (qx, qy) = hx(p.Item1, p.Item2); return (qx, qy, p.Item3); }
-          SpeckleGeometryWrapper geometryWrapper1;
+          (double, double) toMovedQuad(double px, double py) => quad.PointAt((px - area.Value.Item1) / areaWidth, (py - area.Value.Item3) / areaDepth);
+          (double, double, double) toMovedQuadPoint((double, double, double) p) { var (qx, qy) = toMovedQuad(p.Item1, p.Item2); return (qx, qy, p.Item3); }
+          SpeckleGeometryWrapper geom;
           if (string.Equals(op.Shape, "Circle", StringComparison.OrdinalIgnoreCase))
           {
-            double x1 = op.Width / 2.0;
-            double x2 = num3;
-            double num9 = num4;
-            if (flag)
+            double radius = op.Width / 2.0;
+            double circleX = centerX;
+            double circleY = centerY;
+            if (hasMovedQuad)
             {
-                            (double, double) valueTuple2 = hx(num3, num4);
-              x2 = valueTuple2.Item1;
-              num9 = valueTuple2.Item2;
+                            (double, double) moved = toMovedQuad(centerX, centerY);
+              circleX = moved.Item1;
+              circleY = moved.Item2;
             }
-            List<(double x, double y, double z)> valueTupleList = new List<(double, double, double)>();
+            List<(double x, double y, double z)> circlePoints = new List<(double, double, double)>();
             for (int index = 0; index < 24; ++index)
             {
-              double num10 = 2.0 * Math.PI * index / 24.0;
-              valueTupleList.Add((x2 + x1 * Math.Cos(num10), num9 + x1 * Math.Sin(num10), num6));
+              double angle = 2.0 * Math.PI * index / 24.0;
+              circlePoints.Add((circleX + radius * Math.Cos(angle), circleY + radius * Math.Sin(angle), openingZ));
             }
-            geometryWrapper1 = CreatePolygonMeshGeometryWrapper(valueTupleList, rootPath1);
+            geom = CreatePolygonMeshGeometryWrapper(circlePoints, path);
           }
           else
           {
@@ -291,34 +291,34 @@ public partial class MBPToSpeckleConverter
               this._reporter.RecordSkip("SlabOpenings", string.Format("invalid Depth: {0}", op.Depth));
               continue;
             }
-            double num11 = op.Width / 2.0;
-            double num12 = op.Depth / 2.0;
+            double halfWidth = op.Width / 2.0;
+            double halfDepth = op.Depth / 2.0;
             List<(double x, double y, double z)> pts = new List<(double, double, double)>()
             {
-              (num3 - num11, num4 - num12, num6),
-              (num3 + num11, num4 - num12, num6),
-              (num3 + num11, num4 + num12, num6),
-              (num3 - num11, num4 + num12, num6)
+              (centerX - halfWidth, centerY - halfDepth, openingZ),
+              (centerX + halfWidth, centerY - halfDepth, openingZ),
+              (centerX + halfWidth, centerY + halfDepth, openingZ),
+              (centerX - halfWidth, centerY + halfDepth, openingZ)
             };
-            if (flag)
-              pts = pts.Select(hy).ToList();
-            geometryWrapper1 = CreatePolygonMeshGeometryWrapper(pts, rootPath1);
+            if (hasMovedQuad)
+              pts = pts.Select(toMovedQuadPoint).ToList();
+            geom = CreatePolygonMeshGeometryWrapper(pts, path);
           }
-          if (geometryWrapper1 != null)
+          if (geom != null)
           {
             DataObject dataObject = new DataObject()
             {
               name = op.Instance_ID ?? "SlabOpening",
               displayValue = new List<Base>()
               {
-                ((SpeckleWrapper) geometryWrapper1).Base
+                ((SpeckleWrapper) geom).Base
               },
               properties = new Dictionary<string, object>()
               {
                 ["mbp_member_type"] = "SlabOpening",
                 ["mbp_floor"] = op.Floor ?? "",
                 ["mbp_area_code"] = op.Area_Code ?? "",
-                ["mbp_parent_instance_id"] = str1,
+                ["mbp_parent_instance_id"] = parentSlabId,
                 ["mbp_center_x"] = op.Center_X,
                 ["mbp_center_y"] = op.Center_Y,
                 ["mbp_width"] = op.Width,
@@ -332,15 +332,15 @@ public partial class MBPToSpeckleConverter
             SpeckleDataObjectWrapper speckleDataObjectWrapper = new SpeckleDataObjectWrapper();
             ((SpeckleWrapper) speckleDataObjectWrapper).Base = dataObject;
             speckleDataObjectWrapper.DataObject = dataObject;
-            speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geometryWrapper1 };
-            speckleDataObjectWrapper.Path = rootPath1;
-            dataObjectWrapperList.Add(speckleDataObjectWrapper);
+            speckleDataObjectWrapper.Geometries = new List<SpeckleGeometryWrapper>() { geom };
+            speckleDataObjectWrapper.Path = path;
+            result.Add(speckleDataObjectWrapper);
             this._reporter.RecordSuccess("SlabOpenings");
           }
         }
       }
     }
-    return dataObjectWrapperList;
+    return result;
   }
 
   private List<SpeckleDataObjectWrapper> BuildSecondaryBeamWrappers(
