@@ -347,73 +347,73 @@ public partial class MBPToSpeckleConverter
     BuildingData data,
     List<string> rootPath)
   {
-        List<SpeckleDataObjectWrapper> speckleDataObjectWrapperList = new List<SpeckleDataObjectWrapper>();
+        List<SpeckleDataObjectWrapper> result = new List<SpeckleDataObjectWrapper>();
     if (data.Layout_SecondaryBeam == null)
-      return speckleDataObjectWrapperList;
-    List<string> rootPath1 = new List<string>(rootPath)
+      return result;
+    List<string> path = new List<string>(rootPath)
     {
       "SecondaryBeams"
     };
-    foreach (LayoutSecondaryBeam i in data.Layout_SecondaryBeam)
+    foreach (LayoutSecondaryBeam sb in data.Layout_SecondaryBeam)
     {
-      if (i != null && !i.Is_Void && i.Division > 0)
+      if (sb != null && !sb.Is_Void && sb.Division > 0)
       {
-                (double, double, double, double)? nullable1 = this._grid.ParseAreaCode(i.Area_Code);
-        double? num1 = this._grid.ResolveBeamTopZ(i.Floor);
-        if (!nullable1.HasValue || !num1.HasValue)
+                (double, double, double, double)? area = this._grid.ParseAreaCode(sb.Area_Code);
+        double? beamTopZ = this._grid.ResolveBeamTopZ(sb.Floor);
+        if (!area.HasValue || !beamTopZ.HasValue)
         {
-          this._reporter.RecordSkip("SecondaryBeams", "resolve failed: " + i.Floor + " " + i.Area_Code);
+          this._reporter.RecordSkip("SecondaryBeams", "resolve failed: " + sb.Floor + " " + sb.Area_Code);
         }
         else
         {
-          List<SpanEntry> spans = i.Spans != null ? i.Spans.OrderBy(s => s.Span_Index).ToList() : null;
+          List<SpanEntry> spans = sb.Spans != null ? sb.Spans.OrderBy(s => s.Span_Index).ToList() : null;
           if (spans == null)
             spans = new List<SpanEntry>();
-          bool isXDir = string.Equals(i.Direction, "X", StringComparison.OrdinalIgnoreCase);
+          bool isXDir = string.Equals(sb.Direction, "X", StringComparison.OrdinalIgnoreCase);
           MB_GridGeometry.GridQuad quad;
-          bool quadAreacode = this._grid.TryGetMovedAreaQuad(i.Area_Code, out quad);
-          for (int splitIndex = 1; splitIndex <= i.Division; ++splitIndex)
+          bool hasMovedQuad = this._grid.TryGetMovedAreaQuad(sb.Area_Code, out quad);
+          for (int splitIndex = 1; splitIndex <= sb.Division; ++splitIndex)
           {
-            double x1;
-            double num2;
-            double x2;
-            double z;
+            double startX;
+            double startY;
+            double endX;
+            double endY;
             if (isXDir)
             {
-              double num3 = nullable1.Value.Item3 + (nullable1.Value.Item4 - nullable1.Value.Item3) * splitIndex / (i.Division + 1);
-              x1 = nullable1.Value.Item1;
-              num2 = num3;
-              x2 = nullable1.Value.Item2;
-              z = num3;
-              if (quadAreacode)
+              double lineY = area.Value.Item3 + (area.Value.Item4 - area.Value.Item3) * splitIndex / (sb.Division + 1);
+              startX = area.Value.Item1;
+              startY = lineY;
+              endX = area.Value.Item2;
+              endY = lineY;
+              if (hasMovedQuad)
               {
-                                double num4 = nullable1.Value.Item4 > nullable1.Value.Item3 ? (num3 - nullable1.Value.Item3) / (nullable1.Value.Item4 - nullable1.Value.Item3) : 0.0;
-                ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>> valueTuple = quad.SpanLineAtV(num4);
-                (double x, double y) tuple1 = valueTuple.Item1;
-                (double x, double y) tuple2 = valueTuple.Item2;
-                x1 = tuple1.x;
-                num2 = tuple1.y;
-                x2 = tuple2.x;
-                z = tuple2.y;
+                                double ratio = area.Value.Item4 > area.Value.Item3 ? (lineY - area.Value.Item3) / (area.Value.Item4 - area.Value.Item3) : 0.0;
+                ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>> spanLine = quad.SpanLineAtV(ratio);
+                (double x, double y) lineStart = spanLine.Item1;
+                (double x, double y) lineEnd = spanLine.Item2;
+                startX = lineStart.x;
+                startY = lineStart.y;
+                endX = lineEnd.x;
+                endY = lineEnd.y;
               }
             }
             else
             {
-              double num5 = nullable1.Value.Item1 + (nullable1.Value.Item2 - nullable1.Value.Item1) * splitIndex / (i.Division + 1);
-              x1 = num5;
-              num2 = nullable1.Value.Item3;
-              x2 = num5;
-              z = nullable1.Value.Item4;
-              if (quadAreacode)
+              double lineX = area.Value.Item1 + (area.Value.Item2 - area.Value.Item1) * splitIndex / (sb.Division + 1);
+              startX = lineX;
+              startY = area.Value.Item3;
+              endX = lineX;
+              endY = area.Value.Item4;
+              if (hasMovedQuad)
               {
-                                double num4 = nullable1.Value.Item2 > nullable1.Value.Item1 ? (num5 - nullable1.Value.Item1) / (nullable1.Value.Item2 - nullable1.Value.Item1) : 0.0;
-                ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>> valueTuple = quad.SpanLineAtU(num4);
-                (double x, double y) tuple3 = valueTuple.Item1;
-                (double x, double y) tuple4 = valueTuple.Item2;
-                x1 = tuple3.x;
-                num2 = tuple3.y;
-                x2 = tuple4.x;
-                z = tuple4.y;
+                                double ratio = area.Value.Item2 > area.Value.Item1 ? (lineX - area.Value.Item1) / (area.Value.Item2 - area.Value.Item1) : 0.0;
+                ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>> spanLine = quad.SpanLineAtU(ratio);
+                (double x, double y) lineStart = spanLine.Item1;
+                (double x, double y) lineEnd = spanLine.Item2;
+                startX = lineStart.x;
+                startY = lineStart.y;
+                endX = lineEnd.x;
+                endY = lineEnd.y;
               }
             }
             SpanEntry span = spans.FirstOrDefault(s => s.Span_Index == splitIndex) ?? (splitIndex - 1 < spans.Count ? spans[splitIndex - 1] : null);
@@ -423,42 +423,42 @@ public partial class MBPToSpeckleConverter
             string typeId = span != null ? span.Type_ID ?? "" : "";
             string slabTypeId = span != null ? span.Slab_Type_ID ?? "" : "";
             double offsetSlabZ = span != null ? span.Offset_Slab_Z : 0.0;
-            string str1 = span == null || string.IsNullOrWhiteSpace(span.Justification) ? "Top" : span.Justification;
-            double num6 = this._mode == SpeckleExportMode.Analytical ? 0.0 : offsetStartZ;
-            double num7 = this._mode == SpeckleExportMode.Analytical ? 0.0 : offsetEndZ;
-            double num8 = num1.Value + num6;
-            double num9 = num1.Value + num7;
+            string justification = span == null || string.IsNullOrWhiteSpace(span.Justification) ? "Top" : span.Justification;
+            double appliedOffsetStartZ = this._mode == SpeckleExportMode.Analytical ? 0.0 : offsetStartZ;
+            double appliedOffsetEndZ = this._mode == SpeckleExportMode.Analytical ? 0.0 : offsetEndZ;
+            double startZ = beamTopZ.Value + appliedOffsetStartZ;
+            double endZ = beamTopZ.Value + appliedOffsetEndZ;
             SpeckleGeometryWrapper geometryWrapper = null;
             if (this._mode == SpeckleExportMode.Physical && data.Catalog_SecondaryBeam != null && !string.IsNullOrEmpty(typeId))
             {
               SecondaryBeamCatalog secondaryBeamCatalog = data.Catalog_SecondaryBeam.FirstOrDefault(c => string.Equals(c.Type_ID, typeId, StringComparison.OrdinalIgnoreCase));
               if (secondaryBeamCatalog != null)
               {
-                ValueTuple<double, double> sectionDims1 = JustificationHelper.GetSectionDims(secondaryBeamCatalog);
-                double itemX = sectionDims1.Item1;
-                double itemY = sectionDims1.Item2;
-                if (itemX > 0.0 && itemY > 0.0)
+                ValueTuple<double, double> dims = JustificationHelper.GetSectionDims(secondaryBeamCatalog);
+                double width = dims.Item1;
+                double depth = dims.Item2;
+                if (width > 0.0 && depth > 0.0)
                 {
-                  double levelOffset = JustificationHelper.GetFloorLevelOffset(str1, itemY, 1.0) - itemY / 2.0;
+                  double levelOffset = JustificationHelper.GetFloorLevelOffset(justification, depth, 1.0) - depth / 2.0;
                   if (secondaryBeamCatalog.Number_Of_Sections == "2" || secondaryBeamCatalog.Number_Of_Sections == "3")
                   {
-                    ValueTuple<double, double> sectionDimsEnd = JustificationHelper.GetSectionDimsEnd(secondaryBeamCatalog);
-                    double itemX1 = sectionDimsEnd.Item1;
-                    double itemY1 = sectionDimsEnd.Item2;
-                    if (itemX1 > 0.0 && itemY1 > 0.0)
+                    ValueTuple<double, double> endDims = JustificationHelper.GetSectionDimsEnd(secondaryBeamCatalog);
+                    double endWidth = endDims.Item1;
+                    double endDepth = endDims.Item2;
+                    if (endWidth > 0.0 && endDepth > 0.0)
                     {
-                      double jzEnd = JustificationHelper.GetFloorLevelOffset(str1, itemY1, 1.0) - itemY1 / 2.0;
-                      geometryWrapper = CreateTaperedBeamBoxMeshGeometryWrapper(x1, num2, num8 + levelOffset, x2, z, num9 + jzEnd, itemX, itemY, itemX1, itemY1, rotation, rootPath1);
+                      double endLevelOffset = JustificationHelper.GetFloorLevelOffset(justification, endDepth, 1.0) - endDepth / 2.0;
+                      geometryWrapper = CreateTaperedBeamBoxMeshGeometryWrapper(startX, startY, startZ + levelOffset, endX, endY, endZ + endLevelOffset, width, depth, endWidth, endDepth, rotation, path);
                     }
                   }
                   if (geometryWrapper == null)
-                    geometryWrapper = CreateBeamBoxMeshGeometryWrapper(x1, num2, num8 + levelOffset, x2, z, num9 + levelOffset, itemX, itemY, rotation, rootPath1);
+                    geometryWrapper = CreateBeamBoxMeshGeometryWrapper(startX, startY, startZ + levelOffset, endX, endY, endZ + levelOffset, width, depth, rotation, path);
                 }
               }
             }
             if (geometryWrapper == null)
-              geometryWrapper = CreateLineGeometryWrapper(x1, num2, num8, x2, z, num9, rootPath1);
-            string objectName = string.IsNullOrEmpty(i.Instance_ID) ? Guid.NewGuid().ToString() : string.Format("{0}#span{1}", i.Instance_ID, splitIndex);
+              geometryWrapper = CreateLineGeometryWrapper(startX, startY, startZ, endX, endY, endZ, path);
+            string objectName = string.IsNullOrEmpty(sb.Instance_ID) ? Guid.NewGuid().ToString() : string.Format("{0}#span{1}", sb.Instance_ID, splitIndex);
             DataObject dataObject = new DataObject()
             {
               name = objectName,
@@ -469,11 +469,11 @@ public partial class MBPToSpeckleConverter
               properties = new Dictionary<string, object>()
               {
                 ["mbp_member_type"] = "SecondaryBeam",
-                ["mbp_floor"] = i.Floor ?? "",
-                ["mbp_parent_instance_id"] = i.Instance_ID ?? "",
-                ["mbp_parent_area_code"] = i.Area_Code ?? "",
-                ["mbp_parent_direction"] = i.Direction ?? "X",
-                ["mbp_parent_division"] = i.Division,
+                ["mbp_floor"] = sb.Floor ?? "",
+                ["mbp_parent_instance_id"] = sb.Instance_ID ?? "",
+                ["mbp_parent_area_code"] = sb.Area_Code ?? "",
+                ["mbp_parent_direction"] = sb.Direction ?? "X",
+                ["mbp_parent_division"] = sb.Division,
                 ["mbp_span_index"] = splitIndex,
                 ["mbp_type_id"] = typeId,
                 ["mbp_slab_type_id"] = slabTypeId,
@@ -481,13 +481,13 @@ public partial class MBPToSpeckleConverter
                 ["mbp_offset_end_z"] = offsetEndZ,
                 ["mbp_offset_slab_z"] = offsetSlabZ,
                 ["mbp_rotation"] = rotation,
-                ["mbp_justification"] = str1,
-                ["mbp_joint_start"] = i.Joint_Start ?? "Pin",
-                ["mbp_joint_end"] = i.Joint_End ?? "Pin",
-                ["mbp_trailing_slab_type_id"] = splitIndex == i.Division ? i.Trailing_Slab_Type_ID ?? "" : "",
-                ["mbp_trailing_offset_slab_z"] = splitIndex == i.Division ? i.Trailing_Offset_Slab_Z : 0.0,
-                ["mbp_notes"] = splitIndex == 1 ? i.Notes ?? "" : "",
-                ["mbp_custom_properties_json"] = splitIndex == 1 ? MBPToSpeckleConverter.SerializeCustomProperties(i.CustomProperties) : ""
+                ["mbp_justification"] = justification,
+                ["mbp_joint_start"] = sb.Joint_Start ?? "Pin",
+                ["mbp_joint_end"] = sb.Joint_End ?? "Pin",
+                ["mbp_trailing_slab_type_id"] = splitIndex == sb.Division ? sb.Trailing_Slab_Type_ID ?? "" : "",
+                ["mbp_trailing_offset_slab_z"] = splitIndex == sb.Division ? sb.Trailing_Offset_Slab_Z : 0.0,
+                ["mbp_notes"] = splitIndex == 1 ? sb.Notes ?? "" : "",
+                ["mbp_custom_properties_json"] = splitIndex == 1 ? MBPToSpeckleConverter.SerializeCustomProperties(sb.CustomProperties) : ""
               },
               applicationId = objectName
             };
@@ -495,14 +495,14 @@ public partial class MBPToSpeckleConverter
             ((SpeckleWrapper) speckleDataObjectWrapper).Base = dataObject;
             speckleDataObjectWrapper.DataObject = dataObject;
             speckleDataObjectWrapper.Geometries = new List<Speckle.Connectors.GrasshopperShared.Parameters.SpeckleGeometryWrapper>() { geometryWrapper };
-            speckleDataObjectWrapper.Path = rootPath1;
-            speckleDataObjectWrapperList.Add(speckleDataObjectWrapper);
+            speckleDataObjectWrapper.Path = path;
+            result.Add(speckleDataObjectWrapper);
             this._reporter.RecordSuccess("SecondaryBeams");
           }
         }
       }
     }
-    return speckleDataObjectWrapperList;
+    return result;
   }
 }
 #endif
