@@ -333,17 +333,17 @@ public partial class MBPToSpeckleConverter
 
         double hwS = startWidth / 2, hdS = startDepth / 2;
         double hwE = endWidth / 2, hdE = endDepth / 2;
-        (double X, double Y, double Z) cs(double px, double py, double pz, double hw, double hd, int a, int b) =>
+        (double X, double Y, double Z) corner(double px, double py, double pz, double hw, double hd, int a, int b) =>
             (px + a * hw * yx + b * hd * zx, py + a * hw * yy + b * hd * zy, pz + a * hw * yz + b * hd * zz);
 
-        var p1 = cs(sx, sy, sz, hwS, hdS, -1, -1);
-        var p2 = cs(sx, sy, sz, hwS, hdS, -1, 1);
-        var p3 = cs(sx, sy, sz, hwS, hdS, 1, -1);
-        var p4 = cs(sx, sy, sz, hwS, hdS, 1, 1);
-        var p5 = cs(ex, ey, ez, hwE, hdE, -1, -1);
-        var p6 = cs(ex, ey, ez, hwE, hdE, -1, 1);
-        var p7 = cs(ex, ey, ez, hwE, hdE, 1, -1);
-        var p8 = cs(ex, ey, ez, hwE, hdE, 1, 1);
+        var p1 = corner(sx, sy, sz, hwS, hdS, -1, -1);
+        var p2 = corner(sx, sy, sz, hwS, hdS, -1, 1);
+        var p3 = corner(sx, sy, sz, hwS, hdS, 1, -1);
+        var p4 = corner(sx, sy, sz, hwS, hdS, 1, 1);
+        var p5 = corner(ex, ey, ez, hwE, hdE, -1, -1);
+        var p6 = corner(ex, ey, ez, hwE, hdE, -1, 1);
+        var p7 = corner(ex, ey, ez, hwE, hdE, 1, -1);
+        var p8 = corner(ex, ey, ez, hwE, hdE, 1, 1);
 
         var polygons = new List<List<(double X, double Y, double Z)>>
         {

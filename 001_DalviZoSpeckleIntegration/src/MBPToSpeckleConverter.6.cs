@@ -284,7 +284,7 @@ namespace DalviZo.SpeckleIntegration
             var ny = lx;
 
             // 基点 (px, py) から法線方向に offset だけずらし、高さ z に置いた点
-            (double x, double y, double z) cu(double px, double py, double offset, double z) => (
+            (double x, double y, double z) offsetPoint(double px, double py, double offset, double z) => (
                 px + nx * offset,
                 py + ny * offset,
                 z
@@ -304,22 +304,22 @@ namespace DalviZo.SpeckleIntegration
             var yFootTop = yStemBot;
             var yFootBot = yFootTop - footingD;
 
-            var a_top_R = cu(sx, sy, halfStemW, yTop);
-            var a_top_L = cu(sx, sy, -halfStemW, yTop);
-            var a_stem_top_R = cu(sx, sy, halfStemW, yStemBot);
-            var a_stem_top_L = cu(sx, sy, -halfStemW, yStemBot);
-            var b_top_R = cu(ex, ey, halfStemW, yTop);
-            var b_top_L = cu(ex, ey, -halfStemW, yTop);
-            var b_stem_top_R = cu(ex, ey, halfStemW, yStemBot);
-            var b_stem_top_L = cu(ex, ey, -halfStemW, yStemBot);
-            var a_foot_top_R = cu(sx, sy, halfFootW, yFootTop);
-            var a_foot_top_L = cu(sx, sy, -halfFootW, yFootTop);
-            var a_foot_bot_R = cu(sx, sy, halfFootW, yFootBot);
-            var a_foot_bot_L = cu(sx, sy, -halfFootW, yFootBot);
-            var b_foot_top_R = cu(ex, ey, halfFootW, yFootTop);
-            var b_foot_top_L = cu(ex, ey, -halfFootW, yFootTop);
-            var b_foot_bot_R = cu(ex, ey, halfFootW, yFootBot);
-            var b_foot_bot_L = cu(ex, ey, -halfFootW, yFootBot);
+            var a_top_R = offsetPoint(sx, sy, halfStemW, yTop);
+            var a_top_L = offsetPoint(sx, sy, -halfStemW, yTop);
+            var a_stem_top_R = offsetPoint(sx, sy, halfStemW, yStemBot);
+            var a_stem_top_L = offsetPoint(sx, sy, -halfStemW, yStemBot);
+            var b_top_R = offsetPoint(ex, ey, halfStemW, yTop);
+            var b_top_L = offsetPoint(ex, ey, -halfStemW, yTop);
+            var b_stem_top_R = offsetPoint(ex, ey, halfStemW, yStemBot);
+            var b_stem_top_L = offsetPoint(ex, ey, -halfStemW, yStemBot);
+            var a_foot_top_R = offsetPoint(sx, sy, halfFootW, yFootTop);
+            var a_foot_top_L = offsetPoint(sx, sy, -halfFootW, yFootTop);
+            var a_foot_bot_R = offsetPoint(sx, sy, halfFootW, yFootBot);
+            var a_foot_bot_L = offsetPoint(sx, sy, -halfFootW, yFootBot);
+            var b_foot_top_R = offsetPoint(ex, ey, halfFootW, yFootTop);
+            var b_foot_top_L = offsetPoint(ex, ey, -halfFootW, yFootTop);
+            var b_foot_bot_R = offsetPoint(ex, ey, halfFootW, yFootBot);
+            var b_foot_bot_L = offsetPoint(ex, ey, -halfFootW, yFootBot);
 
             var polygons = new List<List<(double x, double y, double z)>>
             {
@@ -329,8 +329,8 @@ namespace DalviZo.SpeckleIntegration
                 new List<(double x, double y, double z)> { a_foot_bot_R, a_foot_bot_L, b_foot_bot_L, b_foot_bot_R }, // bottom foot
                 new List<(double x, double y, double z)> { a_foot_top_R, a_foot_bot_R, b_foot_bot_R, b_foot_top_R }, // foot right outer
                 new List<(double x, double y, double z)> { a_foot_top_L, b_foot_top_L, b_foot_bot_L, a_foot_bot_L }, // foot left outer
-                new List<(double x, double y, double z)> { a_foot_top_R, b_foot_top_R, cu(ex, ey, halfStemW, yFootTop), cu(sx, sy, halfStemW, yFootTop) }, // foot top right
-                new List<(double x, double y, double z)> { cu(sx, sy, -halfStemW, yFootTop), cu(ex, ey, -halfStemW, yFootTop), b_foot_top_L, a_foot_top_L }, // foot top left
+                new List<(double x, double y, double z)> { a_foot_top_R, b_foot_top_R, offsetPoint(ex, ey, halfStemW, yFootTop), offsetPoint(sx, sy, halfStemW, yFootTop) }, // foot top right
+                new List<(double x, double y, double z)> { offsetPoint(sx, sy, -halfStemW, yFootTop), offsetPoint(ex, ey, -halfStemW, yFootTop), b_foot_top_L, a_foot_top_L }, // foot top left
                 new List<(double x, double y, double z)> { a_top_R, a_top_L, a_stem_top_L, a_stem_top_R }, // start cap
                 new List<(double x, double y, double z)> { a_foot_top_R, a_foot_top_L, a_foot_bot_L, a_foot_bot_R }, // start foot cap
                 new List<(double x, double y, double z)> { b_top_R, b_stem_top_R, b_stem_top_L, b_top_L }, // end cap
