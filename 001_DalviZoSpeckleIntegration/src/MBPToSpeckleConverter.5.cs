@@ -45,7 +45,7 @@ public partial class MBPToSpeckleConverter
                 if (topZ == null) continue;
 
                 // Spans を Span_Index 順に並べる（不足する区間は Trailing 定義で補う）。
-                List<SpanEntry> scs = sb.Spans?.OrderBy(s => s.Span_Index).ToList() ?? new List<SpanEntry>();
+                List<SpanEntry> sortedSpans = sb.Spans?.OrderBy(s => s.Span_Index).ToList() ?? new List<SpanEntry>();
 
                 bool isXDir = string.Equals(sb.Direction, "X", StringComparison.OrdinalIgnoreCase);
                 // A beam with Division n splits the area into n + 1 slabs. For example, Division 2
@@ -95,10 +95,10 @@ public partial class MBPToSpeckleConverter
                     // Spans are matched by position after sorting, not by their Span_Index value.
                     // If the list is shorter than the number of strips, every later strip takes
                     // the Trailing definition.
-                    if (spanIdx <= scs.Count)
+                    if (spanIdx <= sortedSpans.Count)
                     {
-                        slabTypeId = scs[spanIdx - 1].Slab_Type_ID ?? "";
-                        slabOffsetZ = scs[spanIdx - 1].Offset_Slab_Z;
+                        slabTypeId = sortedSpans[spanIdx - 1].Slab_Type_ID ?? "";
+                        slabOffsetZ = sortedSpans[spanIdx - 1].Offset_Slab_Z;
                     }
                     else
                     {
@@ -268,7 +268,7 @@ public partial class MBPToSpeckleConverter
                 }
 
                 bool isXDirTb = string.Equals(tb.Direction, "X", StringComparison.OrdinalIgnoreCase);
-                List<SpanEntry> scsTb = tb.Spans?.OrderBy(s => s.Span_Index).ToList() ?? new List<SpanEntry>();
+                List<SpanEntry> sortedSpansTb = tb.Spans?.OrderBy(s => s.Span_Index).ToList() ?? new List<SpanEntry>();
 
                 MB_GridGeometry.GridQuad parentQuadForTb = default;
                 bool hasMovedQuadTb = _grid.TryGetMovedAreaQuad(parentSb.Area_Code, out parentQuadForTb);
@@ -304,10 +304,10 @@ public partial class MBPToSpeckleConverter
 
                     string slabTypeId;
                     double slabOffsetZ;
-                    if (tbSpanIdx <= scsTb.Count)
+                    if (tbSpanIdx <= sortedSpansTb.Count)
                     {
-                        slabTypeId = scsTb[tbSpanIdx - 1].Slab_Type_ID ?? "";
-                        slabOffsetZ = scsTb[tbSpanIdx - 1].Offset_Slab_Z;
+                        slabTypeId = sortedSpansTb[tbSpanIdx - 1].Slab_Type_ID ?? "";
+                        slabOffsetZ = sortedSpansTb[tbSpanIdx - 1].Offset_Slab_Z;
                     }
                     else
                     {
