@@ -76,21 +76,21 @@ namespace DalviZo.SpeckleIntegration
                 // Only assemblies already loaded into the AppDomain are seen; this never loads
                 // from disk, so a Connector that is installed but not yet loaded by Grasshopper
                 // counts as missing.
-                var conAsm = FindLoadedAssembly(loaded, SpeckleSdkName);
-                var kitAsm = FindLoadedAssembly(loaded, SpeckleObjectsName);
-                var ghAsm = FindLoadedAssembly(loaded, SpeckleConnectorName);
+                var sdkAsm = FindLoadedAssembly(loaded, SpeckleSdkName);
+                var objectsAsm = FindLoadedAssembly(loaded, SpeckleObjectsName);
+                var connectorAsm = FindLoadedAssembly(loaded, SpeckleConnectorName);
 
                 // All three assemblies must be present; the message lists every missing one, not
                 // just the first, in the order SDK, Objects, Connector.
-                if (conAsm == null || kitAsm == null || ghAsm == null)
+                if (sdkAsm == null || objectsAsm == null || connectorAsm == null)
                 {
-                    var sb = new System.Collections.Generic.List<string>();
-                    if (conAsm == null) sb.Add(SpeckleSdkName);
-                    if (kitAsm == null) sb.Add(SpeckleObjectsName);
-                    if (ghAsm == null) sb.Add(SpeckleConnectorName);
+                    var missing = new System.Collections.Generic.List<string>();
+                    if (sdkAsm == null) missing.Add(SpeckleSdkName);
+                    if (objectsAsm == null) missing.Add(SpeckleObjectsName);
+                    if (connectorAsm == null) missing.Add(SpeckleConnectorName);
 
                     _errorMessage = "Speckle Connector for Grasshopper is required to use MBP Speckle components.\n" +
-                        "Missing assemblies: " + string.Join(", ", sb) + ".\n" +
+                        "Missing assemblies: " + string.Join(", ", missing) + ".\n" +
                         "Install the latest Speckle Connector for Grasshopper via Rhino's Package Manager " +
                         "(Tools → Package Manager → search 'Speckle') and restart Rhino.";
                     _detectedVersion = "";
@@ -98,7 +98,7 @@ namespace DalviZo.SpeckleIntegration
                     return;
                 }
 
-                _detectedVersion = $"SDK {conAsm.GetName().Version} / Objects {kitAsm.GetName().Version} / Connector {ghAsm.GetName().Version}";
+                _detectedVersion = $"SDK {sdkAsm.GetName().Version} / Objects {objectsAsm.GetName().Version} / Connector {connectorAsm.GetName().Version}";
                 _errorMessage = "";
                 _available = true;
             }
