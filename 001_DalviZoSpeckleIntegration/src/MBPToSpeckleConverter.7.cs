@@ -6,7 +6,6 @@ using Speckle.Connectors.GrasshopperShared.Parameters;
 using Speckle.Objects.Data;
 using Rhino.Geometry;
 using Rhino;
-using DocMisc = Rhino.DocObjects;
 using System.Linq;
 using System;
 using Rhino.Collections;
