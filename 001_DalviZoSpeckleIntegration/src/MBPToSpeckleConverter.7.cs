@@ -17,7 +17,7 @@ namespace DalviZo.SpeckleIntegration
     public partial class MBPToSpeckleConverter
     {
         // =========================================================
-        // No.16: 基礎梁
+        // 基礎梁
         // =========================================================
         private List<SpeckleDataObjectWrapper> BuildStripFoundationWrappers(BuildingData data, List<string> rootPath)
         {
@@ -143,7 +143,7 @@ namespace DalviZo.SpeckleIntegration
         }
 
         // =========================================================
-        // No.17: 基礎マット
+        // 基礎マット
         // =========================================================
         private List<SpeckleDataObjectWrapper> BuildMatFoundationWrappers(BuildingData data, List<string> rootPath)
         {
@@ -240,7 +240,7 @@ namespace DalviZo.SpeckleIntegration
         }
 
         // =========================================================
-        // No.19: 基礎杭 (Line 0) + No.20: 杭配置 custom property
+        // 基礎杭 (Line 0) + 杭配置 custom property
         // =========================================================
         private List<SpeckleDataObjectWrapper> BuildPileWrappers(BuildingData data, List<string> rootPath)
         {

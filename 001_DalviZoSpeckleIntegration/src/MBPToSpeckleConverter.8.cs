@@ -26,7 +26,7 @@ namespace DalviZo.SpeckleIntegration
         private static readonly PropertyInfo _pointValueProp = typeof(Speckle.Objects.Geometry.Point).GetProperty("value");
 
         // ========================================
-        // v4.6.7: 梁点荷载 + 梁线荷载
+        // 梁点荷载 + 梁线荷载
         // ========================================
         // 梁点荷载 — 单个向下箭头(沿梁上一个点)
         // 梁线荷载 — 多个向下箭头沿梁(范围 + step 1500mm间距)
@@ -393,7 +393,7 @@ namespace DalviZo.SpeckleIntegration
         }
 
         // ========================================
-        // v5.11.20: 荷载设置 + Catalog 序列化为 JSON 字符串
+        // 荷载设置 + Catalog 序列化为 JSON 字符串
         // ========================================
 
         /// <summary>
