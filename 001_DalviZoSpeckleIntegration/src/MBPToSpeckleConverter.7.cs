@@ -445,23 +445,22 @@ namespace DalviZo.SpeckleIntegration
                 // bv is the index of this arrow's first vertex. The face indices below are offsets
                 // from it: 0 is the tip, 1 to 4 the pyramid base, 5 to 8 the shaft bottom, 9 to 12
                 // the shaft top.
-                int iP = bv;
                 // ピラミッド 4 三角
-                faces.AddRange(new[] { 3, iP, iP + 1, iP + 2 });
-                faces.AddRange(new[] { 3, iP, iP + 2, iP + 3 });
-                faces.AddRange(new[] { 3, iP, iP + 3, iP + 4 });
-                faces.AddRange(new[] { 3, iP, iP + 4, iP + 1 });
+                faces.AddRange(new[] { 3, bv, bv + 1, bv + 2 });
+                faces.AddRange(new[] { 3, bv, bv + 2, bv + 3 });
+                faces.AddRange(new[] { 3, bv, bv + 3, bv + 4 });
+                faces.AddRange(new[] { 3, bv, bv + 4, bv + 1 });
                 // 軸ボックス
-                faces.AddRange(new[] { 4, iP + 1, iP + 2, iP + 6, iP + 5 });
-                faces.AddRange(new[] { 4, iP + 2, iP + 3, iP + 7, iP + 6 });
-                faces.AddRange(new[] { 4, iP + 3, iP + 4, iP + 8, iP + 7 });
-                faces.AddRange(new[] { 4, iP + 4, iP + 1, iP + 5, iP + 8 });
-                faces.AddRange(new[] { 4, iP + 5, iP + 6, iP + 10, iP + 9 });
-                faces.AddRange(new[] { 4, iP + 6, iP + 7, iP + 11, iP + 10 });
-                faces.AddRange(new[] { 4, iP + 7, iP + 8, iP + 12, iP + 11 });
-                faces.AddRange(new[] { 4, iP + 8, iP + 5, iP + 9, iP + 12 });
+                faces.AddRange(new[] { 4, bv + 1, bv + 2, bv + 6, bv + 5 });
+                faces.AddRange(new[] { 4, bv + 2, bv + 3, bv + 7, bv + 6 });
+                faces.AddRange(new[] { 4, bv + 3, bv + 4, bv + 8, bv + 7 });
+                faces.AddRange(new[] { 4, bv + 4, bv + 1, bv + 5, bv + 8 });
+                faces.AddRange(new[] { 4, bv + 5, bv + 6, bv + 10, bv + 9 });
+                faces.AddRange(new[] { 4, bv + 6, bv + 7, bv + 11, bv + 10 });
+                faces.AddRange(new[] { 4, bv + 7, bv + 8, bv + 12, bv + 11 });
+                faces.AddRange(new[] { 4, bv + 8, bv + 5, bv + 9, bv + 12 });
                 // This quad caps the top of the shaft.
-                faces.AddRange(new[] { 4, iP + 9, iP + 10, iP + 11, iP + 12 });
+                faces.AddRange(new[] { 4, bv + 9, bv + 10, bv + 11, bv + 12 });
 
                 // It must advance by exactly 13 to match the AddV calls above, or the next arrow's
                 // faces point at the wrong vertices.
