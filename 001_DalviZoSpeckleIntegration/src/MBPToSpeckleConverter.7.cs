@@ -411,10 +411,10 @@ namespace DalviZo.SpeckleIntegration
 
             // Each vertex added also adds one colour, so the colours list stays the same length as
             // the vertex list.
-            void AddV(double x, double ax, double z)
+            void AddV(double x, double y, double z)
             {
                 verticesFlat.Add(x);
-                verticesFlat.Add(ax);
+                verticesFlat.Add(y);
                 verticesFlat.Add(z);
                 colors.Add(colorArgb);
             }
