@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Eto.Forms;
 using Eto.Headless;
 using Grasshopper.Kernel;
@@ -14,6 +15,7 @@ namespace DalviZo.Tests.UI
         public static (T editor, W window) Open<T, W>(string file = null) where T : GH_Component, new() where W : Window
         {
             HeadlessPlatform.Setup();
+            SynchronizationContext.SetSynchronizationContext(new UiThreadContext());
             var doc = new GH_Document();
             var gen = GhSolve.Add<DalviZo.Components.Comp_I04_GenerateBuildingInformation>(doc, ("BuildingDefinition", "Office, 2F, 2x2"));
             var editor = file == null ? GhSolve.Add<T>(doc, ("Open", true)) : GhSolve.Add<T>(doc, ("Open", true), ("File", file));
@@ -21,6 +23,14 @@ namespace DalviZo.Tests.UI
             var before = HeadlessPlatform.OpenWindows.ToList();
             doc.NewSolution(false);
             return (editor, HeadlessPlatform.OpenWindows.Except(before).OfType<W>().Single());
+        }
+
+        /// <summary>The test's thread as the editor's UI thread: what its awaits continue with runs one at a time.</summary>
+        sealed class UiThreadContext : SynchronizationContext
+        {
+            static readonly object gate = new object();
+            public override void Post(SendOrPostCallback d, object state) => ThreadPool.QueueUserWorkItem(_ => { lock (gate) d(state); });
+            public override SynchronizationContext CreateCopy() => this;
         }
 
         public static DalviZo.Data.BuildingData Output(GH_Component editor) => (DalviZo.Data.BuildingData)GhSolve.Out1(editor, "Data");
