@@ -18,7 +18,7 @@ namespace DalviZo.SpeckleIntegration
     public partial class MBPToSpeckleConverter
     {
         // ============================================================
-        // Phase 9.3: Foundations（MatFoundation / Pile）, Beam Loads
+        // Foundations（MatFoundation / Pile）, Beam Loads
         // 設計方針:
         //   - Foundations は物理のみで、解析用では skip
         //   - Beam Loads は両方 (物理 + 解析) モードのみ出力
@@ -29,7 +29,7 @@ namespace DalviZo.SpeckleIntegration
         {
             var result = new List<SpeckleDataObjectWrapper>();
             if (data.Layout_MatFoundation == null) return result;
-            // Phase 10.6-B: 物理のみ
+            // 物理のみ
             if (_mode == SpeckleExportMode.Analytical) return result;
 
             // The root path is copied so that adding the group name never changes the caller's
@@ -64,8 +64,8 @@ namespace DalviZo.SpeckleIntegration
                 // property below still records the raw catalog value.
                 double thickness = catMatFd.Slab_Thickness > 0 ? catMatFd.Slab_Thickness : 200.0;
 
-                // Phase 10.1: Area_Code bbox から (width, depth, centerXY) を算出して Box Mesh を生成
-                // Phase 10.11: 退化 Area_Code 検証（0 幅 box が silent 生成されるのを防ぐ）
+                // Area_Code bbox から (width, depth, centerXY) を算出して Box Mesh を生成
+                // 退化 Area_Code 検証（0 幅 box が silent 生成されるのを防ぐ）
                 var hCx = (areaBbox.Value.MinX + areaBbox.Value.MaxX) / 2.0;
                 var hCy = (areaBbox.Value.MinY + areaBbox.Value.MaxY) / 2.0;
                 // Example: an Area_Code spanning 0..6000 by 0..4000 gives centre (3000, 2000),
@@ -87,7 +87,7 @@ namespace DalviZo.SpeckleIntegration
                 // A null geometry drops the entry without a skip record.
                 if (matFdGeo == null) continue;
 
-                // Phase 12.2: 汎用カスタムプロパティ (mbp_custom_properties_json)
+                // 汎用カスタムプロパティ (mbp_custom_properties_json)
                 var matdo = new DataObject
                 {
                     name = mf.Instance_ID ?? "MatFoundation",
@@ -127,7 +127,7 @@ namespace DalviZo.SpeckleIntegration
         {
             var result = new List<SpeckleDataObjectWrapper>();
             if (data.Layout_Pile == null) return result;
-            // Phase 10.6-B: 物理のみ
+            // 物理のみ
             if (_mode == SpeckleExportMode.Analytical) return result;
 
             var pilePath = new List<string>(rootPath) { "Piles" };
@@ -157,7 +157,7 @@ namespace DalviZo.SpeckleIntegration
                 // default length, the tip is at -16500.
                 double zPileBottom = zPileTop - pileLen;
 
-                // Phase 9.4: Arrangement（1P〜9P）に応じて
+                // Arrangement（1P〜9P）に応じて
                 // ピット中心からの配置オフセットを算出して、複数杭を出力する。
                 var pilePositions = ResolvePileArrangement(
                     pile.Arrangement, pile.Pile_Cap_Width_X, pile.Pile_Cap_Width_Y);
@@ -183,7 +183,7 @@ namespace DalviZo.SpeckleIntegration
                         ? (isMulti ? $"{pile.Instance_ID}#pile{locIdx}" : pile.Instance_ID)
                         : Guid.NewGuid().ToString();
 
-                    // Phase 12.2: 汎用カスタムプロパティ (mbp_custom_properties_json)
+                    // 汎用カスタムプロパティ (mbp_custom_properties_json)
                     // Notes とカスタムプロパティは第 1 本のみに持たせ、
                     // 各杭インスタンスには Pile_Index (1-based) を入れて識別可能にする。
                     var pdo = new DataObject
@@ -453,7 +453,7 @@ namespace DalviZo.SpeckleIntegration
         {
             var result = new List<SpeckleDataObjectWrapper>();
             if (data.Layout_BeamPointLoad == null) return result;
-            // Phase 10.6-B: 荷重は物理のみ・解析のみのモードでは出さない（両方モードのみ）
+            // 荷重は物理のみ・解析のみのモードでは出さない（両方モードのみ）
             if (_mode == SpeckleExportMode.Analytical || _mode == SpeckleExportMode.Physical) return result;
 
             var loadPath = new List<string>(rootPath) { "BeamPointLoads" };
@@ -497,7 +497,7 @@ namespace DalviZo.SpeckleIntegration
                 {
                     name = pl.Instance_ID ?? "BeamPointLoad",
                     displayValue = new List<Base> { loadMesh.Base },
-                    // Phase 12.2: 汎用カスタムプロパティ (mbp_custom_properties_json)
+                    // 汎用カスタムプロパティ (mbp_custom_properties_json)
                     properties = new Dictionary<string, object>
                     {
                         ["mbp_member_type"] = "BeamPointLoad",
@@ -538,7 +538,7 @@ namespace DalviZo.SpeckleIntegration
         {
             var result = new List<SpeckleDataObjectWrapper>();
             if (data.Layout_BeamLineLoad == null) return result;
-            // Phase 10.6-B: 荷重は物理のみ・解析のみのモードでは出さない（両方モードのみ）
+            // 荷重は物理のみ・解析のみのモードでは出さない（両方モードのみ）
             if (_mode == SpeckleExportMode.Analytical || _mode == SpeckleExportMode.Physical) return result;
 
             var loadPath = new List<string>(rootPath) { "BeamLineLoads" };
@@ -604,7 +604,7 @@ namespace DalviZo.SpeckleIntegration
                 {
                     name = ll.Instance_ID ?? "BeamLineLoad",
                     displayValue = new List<Base> { loadMesh.Base },
-                    // Phase 12.2: 汎用カスタムプロパティ (mbp_custom_properties_json)
+                    // 汎用カスタムプロパティ (mbp_custom_properties_json)
                     properties = new Dictionary<string, object>
                     {
                         ["mbp_member_type"] = "BeamLineLoad",
