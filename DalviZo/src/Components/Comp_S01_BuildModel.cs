@@ -1232,14 +1232,6 @@ namespace DalviZo.Components
                                         posts.Add(postBrep);
                                     }
                                 }
-                                var profile2D = Core.MB_GeometryFactory.Get2DPostProfile(
-                                    new Rhino.Geometry.Point3d(posX, posY, 0), postTypeCatalog,
-                                    postLayout.Rotation);
-                                if (profile2D != null)
-                                {
-                                    var key = $"{postLayout.Floor}_{postLayout.Grid_Intersection}";
-                                    postProfiles2D[key] = profile2D;
-                                }
                                 string postHash = Core.MB_HashCalculator.ComputeHash($"{postLayout.Floor}_{postLayout.Grid_Intersection}_{postLayout.Type_ID}_{postLayout.Position_X}_{postLayout.Position_Y}{Core.MB_GridSystem.NodeOffsetHashSig(data, new[] { postLayout.Grid_Intersection })}");
                                 var placedPost = new Core.MB_ModelManager.PlacedMember
                                 {
