@@ -6,9 +6,10 @@ namespace DalviZo.Data
     /// <summary>
     /// Common interface for Catalog classes
     /// </summary>
-    public interface ICatalog
+    public partial interface ICatalog
     {
         /// <summary>
+        /// Holds extra fields keyed by name; values are untyped objects.
         /// Each catalog must also put [Ignore] on its own property; CsvHelper reads the attribute
         /// on the class member, not on this interface.
         /// </summary>
