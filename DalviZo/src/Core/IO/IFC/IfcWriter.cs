@@ -82,15 +82,16 @@ internal static class IfcGuid
         uint n0 = (uint)(b[0] | (b[1] << 8) | (b[2] << 16) | (b[3] << 24));
         ushort n1 = (ushort)(b[4] | (b[5] << 8));
         ushort n2 = (ushort)(b[6] | (b[7] << 8));
-        // n0 6자 + n1 3자 + n2 3자 + (남은 8바이트) 10자
-        // total = 6+3+3+10 = 22
-        uint a0 = (uint)(b[8] * 0x100 + b[9]);
-        uint a1 = (uint)(b[10] * 0x1000000 + b[11] * 0x10000 + b[12] * 0x100 + b[13]);
-        uint a2 = (uint)(b[14] * 0x100 + b[15]);
+        // n0 상위 1바이트 2자 + 나머지 15바이트를 3바이트씩 4자 × 5
+        // total = 2+4*5 = 22
+        uint a0 = (uint)(n1 << 8 | n2 >> 8);
+        uint a1 = (uint)((n2 & 0xFF) << 16 | b[8] << 8 | b[9]);
+        uint a2 = (uint)(b[10] << 16 | b[11] << 8 | b[12]);
+        uint a3 = (uint)(b[13] << 16 | b[14] << 8 | b[15]);
 
-        // Character counts 6+3+3+3+4+3 give the fixed 22-character length; each chunk is
-        // left-padded, so the total never varies.
-        return Encode(n0, 6) + Encode(n1, 3) + Encode(n2, 3) + Encode(a0, 3) + Encode(a1, 4) + Encode(a2, 3); // 22자
+        // Character counts 2+4+4+4+4+4 give the fixed 22-character length and hold all 128 bits
+        // (each 4-character chunk holds 24); each chunk is left-padded, so the total never varies.
+        return Encode(n0 >> 24, 2) + Encode(n0 & 0xFFFFFF, 4) + Encode(a0, 4) + Encode(a1, 4) + Encode(a2, 4) + Encode(a3, 4); // 22자
     }
 
     private static string Encode(uint num, int len)
