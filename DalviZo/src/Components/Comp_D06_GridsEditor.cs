@@ -231,7 +231,7 @@ namespace DalviZo.Components
             {
                 var unitSystem = doc.ModelUnitSystem;
                 // Grid distances are stored in millimetres and scaled by cf into model units; cf is
-                // 1.0 for any metric model.
+                // 1.0 for a Millimeters model.
                 cf = MB_UnitConverter.CalculateConversionFactor("metric", unitSystem);
             }
 

@@ -15,9 +15,9 @@ namespace DalviZo.Core
             // metric.
             bool isExcelMetric = string.IsNullOrWhiteSpace(excelUnitSystem) || excelUnitSystem.Equals("metric", StringComparison.OrdinalIgnoreCase);
             bool isRhinoMetric = IsMetricUnit(rhinoUnitSystem);
-            // When both sides are metric or both are imperial, the factor is always 1.0, whatever
-            // the exact units are.
-            if (isExcelMetric == isRhinoMetric) return 1.0;
+            // Only millimetre values into a Millimeters model, or inch values into an Inches model,
+            // keep a factor of 1.0; any other unit is converted, e.g. 0.001 for a Meters model.
+            if (isExcelMetric == isRhinoMetric && rhinoUnitSystem == (isExcelMetric ? UnitSystem.Millimeters : UnitSystem.Inches)) return 1.0;
             return CalculateConversion(isExcelMetric, rhinoUnitSystem);
         }
 

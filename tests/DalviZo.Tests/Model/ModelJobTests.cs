@@ -56,6 +56,18 @@ namespace DalviZo.Tests.Model
             var baked = OnLayer("MBP_Grids");
             Assert.Equal(7, baked.Count);
             Assert.All(baked, o => Assert.IsType<LineCurve>(o.Geometry));
+
+            // The building's millimetres are scaled into a Meters model
+            RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Meters;
+            try
+            {
+                var (_, inMeters) = Solve<Comp_O01_Generate3DGrid>();
+                Assert.Contains(new Point3d(18, 14, 0), GhSolve.Out(inMeters, "Points").Cast<Point3d>());
+            }
+            finally
+            {
+                RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Millimeters;
+            }
         }
 
         [Fact]
