@@ -119,6 +119,12 @@ namespace DalviZo.Components
                 // Read all data
                 var data = reader.Read(folderPath);
 
+                // Show the tables that failed to read and were left empty
+                foreach (var error in reader.Errors)
+                {
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, error);
+                }
+
                 // Get Origin point
                 var originPoint = GetOriginPoint(data);
 

@@ -174,6 +174,15 @@ namespace DalviZo.Tests.Components
             Assert.Single(xlsx.RuntimeMessages(GH_RuntimeMessageLevel.Error));
             Assert.Null(GhSolve.Out1(missing, "Data"));
             Assert.Contains(missing.RuntimeMessages(GH_RuntimeMessageLevel.Error), m => m.StartsWith("The specified file was not found."));
+
+            // An optional table that fails to read is left empty, and the import says so
+            var folder = Path.Combine(_dir, "csv");
+            new DalviZo.Core.IO.CSV.BuildingDataCsvWriter().Write(Generate(), folder);
+            File.WriteAllText(Path.Combine(folder, "Layout_Column.csv"), "Floor,Rotation\n1F,not a number\n");
+            var partial = GhSolve.Solve<Comp_I02_CsvImport>(("Folder", folder), ("Import", true));
+            Assert.True((bool)GhSolve.Out1(partial, "Success"));
+            Assert.Empty(((BuildingData)GhSolve.Out1(partial, "Data")).Layout_Column);
+            Assert.Contains(partial.RuntimeMessages(GH_RuntimeMessageLevel.Warning), m => m.Contains("Layout_Column.csv"));
         }
 
         [Fact]

@@ -17,6 +17,12 @@ namespace DalviZo.Core.IO.CSV
         private string _folderPath;
         private readonly List<string> _errors = new List<string>();
 
+        /// <summary>
+        /// Errors of the tables that the last Read recovered from (read as empty), as the JSON
+        /// reader's Warnings.
+        /// </summary>
+        public IReadOnlyList<string> Errors => _errors;
+
         public BuildingData Read(string folderPath)
         {
             // Every public entry point below checks the path before touching any instance state,
@@ -98,8 +104,8 @@ namespace DalviZo.Core.IO.CSV
             }
             catch (Exception ex)
             {
-                // Errors collected by readers that recover on their own reach the caller only
-                // through this exception. A Read that succeeds returns the data without them.
+                // Errors collected by readers that recover on their own reach the caller through
+                // this exception, or through Errors when the Read succeeds.
                 _errors.Add(Lang.Get("io.csv.read_data_failed", ex.Message));
                 // The original exception is kept as the inner exception, so the stack trace of the
                 // first failure survives beside the collected messages.
