@@ -567,13 +567,20 @@ namespace DalviZo.UI
             if (string.IsNullOrEmpty(floor)) return null;
             // When Name is null, Label is used; an empty but non-null Name is still dropped by the
             // filter even if Label is set.
-            var levelNames = _data.Levels?
+            var levels = _data.Levels?
                 .Where(l => !string.IsNullOrEmpty(l.Name ?? l.Label))
                 .OrderBy(l => l.Distance)
-                .Select(l => l.Name ?? l.Label)
                 .ToList();
-            if (levelNames == null) return null;
+            if (levels == null) return null;
+            var levelNames = levels.Select(l => l.Name ?? l.Label).ToList();
             int idx = levelNames.FindIndex(f => f.Equals(floor, StringComparison.OrdinalIgnoreCase));
+            // A floor written as a level's Label, where its Name differs, is found by Label, and
+            // the floor below is then given by its Label too.
+            if (idx < 0)
+            {
+                levelNames = levels.Select(l => l.Label ?? l.Name).ToList();
+                idx = levelNames.FindIndex(f => f.Equals(floor, StringComparison.OrdinalIgnoreCase));
+            }
             // Index 0 is the lowest level and so has no lower floor; a name not found gives -1,
             // which also returns null.
             return idx > 0 ? levelNames[idx - 1] : null;

@@ -101,6 +101,19 @@ namespace DalviZo.Tests.Components
         }
 
         [Fact]
+        public void DataViewerChecksTheColumnsBelowABeamWhoseFloorIsALevelsLabel()
+        {
+            var data = Generated();
+            data.Layout_Column.RemoveAll(c => c.Floor == "1F" && c.Grid_Intersection == "X1-Y1");
+            int MissingColumns() => new LayoutValidationEngine(data).Validate().Count(i => i.Message.Contains("下階"));
+            int byName = MissingColumns();
+            foreach (var level in data.Levels) { level.Label = level.Name; level.Name = "Level " + level.Name; }
+
+            Assert.True(byName > 0);
+            Assert.Equal(byName, MissingColumns());
+        }
+
+        [Fact]
         public void DataViewerWeighsAConcreteColumnAsConcreteThoughASteelGradeIsLeftOnIt()
         {
             var data = Generated();
