@@ -488,14 +488,9 @@ namespace DalviZo.UI
                 // Set flag that there are unapplied changes
                 _hasUnappliedChanges = true;
 
-                // Invalidate cache for the edited row
-                if (e.Row >= 0 && _filteredDataStore != null && e.Row < _filteredDataStore.Count)
-                {
-                    var wrapper = _filteredDataStore[e.Row];
-                    // The cache is keyed by source position, so the wrapper's OriginalIndex is
-                    // used here, not the visible row e.Row.
-                    InvalidateRowCache(wrapper.OriginalIndex);
-                }
+                // Invalidate cache for the edited row, and for every other row: an edit can make
+                // or end a duplicate with another row, whose cached errors would then be stale.
+                ClearValidationCache();
 
                 // Update button state if a column other than "Category" was edited (only maintain Apply if Category is changed)
                 bool isCategoryColumn = false;
@@ -562,7 +557,7 @@ namespace DalviZo.UI
                                 _viewModel.CurrentCategory,
                                 newIndex,
                                 newRow,
-                                (idx) => { },
+                                (idx) => RestoreRow(idx, newRow),
                                 (idx) => _viewModel.DeleteRow(idx)
                             );
                             _historyManager.RecordOperation(operation);
@@ -722,8 +717,10 @@ namespace DalviZo.UI
                         LoadData();
 
                         // Reset pushes the reloaded model at once, so nothing is pending
-                        // afterwards. Undo history is kept even though it refers to the discarded
-                        // rows.
+                        // afterwards. Undo history referred to the discarded rows, so it is
+                        // cleared.
+                        _historyManager.Clear();
+                        UpdateUndoRedoButtons();
                         _hasUnappliedChanges = false;
                         UpdateSaveButtonState();
 
@@ -1079,8 +1076,9 @@ namespace DalviZo.UI
                 if (_allWrappedData == null || _allWrappedData.Count != allCurrentData.Count)
                 {
                     _allWrappedData = WrapDataWithRowNumbers(allCurrentData);
-                    BuildSearchIndexes();
                 }
+                // Cells are edited in place, so the indexes are rebuilt from the current values.
+                BuildSearchIndexes();
 
                 // No filter without search keywords, otherwise filter using index
                 List<GridRowWrapper> filteredData;
@@ -2864,14 +2862,16 @@ namespace DalviZo.UI
                 return 0;
 
             var headerCells = ParseCsvLine(lines[0]);
-            // Import is not recorded in history. Earlier operations that point into the replaced
-            // list would then address the new rows.
+            // Import is not recorded in history. Earlier operations point into the replaced list,
+            // so the history is cleared with it below.
             var type = _viewModel.CurrentDataSource.GetType().GetGenericArguments()[0];
             var headerMap = type.GetProperties().ToDictionary(p => p.Name, p => p);
             // The source is cleared before any data row is read. A file with only a header
             // therefore empties nothing, because of the early return above, but a file whose rows
             // all fail the cell-count check leaves the category empty.
             _viewModel.CurrentDataSource.Clear();
+            _historyManager.Clear();
+            UpdateUndoRedoButtons();
 
             int importedCount = 0;
             int errorCount = 0;
@@ -3199,6 +3199,8 @@ namespace DalviZo.UI
                 return;
 
             // Perform sorting
+            // Numbers and texts are not comparable with each other, so in a mixed column the
+            // numbers come first.
             var sortedData = _filteredDataStore.OrderBy(wrapper =>
             {
                 var value = wrapper.GetProperty(columnName);
@@ -3207,7 +3209,7 @@ namespace DalviZo.UI
                     return numValue as object;
                 // Sort as string if not numeric
                 return value?.ToString() ?? "" as object;
-            }).ToList();
+            }, Comparer<object>.Create((a, b) => a.GetType() == b.GetType() ? Comparer<object>.Default.Compare(a, b) : a is double ? -1 : 1)).ToList();
 
             if (!ascending)
             {

@@ -11,14 +11,14 @@ namespace DalviZo.Tests.UI
     /// <summary>Opens an editor from its component, as the host does, and acts on its window as a user would.</summary>
     public static class EditorWindow
     {
-        /// <summary>GenBuilding wired into editor T with Open=True (and File when given), solved; returns the window.</summary>
-        public static (T editor, W window) Open<T, W>(string file = null) where T : GH_Component, new() where W : Window
+        /// <summary>GenBuilding wired into editor T with Open=True (and File, or the input named fileInput, when given), solved; returns the window.</summary>
+        public static (T editor, W window) Open<T, W>(string file = null, string fileInput = "File") where T : GH_Component, new() where W : Window
         {
             HeadlessPlatform.Setup();
             SynchronizationContext.SetSynchronizationContext(new UiThreadContext());
             var doc = new GH_Document();
             var gen = GhSolve.Add<DalviZo.Components.Comp_I04_GenerateBuildingInformation>(doc, ("BuildingDefinition", "Office, 2F, 2x2"));
-            var editor = file == null ? GhSolve.Add<T>(doc, ("Open", true)) : GhSolve.Add<T>(doc, ("Open", true), ("File", file));
+            var editor = file == null ? GhSolve.Add<T>(doc, ("Open", true)) : GhSolve.Add<T>(doc, ("Open", true), (fileInput, file));
             GhSolve.Wire(gen, "BuildingData", editor, "Data");
             var before = HeadlessPlatform.OpenWindows.ToList();
             doc.NewSolution(false);

@@ -170,6 +170,79 @@ namespace DalviZo.Tests.UI
         }
 
         [Fact]
+        public void DataEditorRedoesAnAddedRowAndDropsItsHistoryWhenTheRowsAreReplaced()
+        {
+            var xlsx = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"editor-{System.Guid.NewGuid():N}.xlsx");
+            var csv = System.IO.Path.ChangeExtension(xlsx, ".csv");
+            DalviZo.Core.MB_ExcelWriter.CreateNewFromTemplate((DalviZo.Data.BuildingData)GhSolve.Out1(GhSolve.Solve<Comp_I04_GenerateBuildingInformation>(("BuildingDefinition", "Office, 2F, 2x2")), "BuildingData"), xlsx);
+            var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>(xlsx, "Path");
+            All(w).OfType<DropDown>().Single().SelectedValue = "Column";
+            int count = Output(editor).Layout_Column.Count;
+            int Rows() => Output(editor).Layout_Column.Count;
+            Eto.Headless.HeadlessPlatform.DialogAnswer = d => { ((FileDialog)d).FileName = csv; return DialogResult.Ok; };
+            try
+            {
+                Button(w, "Export CSV").PerformClick();
+                Button(w, "Add Data").PerformClick();
+                Button(w, "Undo").PerformClick();
+                Assert.Equal(count, Rows());
+                Button(w, "Redo").PerformClick();
+                Assert.Equal(count + 1, Rows());
+
+                Button(w, "Undo").PerformClick();
+                Button(w, "Reset to Initial").PerformClick();
+                Button(w, "Redo").PerformClick();
+                Assert.Equal(count, Rows());
+
+                Button(w, "Add Data").PerformClick();
+                Button(w, "Undo").PerformClick();
+                Button(w, "Import CSV").PerformClick();
+                Button(w, "Redo").PerformClick();
+                Assert.Equal(count, Rows());
+            }
+            finally
+            {
+                Eto.Headless.HeadlessPlatform.DialogAnswer = null;
+                Close(editor);
+                System.IO.File.Delete(xlsx);
+                System.IO.File.Delete(csv);
+            }
+        }
+
+        [Fact]
+        public void DataEditorRevalidatesSortsAndSearchesEditedRows()
+        {
+            void Settle() => System.Threading.Thread.Sleep(500); // the background validation ends
+            var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>();
+            var grid = All(w).OfType<GridView>().Single();
+            var apply = Button(w, "Apply Changes");
+            All(w).OfType<DropDown>().Single().SelectedValue = "Column";
+            int at = Column(grid, "Grid_Intersection"), typeId = Column(grid, "Type_ID");
+            var own = CellText(grid, 1, at);
+
+            // Fixing one of two duplicate rows clears the error of the other
+            EditCell(grid, 1, at, CellText(grid, 0, at));
+            Settle();
+            Assert.False(apply.Enabled);
+            EditCell(grid, 0, Column(grid, "Rotation"), "10");
+            Settle();
+            EditCell(grid, 1, at, own);
+            Settle();
+            Assert.True(apply.Enabled);
+
+            // A column of numbers and texts sorts with the numbers first
+            EditCell(grid, 1, typeId, "5");
+            Eto.Headless.HeadlessPlatform.Callback<Grid.ICallback>(grid).OnColumnHeaderClick(grid, new GridColumnEventArgs(grid.Columns[typeId]));
+            Assert.Equal("5", CellText(grid, 0, typeId));
+
+            // An edited floor is found by the search
+            EditCell(grid, 2, Column(grid, "Floor"), "9F");
+            Field<TextBox>(w, "Floor:").Text = "9F";
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => grid.DataStore.Count() == 1, 10000));
+            Close(editor);
+        }
+
+        [Fact]
         public void BulkEditSetsAFieldOnTheSelectedRowsAndUndoes()
         {
             var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>();
