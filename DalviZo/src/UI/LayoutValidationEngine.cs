@@ -755,10 +755,10 @@ namespace DalviZo.UI
         {
             if (_validXGrids == null) BuildValidSets();
 
-            var sortedLevels = (_data.Levels ?? new List<Level>()).Where(l => !string.IsNullOrEmpty(l.Name ?? l.Label))
+            var levels = (_data.Levels ?? new List<Level>()).Where(l => !string.IsNullOrEmpty(l.Name ?? l.Label))
                 .OrderBy(l => l.Distance)
-                .Select(l => l.Name ?? l.Label)
                 .ToList();
+            var sortedLevels = levels.Select(l => l.Name ?? l.Label).ToList();
             // ToList never returns null; only the count check matters here.
             if (sortedLevels == null || sortedLevels.Count == 0) return;
 
@@ -785,6 +785,13 @@ namespace DalviZo.UI
             // With no columns anywhere this check is skipped, so a model made only of beams gives
             // no floating-structure error here.
             if (floorsWithColumns.Count == 0) return;
+
+            // Floors written as the levels' Labels, where their Names differ, are matched by Label.
+            if (!sortedLevels.Any(f => floorsWithColumns.Contains(f)))
+            {
+                sortedLevels = levels.Select(l => l.Label ?? l.Name).ToList();
+                topFloorName = sortedLevels.Last();
+            }
 
             // 柱が存在する最下位フロアの位置
             int firstFloorWithColumnsIdx = sortedLevels.FindIndex(f => floorsWithColumns.Contains(f));

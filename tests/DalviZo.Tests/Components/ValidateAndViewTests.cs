@@ -101,16 +101,16 @@ namespace DalviZo.Tests.Components
         }
 
         [Fact]
-        public void DataViewerChecksTheColumnsBelowABeamWhoseFloorIsALevelsLabel()
+        public void DataViewerChecksTheColumnsOfAFloorWrittenAsALevelsLabel()
         {
             var data = Generated();
             data.Layout_Column.RemoveAll(c => c.Floor == "1F" && c.Grid_Intersection == "X1-Y1");
-            int MissingColumns() => new LayoutValidationEngine(data).Validate().Count(i => i.Message.Contains("下階"));
-            int byName = MissingColumns();
+            string[] Issues() => new LayoutValidationEngine(data).Validate().Select(i => i.Message).ToArray();
+            var byName = Issues();
             foreach (var level in data.Levels) { level.Label = level.Name; level.Name = "Level " + level.Name; }
 
-            Assert.True(byName > 0);
-            Assert.Equal(byName, MissingColumns());
+            Assert.Contains(byName, m => m.Contains("下階 (1F)"));
+            Assert.Equal(byName, Issues());
         }
 
         [Fact]
