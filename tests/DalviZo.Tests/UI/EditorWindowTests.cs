@@ -212,7 +212,7 @@ namespace DalviZo.Tests.UI
         [Fact]
         public void DataEditorRevalidatesSortsAndSearchesEditedRows()
         {
-            void Settle() => System.Threading.Thread.Sleep(500); // the background validation ends
+            bool Until(System.Func<bool> done) => System.Threading.SpinWait.SpinUntil(done, 20000); // the edit's background validation
             var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>();
             var grid = All(w).OfType<GridView>().Single();
             var apply = Button(w, "Apply Changes");
@@ -222,13 +222,11 @@ namespace DalviZo.Tests.UI
 
             // Fixing one of two duplicate rows clears the error of the other
             EditCell(grid, 1, at, CellText(grid, 0, at));
-            Settle();
-            Assert.False(apply.Enabled);
-            EditCell(grid, 0, Column(grid, "Rotation"), "10");
-            Settle();
+            Assert.True(Until(() => !apply.Enabled));
+            EditCell(grid, 0, typeId, "");
+            Assert.True(Until(() => apply.ToolTip.StartsWith("3 error")));
             EditCell(grid, 1, at, own);
-            Settle();
-            Assert.True(apply.Enabled);
+            Assert.True(Until(() => apply.ToolTip.StartsWith("1 error")));
 
             // A column of numbers and texts sorts with the numbers first
             EditCell(grid, 1, typeId, "5");
@@ -238,7 +236,7 @@ namespace DalviZo.Tests.UI
             // An edited floor is found by the search
             EditCell(grid, 2, Column(grid, "Floor"), "9F");
             Field<TextBox>(w, "Floor:").Text = "9F";
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => grid.DataStore.Count() == 1, 10000));
+            Assert.True(Until(() => grid.DataStore.Count() == 1));
             Close(editor);
         }
 
