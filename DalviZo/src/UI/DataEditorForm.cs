@@ -2365,8 +2365,8 @@ namespace DalviZo.UI
 
             // The cache key is the row's position in the data source. Any insert, delete or
             // reorder of the source shifts positions, so those paths clear the whole cache rather
-            // than single entries. This runs on a worker while the UI thread may clear or trim
-            // the cache, so every use of it holds its lock.
+            // than single entries. This runs on a worker while the UI thread may clear the cache,
+            // so every use of it holds its lock.
             lock (_validationCache)
             for (int i = 0; i < currentData.Count; i++)
             {
@@ -2395,15 +2395,6 @@ namespace DalviZo.UI
         private void ClearValidationCache()
         {
             if (_validationCache != null) lock (_validationCache) _validationCache.Clear();
-        }
-
-        /// <summary>
-        /// Delete cache of specific row (for updates)
-        /// </summary>
-        private void InvalidateRowCache(int rowIndex)
-        {
-            if (_validationCache != null)
-                lock (_validationCache) _validationCache.Remove(rowIndex);
         }
 
         /// <summary>

@@ -177,8 +177,8 @@ namespace DalviZo.Tests.UI
             DalviZo.Core.MB_ExcelWriter.CreateNewFromTemplate((DalviZo.Data.BuildingData)GhSolve.Out1(GhSolve.Solve<Comp_I04_GenerateBuildingInformation>(("BuildingDefinition", "Office, 2F, 2x2")), "BuildingData"), xlsx);
             var (editor, w) = Open<Comp_D01_UIDataEditor, DataEditorForm>(xlsx, "Path");
             All(w).OfType<DropDown>().Single().SelectedValue = "Column";
-            int count = Output(editor).Layout_Column.Count;
             int Rows() => Output(editor).Layout_Column.Count;
+            int count = Rows();
             Eto.Headless.HeadlessPlatform.DialogAnswer = d => { ((FileDialog)d).FileName = csv; return DialogResult.Ok; };
             try
             {
